@@ -1,0 +1,8 @@
+using System;
+
+public class CalledorException : ApplicationException
+{
+	public CalledorException(string message) : base(message)
+	{
+	}
+}

@@ -1,0 +1,6 @@
+public class UtilityException : CalledorException
+{
+	public UtilityException(string message) : base(message)
+	{
+    }
+}

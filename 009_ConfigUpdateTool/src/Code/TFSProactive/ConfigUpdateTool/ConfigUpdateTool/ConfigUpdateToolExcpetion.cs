@@ -1,0 +1,13 @@
+using System;
+
+namespace ConfigUpdateTool
+{
+    public class ConfigUpdateToolException : ApplicationException
+    {
+        public ConfigUpdateToolException(string message)
+            : base(message)
+        {
+        }
+    }
+
+}

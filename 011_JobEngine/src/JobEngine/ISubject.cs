@@ -1,0 +1,10 @@
+namespace AlmeZo.CALLEDOR.JobEngine
+{
+    #region ISubject Interface
+
+    public interface ISubject
+    {
+        void NotifyObserver(object sender);
+    }
+    #endregion
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace AlmeZo.CALLEDOR.LogProcessor.InsertAction
+{
+    public class LocalVariableCollection : Dictionary<string, string> 
+    {
+        public LocalVariableCollection()
+        {
+        }
+    }
+}

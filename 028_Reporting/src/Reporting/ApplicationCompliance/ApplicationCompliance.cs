@@ -1,0 +1,36 @@
+using System;
+using System.Web;
+using System.Web.Profile;
+using System.Web.UI;
+using AuditUtilityModule;
+using log4net;
+using log4net.Config;
+
+using MemberShipProvider.NET;
+using AlmeZo.CALLEDOR.Utilities.Reporting;
+using AlmeZo.CALLEDOR.Utilities.WebUtilities;
+using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
+using AlmeZo.CALLEDOR.Utilities.WebUtilities.DVInformation;
+using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
+namespace AlmeZo.CALLEDOR.Utilities.WFReportingHandler
+{
+    class ApplicationCompliance : WidgetBaseHandler
+    {
+        public ApplicationCompliance()
+            : base(WebUtilities.WFRequestType.Application_Compliance)
+        {
+        }
+        public override string Execute(HttpRequest Request, CALLEDOR_MembershipUser CmUser, DateTime CurrentTime, WFDayRange DayRange, string WID, string pageApInfo)
+        {
+            string AcceptLevel = Request["ACCEPTLEVEL"].ToString();
+            WFTMCMScope.TreeSelection selection = WFTMCMScope.TreeSelection.ALL;
+            selection = (WFTMCMScope.TreeSelection)Enum.Parse(typeof(WFTMCMScope.TreeSelection), Request["SELECTION"]);
+            WFCommader.WFInformation.ApplicationCompliance.WFGroupType gType = (WFCommader.WFInformation.ApplicationCompliance.WFGroupType)Enum.Parse(typeof(WFCommader.WFInformation.ApplicationCompliance.WFGroupType), Request["G"]);
+            AlphabeticSort sortDirection = (AlphabeticSort)Enum.Parse(typeof(AlphabeticSort), Request["SORTDIRECTION"]);
+            string orderBy = Request["SORTFIELD"];
+
+            WFReporting handler = new WFReporting(Request["T"]);
+            return handler.ApplicationCompliance(gType, int.Parse(AcceptLevel), CurrentTime, CmUser, selection, WID, sortDirection, orderBy, Request);
+        }
+    }
+}

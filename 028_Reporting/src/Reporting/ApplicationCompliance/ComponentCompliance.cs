@@ -1,0 +1,34 @@
+using System;
+using System.Web;
+using System.Web.Profile;
+using System.Web.UI;
+using AuditUtilityModule;
+using log4net;
+using log4net.Config;
+
+using MemberShipProvider.NET;
+using AlmeZo.CALLEDOR.Utilities.Reporting;
+using AlmeZo.CALLEDOR.Utilities.WebUtilities;
+using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
+using AlmeZo.CALLEDOR.Utilities.WebUtilities.DVInformation;
+using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
+
+namespace AlmeZo.CALLEDOR.Utilities.WFReportingHandler
+{
+    class ComponentCompliance : WidgetBaseHandler
+    {
+        public ComponentCompliance()
+            : base(WebUtilities.WFRequestType.Component_Compliance)
+        { }
+        public override string Execute(HttpRequest Request, CALLEDOR_MembershipUser CmUser, DateTime CurrentTime, WFDayRange DayRange, string WID, string pageApInfo)
+        {
+            WFTMCMScope.TreeSelection selection = WFTMCMScope.TreeSelection.ALL;
+            selection = (WFTMCMScope.TreeSelection)Enum.Parse(typeof(WFTMCMScope.TreeSelection), Request["SELECTION"]);
+            WFCommader.WFInformation.ComponentCompliance.WFGroupType gType = (WFCommader.WFInformation.ComponentCompliance.WFGroupType)Enum.Parse(typeof(WFCommader.WFInformation.ComponentCompliance.WFGroupType), Request["G"]);
+            AlphabeticSort sortDirection = (AlphabeticSort)Enum.Parse(typeof(AlphabeticSort), Request["SORTDIRECTION"]);
+            string orderBy = Request["SORTFIELD"];
+            WFReporting handler = new WFReporting(Request["T"]);
+            return handler.ComponentCompliance(gType, CurrentTime, CmUser, selection, WID, sortDirection, orderBy, Request);
+        }
+    }
+}

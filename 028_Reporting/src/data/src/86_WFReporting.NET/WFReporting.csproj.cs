@@ -1,0 +1,9 @@
+namespace AlmeZo.CALLEDOR.Utilities.WFReportingHandler {
+    class AFPair : Pair<WebUtilities.WFRequestType, WFCommader.IWFCommander>
+    {
+        public AFPair(WebUtilities.WFRequestType A, WFCommader.IWFCommander I)
+            : base(A, I)
+        {
+        }
+    }
+}
