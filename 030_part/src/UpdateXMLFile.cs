@@ -23,7 +23,7 @@ namespace XMLModify.NET
                 return;
             }
 
-            string logPath = Environment.GetEnvironmentVariable("SystemDrive") + @"\XMLModify.NET.exe.log";
+            string logPath = Environment.GetEnvironmentVariable("SystemDrive") + Path.DirectorySeparatorChar + "XMLModify.NET.exe.log";
             string format = "yyyy-MM-dd HH:mm:ss";
             string message = null;
             TextWriter logWriter = null;
