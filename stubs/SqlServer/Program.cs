@@ -102,7 +102,10 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            catch (IOException) { }
+            catch (Exception e)
+            {
+                if (!(e is IOException)) Console.Error.WriteLine(e);
+            }
             finally
             {
                 if (engine != null) engine.Dispose();

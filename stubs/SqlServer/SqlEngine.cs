@@ -53,20 +53,16 @@ namespace SqlServerStandIn
         public long RowCount;
         public string BulkTable;       // set by INSERT BULK, used by the bulk-load message that follows
         public Output Out = new Output();
-        static readonly object SchemaLock = new object();
 
         public SqlEngine(string file)
         {
             SqlFunctions.Register();
-            Db = new SqliteConnection("Data Source=" + file + ";Version=3;");
+            Db = new SqliteConnection("Data Source=" + file + ";Version=3;Journal Mode=WAL;");
             Db.Open();
             Run("PRAGMA busy_timeout = 10000");
-            Run("PRAGMA journal_mode = WAL");
-            lock (SchemaLock)
-            {
-                Run("CREATE TABLE IF NOT EXISTS __procedures (name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT)");
-                Run("CREATE TABLE IF NOT EXISTS __functions (name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT)");
-            }
+            using (SqliteCommand cmd = new SqliteCommand("SELECT COUNT(*) FROM sqlite_master WHERE name = '__procedures'", Db))
+                if (Convert.ToInt64(cmd.ExecuteScalar()) == 0)
+                    Run("CREATE TABLE __procedures (name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT); CREATE TABLE __functions (name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT)");
             Run("CREATE TEMP VIEW sysobjects AS " +
                 "SELECT name, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS xtype, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS type, rowid AS id FROM main.sqlite_master WHERE type IN ('table','view') AND name NOT LIKE '\\_\\_%' ESCAPE '\\' AND name NOT LIKE 'sqlite%' " +
                 "UNION ALL SELECT name, 'U', 'U', -rowid FROM temp.sqlite_master WHERE type = 'table' " +
@@ -239,7 +235,7 @@ namespace SqlServerStandIn
                 || s is CreateIndexStatement || s is DropIndexStatement || s is TruncateTableStatement || s is AlterTableAddTableElementStatement)
             {
                 if (s is AlterTableAddTableElementStatement && ((AlterTableAddTableElementStatement)s).Definition.ColumnDefinitions.Count == 0) return false;
-                lock (SchemaLock) RunStatement(s, f, false);
+                RunStatement(s, f, false);
                 return false;
             }
             if (s is SelectStatement || s is InsertStatement || s is UpdateStatement || s is DeleteStatement)

@@ -1,4 +1,6 @@
 using System;
+using System.Configuration;
+using System.Data.SqlClient;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -11,14 +13,24 @@ namespace CALLEDOR.Tests
         readonly TcpListener listener;
         public readonly string ConnectionString;
 
-        public Database()
+        public Database() : this(null) { }
+
+        /// <summary>On the port of the given connection string, or on a free one.</summary>
+        Database(SqlConnectionStringBuilder configured)
         {
             string file = Path.Combine(Path.GetTempPath(), "calledor-tests", Guid.NewGuid().ToString("N") + ".db");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            listener = SqlServerStandIn.Program.Start(0, file, Path.Combine(RepoRoot, "db"));
-            ConnectionString = "Data Source=127.0.0.1," + ((IPEndPoint)listener.LocalEndpoint).Port
+            int port = configured == null ? 0 : int.Parse(configured.DataSource.Split(',')[1]);
+            listener = SqlServerStandIn.Program.Start(port, file, Path.Combine(RepoRoot, "db"));
+            ConnectionString = configured != null ? configured.ConnectionString : "Data Source=127.0.0.1," + ((IPEndPoint)listener.LocalEndpoint).Port
                 + ";Initial Catalog=CALLEDOR;User ID=sa;Password=calledor;Pooling=false";
         }
+
+        static readonly Lazy<Database> shared = new Lazy<Database>(() =>
+            new Database(new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["db_CMConnectionString"].ConnectionString)));
+
+        /// <summary>One database for the classes that read db_CMConnectionString from the configuration.</summary>
+        public static Database Shared { get { return shared.Value; } }
 
         public static string RepoRoot
         {

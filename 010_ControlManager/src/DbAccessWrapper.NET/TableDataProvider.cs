@@ -25,7 +25,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Web
 		//Constructor
 		public TableDataProvider(string connStr, string userGuid)
 		{
-			SqlConnection conn = new SqlConnection();
+			conn = new SqlConnection();
 			conn.ConnectionString = connStr;
 			cmd = new System.Data.SqlClient.SqlCommand();
 			cmd.Connection = conn;
@@ -35,7 +35,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Web
 		//Constructor
 		public TableDataProvider(string connStr)
 		{
-			SqlConnection conn = new SqlConnection();
+			conn = new SqlConnection();
 			conn.ConnectionString = connStr;
 			cmd = new System.Data.SqlClient.SqlCommand();
 			cmd.Connection = conn;
@@ -44,7 +44,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Web
 		//Constructor
 		public TableDataProvider()
 		{
-			SqlConnection conn = new SqlConnection();
+			conn = new SqlConnection();
 			cmd = new System.Data.SqlClient.SqlCommand();
 			cmd.Connection = conn;
 			userGuid = "";
@@ -727,6 +727,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Web
 				reader.Read();
 				//Calcuate paging information
 				this.totalrecord = (int) reader[0]; 
+				reader.Close();
 
 				if ((requestpage == 0) && (this.totalrecord > 0))
 					requestpage = 1;

@@ -62,9 +62,8 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
             string strSQL = string.Empty;
             //1st delete every row in database
             strSQL = string.Format("TRUNCATE TABLE {0}", tableName_);
-            new SqlCommand(strSQL, m_sqlConn).ExecuteNonQuery();
-
             SqlTransaction trans_update = m_sqlConn.BeginTransaction();
+            new SqlCommand(strSQL, m_sqlConn, trans_update).ExecuteNonQuery();
             SqlCommand sqlCmd = new SqlCommand(string.Format("SELECT top 0 * FROM {0} WITH(NOLOCK)", tableName_), m_sqlConn,trans_update);
             sqlCmd.CommandTimeout = 30;
             SqlDataAdapter sqlAdapter = new SqlDataAdapter(sqlCmd);
@@ -77,6 +76,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
             }
             catch (Exception e)
             {
+                trans_update.Rollback();
                 m_log.Debug(e.Message);
             }
         }

@@ -16,7 +16,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
     /// <summary>
     /// This class is a wrapper for DataTable - tb_ProcessInfo
     /// </summary>
-    public class ProcessInfoTable : IDisposable
+    public class ProcessInfoTable : IDisposable, IProcessInfoTable
     {
         public struct ProcessInfo
         {
@@ -85,7 +85,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
                 throw new DbAccessException("Error: dbConnName as key is empty.");
             }
             string providerName = null;
-            string connStr = connStrReader.GetConnectionString(ref providerName);
+            string connStr = connStrReader.GetConnectionString(out providerName);
             Reload(providerName, connStr);
         }
         /// <summary>
@@ -107,6 +107,7 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
             m_adapter.InsertCommand = cmdBuilder.GetInsertCommand();
             m_adapter.UpdateCommand = cmdBuilder.GetUpdateCommand();
             m_adapter.DeleteCommand = cmdBuilder.GetDeleteCommand();
+            m_processInfoTable.Clear();
             m_adapter.Fill(m_processInfoTable);
             m_processInfo = new Dictionary<string, ProcessInfo>(m_processInfoTable.Rows.Count);
             foreach (DataRow row in m_processInfoTable.Rows)

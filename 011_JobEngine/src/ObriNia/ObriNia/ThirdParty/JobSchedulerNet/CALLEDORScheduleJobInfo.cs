@@ -56,7 +56,7 @@ namespace AlmeZo.CALLEDOR.JobEngine
 
 
 
-        public CALLEDORJob RepeatAt(string specificTime, int days, string jobName, string commandText, object[] parameters)
+        public CALLEDORJob RepeatAt(string specificTime, int days, string jobName, string commandText, params object[] parameters)
         {
             //create StepCollection object
             CALLEDORJobStepCollection stepCollection = new CALLEDORJobStepCollection();
@@ -99,7 +99,7 @@ namespace AlmeZo.CALLEDOR.JobEngine
 
 
 
-        public CALLEDORJob StartAt(DateTime lastUpdateTime, int intervalInSecs, string jobName, string commandText, object[] parameters)
+        public CALLEDORJob StartAt(DateTime lastUpdateTime, int intervalInSecs, string jobName, string commandText, params object[] parameters)
         {
 
             return StartAt(
@@ -119,7 +119,7 @@ namespace AlmeZo.CALLEDOR.JobEngine
         /// <param name="jobName"></param>
         /// <param name="commandText">"CALLEDOR.Logic.Dll::CheckMyStatus()"</param>
         /// <returns></returns>
-        public CALLEDORJob StartAt(string specificTime, int intervalInSecs, string jobName, string commandText, object[] parameters)
+        public CALLEDORJob StartAt(string specificTime, int intervalInSecs, string jobName, string commandText, params object[] parameters)
         {
             //create StepCollection object
             CALLEDORJobStepCollection stepCollection = new CALLEDORJobStepCollection();
@@ -170,7 +170,7 @@ namespace AlmeZo.CALLEDOR.JobEngine
         /// <param name="commandText">"CALLEDOR.Logic.Dll::CheckMyStatus()"</param>
         /// <param name="repeatInSeconds">30 * 60</param>
         /// <returns></returns>
-        public CALLEDORJob AddJob(string jobName, string commandText, int repeatInSeconds, object[] parameters)
+        public CALLEDORJob AddJob(string jobName, string commandText, int repeatInSeconds, params object[] parameters)
         {
             //create StepCollection object
             CALLEDORJobStepCollection stepCollection = new CALLEDORJobStepCollection();

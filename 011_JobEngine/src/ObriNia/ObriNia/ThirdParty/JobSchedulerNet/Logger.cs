@@ -5,7 +5,7 @@ namespace AlmeZo.CALLEDOR.JobEngine
    
     internal class Logger
     {
-        private static ILog s_instance  = new NullLogger();
+        private static ILog s_instance  = LogManager.GetLogger(typeof(Logger));
 
        public static ILog Instance
        {
