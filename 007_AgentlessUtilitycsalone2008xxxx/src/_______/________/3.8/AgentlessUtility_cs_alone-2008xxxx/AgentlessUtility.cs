@@ -26,7 +26,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
                 systemConfiguration.LoadFromFile("");
                 string strTMIDMapPath = systemConfiguration.GetValueByParameterName("m_strTMS_InstallPath");
                 
-                m_strIDMappingPath = strTMIDMapPath + @"WebUI\WebApp\App_Data\";
+                m_strIDMappingPath = System.IO.Path.Combine(strTMIDMapPath, "WebUI", "WebApp", "App_Data") + System.IO.Path.DirectorySeparatorChar;
 					
 			}
             return m_strIDMappingPath;

@@ -1,0 +1,40 @@
+using System.IO;
+
+namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
+{
+    /// <summary>
+    /// Base of the wrappers of CALLEDOR's XML resource files: loading, and watching the file for changes.
+    /// </summary>
+    public abstract class XmlWrapper
+    {
+        protected static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(XmlWrapper));
+
+        private FileWatcherClass m_watcher;
+
+        public virtual bool LoadFromFile(string fileName)
+        {
+            return false;
+        }
+
+        public virtual void ClearResource()
+        {
+            ClearEventResource();
+        }
+
+        /// <summary>Calls the handler when the file changes, until ClearEventResource.</summary>
+        protected void BindFileChangeEvent(string path, FileWatcherClass.FileChange handler)
+        {
+            ClearEventResource();
+            m_watcher = new FileWatcherClass(Path.GetFullPath(path), handler);
+        }
+
+        protected void ClearEventResource()
+        {
+            if (m_watcher != null)
+            {
+                m_watcher.Dispose();
+                m_watcher = null;
+            }
+        }
+    }
+}
