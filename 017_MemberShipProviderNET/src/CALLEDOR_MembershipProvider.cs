@@ -8,8 +8,6 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
     using System.Web.Security;
     using System.IO;
     using log4net;
-    using AlmeZo.CALLEDOR.CALLEDORController.Logic.UserAccount;
-    using AlmeZo.CALLEDOR.Utilities.Common;
     using AlmeZo.CALLEDOR.Utilities.WebUtilities;
     using AlmeZo.CALLEDOR.Utilities.Web;
 

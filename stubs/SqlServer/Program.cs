@@ -84,6 +84,7 @@ namespace SqlServerStandIn
                 byte[] message;
                 while ((message = tds.ReadMessage(out type)) != null)
                 {
+                    if ((tds.Status & 0x18) != 0 && engine != null) engine.Reset();
                     switch (type)
                     {
                         case TdsStream.PreLogin: tds.WriteMessage(TdsStream.Reply, PreLoginReply()); break;

@@ -91,7 +91,14 @@ namespace SqlServerStandIn
         /// output values come back in args; gives the return status.</summary>
         public int CallProcedure(string name, List<KeyValuePair<string, Variable>> args)
         {
-            name = name.Split('.').Last().Trim('[', ']');
+            // SET options that a procedure or sp_executesql sets end with it, as in SQL Server.
+            bool noCount = NoCount, fmtOnly = FmtOnly, browse = Browse;
+            try { return CallModule(name.Split('.').Last().Trim('[', ']'), args); }
+            finally { NoCount = noCount; FmtOnly = fmtOnly; Browse = browse; }
+        }
+
+        int CallModule(string name, List<KeyValuePair<string, Variable>> args)
+        {
             if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
             {
                 Frame inner = new Frame();
@@ -276,11 +283,23 @@ namespace SqlServerStandIn
             }
         }
 
+        /// <summary>A pooled connection taken again: the session starts over.</summary>
+        public void Reset()
+        {
+            NoCount = FmtOnly = Browse = false;
+            if (TranCount > 0) RollbackTransaction();
+            List<string> temp = new List<string>();
+            using (SqliteCommand cmd = new SqliteCommand("SELECT name FROM temp.sqlite_master WHERE type = 'table'", Db))
+            using (SqliteDataReader r = cmd.ExecuteReader())
+                while (r.Read()) temp.Add(r.GetString(0));
+            foreach (string table in temp) Run("DROP TABLE temp.[" + table + "]");
+        }
+
         // ---------- transactions ----------
 
         public void BeginTransaction()
         {
-            if (TranCount++ == 0) Run("BEGIN");
+            if (TranCount++ == 0) Run("BEGIN IMMEDIATE");
         }
 
         public void CommitTransaction()
@@ -332,12 +351,7 @@ namespace SqlServerStandIn
                 else throw new SqlError(201, 16, "Procedure or function '" + name + "' expects parameter '" + pp.VariableName.Value + "', which was not supplied.");
                 f.Vars[pp.VariableName.Value] = new Variable { Type = type, Value = Values.Coerce(type, value) };
             }
-            bool noCount = NoCount;
-            try
-            {
-                ExecuteList(p.StatementList.Statements, f);
-            }
-            finally { NoCount = noCount; }
+            ExecuteList(p.StatementList.Statements, f);
             foreach (KeyValuePair<string, Variable> a in args)
             {
                 Variable v;
@@ -428,7 +442,9 @@ namespace SqlServerStandIn
         bool Truth(BooleanExpression predicate, Frame f)
         {
             SqlRewriter rw = new SqlRewriter(this, f);
-            string sql = "SELECT CASE WHEN " + rw.Rewrite(predicate.FirstTokenIndex, predicate.LastTokenIndex, predicate) + " THEN 1 ELSE 0 END";
+            // ScriptDom's range of a bare EXISTS predicate starts after the keyword.
+            string exists = predicate is ExistsPredicate && !predicate.ScriptTokenStream[predicate.FirstTokenIndex].Text.Equals("EXISTS", StringComparison.OrdinalIgnoreCase) ? "EXISTS " : "";
+            string sql = "SELECT CASE WHEN " + exists + rw.Rewrite(predicate.FirstTokenIndex, predicate.LastTokenIndex, predicate) + " THEN 1 ELSE 0 END";
             return Convert.ToInt64(Scalar(sql, rw, f)) == 1;
         }
 

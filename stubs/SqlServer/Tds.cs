@@ -106,6 +106,9 @@ namespace SqlServerStandIn
 
         public TdsStream(Stream stream) { this.stream = stream; }
 
+        /// <summary>The status of the last message's first packet (0x08: reset the connection).</summary>
+        public byte Status;
+
         public byte[] ReadMessage(out byte type)
         {
             MemoryStream message = new MemoryStream();
@@ -114,6 +117,7 @@ namespace SqlServerStandIn
             while (true)
             {
                 if (!ReadFully(header, 8)) return null;
+                if (message.Length == 0) Status = header[1];
                 type = header[0];
                 int length = (header[2] << 8) | header[3];
                 byte[] body = new byte[length - 8];

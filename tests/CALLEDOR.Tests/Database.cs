@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using Xunit;
 
 namespace CALLEDOR.Tests
 {
@@ -27,7 +28,11 @@ namespace CALLEDOR.Tests
         }
 
         static readonly Lazy<Database> shared = new Lazy<Database>(() =>
-            new Database(new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["db_CMConnectionString"].ConnectionString)));
+        {
+            string configured = ConfigurationManager.ConnectionStrings["db_CMConnectionString"].ConnectionString;
+            Assert.NotNull(Install.Folder); // before anything reads the configuration through System.Web
+            return new Database(new SqlConnectionStringBuilder(configured));
+        });
 
         /// <summary>One database for the classes that read db_CMConnectionString from the configuration.</summary>
         public static Database Shared { get { return shared.Value; } }

@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace CALLEDOR.Tests
@@ -14,7 +16,7 @@ namespace CALLEDOR.Tests
         {
             string root = Path.Combine(Path.GetTempPath(), "calledor-tests", Guid.NewGuid().ToString("N"));
             string server = Path.Combine(Database.RepoRoot, "server");
-            foreach (string file in new[] { "SystemConfiguration.xml", "WebUI/WebApp/App_Data/IDMapping.xml", "WebUI/WebApp/App_Data/StringTable.xml" })
+            foreach (string file in new[] { "SystemConfiguration.xml", "WebUI/WebApp/App_Data/IDMapping.xml", "WebUI/WebApp/App_Data/StringTable.xml", "WebUI/WebApp/Web.Config" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file)));
                 File.Copy(Path.Combine(server, file), Path.Combine(root, file));
@@ -27,10 +29,22 @@ namespace CALLEDOR.Tests
                 key.SetValue("WebAddress", "127.0.0.1");
                 key.SetValue("WebSiteSecurityLevel", "1");
             }
+            // The web application is the copy's WebUI/WebApp; its Web.Config points at the tests' database.
+            string webApp = Path.Combine(root, "WebUI", "WebApp");
+            string webConfig = Path.Combine(webApp, "Web.Config");
+            string tests = ConfigurationManager.ConnectionStrings["db_CMConnectionString"].ConnectionString;
+            File.WriteAllText(webConfig, Regex.Replace(File.ReadAllText(webConfig), "connectionString=\"[^\"]*\"", "connectionString=\"" + tests + "\""));
+            Directory.CreateDirectory(Path.Combine(webApp, "bin"));
+            foreach (string dll in Directory.GetFiles(Path.Combine(server, "WebUI", "WebApp", "bin"), "*.dll"))
+                File.Copy(dll, Path.Combine(webApp, "bin", Path.GetFileName(dll)));
+            File.Copy(typeof(Install).Assembly.Location, Path.Combine(webApp, "bin", Path.GetFileName(typeof(Install).Assembly.Location)));
             ToolRunner.RunMain(typeof(ConfigUpdateTool.InputParams).Assembly, "-f", Path.Combine(root, "SystemConfiguration.xml"),
                 "-x", "/SystemConfiguration/Parameter[@Name='m_strTMS_InstallPath']/@Value", "-v", root + Path.DirectorySeparatorChar);
             return root;
         });
+
+        /// <summary>The web application's folder in the install folder.</summary>
+        public static string WebApp { get { return Path.Combine(Folder, "WebUI", "WebApp"); } }
 
         /// <summary>The install folder (HomeDirectory), seeded on first use.</summary>
         public static string Folder { get { return folder.Value; } }

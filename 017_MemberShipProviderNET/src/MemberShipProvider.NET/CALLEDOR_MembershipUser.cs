@@ -35,6 +35,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
         private string m_baseDN;
         private string m_LoginToken;
         private string m_newRoleName;
+        private bool m_isImpersonatedADGroup;
         private static string s_CodePage = GetCodePageFromRegistry();
         private static string s_WebAddress = GetWebAddressFromRegistry();
         private static int s_WebSecurityLevel = GetWebSecurityLevel();
@@ -262,6 +263,20 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
             {
                 return m_lastLoginTime.ToString();
             }
+        }
+
+        /// <summary>
+        /// True when the user signed in through an AD group account; nothing in this console signs in that way.
+        /// </summary>
+        public bool IsImpersonatedADGroup
+        {
+            get { return m_isImpersonatedADGroup; }
+            set { m_isImpersonatedADGroup = value; }
+        }
+
+        public bool IsDLPComplianceOfficer
+        {
+            get { return m_RoleNames.Contains(Global.ROLE_DLP_COMPLIANCE_OFFICER); }
         }
 
         public string LoginToken

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 using System.Globalization;
 using System.Web.Configuration;
@@ -12,7 +13,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
         private static string m_LoggerLocation = string.Empty;
 
         private const string INSTALL_PATH = "m_strTMS_InstallPath";
-        private const string WEB_CONFIGURE_PATH = @"WebUI\WebApp\Web.Config";
+        private static readonly string WEB_CONFIGURE_PATH = Path.Combine("WebUI", "WebApp", "Web.Config");
 
         public static string GetInstallPath()
         {

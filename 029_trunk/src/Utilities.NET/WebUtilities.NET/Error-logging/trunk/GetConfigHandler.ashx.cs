@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Data.SqlClient;
-using AlmeZo.CALLEDOR.Utilities.Trace;
 using AlmeZo.CALLEDOR.Utilities.Web;
 using System.Web.SessionState;
 using System.IO;
@@ -90,7 +89,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.WidgetConfigQueryModule
                     writer.WritePropertyName(ServerSettingController.COLUMNS_SERVERSETTING.Others.ToString());
 
                     if ( ss.Others.Length > 0 )
-                        writer.WriteRaw(ss.Others);
+                        writer.WriteRawValue(ss.Others);
                     else
                         writer.WriteValue((object)null);
                     

@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Data.SqlClient;
-using AlmeZo.CALLEDOR.Utilities.Trace;
 using AlmeZo.CALLEDOR.Utilities.Web;
 using System.Web.SessionState;
 using System.IO;
@@ -17,7 +16,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.WidgetConfigQueryModule
     /// <summary>
     /// Summary description for GetSecurityConfigHandler
     /// </summary>
-    class GetSecurityConfigHandler : IHttpHandler, IReadOnlySessionState
+    public class GetSecurityConfigHandler : IHttpHandler, IReadOnlySessionState
     {
         private static readonly ILog m_logger = LogManager.GetLogger(typeof(GetSecurityConfigHandler));
 
@@ -96,7 +95,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.WidgetConfigQueryModule
                     writer.WritePropertyName(ServerSettingController.COLUMNS_SERVERSETTING.Others.ToString());
 
                     if (ss.Others.Length > 0)
-                        writer.WriteRaw(ss.Others);
+                        writer.WriteRawValue(ss.Others);
                     else
                         writer.WriteValue((object)null);
 

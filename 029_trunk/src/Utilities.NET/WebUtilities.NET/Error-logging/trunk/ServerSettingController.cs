@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Data;
 using System.Web;
 using System.Data.SqlClient;
-using AlmeZo.CALLEDOR.Utilities.Trace;
 using AlmeZo.CALLEDOR.Utilities.Web;
 using System.Web.SessionState;
 using AlmeZo.CALLEDOR.Utilities;
