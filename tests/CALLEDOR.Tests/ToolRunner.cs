@@ -3,12 +3,11 @@ using System.IO;
 using System.Reflection;
 using Xunit;
 
+// One test at a time: tests read the console, share the configured database and wait for timers.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CALLEDOR.Tests
 {
-    // Tests that read the console run one at a time.
-    [CollectionDefinition("Console", DisableParallelization = true)]
-    public class ConsoleCollection { }
-
     public static class ToolRunner
     {
         // Runs a tool's Main as its command line would, and gives what it printed.

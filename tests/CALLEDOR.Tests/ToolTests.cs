@@ -4,7 +4,6 @@ using Xunit;
 
 namespace CALLEDOR.Tests
 {
-    [Collection("Console")]
     public class ConfigUpdateToolTests
     {
         const string Config = "<configuration><appSettings><add key=\"ServerList\" value=\"a\" /></appSettings></configuration>";
@@ -41,7 +40,6 @@ namespace CALLEDOR.Tests
         }
     }
 
-    [Collection("Console")]
     public class XMLModifyTests
     {
         [Fact]

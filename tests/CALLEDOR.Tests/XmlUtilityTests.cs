@@ -7,7 +7,6 @@ using Xunit;
 
 namespace CALLEDOR.Tests
 {
-    [Collection("Console")]
     public class XmlUtilityTests
     {
         readonly string appData = Path.Combine(Install.Folder, "WebUI", "WebApp", "App_Data");

@@ -254,6 +254,12 @@ namespace AlmeZo.CALLEDOR.MCP
                     case (int)DataType.Byte:
                         msg.Add(BinaryElement.FromHostOrderBuffer(id, reader));
                         break;
+                    case (int)DataType.Int64:
+                        msg.Add(Int64Element.FromHostOrderBuffer(id, reader));
+                        break;
+                    case (int)DataType.Uint64:
+                        msg.Add(UInt64Element.FromHostOrderBuffer(id, reader));
+                        break;
                     case (int)DataType.String:
                         msg.Add(AStringElement.FromHostOrderBuffer(id, reader));
                         break;
@@ -316,6 +322,12 @@ namespace AlmeZo.CALLEDOR.MCP
                         break;
                     case (int)DataType.Byte:
                         msg.Add(BinaryElement.FromNetworkOrderBuffer(id, reader));
+                        break;
+                    case (int)DataType.Int64:
+                        msg.Add(Int64Element.FromNetworkOrderBuffer(id, reader));
+                        break;
+                    case (int)DataType.Uint64:
+                        msg.Add(UInt64Element.FromNetworkOrderBuffer(id, reader));
                         break;
                     case (int)DataType.String:
                         msg.Add(AStringElement.FromNetworkOrderBuffer(id, reader));

@@ -3,6 +3,15 @@ using System.Collections.Generic;
 
 namespace AlmeZo.CALLEDOR.MCP
 {
+    public enum Priority
+    {
+        Lowest = 0,
+        Low = 1,
+        Medium = 2,
+        High = 3,
+        Highest = 4
+    }
+
     internal class ClientMsgFilterRegistry : IEnumerable<IClientMsgFilter>
     {
         private List<IClientMsgFilter> m_filters = new List<IClientMsgFilter>();

@@ -24,7 +24,7 @@ namespace AlmeZo.CALLEDOR.MCP
             try
             {
                 MCPRequest request = new MCPRequest(m_calledor, m_entityGuid, MessageAction.QueryCommand);
-                request.TimeoutSec = 60 * 1000; // it is a long polling operation, should be at least 300 sec
+                request.TimeoutSec = 60; // it is a long polling operation, should be at least 300 sec
                 using (MCPResponse response = request.MakeRequest())
                 {
                     if (response.ReturnCode != 0)

@@ -59,4 +59,12 @@ namespace AlmeZo.CALLEDOR.MCP
         public IllFormatException(string msg, Exception innerException) : 
             base(msg, innerException) { }
     }
+
+    /// <summary>
+    /// A call that the library's own code must never make (e.g. joining elements of different ids).
+    /// </summary>
+    public class FatalException : MCPException
+    {
+        public FatalException(string msg) : base(msg) { }
+    }
 }

@@ -2,6 +2,11 @@ using System.Collections.Generic;
 
 namespace AlmeZo.CALLEDOR.MCP
 {
+    /// <remarks>
+    /// The delegate return as was not decided, the proposed one may be something indicating a success receive or error.
+    /// </remarks>
+    public delegate void ServerMsgHandler(IReadableMessage msg);
+
     internal class ServerMsgHandlerRegistry
     {
         private Dictionary<uint, ServerMsgHandler> m_handlers;

@@ -94,9 +94,14 @@ namespace AlmeZo.CALLEDOR.MCP
                     {
                         return ar;
                     }
-                    else
+                    else if(fuResult == FollowUpAction.FakeSendSuccess)
                     {
-                        throw (new NotSupportedException("Unsupported follow-up action: " + fuResult.ToString()));
+                        if (!ar.IsCompleted) ar.OnSuccess(null);
+                        return ar;
+                    }
+                    else if(fuResult == FollowUpAction.Send_NoNextFilter)
+                    {
+                        break;
                     }
                 }
             }

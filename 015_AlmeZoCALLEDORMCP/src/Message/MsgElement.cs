@@ -33,34 +33,4 @@ namespace AlmeZo.CALLEDOR.MCP
         void Write_HostOrder(BinaryWriter writer);
     }
 
-    abstract class AbstractMsgElement : MsgElement
-    {
-        public AbstractMsgElement(int id, DataType type)
-        {
-            m_id = id;
-            m_type = type;
-        }
-
-        public int ID { get { return m_id; } }
-        public DataType DataType { get { return m_type; } }
-
-        public abstract Int32 GetInt32();
-        public abstract UInt32 GetUint32();
-        public abstract Int16 GetInt16();
-        public abstract UInt16 GetUint16();
-        public abstract Byte[] GetBytes();
-        public abstract Message GetGroup();
-        public abstract string GetString();
-        public abstract Int64 GetInt64();
-        public abstract UInt64 GetUint64();
-        public abstract IMsgElementArray GetElementArray();
-        public abstract void Write_NetworkOrder(BinaryWriter w);
-        public abstract void Write_HostOrder(BinaryWriter w);
-
-        #region Private fields
-        protected int m_id;
-        protected DataType m_type;
-        #endregion Private fields
-
-    }
 }

@@ -3,15 +3,6 @@ using System.Collections.Generic;
 
 namespace AlmeZo.CALLEDOR.MCP
 {
-    public enum Priority
-    {
-        Lowest = 0,
-        Low = 1,
-        Medium = 2,
-        High = 3,
-        Highest = 4
-    }
-
     class ClientMsgFilterRegistry : IEnumerable<IClientMsgFilter>
     {
         #region Public methods

@@ -2,11 +2,6 @@ using System.Collections.Generic;
 
 namespace AlmeZo.CALLEDOR.MCP
 {
-    /// <remarks>
-    /// The delegate return as was not decided, the proposed one may be something indicating a success receive or error.
-    /// </remarks>
-    public delegate void ServerMsgHandler(IReadableMessage msg);
-
     class ServerMsgHandlerRegistry
     {
         public void Set(uint cmdId, ServerMsgHandler handler)
