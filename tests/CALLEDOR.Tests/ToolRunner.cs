@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Xunit;
@@ -25,6 +26,25 @@ namespace CALLEDOR.Tests
                 Console.SetOut(old);
             }
             return output.ToString();
+        }
+
+        /// <summary>Runs a tool as its command line does (mono, in the given folder, with extra environment); gives its output.</summary>
+        public static string RunProcess(string exe, string args, string folder, params string[] environment)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+            {
+                WorkingDirectory = folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            for (int i = 0; i + 1 < environment.Length; i += 2) start.EnvironmentVariables[environment[i]] = environment[i + 1];
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                Assert.True(process.WaitForExit(60000));
+                return output;
+            }
         }
 
         public static string TempFile(string name, string text)
