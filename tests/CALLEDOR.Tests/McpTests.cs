@@ -228,7 +228,7 @@ namespace CALLEDOR.Tests
             ManualResetEvent got = new ManualResetEvent(false);
             IReadableMessage received = null;
             kernel.RegisterServerMsgHandler(77, m => { received = m; got.Set(); });
-            kernel.StartQueryCommand(200);
+            kernel.StartQueryCommand(5000); // the first poll goes out at once
             Assert.True(got.WaitOne(10000));
             Assert.Equal(entity, received.Elements[0].GetString());
             Assert.Contains(server.Received, r => r.Key.StartsWith((int)MessageAction.QueryCommand + " "));

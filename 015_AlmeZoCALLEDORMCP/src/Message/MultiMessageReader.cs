@@ -37,7 +37,8 @@ namespace AlmeZo.CALLEDOR.MCP
         /// <returns>false if no further message length can be read</returns>
         public bool MoveNext()
         {
-            int count = m_reader.Read(m_lenBuffer, 0, 4);
+            int count = 0, read;
+            while (count < 4 && (read = m_reader.Read(m_lenBuffer, count, 4 - count)) > 0) count += read;
             if (count != 4)
             {
                 return false;

@@ -9,16 +9,6 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
     /// </summary>
     public class IDMappingWrapper : XmlWrapper
     {
-        private XmlDocument m_doc;
-
-        public override bool LoadFromFile(string fileName)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.XmlResolver = null;
-            doc.Load(fileName);
-            m_doc = doc;
-            return true;
-        }
 
         /// <summary>The name of the item with that ID; null when there is none.</summary>
         public string GetNamebyIDFromIDMappingTable(int id, string productType, string table)

@@ -11,21 +11,11 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
     public class StringTableXmlWrapper : XmlWrapper
     {
         public const string DEFAULT_CODE_PAGE = "en_US";
-        private XmlDocument m_doc;
         private string m_codePage;
 
         public StringTableXmlWrapper(string codePage)
         {
             m_codePage = string.IsNullOrEmpty(codePage) ? DEFAULT_CODE_PAGE : codePage;
-        }
-
-        public override bool LoadFromFile(string fileName)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.XmlResolver = null;
-            doc.Load(fileName);
-            m_doc = doc;
-            return true;
         }
 
         public string GetDisplayNameByID(string id, string productType, string category)

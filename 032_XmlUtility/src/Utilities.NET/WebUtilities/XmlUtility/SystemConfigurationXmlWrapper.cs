@@ -8,8 +8,6 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
     /// </summary>
     public class SystemConfigurationXmlWrapper : XmlWrapper
     {
-        private XmlDocument m_doc;
-
         /// <summary>The default file: SystemConfiguration.xml in the install folder.</summary>
         public static string xpath
         {
@@ -28,11 +26,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
         /// <summary>Loads the file; "" loads the default file.</summary>
         public override bool LoadFromFile(string fileName)
         {
-            XmlDocument doc = new XmlDocument();
-            doc.XmlResolver = null;
-            doc.Load(string.IsNullOrEmpty(fileName) ? xpath : fileName);
-            m_doc = doc;
-            return true;
+            return base.LoadFromFile(string.IsNullOrEmpty(fileName) ? xpath : fileName);
         }
 
         /// <summary>The value of the named parameter; null when there is none.</summary>

@@ -8,8 +8,6 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
     /// </summary>
     public class UserInfoXmlWrapper : XmlWrapper
     {
-        private XmlDocument m_doc;
-
         public void LoadXml(string xml)
         {
             XmlDocument doc = new XmlDocument();

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Xml;
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
 {
@@ -11,9 +12,16 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
 
         private FileWatcherClass m_watcher;
 
+        /// <summary>The loaded file, for the wrappers that read it as a document.</summary>
+        protected XmlDocument m_doc;
+
         public virtual bool LoadFromFile(string fileName)
         {
-            return false;
+            XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.Load(fileName);
+            m_doc = doc;
+            return true;
         }
 
         public virtual void ClearResource()
