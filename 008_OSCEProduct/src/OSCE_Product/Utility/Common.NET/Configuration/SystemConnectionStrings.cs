@@ -11,20 +11,25 @@ namespace AlmeZo.CALLEDOR.Utilities.Configuration
     public class SystemConnectionStrings : WebConnectionStrings
     {
         private string m_configFile;
+        private ConnectionStringSettingsCollection m_connectionStrings;
 
         public SystemConnectionStrings(string virtualPath, string connStrKey) : base(connStrKey)
         {
             string folder = Path.GetDirectoryName(virtualPath.TrimStart('/', '\\')) ?? "";
-            m_configFile = Path.Combine(Path.Combine(Path.Combine(CommonRegistry.GetCalledorInstallPath(), "WebUI"), folder), "Web.Config");
+            m_configFile = Path.Combine(CommonRegistry.GetCalledorInstallPath(), "WebUI", folder, "Web.Config");
         }
 
         protected override ConnectionStringSettingsCollection ConnectionStrings
         {
             get
             {
-                ExeConfigurationFileMap map = new ExeConfigurationFileMap();
-                map.ExeConfigFilename = m_configFile;
-                return ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).ConnectionStrings.ConnectionStrings;
+                if (m_connectionStrings == null)
+                {
+                    ExeConfigurationFileMap map = new ExeConfigurationFileMap();
+                    map.ExeConfigFilename = m_configFile;
+                    m_connectionStrings = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).ConnectionStrings.ConnectionStrings;
+                }
+                return m_connectionStrings;
             }
         }
     }
