@@ -42,7 +42,6 @@ namespace SqlServerStandIn
     {
         public readonly Dictionary<string, Variable> Vars = new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
         public int? ReturnValue;
-        public bool InProc;
     }
 
     public class SqlEngine : IDisposable
@@ -338,7 +337,7 @@ namespace SqlServerStandIn
         int RunProcedure(string name, List<KeyValuePair<string, Variable>> args)
         {
             ProcedureStatementBody p = FindProcedure(name);
-            Frame f = new Frame { InProc = true };
+            Frame f = new Frame();
             for (int i = 0; i < p.Parameters.Count; i++)
             {
                 ProcedureParameter pp = p.Parameters[i];
