@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs this server folder on this machine, as the CALLEDOR installer would: Mono's registry gets
 # HKLM\SOFTWARE\AlmeZo\TVCS (HomeDirectory = this folder, Language, WebAddress, WebSiteSecurityLevel)
-# and SystemConfiguration.xml gets m_strTMS_InstallPath. Mono's machine registry is MONO_REGISTRY_PATH,
+# and SystemConfiguration.xml gets m_strTMS_InstallPath; timezones.sh seeds the Windows Time Zones key. Mono's machine registry is MONO_REGISTRY_PATH,
 # else /etc/mono/registry. Needs the build (ConfigUpdateTool).
 set -euo pipefail
 server=$(cd "$(dirname "$0")" && pwd)
@@ -17,4 +17,5 @@ cat > "$key/values.xml" <<XML
 XML
 mono "$server/../009_ConfigUpdateTool/bin/Debug/net48/ConfigUpdateTool.exe" -f "$server/SystemConfiguration.xml" \
   -x "/SystemConfiguration/Parameter[@Name='m_strTMS_InstallPath']/@Value" -v "$server/"
+bash "$server/timezones.sh"
 echo "installed $server"

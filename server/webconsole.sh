@@ -24,7 +24,9 @@ wait_port() {
 stop() {
   for name in nginx fastcgi sqlserver; do
     if [ -f "$data/$name.pid" ]; then
-      kill "$(cat "$data/$name.pid")" 2>/dev/null || true
+      pid=$(cat "$data/$name.pid")
+      kill "$pid" 2>/dev/null || true
+      for _ in $(seq 1 100); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
       rm -f "$data/$name.pid"
     fi
   done

@@ -601,6 +601,8 @@ namespace SqlServerStandIn
                 return new SqlError(2627, 14, "Violation of PRIMARY KEY or UNIQUE KEY constraint. Cannot insert duplicate key. (" + m + ")");
             if (m.Contains("NOT NULL constraint failed"))
                 return new SqlError(515, 16, "Cannot insert the value NULL into a column; column does not allow nulls. (" + m + ")");
+            if (m.Contains("__isdate"))
+                return new SqlError(241, 16, "Conversion failed when converting date and/or time from character string.");
             if (m.Contains("already exists"))
                 return new SqlError(2714, 16, "There is already an object with that name in the database. (" + m + ")");
             return new SqlError(50000, 16, m + " [SQLite: " + sql + "]");

@@ -181,6 +181,17 @@ namespace SqlServerStandIn
             }
         }
 
+        /// <summary>1 when a value of a date column reads as a date; the others fail the column's CHECK (error 241).</summary>
+        [SqliteFunction(Name = "__isdate", Arguments = 1, FuncType = FunctionType.Scalar)]
+        public class IsDate : SqliteFunction
+        {
+            public override object Invoke(object[] args)
+            {
+                try { if (!Null(args)) Date(args[0]); return 1L; }
+                catch (FormatException) { return 0L; }
+            }
+        }
+
         /// <summary>CAST(v AS type) and CONVERT(type, v[, style]) with T-SQL's results.</summary>
         [SqliteFunction(Name = "__convert", Arguments = -1, FuncType = FunctionType.Scalar)]
         public class ConvertTo : SqliteFunction

@@ -301,6 +301,8 @@ namespace SqlServerStandIn
                         Replace(c.DataType.FirstTokenIndex, c.DataType.LastTokenIndex,
                             () => System.Text.RegularExpressions.Regex.Replace(type, @"\(\s*max\s*\)", "(-1)", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
                     }
+                    else if (System.Text.RegularExpressions.Regex.IsMatch(SqlEngine.Text(c.DataType).Trim(), @"^\[?(small)?date(time2?)?\]?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                        rw.after[c.DataType.LastTokenIndex] = " CHECK (__isdate([" + c.ColumnIdentifier.Value + "]))"; // SQL Server stores dates only
                     foreach (ConstraintDefinition k in c.Constraints)
                         PrimaryKey(k, c == identity);
                     if (c.DefaultConstraint != null && !(c.DefaultConstraint.Expression is ParenthesisExpression || c.DefaultConstraint.Expression is Literal))

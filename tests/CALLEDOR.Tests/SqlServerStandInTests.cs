@@ -133,6 +133,12 @@ namespace CALLEDOR.Tests
                 SqlCommand proc = new SqlCommand("sp_Nowhere", conn) { CommandType = CommandType.StoredProcedure };
                 Assert.Equal(2812, Assert.Throws<SqlException>(() => proc.ExecuteNonQuery()).Number);
                 Assert.Equal(50000, Assert.Throws<SqlException>(() => new SqlCommand("RAISERROR('no way', 16, 1)", conn).ExecuteNonQuery()).Number);
+                new SqlCommand("CREATE TABLE t_dates (d DATETIME NOT NULL)", conn).ExecuteNonQuery();
+                SqlCommand date = new SqlCommand("INSERT INTO t_dates (d) VALUES (@d)", conn);
+                date.Parameters.Add("@d", SqlDbType.VarChar).Value = "yesterday";
+                Assert.Equal(241, Assert.Throws<SqlException>(() => date.ExecuteNonQuery()).Number);
+                date.Parameters["@d"].Value = "2026-12-09 07:30:00";
+                Assert.Equal(1, date.ExecuteNonQuery());
                 Assert.Equal(1, (int)new SqlCommand("SELECT 1", conn).ExecuteScalar());
             }
         }

@@ -74,8 +74,6 @@ namespace CALLEDOR.Tests
             File.WriteAllText(Path.Combine(php, "php.ini"), "[PHP]\nengine = On\n\n[Date]\n;date.timezone =\n\n[Session]\nsession.save_handler = files\n");
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\PHP"))
                 key.SetValue("InstallDir", php + Path.DirectorySeparatorChar);
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Time Zones\W. Europe Standard Time"))
-                key.SetValue("Std", "CET");
         }
 
         string TimeZoneInIni() { return File.ReadAllText(Path.Combine(php, "php.ini")); }
@@ -89,11 +87,13 @@ namespace CALLEDOR.Tests
         }
 
         [Fact]
-        public void FindsTheZoneThroughTheTimeZonesRegistry()
+        public void FindsTheZoneThroughTheTimeZonesKeyThatInstallSeeds()
         {
-            string output = ToolRunner.RunProcess(exe, "-settz -s windowsZones.xml", server, "TZ", "Europe/Berlin");
-            Assert.Contains("Olson time zone = Europe/Berlin", output);
-            Assert.Contains("date.timezone=Europe/Berlin", TimeZoneInIni());
+            using (System.Diagnostics.Process seed = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("bash", "timezones.sh") { WorkingDirectory = server, UseShellExecute = false }))
+                Assert.True(seed.WaitForExit(60000) && seed.ExitCode == 0);
+            string output = ToolRunner.RunProcess(exe, "-settz -s windowsZones.xml", server, "TZ", "Asia/Tokyo");
+            Assert.Contains("Olson time zone = Asia/Tokyo", output);
+            Assert.Contains("date.timezone=Asia/Tokyo", TimeZoneInIni());
         }
 
         [Fact]

@@ -1,0 +1,19 @@
+using System;
+
+namespace CALLEDOR.Examples
+{
+    /// <summary>Runs the example that the first argument names.</summary>
+    static class Program
+    {
+        static int Main(string[] args)
+        {
+            switch (args.Length > 0 ? args[0] : "")
+            {
+                case "providers": Providers.Run(); return 0;
+                default:
+                    Console.WriteLine("usage: Examples.exe providers");
+                    return 2;
+            }
+        }
+    }
+}
