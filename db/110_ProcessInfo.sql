@@ -11,3 +11,7 @@ GO
 INSERT INTO tb_ProcessInfo (PI_Name, PI_State, PI_FileName, PI_ListenPort, PI_HostName)
 VALUES ('ID_CMD_PROCESSOR', 1, 'CmdProcessor.exe', 21001, '127.0.0.1')
 GO
+-- The CAS processor (cascading; 024 ReportUtility asks it over IPC).
+INSERT INTO tb_ProcessInfo (PI_Name, PI_State, PI_FileName, PI_ListenPort, PI_HostName)
+VALUES ('ID_CAS_PROCESSOR', 1, 'CasProcessor.exe', 21002, '127.0.0.1')
+GO

@@ -10,8 +10,9 @@ namespace CALLEDOR.Examples
             switch (args.Length > 0 ? args[0] : "")
             {
                 case "providers": Providers.Run(); return 0;
+                case "licence": Licence.Run(); return 0;
                 default:
-                    Console.WriteLine("usage: Examples.exe providers");
+                    Console.WriteLine("usage: Examples.exe providers | licence");
                     return 2;
             }
         }

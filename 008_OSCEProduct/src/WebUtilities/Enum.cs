@@ -17,13 +17,17 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
     public enum enACKeyType
     {
         AC_TRIAL    = 0,
-        AC_FULL     = 1
+        AC_FULL     = 1,
+        Trial       = AC_TRIAL,
+        Full        = AC_FULL
     }
 
     public enum enProductVersion
     {
         EnterpriseVersion = 0,
         StandardVersion = 1,
+        Enterprise = EnterpriseVersion,
+        SME = StandardVersion,
     }
 
     public enum TreeEntityType
@@ -59,7 +63,12 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
         PR_NON_EXPIRED	= 0,
         PR_GRACE		= 1,
         PR_EXPIRED		= 2,
-        PR_NONACTIVATED = 3
+        PR_NONACTIVATED = 3,
+        NotActivated = PR_NONACTIVATED,
+        Activated = PR_NON_EXPIRED,
+        ActivatedInGrace = PR_GRACE,
+        Expired = PR_EXPIRED,
+        MaintenanceExpired = 4
     }
 
     public enum LicenseManagemebtRrrorCode
@@ -67,7 +76,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
         PR_SUCCESS			= 0,
         PR_INVALID_FORMAT	= 1,
         PR_AC_EXPIRED		= 2,
-        PR_UNKNOWN_ERROR	= 3
+        PR_UNKNOWN_ERROR	= 3,
+        LICENSE_MGMT_NO_ERROR = PR_SUCCESS,
+        LICENSE_MGMT_RECONGTITION_RESULT_SYS_ERROR = PR_UNKNOWN_ERROR,
+        LICENSE_MGMT_NOT_EXIST_IN_FAKE_CHECK_LIST = 4
     }
 
     public enum NodeInfoIndex

@@ -620,7 +620,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.LicenseManagemetModule
         #region Log4net
         private void InitLog4net()
         {
-            log4net.Config.XmlConfigurator.Configure(new System.IO.FileInfo(LicenseManagementUtility.GetLoggerLocation()));
+            log4net.Config.XmlConfigurator.Configure(new System.IO.FileInfo(Confirguration.Membership.MemberShipProviderUtility.GetLoggerLocation()));
         }
         #endregion
 

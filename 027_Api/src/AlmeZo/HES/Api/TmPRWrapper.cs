@@ -127,6 +127,8 @@ namespace ALMEZO.PR.SERVER
             PR_STATE_LF_EXPIRED = 0x60010108,
             PR_STATE_LF_NON_EXPIRED = 0x60010106,
             PR_STATE_LF_NON_EXPIRED_GRACE = 0x60010107,
+            PR_S_EXPIRED = PR_STATE_LF_EXPIRED,
+            PR_S_EXPIRED_WITH_INGRACE = PR_STATE_LF_NON_EXPIRED_GRACE,
         };
 
         // Activation Code Raw Data data structure

@@ -169,7 +169,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.LicenseManagemetModule
             bool bResult = false;
 
 
-            string l_Tem = m_strCMRootFolder + @"\" + strFileName;
+            string l_Tem = Path.Combine(m_strCMRootFolder, strFileName);
             try
             {
                 FileStream PRFile = new FileStream(l_Tem, FileMode.Open, FileAccess.Read);
@@ -533,7 +533,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.LicenseManagemetModule
             try
             {
                 XmlDocument xDoc = new XmlDocument();
-                xDoc.Load(m_strCMRootFolder + @"\" + PR_RECORD_FILENAME);
+                xDoc.Load(Path.Combine(m_strCMRootFolder, PR_RECORD_FILENAME));
 
 				if (strGroup == null || strGroup == "")
 				{
@@ -562,7 +562,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.LicenseManagemetModule
             }
             catch (Exception e)
             {
-                m_log.Error("Access XML file failed (" + m_strCMRootFolder + @"\" + PR_RECORD_FILENAME + ")", e);
+                m_log.Error("Access XML file failed (" + Path.Combine(m_strCMRootFolder, PR_RECORD_FILENAME) + ")", e);
                 strValue = "";
             }
             #region Trace
@@ -662,7 +662,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.LicenseManagemetModule
             try
             {
                 XmlDocument xDocReg = new XmlDocument();
-                xDocReg.Load(m_strCMRootFolder + @"\" + PR_RECORD_FILENAME);
+                xDocReg.Load(Path.Combine(m_strCMRootFolder, PR_RECORD_FILENAME));
 
                 XmlNode globalNode = xDocReg.SelectSingleNode("//Group[@Type='" + strName + "']");
                 bResult = (globalNode != null) ? true : false;

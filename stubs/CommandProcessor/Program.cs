@@ -1,0 +1,115 @@
+// Stand-in for the CALLEDOR command processor and CAS processor, the native services that the console's
+// IPC clients (AlmeZo.CALLEDOR.Utilities.IPC) talk to over TCP; the wire format is IPCClient's (README "IPC").
+// It listens on 127.0.0.1 on each port given and answers each request from the request itself:
+// - licence requests as a licence server that knows no valid activation code: it always refuses.
+//   GetACInfo (8503) replies 8504 with return 1 when the AC is not 31 letters and digits (dashes aside),
+//   else 2 (not a licensed AC); DeployAC (8505) replies 8506 with PR_INVALID_FORMAT (1) for an ill-formed AC,
+//   else LICENSE_MGMT_NOT_EXIST_IN_FAKE_CHECK_LIST (4);
+// - AD user (86xx), report-server (87xx) and CAS (88xx) requests: "not supported", in each reply's format.
+//   mono CommandProcessorStandIn.exe <port> [<port> ...]
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using AlmeZo.CALLEDOR.Utilities.IPC;
+
+namespace CommandProcessorStandIn
+{
+    public class CommandProcessor : IDisposable
+    {
+        readonly TcpListener listener;
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                Console.WriteLine("usage: CommandProcessorStandIn.exe <port> [<port> ...]");
+                return 1;
+            }
+            foreach (string port in args)
+            {
+                new CommandProcessor(int.Parse(port));
+                Console.WriteLine("CALLEDOR command processor stand-in listening on 127.0.0.1:" + port);
+            }
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+
+        public CommandProcessor(int port)
+        {
+            listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            new Thread(Accept) { IsBackground = true }.Start();
+        }
+
+        void Accept()
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = listener.AcceptTcpClient();
+                    ThreadPool.QueueUserWorkItem(_ => Serve(client));
+                }
+            }
+            catch (SocketException) { } // stopped
+            catch (ObjectDisposedException) { }
+        }
+
+        static void Serve(TcpClient client)
+        {
+            using (client)
+            {
+                NetworkStream stream = client.GetStream();
+                BinaryReader input = new BinaryReader(stream);
+                IPCBufferReader request = new IPCBufferReader(input.ReadBytes(input.ReadInt32()));
+                byte[] reply = Answer(request);
+                BinaryWriter output = new BinaryWriter(stream);
+                output.Write(reply.Length);
+                output.Write(reply);
+            }
+        }
+
+        static byte[] Answer(IPCBufferReader request)
+        {
+            ushort command = request.PopUInt16();
+            MemoryStream reply = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(reply);
+            switch (command)
+            {
+                case CALLEDORLicenseManagementIPC.GET_AC_INFO:
+                    w.Write((ushort)(command + 1));
+                    w.Write(WellFormed(request.PopUnicodeStr()) ? 2 : 1);
+                    break;
+                case CALLEDORLicenseManagementIPC.DEPLOY_AC:
+                    w.Write((ushort)(command + 1));
+                    w.Write(WellFormed(request.PopUnicodeStr()) ? 4 : 1);
+                    break;
+                case CALLEDORQueryADUserInfoIPC.QUERY_AD_USERS_INFO:
+                case CALLEDORQueryADUserInfoIPC.SEARCH_AD_USER_INFO:
+                case CALLEDORQueryADUserInfoIPC.QUERY_AD_USERS_STATUS:
+                    byte[] xml = Encoding.Unicode.GetBytes("<xml><response><resultcode><return>-1</return></resultcode></response></xml>");
+                    w.Write((ushort)1);
+                    w.Write(xml.Length);
+                    w.Write(xml);
+                    break;
+                default:
+                    w.Write((ushort)(command + 1));
+                    w.Write(-1);
+                    break;
+            }
+            return reply.ToArray();
+        }
+
+        static bool WellFormed(string ac)
+        {
+            string plain = ac.Replace("-", "");
+            return plain.Length == 31 && plain.All(char.IsLetterOrDigit);
+        }
+
+        public void Dispose() { listener.Stop(); }
+    }
+}
