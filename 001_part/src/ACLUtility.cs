@@ -99,7 +99,9 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
 
         public enum ACLProviderType
         {
-            DATABASE
+            DATABASE,
+            SQL,
+            CM
         }
 
         private interface ACLImplementationInterface

@@ -181,6 +181,16 @@ namespace SqlServerStandIn
             }
         }
 
+        /// <summary>DATABASEPROPERTYEX(name, 'Collation'): the stand-in compares text case-insensitively, as this collation.</summary>
+        [SqliteFunction(Name = "databasepropertyex", Arguments = 2, FuncType = FunctionType.Scalar)]
+        public class DatabasePropertyEx : SqliteFunction
+        {
+            public override object Invoke(object[] args)
+            {
+                return string.Equals(Convert.ToString(args[1]), "Collation", StringComparison.OrdinalIgnoreCase) ? "SQL_Latin1_General_CP1_CI_AS" : null;
+            }
+        }
+
         /// <summary>1 when a value of a date column reads as a date; the others fail the column's CHECK (error 241).</summary>
         [SqliteFunction(Name = "__isdate", Arguments = 1, FuncType = FunctionType.Scalar)]
         public class IsDate : SqliteFunction

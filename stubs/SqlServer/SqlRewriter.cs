@@ -293,7 +293,9 @@ namespace SqlServerStandIn
                         string type = SqlEngine.Text(c.DataType);
                         Replace(c.DataType.FirstTokenIndex, c.DataType.LastTokenIndex,
                             () => System.Text.RegularExpressions.Regex.Replace(type, @"\(\s*max\s*\)", "(-1)", System.Text.RegularExpressions.RegexOptions.IgnoreCase) + " COLLATE NOCASE");
-                        if (c.Collation != null) Replace(c.Collation.FirstTokenIndex - 1, c.Collation.LastTokenIndex, () => "");
+                        int collate = c.Collation != null ? c.Collation.FirstTokenIndex : -1;
+                        while (collate > 0 && rw.Upper(collate) != "COLLATE") collate--;
+                        if (collate > 0) Replace(collate, c.Collation.LastTokenIndex, () => "");
                     }
                     else if (c.DataType is SqlDataTypeReference && ((SqlDataTypeReference)c.DataType).Parameters.Any(p => p is MaxLiteral))
                     {

@@ -36,7 +36,12 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
         Server = 2,
         Domain = 3,
         Client = 4,
-        Cluster = 5
+        Cluster = 5,
+        Folder = Folders,
+        Widget = Server,
+        AgentGroup = Domain,
+        Agent = Client,
+        SystemNode = 6
     }
 
     public enum DlpStatusCode

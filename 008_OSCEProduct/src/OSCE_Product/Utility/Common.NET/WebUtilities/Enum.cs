@@ -28,7 +28,13 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
         Agent_Node = 7,             // Agent Node, Client, Client cluster Node, Child
         Folder_Node = 8,
         TMI_Node = 9,
-        Temp_View_Node = 10
+        Temp_View_Node = 10,
+        Unknown = Unknown_Node,
+        Widget = Product_Entity_Node,
+        StandaloneWidget = Service_Entity_Node,
+        FolderRoot = Folder_Node,
+        FolderDomain = Domain_Entity_Node,
+        FolderChild = Agent_Node
     }
     public enum SystemNodeType
     {

@@ -14,6 +14,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
         write = 1 << 3,
         read = 1 << 4,
         all = 255,
-        count = 5
+        count = 5,
+        create = execute,
+        edit = configure,
+        delete = write,
+        Transfer = read
     }
 }
