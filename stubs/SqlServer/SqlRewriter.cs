@@ -248,6 +248,27 @@ namespace SqlServerStandIn
                 }
                 else if (name == "IDENT_CURRENT" && node.Parameters.Count > 0)
                     Replace(node.FirstTokenIndex, node.LastTokenIndex, () => "(SELECT seq FROM sqlite_sequence WHERE name = '" + LiteralName(node.Parameters[0]) + "' COLLATE NOCASE)");
+                else if (node.CallTarget != null || name.StartsWith("FN_"))
+                    ScalarFunction(node);
+            }
+
+            /// <summary>A scalar function of the database whose body is one RETURN: its expression, inlined with the arguments.</summary>
+            void ScalarFunction(FunctionCall node)
+            {
+                string body = rw.engine.FunctionBody(node.FunctionName.Value);
+                if (body == null) return;
+                CreateFunctionStatement fn = (CreateFunctionStatement)SqlEngine.Parse(body).Batches[0].Statements[0];
+                ReturnStatement ret = fn.StatementList == null ? null : fn.StatementList.Statements.OfType<ReturnStatement>()
+                    .Concat(fn.StatementList.Statements.OfType<BeginEndBlockStatement>().SelectMany(b => b.StatementList.Statements.OfType<ReturnStatement>())).FirstOrDefault();
+                if (!(fn.ReturnType is ScalarFunctionReturnType) || ret == null || ret.Expression == null) return;
+                Replace(node.FirstTokenIndex, node.LastTokenIndex, () =>
+                {
+                    Dictionary<string, string> args = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    for (int i = 0; i < fn.Parameters.Count; i++)
+                        args[fn.Parameters[i].VariableName.Value] = i < node.Parameters.Count ? "(" + rw.R(node.Parameters[i]) + ")" : "NULL";
+                    SqlRewriter inner = new SqlRewriter(rw.engine, rw.frame, rw.UsedVariables, args);
+                    return "(" + inner.Rewrite(ret.Expression.FirstTokenIndex, ret.Expression.LastTokenIndex, ret.Expression) + ")";
+                });
             }
 
             public override void Visit(BinaryExpression node)

@@ -65,6 +65,12 @@ namespace SqlServerStandIn
         }
 
         /// <summary>The wire form of a column without a declared type, from its values.</summary>
+        static bool IsDateText(string s)
+        {
+            DateTime d;
+            return DateTime.TryParseExact(s, Values.DateFormat, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out d);
+        }
+
         public static Column FromValues(string name, IEnumerable<object> values)
         {
             Column c = new Column { Name = name, Type = WireType.Int, Size = 4 };
@@ -83,6 +89,7 @@ namespace SqlServerStandIn
                 else if (v is decimal) { t = WireType.Decimal; size = 17; }
                 else if (v is DateTime) { t = WireType.DateTime; size = 8; }
                 else if (v is Guid) { t = WireType.Guid; size = 16; }
+                else if (v is string && ((string)v).Length == Values.DateFormat.Length && IsDateText((string)v)) { t = WireType.DateTime; size = 8; } // CAST(.. AS datetime)
                 else if (v is byte[]) { t = WireType.VarBinary; size = -1; }
                 else { t = WireType.NVarChar; size = -1; }
                 if (!any || t == WireType.NVarChar || (t == c.Type && size > c.Size) || (c.Type == WireType.Int && t == WireType.Float))

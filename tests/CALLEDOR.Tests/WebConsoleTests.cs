@@ -40,7 +40,7 @@ namespace CALLEDOR.Tests
     public class SignInTests
     {
         /// <summary>Asks Login.aspx for a challenge and answers it; gives the answer's body.</summary>
-        static string SignIn(ref string cookie, string user, string password, out int status)
+        internal static string SignIn(ref string cookie, string user, string password, out int status)
         {
             string challenge = WebHost.Console.Get("Login.aspx", "", ref cookie, out status);
             Assert.Equal(200, status);

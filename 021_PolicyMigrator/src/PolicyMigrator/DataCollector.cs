@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Web;
 using Newtonsoft.Json.Linq;
+using AlmeZo.CALLEDOR.Utilities.PolicyDatabaseCommonUtility;
 
 namespace PolicyMigrator
 {
@@ -328,7 +329,7 @@ namespace PolicyMigrator
                 sqlCmd2.Parameters.Add("@RuleForUI", SqlDbType.VarChar, -1).Value = policyEntity["ruleForUI"];
                 sqlCmd2.Parameters.Add("@PolicyType", SqlDbType.VarChar, 32).Value = policyEntity["policyType"];
 
-                string ruleSql = ConvertRuleFromJsonToSql(policyEntity["userGUID"], 
+                string ruleSql = PolicyUtility.ConvertRuleFromJSONToSQL(policyEntity["userGUID"], 
                                                policyEntity["policyType"],
                                                policyEntity["ruleFromUI"]);
 
@@ -349,52 +350,6 @@ namespace PolicyMigrator
 
                 return ruleId.Value.ToString();
             }
-        }
-
-        private string ConvertRuleFromJsonToSql(string userGUID, string policyType, string rule)
-        {
-            IDictionary<string, JToken> jsonObj = JObject.Parse(rule);
-
-            StringBuilder column = new StringBuilder("'");
-            StringBuilder value = new StringBuilder("'");
-
-            foreach (var item in jsonObj.Values)
-            {
-                JToken first = ((JProperty)item).Value.First;
-
-                column.Append(EscapeSqlLiteral(((JProperty)item).Name) + ",");
-                value.Append("''");
-
-                while (first != null)
-                {
-                    /* Values sit in a literal nested inside another literal, so quotes are doubled twice */
-                    value.Append(EscapeSqlLiteral(EscapeSqlLiteral(Convert.ToString(first.Last))) + ";");
-                    first = first.Next;
-                }
-
-                value.Append("'',");
-            }
-
-            value.Append("'");
-            column.Append("'");
-
-            string column2 = column.ToString();
-            string value2 = value.ToString();
-
-            string cmdTemplate = "exec [sp_SCloudQueryEntityFromRule]{0},{1},'{2}','{3}'";
-
-            string sqlCmd = string.Format(cmdTemplate, column2, 
-                                                       value2, 
-                                                       EscapeSqlLiteral(userGUID),
-                                                       EscapeSqlLiteral(policyType));
-
-            Logger.Instance.Debug("Final SQL Command: " + sqlCmd);
-            return sqlCmd;
-        }
-
-        private static string EscapeSqlLiteral(string text)
-        {
-            return (text ?? string.Empty).Replace("'", "''");
         }
 
         private bool IsDynamicMode(string lockFlag)

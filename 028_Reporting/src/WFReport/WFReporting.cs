@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using AlmeZo.CALLEDOR;
 using AlmeZo.CALLEDOR.Utilities.CMScope;
 using AlmeZo.CALLEDOR.Utilities.WFUtility;
-using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.WFThreatStatistics;
-using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.WFTMCMScope;
-using AlmeZo.CALLEDOR.Utilities.WebUtilities.Diagnostics;
+using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
+using static AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.WFThreatStatistics;
+using static AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.WFTMCMScope;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
 using System.Data;
@@ -235,7 +235,6 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                                             GetIntValueFromHashTable(ref hashTable,GlobalVariables.SLF_SCAN_ACTION_RESULT_ARCHIVE_S) +
                                             GetIntValueFromHashTable(ref hashTable,GlobalVariables.SLF_SCAN_ACTION_RESULT_QUARANTINE_S) +
                                             GetIntValueFromHashTable(ref hashTable,GlobalVariables.SLF_SCAN_ACTION_RESULT_UPLOAD_S) +
-                                            GetIntValueFromHashTable(ref hashTable,GlobalVariables.SLF_SCAN_ACTION_RESULT_UPLOAD_F) +
                                             GetIntValueFromHashTable(ref hashTable,GlobalVariables.SLF_SCAN_ACTION_RESULT_CLEAN_F_QUARANTINE_S) + 
                                             GetIntValueFromHashTable(ref hashTable,GlobalVariables.SLF_SCAN_ACTION_RESULT_DENY_ACCESS_S);
 
@@ -282,7 +281,8 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                                     GetIntValueFromHashTable(ref hashTable, GlobalVariables.SLF_SCAN_ACTION_RESULT_NA_F) +
                                     GetIntValueFromHashTable(ref hashTable, GlobalVariables.SLF_SCAN_ACTION_RESULT_REBOOT_F) +
                                     GetIntValueFromHashTable(ref hashTable, GlobalVariables.SLF_SCAN_ACTION_RESULT_UNSAFE_TO_DELETE_F) +
-                                    GetIntValueFromHashTable(ref hashTable, GlobalVariables.SLF_SCAN_ACTION_RESULT_INCOMPLETE_SCAN_F) + nFutherActionRequiredSubtotal;
+                                    GetIntValueFromHashTable(ref hashTable, GlobalVariables.SLF_SCAN_ACTION_RESULT_INCOMPLETE_SCAN_F) +
+                                    GetIntValueFromHashTable(ref hashTable, GlobalVariables.SLF_SCAN_ACTION_RESULT_UPLOAD_F) + nFutherActionRequiredSubtotal;
 
             nFutherActionRequiredSubtotal = nActionRequiredSubtotal + nUnsuccessfulSubtotal;
             #endregion

@@ -1,10 +1,8 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
-using System.Data.SQLite;
 using System.Web;
 using System.Xml;
-using AlmeZo.CALLEDOR.Utilities.DBUtilities;
 using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
 using AlmeZo.CALLEDOR.Utilities.CMScope;

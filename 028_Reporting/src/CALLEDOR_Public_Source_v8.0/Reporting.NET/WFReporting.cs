@@ -10,29 +10,22 @@ using System.Text;
 using System.Web;
 using AlmeZo.CALLEDOR.Utilities.WFCommader;
 using AlmeZo.CALLEDOR.Utilities.WFUtility;
-using AlmeZo.CALLEDOR.Utilities.DBHandler;
 using AlmeZo.CALLEDOR.Utilities.CMScope;
 using log4net.Appender;
 using System.Web.UI.WebControls;
-using System.Data.SQLite;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 using System.Web.Security;
 using System.Collections;
 using System.Data.SqlClient;
-using AlmeZo.CALLEDOR.Utilities.WebUtilities.Logger;
 using System.Web.UI;
-using AlmeZo.CALLEDOR.Utilities.XML;
-using AlmeZo.CALLEDOR.Utilities.XML.Report;
-using AlmeZo.CALLEDOR.Utilities.CMDBParameter;
 using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
 using System.Collections.Concurrent;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
-using AlmeZo.ActiveDirectory.DomainTree;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using AlmeZo.CALLEDOR.Utilities.WebUtilities.region;
+using WFInformation = AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
 
 namespace AlmeZo.CALLEDOR.Utilities.Reporting
 {
@@ -393,7 +386,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
 
                 if (UserDataRange == "0")
                 {
-                    GetTimeRangeByType(CurrentTime, out StartDate, out EndDate, paramDayRange);
+                    GetTimeRangeByType(CurrentTime, ref StartDate, ref EndDate, paramDayRange);
                 }
                 else
                 {

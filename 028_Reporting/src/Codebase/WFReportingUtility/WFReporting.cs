@@ -17,6 +17,7 @@ using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
 using AlmeZo.CALLEDOR.Utilities.WFUtility;
 using AlmeZo.CALLEDOR.WFErrorFilter;
 using System.Security.Principal;
+using WFInformation = AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
 
 namespace AlmeZo.CALLEDOR.Utilities.Reporting
 {

@@ -9,6 +9,7 @@ using System.Data.SqlClient;
 using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
 using log4net;
+using WFInformation = AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
 
 namespace AlmeZo.CALLEDOR.Utilities.Reporting
 {
@@ -17,8 +18,6 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
 	/// </summary>
 	public partial class WFReporting
 	{
-		private WFXMLUtilty WFUtility;
-
 		public string ViolationCnt(	WFInformation.WFDayRange DayRange, DateTime CurrentTime, CALLEDOR_MembershipUser CmUser, 
 			string strWID, HttpRequest Request, WFInformation.WFTMCMScope.TreeSelection iUserSelection )
 		{

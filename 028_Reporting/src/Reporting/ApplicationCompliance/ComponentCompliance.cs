@@ -2,15 +2,12 @@ using System;
 using System.Web;
 using System.Web.Profile;
 using System.Web.UI;
-using AuditUtilityModule;
 using log4net;
 using log4net.Config;
 
-using MemberShipProvider.NET;
 using AlmeZo.CALLEDOR.Utilities.Reporting;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
-using AlmeZo.CALLEDOR.Utilities.WebUtilities.DVInformation;
 using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
 
 namespace AlmeZo.CALLEDOR.Utilities.WFReportingHandler

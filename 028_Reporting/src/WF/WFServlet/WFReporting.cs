@@ -4,7 +4,6 @@ using System.Web;
 using System.Web.Security;
 using System.Xml;
 using System.Data.SqlClient;
-using AlmeZo.CALLEDOR.Utilities.Common;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
@@ -12,9 +11,7 @@ using log4net;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using AlmeZo.CALLEDOR.Utilities.CMScope;
-using AlmeZo.CALLEDOR.Utilities.SCloudTreeUtility;
 using AlmeZo.CALLEDOR.Utilities.WFUtility;
-using AlmeZo.CALLEDOR.Utilities.HTMLTransform;
 using AlmeZo.CALLEDOR.Utilities.PolicyDatabaseCommonUtility;
 
 namespace AlmeZo.CALLEDOR.Utilities.Reporting

@@ -1,11 +1,7 @@
 namespace AlmeZo.CALLEDOR.Utilities.Reporting
 {
     using AlmeZo.CALLEDOR.Utilities.CMScope;
-    using AlmeZo.CALLEDOR.Utilities.ConfigurationManager;
-    using AlmeZo.CALLEDOR.Utilities.DBUtility;
-    using AlmeZo.CALLEDOR.Utilities.EventLogDefination;
     using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
-    using AlmeZo.CALLEDOR.Utilities.WebUtilities.MemberShip;
     using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
     using AlmeZo.CALLEDOR.Utilities.WFCommader;
     using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
@@ -175,7 +171,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                 }
                 else
                 {
-                    int iCount = (GroupType == WFThreatStatistics.WFGroupType.ViolationType ? 4 : 5);
+                    int iCount = (GroupType == WFThreatStatistics.WFGroupType.ViolationType ? 5 : 4);
                     Dictionary<int, int> dictionary = new Dictionary<int, int>();
 
                     // For overall threat
@@ -428,7 +424,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
             var xmlResourceManager = (IDMappingWrapper)XmlResourceManager.GetIDMappingResource(HttpContext.Current.Server.MapPath("~/App_Data/IDMapping.xml"));
             var stringTable = (StringTableXmlWrapper)XmlResourceManager.GetStringTableResource(HttpContext.Current.Server.MapPath("~/App_Data/StringTable.xml"), CALLEDOR_MembershipUser.CodePage);
             DataRow[] dataRows;
-            if (((int)GroupType).ToString("d") == ((int)ComponentCompliance.WFGroupType.Both).ToString("d"))
+            if (((int)GroupType).ToString("d") == ((int)WFCommader.WFInformation.ComponentCompliance.WFGroupType.Both).ToString("d"))
             {
                 dataRows = this.WFUtility.AlphabeticSort(myTable, "ASC", "DisplayName", "");
             }
@@ -440,7 +436,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
             foreach (DataRow row in dataRows)
             {
                 XmlNode xmlnode_set = wfxml.CreateXMLNode(ref document, "set");
-                wfxml.CreateAttribute(ref document, ref xmlnode_set, "type", ComponentCompliance.ComponentTypeCategory[(int.Parse(((int)ComponentType).ToString("d"))) - 1]);
+                wfxml.CreateAttribute(ref document, ref xmlnode_set, "type", WFCommader.WFInformation.ComponentCompliance.ComponentTypeCategory[(int.Parse(((int)ComponentType).ToString("d"))) - 1]);
                 wfxml.CreateAttribute(ref document, ref xmlnode_set, "name", row["DisplayName"].ToString());
                 wfxml.CreateAttribute(ref document, ref xmlnode_set, "isMgdByCM", row["IsManagedByCALLEDOR"].ToString());
                 wfxml.CreateAttribute(ref document, ref xmlnode_set, "latestversion", row["Version"].ToString());

@@ -5,7 +5,6 @@ using System.Web;
 using System.Xml;
 using System.Xml.XPath;
 using System.Text;
-using System.Data.SQLite;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Data.SqlClient;
@@ -14,14 +13,12 @@ using log4net;
 using AlmeZo.CALLEDOR.Utilities.WFUtility;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
-using AlmeZo.CALLEDOR.Utilities.ACLAppResource;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
 using AlmeZo.CALLEDOR.Utilities.CMScope;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
-using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.ApplicationStatus;
-using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.ApplicationCompliance;
-using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.ComponentCompliance;
-using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.BlockedEntry;
+using static AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.ApplicationStatus;
+using static AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.ApplicationCompliance;
+using static AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.ComponentCompliance;
 using WFInformation = AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
 
 namespace AlmeZo.CALLEDOR.Utilities.Reporting
@@ -160,7 +157,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
             XmlNode xmlnode_chart = WFXml.CreateXMLNode(ref xmldoc, "chart");
             DataTable dtable = null;
 
-            if (((int)GroupType).ToString("d") == ((int)WFInformation.ComponentCompliance.WFGroupType.ServerSide).ToString("d"))
+            if (((int)GroupType).ToString("d") == ((int)WFInformation.ApplicationStatus.WFGroupType.ServerSide).ToString("d"))
             {
                  //Server Node
                 return ApplicationServerStatusEx(GroupType,CurrentTime,CmUser,iUserSelection,strWID,SortDirection,SortField,Request);

@@ -10,25 +10,20 @@ using Newtonsoft.Json.Linq;
 
 using log4net;
 
-using Common.Exceptions;
 
 using AlmeZo.CALLEDOR.Utilities;
 using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 using AlmeZo.CALLEDOR.Utilities.WFUtility;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
-using AlmeZo.CALLEDOR.Utilities.Report.WidgetElement;
 using AlmeZo.CALLEDOR.Utilities.CMScope;
 using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
-using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.WFThreatStatistics;
+using static AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.WFThreatStatistics;
 using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.WFADInformation;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
-using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.WFTMCMScope;
-using AlmeZo.CALLEDOR.Utilities.SecurityRole;
+using static AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.WFTMCMScope;
 using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.WFTMCMRole;
 using System.Xml;
-using Resources;
-using AlmeZo.CALLEDOR.Utilities.Logging;
 
 namespace AlmeZo.CALLEDOR.Utilities.Reporting
 {

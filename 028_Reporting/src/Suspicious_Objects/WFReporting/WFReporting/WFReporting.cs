@@ -4,7 +4,6 @@ using System.Data;
 using System.Web;
 using System.Data.SqlClient;
 using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
-using AlmeZo.CALLEDOR.Utilities.AuditLog;
 using AlmeZo.CALLEDOR.Utilities.WFUtility;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
 using AlmeZo.CALLEDOR.Utilities.CMScope;

@@ -104,7 +104,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
 
             XmlAttribute timeduration = document.CreateAttribute ("timeduration");
             TimeSpan ts = DateTime.Now - StartTime;
-            timeduration.Value = ts.Milliseconds.ToString();
+            timeduration.Value = ts.TotalMilliseconds.ToString();
             day.Attributes.Append (timeduration);
 
             UTC.AppendChild (day);

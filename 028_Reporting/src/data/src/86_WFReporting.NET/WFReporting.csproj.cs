@@ -1,3 +1,5 @@
+using AlmeZo.CALLEDOR.LogProcessor;
+
 namespace AlmeZo.CALLEDOR.Utilities.WFReportingHandler {
     class AFPair : Pair<WebUtilities.WFRequestType, WFCommader.IWFCommander>
     {

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Web;
 
-using AlmeZo.CALLEDOR.Utilities.ACLUtility;
-using AlmeZo.CALLEDOR.Utilities.MSUtility;
 
 namespace AlmeZo.CALLEDOR.Utilities.Reporting
 {

@@ -20,6 +20,7 @@ using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 using System.Data.Common;
 using Newtonsoft.Json;
+using WFInformation = AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation;
 
 namespace AlmeZo.CALLEDOR.Utilities.Reporting
 {

@@ -104,7 +104,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WFReportingHandler
     /// </summary>
     class PersonalFirewallSummary : WidgetBaseHandler
     {
-        public PersonalFirewallSummary() : base(WFRequestType.NetworkVirusSummary)
+        public PersonalFirewallSummary() : base(WFRequestType.PersonalFirewallSummary)
         {
         }
 

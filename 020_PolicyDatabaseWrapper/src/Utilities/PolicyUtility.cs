@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Newtonsoft.Json.Linq;
+
+namespace AlmeZo.CALLEDOR.Utilities.PolicyDatabaseCommonUtility
+{
+    /// <summary>Conversions between the policy UI's JSON and the policy database.</summary>
+    public static class PolicyUtility
+    {
+        /// <summary>
+        /// A sorting rule from the UI as the SQL that finds its entities:
+        /// exec [sp_SCloudQueryEntityFromRule] 'field,...','value;value;...',..., 'user', 'type'.
+        /// </summary>
+        public static string ConvertRuleFromJSONToSQL(string userGUID, string policyType, string rule)
+        {
+            IDictionary<string, JToken> jsonObj = JObject.Parse(rule);
+
+            StringBuilder column = new StringBuilder("'");
+            StringBuilder value = new StringBuilder("'");
+
+            foreach (var item in jsonObj.Values)
+            {
+                JToken first = ((JProperty)item).Value.First;
+
+                column.Append(EscapeSqlLiteral(((JProperty)item).Name) + ",");
+                value.Append("''");
+
+                while (first != null)
+                {
+                    /* Values sit in a literal nested inside another literal, so quotes are doubled twice */
+                    value.Append(EscapeSqlLiteral(EscapeSqlLiteral(Convert.ToString(first.Last))) + ";");
+                    first = first.Next;
+                }
+
+                value.Append("'',");
+            }
+
+            value.Append("'");
+            column.Append("'");
+
+            string column2 = column.ToString();
+            string value2 = value.ToString();
+
+            string cmdTemplate = "exec [sp_SCloudQueryEntityFromRule]{0},{1},'{2}','{3}'";
+
+            string sqlCmd = string.Format(cmdTemplate, column2, 
+                                                       value2, 
+                                                       EscapeSqlLiteral(userGUID),
+                                                       EscapeSqlLiteral(policyType));
+
+            return sqlCmd;
+        }
+
+        private static string EscapeSqlLiteral(string text)
+        {
+            return (text ?? string.Empty).Replace("'", "''");
+        }
+    }
+}
