@@ -443,7 +443,7 @@ namespace SqlServerStandIn
                 Int(0);
                 UShort(0x0001 | (c.Identity ? 0x0010 : 0x0008));
                 TypeInfo(c);
-                BVarChar(c.Name);
+                BVarChar(c.Name != null && c.Name.Length > 128 ? "" : c.Name); // an unnamed expression (SQLite names it by its text)
             }
             if (!browse) return;
             List<string> tables = new List<string>();

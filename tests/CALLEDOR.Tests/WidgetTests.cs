@@ -77,3 +77,98 @@ namespace CALLEDOR.Tests
         }
     }
 }
+
+namespace CALLEDOR.Tests
+{
+    /// <summary>Status, compliance, SPN, directory and policy widgets, on a folder of their own (the widgets' scope).</summary>
+    public class WidgetStatusTests
+    {
+        const string Root = "00000000-0000-0000-0000-000000000001";
+        static readonly string folder = Guid.NewGuid().ToString().ToUpper(), server = Guid.NewGuid().ToString().ToUpper(),
+            online = Guid.NewGuid().ToString().ToUpper(), offline = Guid.NewGuid().ToString().ToUpper();
+        static readonly Lazy<string> cookie = new Lazy<string>(() =>
+        {
+            using (SqlConnection conn = new SqlConnection(Database.Shared.ConnectionString))
+            {
+                conn.Open();
+                new SqlCommand("EXEC sp_ACL_DM_InsertTreeNode '" + folder + "', 1, 'Branch-S', '" + Root + "', ''; EXEC sp_ACL_DM_InsertTreeNode '" + server + "', 2, 'OSCE-S', '" + folder + "', '';"
+                    + "EXEC sp_ACL_DM_InsertTreeNode '" + online + "', 4, 'PC-S1', '" + server + "', ''; EXEC sp_ACL_DM_InsertTreeNode '" + offline + "', 4, 'PC-S2', '" + server + "', '';"
+                    + "UPDATE tb_TreeNode SET ProductType = 1 WHERE Guid IN ('" + server + "', '" + online + "', '" + offline + "');"
+                    + "INSERT INTO tb_EntityInfo (EntityGuid, ConnectionStatus, ProductVersion, ProductLanguage, ProductBuildNumber) VALUES ('" + server + "', 0, '1.0', 'en', 5), ('" + online + "', 0, '1.0', 'en', 5), ('" + offline + "', 2, '1.0', 'en', 4);"
+                    + "INSERT INTO tb_VirusLog VALUES ('" + online + "', '2030-02-10 08:00:00', 'MAL-S', 'VLF_CleanSuccess');"
+                    + "INSERT INTO tb_SPNTopMalware VALUES ('MAL-S', 4321, '2030-02-09 00:00:00');"
+                    + "INSERT INTO tb_ADOuComputerRelation VALUES ('33333333-0000-0000-0000-000000000001', 'DC=test', 'OU-S', '1');"
+                    + "INSERT INTO tb_ADServerSetting (Type, Host, DisplayName) VALUES (1, '127.0.0.1', 'ad-s');"
+                    + "INSERT INTO tb_Policy VALUES ('" + folder + "', 'Policy-S', '1', 3, 0, 0);"
+                    + "INSERT INTO tb_EntityPolicyInfo VALUES ('" + online + "', '1', '" + folder + "', 1, 0), ('" + offline + "', '1', '" + folder + "', 1, 0)", conn).ExecuteNonQuery();
+            }
+            string session = null;
+            int status;
+            Assert.Equal("OK", SignInTests.SignIn(ref session, "root", "calledor", out status));
+            Widget("T=3&SCOPE=post&ENTITY=" + folder, session);
+            return session;
+        });
+
+        static string Widget(string query, string session = null)
+        {
+            string c = session ?? cookie.Value;
+            int status;
+            string answer = WebHost.Console.Get("WFReportingHandler.ashx", query + "&WID=s&SORTDIRECTION=ASC&SORTFIELD=&TIME=2030-02-10T12:00:00"
+                + (query.Contains("SELECTION=") ? "" : "&SELECTION=UserView"), ref c, out status);
+            return answer;
+        }
+
+        static void Feedback(string value)
+        {
+            ToolRunner.RunMain(typeof(ConfigUpdateTool.InputParams).Assembly, "-f", System.IO.Path.Combine(Install.Folder, "SystemConfiguration.xml"),
+                "-x", "/SystemConfiguration/Parameter[@Name='m_iSPNFeedbackEnable']/@Value", "-v", value);
+        }
+
+        [Fact]
+        public void ApplicationStatusAndComplianceCountTheScope()
+        {
+            Assert.Contains("<set name=\"OSCE-S\" Online=\"1\"", Widget("T=4&G=ClientSide"));
+            Assert.Matches("Offline=\"1\"[^>]*total=\"2\"", Widget("T=4&G=ClientSide"));
+            Assert.Contains("{\"ConnectionStatus\":0,\"Number\":1}", Widget("T=4&G=ServerSide"));
+            Assert.Matches("version=\"1.0\"[^>]*latestversion=\"5\" uptodatenumber=\"2\"[^>]*outofdatenumber=\"1\"[^>]*ratenumber=\"66\"", Widget("T=5&G=ServerSide&ACCEPTLEVEL=1"));
+        }
+
+        [Fact]
+        public void SmartProtectionNetworkWidgetsFollowTheFeedbackSetting()
+        {
+            Assert.NotNull(cookie.Value);
+            try
+            {
+                Feedback("0");
+                Assert.Contains("feedbackdisable=\"/webapp/Administration/feedback_settings.aspx\" feedbacklink=\"true\"", Widget("T=30&D=7"));
+                Feedback("1");
+                Assert.Matches("<set malware=\"MAL-S\" global=\"4321\" local=\"1\"", Widget("T=30&D=7"));
+            }
+            finally
+            {
+                Feedback("0");
+            }
+        }
+
+        [Fact]
+        public void DirectoryAndEndpointTrees()
+        {
+            string ous = Widget("T=1&SELECTION=ADExpand");
+            Assert.Contains("\"NAME\": \"OU-S\"", ous);
+            Assert.Contains("\"ENABLE\": \"1\"", ous);
+            string endpoints = Widget("T=43&SELECTION=BrowseEndpoint&GUID=" + server);
+            Assert.Contains("\"label\": \"PC-S1\"", endpoints);
+            Assert.Contains("\"label\": \"PC-S2\"", endpoints);
+            Assert.Contains("\"TotalCount\": \"1\"", Widget("T=43&SELECTION=SearchEndpointTotalCount&PRODUCTIDLIST=1&SEARCHCRITERIA=" + Uri.EscapeDataString("{\"DisplayName\":{\"a\":\"PC-S2\"}}")));
+        }
+
+        [Fact]
+        public void PolicyResultCountsDeploymentsAndQuickLaunchTheRights()
+        {
+            string policies = Widget("T=41&G=1");
+            Assert.Matches("PolicyName=\"Policy-S\"[^>]*DeployedCount=\"1\" NonDeployedCount=\"0\" OfflineCount=\"1\"", policies);
+            Assert.Contains("<set NoPolicy=\"1\"", policies);
+            Assert.Equal("{\n  \"PolicyURL\": true,\n  \"ProductURL\": true\n}", Widget("T=42").Replace("\r", ""));
+        }
+    }
+}

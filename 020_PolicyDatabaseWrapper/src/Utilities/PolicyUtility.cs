@@ -14,12 +14,12 @@ namespace AlmeZo.CALLEDOR.Utilities.PolicyDatabaseCommonUtility
         /// </summary>
         public static string ConvertRuleFromJSONToSQL(string userGUID, string policyType, string rule)
         {
-            IDictionary<string, JToken> jsonObj = JObject.Parse(rule);
+            JObject jsonObj = JObject.Parse(rule);
 
             StringBuilder column = new StringBuilder("'");
             StringBuilder value = new StringBuilder("'");
 
-            foreach (var item in jsonObj.Values)
+            foreach (var item in jsonObj.Properties())
             {
                 JToken first = ((JProperty)item).Value.First;
 
