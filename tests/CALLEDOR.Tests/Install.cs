@@ -16,7 +16,7 @@ namespace CALLEDOR.Tests
         {
             string root = Path.Combine(Path.GetTempPath(), "calledor-tests", Guid.NewGuid().ToString("N"));
             string server = Path.Combine(Database.RepoRoot, "server");
-            foreach (string file in new[] { "SystemConfiguration.xml", "WebUI/WebApp/App_Data/IDMapping.xml", "WebUI/WebApp/App_Data/StringTable.xml", "WebUI/WebApp/Web.Config" })
+            foreach (string file in new[] { "SystemConfiguration.xml", "WebUI/WebApp/App_Data/IDMapping.xml", "WebUI/WebApp/App_Data/StringTable.xml", "WebUI/WebApp/Web.Config", "WebUI/WebApp/App_GlobalResources/calledor_GlobalUIStrings.resx" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file)));
                 File.Copy(Path.Combine(server, file), Path.Combine(root, file));

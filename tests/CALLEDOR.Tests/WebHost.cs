@@ -25,8 +25,19 @@ namespace CALLEDOR.Tests
         /// <summary>One request; cookie is the session cookie (or null); gives the body, status and any new cookie.</summary>
         public string Get(string page, string query, ref string cookie, out int status, string remote = "127.0.0.1")
         {
+            return Send(page, query, null, ref cookie, out status, remote);
+        }
+
+        /// <summary>A form POST, as the widget front end sends.</summary>
+        public string Post(string page, string form, ref string cookie, out int status)
+        {
+            return Send(page, "", form, ref cookie, out status, "127.0.0.1");
+        }
+
+        string Send(string page, string query, string form, ref string cookie, out int status, string remote)
+        {
             StringWriter output = new StringWriter();
-            Request request = new Request(page, query, output, cookie, remote);
+            Request request = new Request(page, query, output, cookie, remote) { Form = form == null ? null : System.Text.Encoding.UTF8.GetBytes(form) };
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne(TimeSpan.FromSeconds(60));
             status = request.Status;
@@ -40,6 +51,12 @@ namespace CALLEDOR.Tests
             public readonly ManualResetEvent Done = new ManualResetEvent(false);
             public int Status;
             public string SetCookie;
+            public byte[] Form;
+
+            public override string GetHttpVerbName() { return Form == null ? base.GetHttpVerbName() : "POST"; }
+            public override byte[] GetPreloadedEntityBody() { return Form; }
+            public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+            public override int GetTotalEntityBodyLength() { return Form == null ? 0 : Form.Length; }
 
             public Request(string page, string query, TextWriter output, string cookie, string remote) : base(page, query, output)
             {
@@ -49,6 +66,8 @@ namespace CALLEDOR.Tests
 
             public override string GetKnownRequestHeader(int index)
             {
+                if (index == HeaderContentType && Form != null) return "application/x-www-form-urlencoded";
+                if (index == HeaderContentLength && Form != null) return Form.Length.ToString();
                 return index == HeaderCookie ? cookie : base.GetKnownRequestHeader(index);
             }
 

@@ -172,3 +172,99 @@ namespace CALLEDOR.Tests
         }
     }
 }
+
+namespace CALLEDOR.Tests
+{
+    /// <summary>DLP, C&amp;C and compromised-host widgets; root is a DLP compliance officer here, "dlpviewer" is not.</summary>
+    public class WidgetDLPTests
+    {
+        const string Root = "00000000-0000-0000-0000-000000000001";
+        static readonly string pc1 = Guid.NewGuid().ToString().ToUpper(), pc2 = Guid.NewGuid().ToString().ToUpper();
+        static readonly string today = DateTime.Now.ToString("yyyy-MM-dd");
+        static readonly Lazy<string[]> cookies = new Lazy<string[]>(() =>
+        {
+            using (SqlConnection conn = new SqlConnection(Database.Shared.ConnectionString))
+            {
+                conn.Open();
+                new SqlCommand("EXEC sp_ACL_DM_InsertTreeNode '" + pc1 + "', 4, 'PC-D1', '" + Root + "', ''; EXEC sp_ACL_DM_InsertTreeNode '" + pc2 + "', 4, 'PC-D2', '" + Root + "', '';"
+                    + "INSERT INTO tb_AccountRelation (AccountGuid, GroupGuid) VALUES ('C3A1E2B4-7D6F-4E8A-9B0C-1D2E3F4A5B6C', '6E9A1D7F-2B3C-4D5E-8F90-A1B2C3D4E5F6');"
+                    + "INSERT INTO tb_Account (Guid, ID, DisplayName, Category, Type, CreateTime) VALUES ('" + pc2 + "', 'dlpviewer', 'Viewer', 4, 1, GETDATE());"
+                    + "INSERT INTO tb_UserInfo (UserGuid, Password, IsActivate) VALUES ('" + pc2 + "', '73dca53c93f59f7e2962f98c862e3a0f', 1);"
+                    + "INSERT INTO tb_DLPChannel VALUES (901, 'Mail-D'), (902, 'USB-D');"
+                    + "INSERT INTO tb_DLPIncident (EntityGuid, ReceivedTime, Channel, Template, PolicyName, Severity, Status, UserName, UserGUID) VALUES "
+                    + "('" + pc1 + "', '2031-03-10 08:10:00', 901, 'PCI-D', 'Fin-D', 134217728, 0, 'CORP\\ann', 'U-ANN'), ('" + pc1 + "', '2031-03-10 09:20:00', 902, 'PCI-D', 'Fin-D', 524288, 1, 'CORP\\ann', 'U-ANN'),"
+                    + " ('" + pc2 + "', '2031-03-08 14:00:00', 901, 'HIPAA-D', 'Health-D', 2048, 0, 'CORP\\cid', 'U-CID');"
+                    + "INSERT INTO tb_CnCLog (EntityGuid, ClientHostName, LogReceivedTime, CnCDestination, DestinationFormat, City, MsgType, MsgLogID, DetectionSource) VALUES "
+                    + "('" + pc1 + "', 'PC-D1', '" + today + " 00:00:01', 'cnc-d.example', 2, 'Oslo', 1, 1, 'GI'), ('" + pc2 + "', 'PC-D2', '" + today + " 00:00:02', 'cnc-d.example', 2, 'Oslo', 3, 2, 'VA');"
+                    + "INSERT INTO tb_CompromisedHostLog (EntityGuid, InterestedIP, HostName, LogGenDatetime, Severity, ProductID, ProductGUID, LogNativeID, LogType) VALUES "
+                    + "('" + pc1 + "', '192.0.2.7', 'PC-D1', '2031-03-10 07:00:00', 3, 1, '" + pc1 + "', 71, 1), ('" + pc1 + "', '192.0.2.7', 'PC-D1', '2031-03-10 08:00:00', 2, 1, '" + pc1 + "', 72, 2)", conn).ExecuteNonQuery();
+            }
+            string officer = null, viewer = null;
+            int status;
+            Assert.Equal("OK", SignInTests.SignIn(ref officer, "root", "calledor", out status));
+            Assert.Equal("OK", SignInTests.SignIn(ref viewer, "dlpviewer", "calledor", out status));
+            return new[] { officer, viewer };
+        });
+
+        static string Widget(string query, bool officer = true, string time = "2031-03-10T12:00:00")
+        {
+            string c = cookies.Value[officer ? 0 : 1];
+            int status;
+            return WebHost.Console.Post("WFReportingHandler.ashx", query + "&WID=d&SELECTION=ALL&TIME=" + time, ref c, out status);
+        }
+
+        [Fact]
+        public void DLPChartsCountIncidentsPerChannelTemplateAndDay()
+        {
+            string channels = Widget("T=19&D=7&V=1&G=0&F=0&topcount=5&displayasothers=0&userdaterange=0&SORTDIRECTION=&SORTFIELD=");
+            Assert.Contains("<dataset seriesName=\"Mail-D\" id=\"901\" total=\"2\"><set value=\"0\" /><set value=\"0\" /><set value=\"0\" /><set value=\"0\" /><set value=\"1\" /><set value=\"0\" /><set value=\"1\" /></dataset>", channels);
+            string others = Widget("T=19&D=1&V=1&G=0&F=0&topcount=1&displayasothers=1&userdaterange=0&SORTDIRECTION=&SORTFIELD=");
+            Assert.Contains("<dataset seriesName=\"Others\" id=\"-1\" total=\"1\"><set value=\"0\" /><set value=\"0\" /><set value=\"0\" /><set value=\"1\" />", others);
+            Assert.Contains("<dataset seriesName=\"PCI-D\" total=\"2\">", Widget("T=18&D=7&V=1&G=0&F=0&topcount=5&displayasothers=0&userdaterange=0&SORTDIRECTION=&SORTFIELD="));
+        }
+
+        [Fact]
+        public void IncidentListAndStatusChangeRoundTrip()
+        {
+            string list = Widget("T=25&D=7&UserDataRange=0&Status=0&PageSize=10");
+            Assert.Contains("\"Severity\":\"High\",\"Policy\":\"Fin-D\",\"Status\":\"0\",\"UserName\":\"CORP\\\\ann\"", list);
+            string id = System.Text.RegularExpressions.Regex.Match(list, "\"ID\":\"(\\d+)\",\"ReceivedTime\":\"2031-03-10T08:10:00\"").Groups[1].Value;
+            Assert.Equal("{\"errcode\":0}", Widget("T=22&ID=" + id + "&Status=Escalated"));
+            Assert.Contains("\"ID\":\"" + id + "\"", Widget("T=25&D=7&UserDataRange=0&Status=2"));
+            Assert.Equal("{\"errcode\":1}", Widget("T=22&ID=999999&Status=Closed"));
+            string log = System.Text.RegularExpressions.Regex.Match(Widget("T=21&ID=" + id), "\"LogID\":(\\d+)").Groups[1].Value;
+            Assert.Equal("{\"errcode\":0}", Widget("T=27&LogID=" + log + "&Result=1"));
+            Assert.Contains("\"LogID\":" + log + ",\"UserGuid\":\"C3A1E2B4-7D6F-4E8A-9B0C-1D2E3F4A5B6C\",\"DownloadTime\":\"2031-03-10T12:00:00\",\"Result\":1", Widget("T=23&ID=" + id));
+            Assert.Contains("<dataset seriesName=\"CORP\\ann\" high=\"1\"", Widget("T=59&D=7&userdaterange=0&topcount=5&severity=1,2,3,4,5&userscope=0"));
+        }
+
+        [Fact]
+        public void AnOfficerOnlyMayReadOrHandleIncidents()
+        {
+            Assert.Equal("{\"errcode\":2}", Widget("T=25&D=7&UserDataRange=0", false));
+            Assert.Equal("{\"errcode\":2}", Widget("T=22&ID=1&Status=Closed", false));
+            Assert.Contains("<authorization>0</authorization><chart />", Widget("T=52&D=7", false));
+        }
+
+        [Fact]
+        public void CnCWidgetsAndTheirDrillDownResource()
+        {
+            string now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss");
+            Assert.Contains("affectedIdentity=\"PC-D2\" CnCEventNumber=\"1\" CnCObject=\"cnc-d.example\"", Widget("T=10&D=7&G=1&S=&TOPX=50", true, now));
+            Assert.Contains("\"CnCInfectedClient\":\"PC-D1\"", Widget("T=11&D=7&S=GI&G=2&VALUE=cnc-d.example&PageSize=10", true, now));
+            string trend = Widget("T=13&D=7&S=", true, now);
+            string criteria = System.Text.RegularExpressions.Regex.Match(trend, "\"criteria\": \"(\\{[^\\n]*" + today + "[^\\n]*\\})\"").Groups[1].Value.Replace("\\\"", "\"");
+            Assert.Contains("cnc-d.example", Widget("T=62&resource=/EndpointResource/WidgetDrillDown&criteria=" + Uri.EscapeDataString(criteria), true, now));
+        }
+
+        [Fact]
+        public void CompromisedHostWidgets()
+        {
+            Assert.Contains("\"InterestedIP\":\"192.0.2.7\",\"LogCount\":2,\"LatestDetectionTime\":\"2031-03-10 08:00:00\"", Widget("T=9&D=7&mode=0&topX=5&lowestSeverity=1"));
+            string detail = Widget("T=8&D=7&InterestedIP=192.0.2.7&lowestSeverity=3&top=0&bottom=9&sortColumnId=LogGenDatetime&sortAsc=0&MaxTbIds=999999");
+            Assert.Contains("\"LogNativeID\":71", detail);
+            Assert.DoesNotContain("\"LogNativeID\":72", detail);
+            Assert.Contains("\"TotalCount\":1", Widget("T=7&D=7&top=0&bottom=9&criteria=192.0.2&needTotalCount=1"));
+        }
+    }
+}

@@ -383,12 +383,12 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                             command.Parameters.Add("@DetectionSource", SqlDbType.VarChar).Value = detectionSource;
                         }
 
-                        if (!string.IsNullOrEmpty(detectionSource))
+                        if (!string.IsNullOrEmpty(groupType))
                         {
                             command.Parameters.Add("@GroupType", SqlDbType.Char).Value = groupType;
                         }
 
-                        if (!string.IsNullOrEmpty(detectionSource))
+                        if (!string.IsNullOrEmpty(groupValue))
                         {
                             command.Parameters.Add("@GroupValue", SqlDbType.NVarChar).Value = groupValue;
                         }

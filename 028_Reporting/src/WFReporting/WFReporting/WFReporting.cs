@@ -101,7 +101,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                     if (datapointdaterange == "1")
                     {
                         senddate = sstartdate + " 23:59:59";
-                        dStart = DateTime.ParseExact(sstartdate, "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                        dStart = DateTime.ParseExact(sstartdate + " 00:00:00", "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                         dEnd = DateTime.ParseExact(senddate, "MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                     }
                     else
@@ -480,7 +480,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                     INviewtype.Value = Int32.Parse(sviewtype);
 
                     SqlParameter INTemplatelList = objQueryCmd.Parameters.Add("@TemplatelList", SqlDbType.NVarChar);
-                    INTemplatelList.Value = SQLEncode(templatelist);
+                    INTemplatelList.Value = templatelist;
 
                     SqlParameter parmUserGuid = objQueryCmd.Parameters.Add("@UserGuid", SqlDbType.VarChar);
                     parmUserGuid.Value = UserGuid;

@@ -448,16 +448,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
 
         private string XmlEncode(string str)
         {
-            string tmp = str;
-            if (!string.IsNullOrEmpty(str))
-            {
-                tmp = str.Replace("&", "&amp;");
-                tmp = tmp.Replace("\"", "&quot;");
-                tmp = tmp.Replace("'", "&apos;");
-                tmp = tmp.Replace("<", "&lt;");
-                tmp = tmp.Replace(">", "&gt;");
-            }
-            return tmp;
+            return str; // every caller hands it to the XmlDocument, which escapes the value itself
         }
 
         private string SQLEncode(string str)

@@ -67,7 +67,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                     sqlcmd.Parameters.Add("@StartTime", SqlDbType.DateTime).Value = st;
                     sqlcmd.Parameters.Add("@EndTime", SqlDbType.DateTime).Value = et;
                     sqlcmd.Parameters.Add("@TopX", SqlDbType.Int).Value = System.Convert.ToInt32(topcount);
-                    sqlcmd.Parameters.Add("@Template", SqlDbType.NVarChar).Value = this.SQLEncode(lable);
+                    sqlcmd.Parameters.Add("@Template", SqlDbType.NVarChar).Value = lable;
                     sqlcmd.Parameters.Add("@DisplayOther", SqlDbType.Int).Value = System.Convert.ToInt32(displayasothers);
                     sqlcmd.Parameters.Add("@UserGuid", SqlDbType.Char).Value = strGuiId;
                     sqlcmd.Parameters.Add("@ReferenceKey", SqlDbType.VarChar).Value = strReferenceKey;
@@ -215,7 +215,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                 this.AddCommandParameter(ref sqlcmd, "@EndTime", et.ToString(this.GetSQLDateFormat()), SqlDbType.VarChar);
                 this.AddCommandParameter(ref sqlcmd, "@ViewType", viewtype, SqlDbType.Int);
                 this.AddCommandParameter(ref sqlcmd, "@TopX", topcount, SqlDbType.Int);
-                this.AddCommandParameter(ref sqlcmd, "@Template", this.SQLEncode(lable), SqlDbType.NVarChar);
+                this.AddCommandParameter(ref sqlcmd, "@Template", lable, SqlDbType.NVarChar);
                 this.AddCommandParameter(ref sqlcmd, "@DisplayOther", displayasothers, SqlDbType.Int);
                 this.AddCommandParameter(ref sqlcmd, "@UserGuid", strGuiId, SqlDbType.Char);
                 this.AddCommandParameter(ref sqlcmd, "@ReferenceKey", strReferenceKey, SqlDbType.VarChar);
@@ -557,7 +557,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                     sqlcmd.Parameters.Add("@2", SqlDbType.DateTime).Value = DateTime.Parse(et.ToString(this.GetSQLDateFormat()));
                     sqlcmd.Parameters.Add("@3", SqlDbType.Int).Value = System.Convert.ToInt32(topcount);
                     sqlcmd.Parameters.Add("@4", SqlDbType.Int).Value = System.Convert.ToInt32(filtercategory);
-                    sqlcmd.Parameters.Add("@5", SqlDbType.NVarChar).Value = this.SQLEncode(lable);
+                    sqlcmd.Parameters.Add("@5", SqlDbType.NVarChar).Value = lable;
                     sqlcmd.Parameters.Add("@6", SqlDbType.Char).Value = strGuiId;
                     sqlcmd.Parameters.Add("@7", SqlDbType.VarChar).Value = strReferenceKey;
                     sqlcmd.Parameters.Add("@8", SqlDbType.Int).Value = System.Convert.ToInt32(strflag);

@@ -150,7 +150,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                         AddCommandParameter(ref sqlComm, "@start", dtStart.ToString(GetSQLDateFormat()), SqlDbType.VarChar);
                         AddCommandParameter(ref sqlComm, "@end", dtEnd.ToString(GetSQLDateFormat()), SqlDbType.VarChar);
                         AddCommandParameter(ref sqlComm, "@TopX", sTopCount, SqlDbType.Int);
-                        AddCommandParameter(ref sqlComm, "@UserGuid", CmUser.ADObjectGuid.ToString(), SqlDbType.Char);
+                        AddCommandParameter(ref sqlComm, "@UserGuid", strUserGuid, SqlDbType.Char);
                         AddCommandParameter(ref sqlComm, "@userscope", iUserScope, SqlDbType.Int);
                         AddCommandParameter(ref sqlComm, "@multi_serverity", strMultiServerity, SqlDbType.VarChar);
 
@@ -360,7 +360,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
             Dictionary<DateTime, CnCClientList> dict = new Dictionary<DateTime, CnCClientList>();
             List<String> listCnCObjects = new List<string>();
 
-            DateTime dtFirstCatDay = DateTime.Now.AddDays(-(int)DayRange);
+            DateTime dtFirstCatDay = UTC_NOW.AddDays(-(int)DayRange);
             // fill the dictionary with all time point (today, yesterday, 2 days ago)
             for (int i = 1; i <= (int)DayRange; i++)
             {
@@ -716,12 +716,12 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                             sqlComm.Parameters.Add("@DetectionSource", SqlDbType.VarChar).Value = sS;
                         }
 
-                        if (!string.IsNullOrEmpty(sS))
+                        if (!string.IsNullOrEmpty(strGroupType))
                         {
                             sqlComm.Parameters.Add("@GroupType", SqlDbType.Char).Value = strGroupType;
                         }
 
-                        if (!string.IsNullOrEmpty(sS))
+                        if (!string.IsNullOrEmpty(strGroupValue))
                         {
                             sqlComm.Parameters.Add("@GroupValue", SqlDbType.Char).Value = strGroupValue;
                         }
