@@ -268,3 +268,52 @@ namespace CALLEDOR.Tests
         }
     }
 }
+
+namespace CALLEDOR.Tests
+{
+    /// <summary>Sensitive-file widgets and the suspicious-object list, on detections of their own in 2032.</summary>
+    public class WidgetSensitiveFileTests
+    {
+        static readonly string pc = Guid.NewGuid().ToString().ToUpper();
+        static readonly Lazy<string> cookie = new Lazy<string>(() =>
+        {
+            using (SqlConnection conn = new SqlConnection(Database.Shared.ConnectionString))
+            {
+                conn.Open();
+                new SqlCommand("EXEC sp_ACL_DM_InsertTreeNode '" + pc + "', 4, 'PC-F', '00000000-0000-0000-0000-000000000001', '';"
+                    + "INSERT INTO tb_SensitiveFileLog (EntityGuid, MachineName, FilePath, FileName, Template, DetectedTime) VALUES "
+                    + "('" + pc + "', 'PC-F', 'C:\\d', 'a-f.xlsx', 'PCI-F', '2032-05-10 08:00:00'), ('" + pc + "', 'PC-F', 'C:\\d', 'a-f.xlsx', 'PCI-F', '2032-05-08 08:00:00'),"
+                    + " ('" + pc + "', 'PC-F', 'C:\\d', 'b-f.pdf', 'HIPAA-F', '2032-05-10 09:00:00');"
+                    + "INSERT INTO tb_SuspiciousObject (Type, Value, Source, RiskLevel, EntityGuid, LastDetected) VALUES "
+                    + "('URL', 'http://f.example/', 'Virtual Analyzer', 3, '" + pc + "', '2032-05-10 07:00:00'), ('IP', '198.51.100.77', 'Global Intelligence', 2, NULL, '2032-05-09 07:00:00')", conn).ExecuteNonQuery();
+            }
+            string session = null;
+            int status;
+            Assert.Equal("OK", SignInTests.SignIn(ref session, "root", "calledor", out status));
+            return session;
+        });
+
+        static string Widget(string query)
+        {
+            string c = cookie.Value;
+            int status;
+            return WebHost.Console.Post("WFReportingHandler.ashx", query + "&WID=f&SELECTION=ALL&D=7&TIME=2032-05-10T12:00:00", ref c, out status);
+        }
+
+        [Fact]
+        public void SensitiveFilesOverTimeAndTopFiles()
+        {
+            Assert.Contains("<dataset seriesName=\"files\"><set value=\"0\" /><set value=\"0\" /><set value=\"0\" /><set value=\"0\" /><set value=\"1\" /><set value=\"0\" /><set value=\"2\" /></dataset>", Widget("T=33"));
+            Assert.Contains("<chart><set label=\"a-f.xlsx\" value=\"2\" /><set label=\"b-f.pdf\" value=\"1\" />", Widget("T=34&topcount=5"));
+        }
+
+        [Fact]
+        public void SuspiciousObjectListPagesRiskiestFirst()
+        {
+            string list = Widget("T=38&StartIndex=2&PageSize=1");
+            Assert.Contains("\"Value\":\"198.51.100.77\"", list);
+            Assert.DoesNotContain("f.example", list);
+            Assert.Contains("\"TotalCount\":2", list);
+        }
+    }
+}

@@ -6,7 +6,7 @@ using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 using System.Web;
 using AlmeZo.CALLEDOR.Utilities.Reporting;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
-using AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.WFTMCMScope;
+using static AlmeZo.CALLEDOR.Utilities.WFCommader.WFInformation.WFTMCMScope;
 
 using log4net;
 
