@@ -12,8 +12,9 @@ namespace CALLEDOR.Examples
                 case "providers": Providers.Run(); return 0;
                 case "licence": Licence.Run(); return 0;
                 case "acl": Acl.Run(); return 0;
+                case "adhocquery": AdHocQuery.Run(); return 0;
                 default:
-                    Console.WriteLine("usage: Examples.exe providers | licence | acl");
+                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery");
                     return 2;
             }
         }

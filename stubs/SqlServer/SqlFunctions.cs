@@ -35,6 +35,31 @@ namespace SqlServerStandIn
             return false;
         }
 
+        /// <summary>T-SQL LIKE: %, _ and the classes [..] and [^..]; case-insensitive as the database's collation.</summary>
+        [SqliteFunction(Name = "like", Arguments = 2, FuncType = FunctionType.Scalar)]
+        public class Like : SqliteFunction
+        {
+            public override object Invoke(object[] args)
+            {
+                if (Null(args)) return null;
+                string pattern = Convert.ToString(args[0], CultureInfo.InvariantCulture), regex = "";
+                for (int i = 0; i < pattern.Length; i++)
+                {
+                    int close = pattern[i] == '[' ? pattern.IndexOf(']', i + 2) : -1;
+                    if (pattern[i] == '%') regex += ".*";
+                    else if (pattern[i] == '_') regex += ".";
+                    else if (close > 0)
+                    {
+                        string set = pattern.Substring(i + 1, close - i - 1);
+                        regex += set[0] == '^' ? "[^" + Regex.Escape(set.Substring(1)) + "]" : "[" + Regex.Escape(set) + "]";
+                        i = close;
+                    }
+                    else regex += Regex.Escape(pattern[i].ToString());
+                }
+                return Regex.IsMatch(Convert.ToString(args[1], CultureInfo.InvariantCulture), "^" + regex + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline) ? 1 : 0;
+            }
+        }
+
         [SqliteFunction(Name = "getdate", Arguments = 0, FuncType = FunctionType.Scalar)]
         public class GetDate : SqliteFunction { public override object Invoke(object[] args) { return Text(DateTime.Now); } }
 

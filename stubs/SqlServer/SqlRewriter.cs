@@ -290,7 +290,7 @@ namespace SqlServerStandIn
                 {
                     Dictionary<string, string> args = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     for (int i = 0; i < fn.Parameters.Count; i++)
-                        args[fn.Parameters[i].VariableName.Value] = i < node.Parameters.Count ? "(" + rw.R(node.Parameters[i]) + ")"
+                        args[fn.Parameters[i].VariableName.Value] = i < node.Parameters.Count && !(node.Parameters[i] is DefaultLiteral) ? "(" + rw.R(node.Parameters[i]) + ")"
                             : fn.Parameters[i].Value != null ? SqlEngine.Text(fn.Parameters[i].Value) : "NULL";
                     SqlRewriter inner = new SqlRewriter(rw.engine, rw.frame, rw.UsedVariables, args);
                     SelectStatement select = returns.SelectStatement;

@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.Common;
 using log4net;
 using log4net.Config;
-using AlmeZo.CALLEDOR.Utilities.WebUtilities.WFReporting;
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 {
@@ -461,7 +460,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 
 		private string getPreviewModeSQLString(string sql)
 		{
-			return sql.Insert(sql.IndexOf("SELECT") + 7, " TOP " + m_previewRecordSize);
+			return Regex.Replace(sql, @"^SELECT (DISTINCT )?(TOP \d+ )?", "SELECT $1TOP " + m_previewRecordSize + " ");
 		}
 
 		private string getSeriesFileFormat(string filePath)

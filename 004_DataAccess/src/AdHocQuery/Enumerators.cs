@@ -21,7 +21,15 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 		/// <summary>
 		/// Not supported serialize type
 		/// </summary>
-		NoSupport
+		NoSupport,
+		DirectQuery,
+		Xml,
+		Csv,
+		XlsTemplate,
+		RST_XML = Xml,
+		RST_CSV = Csv,
+		MEMORY = DirectQuery,
+		XML_STREAM = Xml
 	};
 
 	/// <summary>
@@ -33,7 +41,11 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 		/// default value.
 		/// </summary>
 		Normalized, 
-		InlineTable };
+		InlineTable,
+		AtomView,
+		FunctionView,
+		Log,
+		Summary };
 
 	/// <summary>
 	/// PaFW internal used value sources
@@ -77,6 +89,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 		Custom, 
 		System ,
 		Parameter,
+		EventCriterion,
+		RecordCriterion
 	};
 
 	/// <summary>
@@ -123,7 +137,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 	    OP_STR_NOT_START_WITH, // NOT LIKE %abc
 	    OP_STR_END_WITH, // LIKE abc%
 	    OP_STR_NOT_END_WITH, // NOT LIKE abc%
-		OP_STR_FROM_TO // like from (time1,time2) to (time1,time2)
+		OP_STR_FROM_TO, // like from (time1,time2) to (time1,time2)
+		OP_IP_RANGE // an IP address between two addresses
 	};
 	
 	/// <summary>
@@ -144,7 +159,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 		None = 0,
 		Optional, 
 		DefaultSelected,
-		Hidden
+		Hidden,
+		notSelected = None
 	};
 
 	/// <summary>
@@ -159,7 +175,11 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 		Ip_Wizard,
 		Machine_Wizard,
 		Date_Wizard,
-		User_Identity
+		User_Identity,
+		Collection,
+		Datetime,
+		EntityGuid,
+		MyAccount
 	};
 
 	/// <summary>

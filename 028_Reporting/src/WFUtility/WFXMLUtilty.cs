@@ -12,9 +12,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WFUtility
     public class WFXMLUtilty
     {
         /// <summary>The outcome of the DLP role check.</summary>
-        public class DLPRoleResult
+        public class DLPRoleResult : DLP_XMLRESULTTYPE
         {
-            public string Authorization;
             public int Role;
             public string UserName;
             public string DomainName;

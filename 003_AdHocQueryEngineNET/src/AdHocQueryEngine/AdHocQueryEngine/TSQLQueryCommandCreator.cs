@@ -214,7 +214,9 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
                 return counts;
             }
 
-            counts[0] = begin + sql.Substring(nIndexFrom);
+            // COUNT(*) takes no ORDER BY
+            int nIndexOrderBy = copy.LastIndexOf(" ORDER BY ");
+            counts[0] = begin + (nIndexOrderBy > nIndexFrom ? sql.Substring(nIndexFrom, nIndexOrderBy - nIndexFrom) : sql.Substring(nIndexFrom));
 
             return counts;
 
@@ -443,7 +445,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
             {
                 WFXMLUtilty wxUtilty = new WFXMLUtilty();
                 DLP_XMLRESULTTYPE xmlResult = wxUtilty.Validate_User_RoleByUserGuid(mu);
-                if (xmlResult.Authorization == DLP_RoleType.Auth.ToString("d"))
+                if (xmlResult.Authorization == DLP_RoleType.Auth.Authenciated.ToString("d"))
                 {
                     return true;
                 }
@@ -746,6 +748,37 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
             m_logger.Info("<== criteriaParser().");
             return criteriaString;
         }//criteriaParser()
+
+        /// <summary>
+        /// The criterion's values for the SQL parameters: "%...%" macros resolved through the field's
+        /// value set, dates written as yyyy-MM-ddTHH:mm:ss, and with autoQuote the LIKE wildcards quoted
+        /// so that the text matches as it is.
+        /// </summary>
+        private string[] getValueStrings(string viewId, Criterion crit, string connStr, bool autoQuote)
+        {
+            string[] values = crit.GetValues();
+            string fieldType = m_xsdLoader.GetFieldType(viewId, crit.FieldId);
+            string valueSetId = m_uiMetaQuery.GetValueSetIdByFieldId(crit.FieldId);
+            System.Globalization.CultureInfo enUS = new System.Globalization.CultureInfo("en-US", true);
+
+            for (int i = 0; i < values.Length; i++)
+            {
+                if (values[i].Contains("%") && valueSetId != string.Empty)
+                {
+                    values[i] = m_uiMetaQuery.GetDynamicValue(valueSetId, values[i], connStr);
+                }
+                if (fieldType == "xs:dateTime")
+                {
+                    values[i] = DateTime.Parse(values[i], enUS, System.Globalization.DateTimeStyles.NoCurrentDateDefault)
+                        .ToString("yyyy-MM-ddTHH:mm:ss", enUS);
+                }
+                else if (autoQuote)
+                {
+                    values[i] = values[i].Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]");
+                }
+            }
+            return values;
+        }
 
         private string composeVariableOperandString(string[] valueArray, OperatorInfo opInfo, string xsdType)
         {

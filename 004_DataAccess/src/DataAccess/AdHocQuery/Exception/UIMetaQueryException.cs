@@ -1,4 +1,4 @@
-using AlmeZo.CALLEDOR.Utilities.XmlUtility;
+using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 {

@@ -465,7 +465,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
                 }
                 else
                 {
-                    lengthPart += "";
+                    lengthPart += "0";
                     variablePart += "";
 
                 }

@@ -21,7 +21,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
         [XmlAttribute("Range", DataType = "string")]
         public string __Range;
 
-        [XmlAttribute("Range", DataType = "string")]
+        [XmlAttribute("TemplatePath", DataType = "string")]
         [EditorBrowsable(EditorBrowsableState.Advanced)]
         public string __TemplatePath;
 

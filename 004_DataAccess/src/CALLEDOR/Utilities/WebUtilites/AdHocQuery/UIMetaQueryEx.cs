@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
-using AlmeZo.CALLEDOR.Utilities.XPathUtilities;
 using System.Xml.XPath;
 using log4net;
 using System.Xml;

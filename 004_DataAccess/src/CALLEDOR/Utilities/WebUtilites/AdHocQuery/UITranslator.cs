@@ -3,9 +3,7 @@ using System;
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 {
     using AlmeZo.CALLEDOR.Utilities.Configuration;
-    using AlmeZo.CALLEDOR.Utilities.DbAccess;
     using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
-	using AlmeZo.CALLEDOR.Utilities.XmlUtility;
     using log4net;
     using Microsoft.Security.Application;
     /// <summary>
