@@ -12,9 +12,10 @@ namespace CALLEDOR.Examples
                 case "providers": Providers.Run(); return 0;
                 case "licence": Licence.Run(); return 0;
                 case "acl": Acl.Run(); return 0;
-                case "adhocquery": AdHocQuery.Run(); return 0;
+                case "adhocquery": AdHocQueryEngine.Run(); return 0;
+                case "adhocfacade": AdHocQueryFacade.Run(); return 0;
                 default:
-                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery");
+                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade");
                     return 2;
             }
         }

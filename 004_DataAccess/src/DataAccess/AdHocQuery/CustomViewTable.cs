@@ -5,7 +5,8 @@ using AlmeZo.CALLEDOR.Utilities.Configuration;
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 {
     /// <summary>
-    /// Saved and one-time queries (custom views) in tb_CustomViews, their criteria in tb_CustomCriteria.
+    /// Saved and one-time queries (custom views) in tb_CustomViews, their criteria in tb_CustomCriteria; each view
+    /// is a resource of its owner in tb_ResourceACL, shared with every account when Sharable is 1.
     /// </summary>
     public static class CustomViewTable
     {
@@ -35,23 +36,97 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
                 command.Parameters.AddWithValue("@saved", saved);
                 command.Parameters.AddWithValue("@acl", (int)aclType);
                 command.ExecuteNonQuery();
-                foreach (Criterion criterion in doc.WhereClause)
-                {
-                    command = new SqlCommand("INSERT INTO tb_CustomCriteria (CC_ID, CC_CustomViewID, CC_FieldID, CC_OperatorID, CC_Value, CC_ValueType, CC_Type, CC_MatchCondition) " +
-                        "VALUES (@id, @view, @field, @op, @value, @valueType, @type, @match)", connection, transaction);
-                    command.Parameters.AddWithValue("@id", criterion.Guid ?? System.Guid.NewGuid().ToString());
-                    command.Parameters.AddWithValue("@view", id);
-                    command.Parameters.AddWithValue("@field", criterion.FieldId);
-                    command.Parameters.AddWithValue("@op", criterion.OperatorID);
-                    command.Parameters.AddWithValue("@value", criterion.encodedValue ?? string.Empty);
-                    command.Parameters.AddWithValue("@valueType", criterion.FieldType ?? string.Empty);
-                    command.Parameters.AddWithValue("@type", criterion.CriterionType ?? string.Empty);
-                    command.Parameters.AddWithValue("@match", criterion.MatchCondition ?? string.Empty);
-                    command.ExecuteNonQuery();
-                }
+                command = new SqlCommand("INSERT INTO tb_ResourceACL (ResourceGuid, ResourceType, OwnerGuid, Sharable) VALUES (@id, @acl, @user, 0)", connection, transaction);
+                command.Parameters.AddWithValue("@id", id);
+                command.Parameters.AddWithValue("@acl", (int)aclType);
+                command.Parameters.AddWithValue("@user", doc.UserGuid ?? string.Empty);
+                command.ExecuteNonQuery();
+                insertCriteria(doc, id, connection, transaction);
                 transaction.Commit();
             }
             return id;
+        }
+
+        private static void insertCriteria(QueryDocWrapper doc, string id, SqlConnection connection, SqlTransaction transaction)
+        {
+            foreach (Criterion criterion in doc.WhereClause)
+            {
+                SqlCommand command = new SqlCommand("INSERT INTO tb_CustomCriteria (CC_ID, CC_CustomViewID, CC_FieldID, CC_OperatorID, CC_Value, CC_ValueType, CC_Type, CC_MatchCondition) " +
+                    "VALUES (@id, @view, @field, @op, @value, @valueType, @type, @match)", connection, transaction);
+                command.Parameters.AddWithValue("@id", criterion.Guid ?? System.Guid.NewGuid().ToString());
+                command.Parameters.AddWithValue("@view", id);
+                command.Parameters.AddWithValue("@field", criterion.FieldId);
+                command.Parameters.AddWithValue("@op", criterion.OperatorID);
+                command.Parameters.AddWithValue("@value", criterion.encodedValue ?? string.Empty);
+                command.Parameters.AddWithValue("@valueType", criterion.FieldType ?? string.Empty);
+                command.Parameters.AddWithValue("@type", criterion.CriterionType ?? string.Empty);
+                command.Parameters.AddWithValue("@match", criterion.MatchCondition ?? string.Empty);
+                command.ExecuteNonQuery();
+            }
+        }
+
+        public static string GetProfileNameByID(string id, IConnectionString connStr)
+        {
+            using (SqlConnection connection = open(connStr))
+            {
+                SqlCommand command = new SqlCommand("SELECT CV_Name FROM tb_CustomViews WHERE CV_ID = @id", connection);
+                command.Parameters.AddWithValue("@id", id);
+                return command.ExecuteScalar() as string;
+            }
+        }
+
+        /// <summary>The view's name, owner flag and criteria become the document's; false when the view is not there.</summary>
+        public static bool UpdateCustomView(QueryDocWrapper doc, IConnectionString connStr)
+        {
+            using (SqlConnection connection = open(connStr))
+            using (SqlTransaction transaction = connection.BeginTransaction())
+            {
+                SqlCommand command = new SqlCommand("UPDATE tb_CustomViews SET CV_Name = @name, CV_BasedViewID = @view, CV_ViewType = @type, CV_CALLEDOROnly = @only WHERE CV_ID = @id", connection, transaction);
+                command.Parameters.AddWithValue("@id", doc.Guid);
+                command.Parameters.AddWithValue("@name", doc.Name ?? string.Empty);
+                command.Parameters.AddWithValue("@view", doc.ViewID);
+                command.Parameters.AddWithValue("@type", doc.ViewType.ToString());
+                command.Parameters.AddWithValue("@only", doc.OnlyCALLEDORSelected);
+                if (command.ExecuteNonQuery() == 0)
+                {
+                    return false;
+                }
+                command = new SqlCommand("DELETE FROM tb_CustomCriteria WHERE CC_CustomViewID = @id", connection, transaction);
+                command.Parameters.AddWithValue("@id", doc.Guid);
+                command.ExecuteNonQuery();
+                insertCriteria(doc, doc.Guid, connection, transaction);
+                transaction.Commit();
+                return true;
+            }
+        }
+
+        /// <summary>Runs the statement on the view if the account owns it as a resource of the type; false if not.</summary>
+        private static bool ownerChange(string sql, string userGuid, string id, ResourceACLType aclType, IConnectionString connStr)
+        {
+            using (SqlConnection connection = open(connStr))
+            {
+                SqlCommand command = new SqlCommand("IF EXISTS (SELECT 1 FROM tb_ResourceACL WHERE ResourceGuid = @id AND ResourceType = @acl AND OwnerGuid = @user) BEGIN " + sql + " SELECT 1 END ELSE SELECT 0", connection);
+                command.Parameters.AddWithValue("@id", id);
+                command.Parameters.AddWithValue("@acl", (int)aclType);
+                command.Parameters.AddWithValue("@user", userGuid);
+                return System.Convert.ToInt32(command.ExecuteScalar()) == 1;
+            }
+        }
+
+        public static bool DeleteCustomViewByGuid(string userGuid, string id, ResourceACLType aclType, IConnectionString connStr)
+        {
+            return ownerChange("DELETE FROM tb_CustomCriteria WHERE CC_CustomViewID = @id DELETE FROM tb_CustomViews WHERE CV_ID = @id DELETE FROM tb_ResourceACL WHERE ResourceGuid = @id",
+                userGuid, id, aclType, connStr);
+        }
+
+        public static bool ShareCustomViewByGuid(string userGuid, string id, ResourceACLType aclType, IConnectionString connStr)
+        {
+            return ownerChange("UPDATE tb_ResourceACL SET Sharable = 1 WHERE ResourceGuid = @id", userGuid, id, aclType, connStr);
+        }
+
+        public static bool UnShareCustomViewByGuid(string userGuid, string id, ResourceACLType aclType, IConnectionString connStr)
+        {
+            return ownerChange("UPDATE tb_ResourceACL SET Sharable = 0 WHERE ResourceGuid = @id", userGuid, id, aclType, connStr);
         }
 
         /// <summary>The custom view as a query of the user's: null when there is none.</summary>

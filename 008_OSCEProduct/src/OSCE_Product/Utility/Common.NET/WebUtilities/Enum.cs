@@ -41,7 +41,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
         Root = 1,
         LocalFolder,    //local folder
         CascadingFolder, //cascading folder
-        NewEntity       //temporary 
+        NewEntity,      //temporary 
+        MatchedToRootNode  //the entities matched to the root: all that an account reaches
     }
     #endregion
 }

@@ -8,16 +8,15 @@ using System.Diagnostics;
 
 using AlmeZo.CALLEDOR.Utilities.ObjectPooling;
 using AlmeZo.CALLEDOR.Utilities.Configuration;
-using AlmeZo.CALLEDOR.Utilities.Security;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 {
-    using AdHocQueryWS;
     public enum PoolType
     {
         AdHocQueryUI,
-        ReportService
+        ReportService,
+        READER = ReportService
     }
 
     public class AdHocQuery

@@ -16,7 +16,7 @@ namespace CALLEDOR.Examples
     /// saved and loaded back, run by JobManager into memory (in full and in preview), into XML, CSV and a DLP
     /// XLS report; a failing document; a translated result; the view tree; the product categories of tree nodes.
     /// </summary>
-    static class AdHocQuery
+    static class AdHocQueryEngine
     {
         const string AppData = "server/WebUI/WebApp/App_Data/";
 
