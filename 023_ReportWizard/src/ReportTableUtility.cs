@@ -1,6 +1,5 @@
 using System;
 using System.Web;
-using AlmeZo.CALLEDOR.Common.Manager;
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 {

@@ -6,8 +6,6 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 	using System.Data.SqlClient;
 	using System.Web;
 	using AlmeZo.CALLEDOR.Utilities.Configuration;
-	using AlmeZo.CALLEDOR.Models.ReportParameter;
-    using COMMON.CALLEDOR.Utilities.WebUtilities;
     using AlmeZo.CALLEDOR.Utilities.Web;
 
 	public class ContentTableProvider

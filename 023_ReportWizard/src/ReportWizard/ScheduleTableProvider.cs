@@ -7,7 +7,6 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
     using System.Data.SqlClient;
     using AlmeZo.CALLEDOR.Utilities.Web;
     using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
-    using ReportSchema = AlmeZo.Schema.ReportSchema;
     public class ScheduleTableProvider : AlmeZo.CALLEDOR.Utilities.Web.TableDataProvider
         {
         private const string SORT_NAME = "1";
@@ -79,7 +78,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             {
                 string sqlstr = "Select * From v_ReportSchedule ";
                 if( ReportVersionAccessControl.IsDisableCM25Report)
-                        sqlstr += "Where RPT_Version <> " + (int) ReportSchema.ReportVersion.CM25 + " ";
+                        sqlstr += "Where RPT_Version <> " + (int) TemplateVersion.CM25 + " ";
                 conn.Open();
                 SqlDataAdapter myAdapter = new SqlDataAdapter(sqlstr,this.conn);
                 DataTable myDT = new DataTable();
@@ -129,7 +128,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 myView.Sort = param_sort;
                 myDT = myView.ToTable();
 
-                totalrecordcount = myDT.Rows.Count;
+                int totalrecordcount = myDT.Rows.Count;
                 string param_status = "&amp;current=" + requestpage + "&amp;paging=" + perpage.ToString() + "&amp;sort=" + sorting + "&amp;asc=" + asc.ToString().ToLower();
 
                 InitPagingInfo(totalrecordcount,perpage,requestpage);
@@ -408,19 +407,19 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
             switch ( freq )
             {
-                case (int) ReportFreqType.ReportFreq_Daily :
+                case (int) ScheduleType.Daily :
                     result = string.Format(TableResource.TableHeader_FrequencyStringFormat, string.Format("{0} {1} {2}" ,TableResource.TableHeader_OnceDays1 , freqX , TableResource.TableHeader_OnceDays2 ) , hour );
 
                     break;
 
-                case (int) ReportFreqType.ReportFreq_Weekly :
+                case (int) ScheduleType.Weekly :
                     if ( freqX == 1 ) // once per week
                         result = string.Format(TableResource.TableHeader_FrequencyStringFormat , TableResource.TableHeader_Weekly , string.Format(TableResource.TableHeader_FrequencyTime ,GetDay ( freqOpt ) , hour )); 
                     else 
                         result = string.Format(TableResource.TableHeader_FrequencyStringFormat ,  TableResource.TableHeader_BiWeekly  , string.Format(TableResource.TableHeader_FrequencyTime ,GetDay ( freqOpt ) , hour ));	
                     break;
 
-                case (int) ReportFreqType.ReportFreq_Monthly :
+                case (int) ScheduleType.Monthly :
                     result = string.Format(TableResource.TableHeader_FrequencyStringFormat , TableResource.TableHeader_Monthly , string.Format(TableResource.TableHeader_FrequencyTime ,GetMonthlyDate( freqOpt ) , hour )); 
                     break;
                 

@@ -8,7 +8,6 @@ using System.Text;
 using AlmeZo.CALLEDOR.Utilities.Web;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
-using EventLogModule;
 #endregion
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
@@ -25,7 +24,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         private const string SORT_GENERATED_TIME = "4";
         private string strDateTimeFormat = "";
         private string m_SubID = String.Empty;
-        private int m_Version = ((int)DBReportVersion.v50 - 1);
+        private int m_Version = ((int)TemplateVersion.CM50);
         #endregion
 
         public HistoryTableProvider(string connStr, String userGuid)
@@ -77,16 +76,16 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 switch (value)
                 {
                     case "2.5":
-                        m_Version = (int)DBReportVersion.v25;
+                        m_Version = (int)TemplateVersion.CM25;
                         break;
                     case "3.0":
-                        m_Version = (int)DBReportVersion.v30;
+                        m_Version = (int)TemplateVersion.CM30;
                         break;
                     case "5.0":
-                        m_Version = (int)DBReportVersion.v50 - 1;
+                        m_Version = (int)TemplateVersion.CM50;
                         break;
                     default:
-                        m_Version = (int)DBReportVersion.v50 - 1;;
+                        m_Version = (int)TemplateVersion.CM50;;
                         break;
                 }
             }
@@ -271,7 +270,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 strbOneRow.Append("<Data " + RowAttribute.Type + "=\"" + TypeFieldValue.Data + "\" " + RowAttribute.Value + "=\"" + size + "\" />");
                 strbOneRow.Append("<Data " + RowAttribute.Type + "=\"" + TypeFieldValue.Data + "\" " + RowAttribute.Value + "=\"" + status + "\" ");
                
-                if (iStatus == (int)DBServerMessageCode.ReportSuccess)
+                if (iStatus == (int)InstanceStatus.Complete)
                 {
                     String strURL = "Report.aspx?InstID=@id&amp;Format=@format&amp;Location=@location";
                     if (!string.IsNullOrEmpty(instanceGuid))
@@ -288,7 +287,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                     strURL = strURL.Replace("@format", strOutputFormatKey);
                     strURL = strURL.Replace("@location", instanceID);
 
-                    if ((int)aRow[4] == (int)DBReportFormat.HTML)
+                    if ((int)aRow[4] == (int)OutputFormat.HTML)
                     {
                         strbOneRow.Append("HREF=\"" + strURL + "\" target=\"_blank\" />");
                     }
@@ -344,7 +343,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                     {
                         DateTime piBegin = (DateTime)row[3];
                         DateTime piEnd = (DateTime)row[4];
-                        if (m_Version == (int)DBReportVersion.v25 || m_Version == (int)DBReportVersion.v30)
+                        if (m_Version == (int)TemplateVersion.CM25 || m_Version == (int)TemplateVersion.CM30)
                         {
                             newRow[3] = string.Format(TableResource.TableHeader_DatePeriod, piBegin.ToString(TableResource.TableDatePattern), piEnd.ToString(TableResource.TableDatePattern));
                         }

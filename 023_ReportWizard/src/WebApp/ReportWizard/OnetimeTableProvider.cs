@@ -8,7 +8,6 @@ using System.Text;
 using AlmeZo.CALLEDOR.Utilities.Web;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
-using EventLogModule;
 #endregion
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
@@ -77,7 +76,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
             if (ReportVersionAccessControl.IsDisableCM25Report)
             {
-                strQuery = strQuery + "Where RPT_Version <> " + (int)DBReportVersion.v25 +" ";
+                strQuery = strQuery + "Where RPT_Version <> " + (int)TemplateVersion.CM25 +" ";
             }
 
             string strOrderBy = strQuery + "Order by {0} {1} ";
@@ -183,19 +182,19 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         private string GetFrequency(int input)
         {
             string strReturn = "";
-            DBSchedulerFrequency eDBFreq = (DBSchedulerFrequency)input;
+            ScheduleType eDBFreq = (ScheduleType)input;
             switch (eDBFreq)
             {
-                case DBSchedulerFrequency.Daily:
+                case ScheduleType.Daily:
                     strReturn = TableResource.TableHeader_Daily;
                     break;
-                case DBSchedulerFrequency.Weekly:
+                case ScheduleType.Weekly:
                     strReturn = TableResource.TableHeader_Weekly;
                     break;
-				case DBSchedulerFrequency.BiWeekly:
+				case ScheduleType.Once2Weeks:
 					strReturn = TableResource.TableHeader_BiWeekly;
 					break;
-                case DBSchedulerFrequency.Monthly:
+                case ScheduleType.Monthly:
                     strReturn = TableResource.TableHeader_Monthly;
                     break;
                 default:
@@ -293,7 +292,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 strbOneRow.Append("<Data " + RowAttribute.Type + "=\"" + TypeFieldValue.Data + "\" " + RowAttribute.Value + "=\"" + strSize + "\" />");
                 strbOneRow.Append("<Data " + RowAttribute.Type + "=\"" + TypeFieldValue.Data + "\" " + RowAttribute.Value + "=\"" + strStatus + "\" ");
 
-                if (iStatus == (int)DBServerMessageCode.ReportSuccess)
+                if (iStatus == (int)InstanceStatus.Complete)
                 {
                     String strURL = "Report.aspx?InstID=@id&amp;Format=@format&amp;Location=@location";
                     if (!string.IsNullOrEmpty(creationGuid))
@@ -309,7 +308,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                     strURL = strURL.Replace("@format", strOutputFormatKey);
                     strURL = strURL.Replace("@location", strPeriodStart);
 
-                    if ((int)aRow[8] == (int)DBReportFormat.HTML)
+                    if ((int)aRow[8] == (int)OutputFormat.HTML)
                     {
                         strbOneRow.Append("HREF=\"" + strURL + "\" target=\"_blank\" />");
                     }

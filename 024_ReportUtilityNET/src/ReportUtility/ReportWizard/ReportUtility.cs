@@ -6,7 +6,6 @@ using System.Xml;
 
 using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.DB;
-using AlmeZo.CALLEDOR.Utilities.DB.Web;
 using AlmeZo.CALLEDOR.Utilities.Web;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 
@@ -144,7 +143,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         {
             if (m_ReportExportDir == string.Empty)
             {
-                m_ReportExportDir = GetInstallPath() + "WebUI\\exports\\OutputReports\\";
+                m_ReportExportDir = GetInstallPath() + "WebUI/exports/OutputReports/";
             }
             return m_ReportExportDir;
         }
@@ -155,7 +154,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         /// <returns>Getting the location of exports reports directory</returns>
         public static string GetReportOldExportDirectory()
         {
-            return GetInstallPath() + "WebUI\\exports\\";
+            return GetInstallPath() + "WebUI/exports/";
         }
         
         /// <summary>
@@ -166,7 +165,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         {
             if (m_CustomTemplateDir == string.Empty)
             {
-                m_CustomTemplateDir = GetInstallPath() + "WebUI\\exports\\Templates\\Custom\\";
+                m_CustomTemplateDir = GetInstallPath() + "WebUI/exports/Templates/Custom/";
             }
 
             return m_CustomTemplateDir;
@@ -180,7 +179,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         {
             if (m_ReportTemplateDir == string.Empty)
             {
-                m_ReportTemplateDir = GetInstallPath() + "WebUI\\exports\\Templates\\";
+                m_ReportTemplateDir = GetInstallPath() + "WebUI/exports/Templates/";
             }
 
             return m_ReportTemplateDir;
@@ -194,7 +193,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         {
             if (m_LoggerLocation == string.Empty)
             {
-                m_LoggerLocation = GetInstallPath() + "WebUI\\WebApp\\Web.Config";
+                m_LoggerLocation = GetInstallPath() + "WebUI/WebApp/Web.Config";
             }
             return m_LoggerLocation;
         }
@@ -338,7 +337,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             {
                 conn.Open();
                 cmd.Connection = conn;
-                cmd.CommandText = string.Format("Delete From tb_SelectedTreeNodes Where STN_ReferenceKey={0} and STN_ReferenceKey=@instanceID ", ACLTreeCustomerType.Single.ToString("D"));
+                cmd.CommandText = string.Format("Delete From tb_SelectedTreeNodes Where STN_ReferenceKey={0} and STN_ReferenceKey=@instanceID ", ACLTreeCustomerType.ReportEngine.ToString("D"));
                 cmd.Parameters.AddWithValue("@instanceID", (object)instanceID ?? DBNull.Value);
                 cmd.ExecuteNonQuery();
                 conn.Close();
@@ -376,7 +375,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 for (int i = 0; i < nodeGuidSet.Length; i++)
                 {
                     cmd.Parameters.Clear();
-                    cmd.CommandText = string.Format("EXEC dbo.sp_InsertSelectedTreeNodes @nodeGuid,{0},@instanceID", ACLTreeCustomerType.Single.ToString("D"));
+                    cmd.CommandText = string.Format("EXEC dbo.sp_InsertSelectedTreeNodes @nodeGuid,{0},@instanceID", ACLTreeCustomerType.ReportEngine.ToString("D"));
                     cmd.Parameters.AddWithValue("@nodeGuid", nodeGuidSet[i].Trim());
                     cmd.Parameters.AddWithValue("@instanceID", (object)instanceID ?? DBNull.Value);
                     cmd.ExecuteNonQuery();

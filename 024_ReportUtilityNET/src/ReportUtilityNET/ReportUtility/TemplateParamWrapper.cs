@@ -161,11 +161,11 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
             string _installlanguage = ReportUtility.GetInstallLanguage();
 
-            this.strFilePath = string.Format("{0}Resource\\{1}\\",
+            this.strFilePath = string.Format("{0}Resource/{1}/",
                                              _installpath,
                                              _installlanguage);
 
-            this.strExportPath = string.Format("{0}WebUI\\exports\\",
+            this.strExportPath = string.Format("{0}WebUI/exports/",
                                                _installpath);
         }
 
@@ -213,13 +213,13 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 
                 this.Set30TemplateList(seletionList);
             }
-            else if (ver == TemplateVersion.CM35)
+            else if (ver == TemplateVersion.CM25)
             {
                 this.template_ID = seletionList;
 
                 if (this.template_ID != string.Empty)
                 {
-                    string _initfile = this.strFilePath + "Reports\\ReportInitFile.xml";
+                    string _initfile = this.strFilePath + "Reports/ReportInitFile.xml";
 
                     ReportInitWrapper _init = new ReportInitWrapper(_initfile);
 

@@ -263,42 +263,42 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
             switch (report.FrequencyOption)
             {
-                case (int)SPECIALTIME.ALL:
+                case (int)OnetimePeriodType.AllDays:
                     report.From = new DateTime(1900, 1, 1);
                     report.To = tmp;
                     break;
 
-                case (int)SPECIALTIME.YESTERDAY:
+                case (int)OnetimePeriodType.FullHours:
                     report.To = tmp;
                     report.From = report.To.AddDays(-1);
                     break;
 
-                case (int)SPECIALTIME.TODAY:
+                case (int)OnetimePeriodType.Today:
                     report.From = DateTime.Today;
                     report.To = DateTime.Today;
                     report.To = report.To.AddDays(1);
                     report.To = report.To.AddMilliseconds(-1);
                     break;
 
-                case (int)SPECIALTIME.LASTWEEK:
+                case (int)OnetimePeriodType.AWeek:
                     report.From = DateTime.Today;
                     report.From = report.From.AddDays(-7);
                     report.To = tmp;
                     break;
 
-                case (int)SPECIALTIME.LAST2WEEK:
+                case (int)OnetimePeriodType.TwoWeeks:
                     report.From = DateTime.Today;
                     report.From = report.From.AddDays(-14);
                     report.To = tmp;
                     break;
 
-                case (int)SPECIALTIME.LAST30DAY:
+                case (int)OnetimePeriodType.AMonth:
                     report.From = DateTime.Today;
                     report.From = report.From.AddDays(-30);
                     report.To = tmp;
                     break;
 
-                case (int)SPECIALTIME.CUSTOMIZED:
+                case (int)OnetimePeriodType.Custom:
                     break;
 
                 default:
@@ -320,7 +320,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 return;
             }
 
-            if (report.Frequency == (int)FREQUENCY.ONCE)
+            if (report.Frequency == (int)ScheduleType.Daily)
             {
                 m_logger.DebugFormat("ScheduleType:Daily, NextSubmitTime = {0}, now = {1}", 
                     report.NextSubmitTime.ToString(),
@@ -341,7 +341,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 m_logger.DebugFormat("ScheduleType:Daily, Final NextSubmitTime = {0}", 
                     report.NextSubmitTime.ToString());
             }
-            else if (report.Frequency == (int)FREQUENCY.WEEKLY)
+            else if (report.Frequency == (int)ScheduleType.Weekly)
             {
                 if (report.NextSubmitTime.CompareTo(tmp) < 0)
                 {
@@ -357,14 +357,14 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
                 report.NextSubmitTime = report.NextSubmitTime.AddDays(DifferNum);
             }
-            else if (report.Frequency == (int)FREQUENCY.MONTHLY)
+            else if (report.Frequency == (int)ScheduleType.Monthly)
             {
                 if (tmp.CompareTo(report.NextSubmitTime) > 0)
                 {
                     report.NextSubmitTime = new DateTime(tmp.Year, tmp.Month, tmp.Day, report.NextSubmitTime.Hour, report.NextSubmitTime.Minute, 0);
                 }
 
-                if (report.FrequencyOption == (int)LASTDAY.FIRSTDAY || report.FrequencyOption == (int)LASTDAY.FIFTEENTHDAY)
+                if (report.FrequencyOption == (int)MonthlyType.FirstDay || report.FrequencyOption == (int)MonthlyType.MidDay)
                 {
                     DateTime tmpnextsubmittime = new DateTime(report.NextSubmitTime.Year, report.NextSubmitTime.Month, report.FrequencyOption, report.NextSubmitTime.Hour, report.NextSubmitTime.Minute, 0);
 
@@ -382,7 +382,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                         report.NextSubmitTime = report.NextSubmitTime.AddMonths(1);
                     }
                 }
-                else if (report.FrequencyOption == (int)LASTDAY.FINALDAY)
+                else if (report.FrequencyOption == (int)MonthlyType.LastDay)
                 {
                     DateTime tmpnextsubmittime = new DateTime(tmp.Year, tmp.Month, DateTime.DaysInMonth(tmp.Year, tmp.Month), report.NextSubmitTime.Hour, report.NextSubmitTime.Minute, 0);
                     if (report.NextSubmitTime.CompareTo(tmpnextsubmittime) > 0)
@@ -538,7 +538,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             int jDays;
             switch (report.Frequency)
             {
-                case (int)FREQUENCY.ONCE:
+                case (int)ScheduleType.Daily:
                     report.NextSubmitTime = report.NextSubmitTime.AddDays(iDays+1);
 
                     if (now.CompareTo(report.NextSubmitTime) > 0)
@@ -547,7 +547,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                     }
                     break;
 
-                case (int)FREQUENCY.WEEKLY:
+                case (int)ScheduleType.Weekly:
                     {
                         // one week is 7 days
                         {
@@ -577,10 +577,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                     }
                     break;
 
-                case (int)FREQUENCY.MONTHLY:
+                case (int)ScheduleType.Monthly:
                     report.NextSubmitTime = new DateTime(now.Year, now.Month, now.Day, report.NextSubmitTime.Hour, report.NextSubmitTime.Minute, 0);
                     // if the report is first day or fifteenth day
-                    if (report.FrequencyOption == (int)LASTDAY.FIRSTDAY || report.FrequencyOption == (int)LASTDAY.FIFTEENTHDAY)
+                    if (report.FrequencyOption == (int)MonthlyType.FirstDay || report.FrequencyOption == (int)MonthlyType.MidDay)
                     {
                         report.NextSubmitTime = new DateTime(report.NextSubmitTime.Year, report.NextSubmitTime.Month, report.FrequencyOption, report.NextSubmitTime.Hour, report.NextSubmitTime.Minute, 0);
                         if (now.CompareTo(report.NextSubmitTime) > 0)
@@ -588,7 +588,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                             report.NextSubmitTime = report.NextSubmitTime.AddMonths(1);
                         }
                     }
-                    else if (report.FrequencyOption == (int)LASTDAY.FINALDAY)
+                    else if (report.FrequencyOption == (int)MonthlyType.LastDay)
                     {
                         report.NextSubmitTime = new DateTime(report.NextSubmitTime.Year, report.NextSubmitTime.Month, DateTime.DaysInMonth(report.NextSubmitTime.Year, report.NextSubmitTime.Month), report.NextSubmitTime.Hour, report.NextSubmitTime.Minute, 0);
                         if (report.NextSubmitTime.CompareTo(now) < 0)

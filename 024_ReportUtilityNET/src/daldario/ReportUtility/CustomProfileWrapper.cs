@@ -588,7 +588,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         /// </summary>
         public override bool SwitchStatus(ReportProfile report, ProfileStatus status)
         {
-            if (status == ProfileStatus.On)
+            if (status == ProfileStatus.Enable)
             {
                 ReportProfile profile = GetReportSubscription(report.ID, report.Version, ReportType.Schedule);
                 if (profile.NextSubmitTime.CompareTo(DateTime.Now) < 0)

@@ -63,7 +63,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         {
             strCMDir = ReportUtility.GetInstallPath();
             string strlang = ReportUtility.GetInstallLanguage();
-            strRptTempDir = string.Format("{0}Resource\\{1}\\", strCMDir, strlang);
+            strRptTempDir = string.Format("{0}Resource/{1}/", strCMDir, strlang);
         }
 
         public List<string> GetAllIDs()

@@ -234,7 +234,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                         DateTime start = (DateTime)row[3];
                         DateTime end = (DateTime)row[4];
 
-                        if ((Int32)row[6] != (int)ReportTable.ReportType.ReportForExceptionEvents && (Int32)row[6] != (int)ReportTable.ReportType.ReportForEvents)
+                        if ((Int32)row[7] != (int)ReportTable.ReportType.ReportForExceptionEvents && (Int32)row[7] != (int)ReportTable.ReportType.ReportForEvents)
                         {
                             newRow[3] = string.Format(TableResource.TableHeader_DatePeriod,
                                 start.ToString(strDateTimeFormat),
@@ -353,7 +353,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
                     urlFormat = urlFormat.Replace("@format", sFormat);
                     urlFormat = urlFormat.Replace("@location", strRptInstanceID);
-                    if ((int)value[4] == (int)Report.ReportOutputFormat.OUTPUT_DISPLAY)
+                    if ((int)value[4] == (int)OutputFormat.HTML)
                     {
                         sbRecord.Append("HREF=\"" + urlFormat + "\" target=\"_blank\" />");
                     }

@@ -9,7 +9,6 @@ using System.Data.Sql;
 using System.Data.Common;
 using System.Data.SqlClient;
 using AlmeZo.CALLEDOR.Utilities.Web;
-using AlmeZo.CALLEDOR.Utilities.Logger;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
 

@@ -771,7 +771,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
       {
         m_logger.Debug("Enter InnerXML Attribution : get");
         StringBuilder strBuilder = new StringBuilder();
-        if (m_Type == ContentType.TextContent)
+        if (m_Type == ContentType.StaticText)
         {
           strBuilder.Append("<UnitName>" + m_Title + "</UnitName>"); 
           strBuilder.Append("<Message>" + m_Message + "</Message>");

@@ -631,7 +631,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             
 
             #region Check issue day filed
-            switch (aReport.Frequency)
+            switch ((ScheduleType)aReport.Frequency)
             {
                 case ScheduleType.Daily:            // a day since last gen.
                 { 

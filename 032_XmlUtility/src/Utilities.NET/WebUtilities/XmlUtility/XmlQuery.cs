@@ -10,6 +10,8 @@ namespace AlmeZo.CALLEDOR.Utilities.XmlUtility
     {
         public delegate void EvalNodeIterator(XPathNodeIterator nodeIt);
 
+        public delegate void EvalString(string value);
+
         private XPathNavigator m_navigator;
 
         public XmlQuery(string file)
@@ -25,6 +27,23 @@ namespace AlmeZo.CALLEDOR.Utilities.XmlUtility
         public XPathNodeIterator Select(string xpath)
         {
             return m_navigator.Select(xpath);
+        }
+
+        /// <summary>Calls back with the value of each node that the path selects.</summary>
+        public void Select(string xpath, EvalString eval)
+        {
+            foreach (XPathNavigator node in m_navigator.Select(xpath))
+                eval(node.Value);
+        }
+
+        /// <summary>Calls back with the value of each node that the path selects under each node of the context.</summary>
+        public void Select(XPathNodeIterator context, string relativeXpath, EvalString eval)
+        {
+            while (context.MoveNext())
+            {
+                foreach (XPathNavigator node in context.Current.Select(relativeXpath))
+                    eval(node.Value);
+            }
         }
     }
 }

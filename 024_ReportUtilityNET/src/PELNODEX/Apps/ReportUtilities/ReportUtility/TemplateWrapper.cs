@@ -37,7 +37,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
         public void GetStoredFolder()
         {
-            strTmpPath = "Custom\\";
+            strTmpPath = "Custom/";
             strPhPath = ReportUtility.GetTemplateDirectory();
         }
 
@@ -254,7 +254,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                         aUnit = aTemp.GetUnitAt(i + 1);
 
                         // Save new custom views if any
-                        if (aUnit.MyType != UnitType.Summary)
+                        if (aUnit.MyType != ContentType.StaticText)
                         {
                             // On upgrading manager, import may be failed
                             QueryDocWrapper aQuery = new QueryDocWrapper();
@@ -286,7 +286,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
                                 aQuery.AddCriterion(aCri);
                             }
-                            aUnit.CustomViewID = AdHocQuery.AdHocQuery.CreateSavedQueryDoc(aQuery, ResourceACLType.AdHocQuery, m_ConnStr);
+                            aUnit.CustomViewID = AdHocQuery.AdHocQuery.CreateSavedQueryDoc(aQuery, ResourceACLType.AdHocQueryCustomProfile, m_ConnStr);
                             aUnit.CreatorGuid = userGuid;
 
                             aTemp.SetUnitAt(i + 1, aUnit);
@@ -373,7 +373,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                         for (int i = 0; i < aTemp.UnitCount; i++)
                         {
                             ContentUnit aUnit = aTemp.GetUnitAt(i + 1);
-                            if (aUnit.MyType != UnitType.Summary)
+                            if (aUnit.MyType != ContentType.StaticText)
                             {
                                 // On upgrading manager, import may be failed
                                 QueryDocWrapper aQuery = AdHocQuery.AdHocQuery.LoadUntranslatedSavedQueryDoc(userGuid,  aUnit.CustomViewID, m_ConnStrReader);
@@ -439,14 +439,14 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             for (int i = 0; i < aTemp1.UnitCount; i++)
             {
                 ContentUnit aUnit = aTemp1.GetUnitAt(i + 1);
-                if (aUnit.MyType != UnitType.Summary)
+                if (aUnit.MyType != ContentType.StaticText)
                 {
                     // On upgrading manager, import may be failed
                     QueryDocWrapper aQuery = AdHocQuery.AdHocQuery.LoadUntranslatedSavedQueryDoc(userGuid, aUnit.CustomViewID, m_ConnStrReader);
 
                     aQuery.Guid = string.Empty;
                     aQuery.UserGuid = userGuid;
-                    aUnit.CustomViewID = AdHocQuery.AdHocQuery.CreateSavedQueryDoc(aQuery, ResourceACLType.AdHocQuery, m_ConnStrReader);
+                    aUnit.CustomViewID = AdHocQuery.AdHocQuery.CreateSavedQueryDoc(aQuery, ResourceACLType.AdHocQueryCustomProfile, m_ConnStrReader);
                     aUnit.CreatorGuid = userGuid;
 
                     aTemp1.SetUnitAt(i+1, aUnit);
@@ -497,13 +497,13 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             for (int i = 0; i < aTemp.UnitCount; i++)
             {
                 ContentUnit aUnit = aTemp.GetUnitAt(i + 1);
-                if (aUnit.MyType != UnitType.Summary)
+                if (aUnit.MyType != ContentType.StaticText)
                 {
                     m_logger.Debug(
                         string.Format(
                         "Remove unused custome view ID = {0}"
                         , aUnit.CustomViewID));
-                    CustomViewTable.DeleteCustomViewByGuid(userGuid, aUnit.CustomViewID, ResourceACLType.AdHocQuery, m_ConnStrReader);
+                    CustomViewTable.DeleteCustomViewByGuid(userGuid, aUnit.CustomViewID, ResourceACLType.AdHocQueryCustomProfile, m_ConnStrReader);
                 }
             }
         }

@@ -2,9 +2,7 @@ using System;
 using System.Data;
 
 using AlmeZo.CALLEDOR.Utilities.Configuration;
-using AlmeZo.CALLEDOR.Utilities.Misc;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery;
-using AlmeZo.CALLEDOR.Utilities.DbUtil;
 
 using System.Runtime.InteropServices;
 
