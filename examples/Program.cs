@@ -14,8 +14,9 @@ namespace CALLEDOR.Examples
                 case "acl": Acl.Run(); return 0;
                 case "adhocquery": AdHocQueryEngine.Run(); return 0;
                 case "adhocfacade": AdHocQueryFacade.Run(); return 0;
+                case "reports": Reports.Run(); return 0;
                 default:
-                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade");
+                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports");
                     return 2;
             }
         }

@@ -17,5 +17,6 @@ cat > "$key/values.xml" <<XML
 XML
 mono "$server/../009_ConfigUpdateTool/bin/Debug/net48/ConfigUpdateTool.exe" -f "$server/SystemConfiguration.xml" \
   -x "/SystemConfiguration/Parameter[@Name='m_strTMS_InstallPath']/@Value" -v "$server/"
+mkdir -p "$server/WebUI/exports/OutputReports" "$server/WebUI/exports/Templates/Custom"
 bash "$server/timezones.sh"
 echo "installed $server"

@@ -5,8 +5,13 @@
 //   GetACInfo (8503) replies 8504 with return 1 when the AC is not 31 letters and digits (dashes aside),
 //   else 2 (not a licensed AC); DeployAC (8505) replies 8506 with PR_INVALID_FORMAT (1) for an ill-formed AC,
 //   else LICENSE_MGMT_NOT_EXIST_IN_FAKE_CHECK_LIST (4);
-// - AD user (86xx), report-server (87xx) and CAS (88xx) requests: "not supported", in each reply's format.
-//   mono CommandProcessorStandIn.exe <port> [<port> ...]
+// - report schedules: ReloadOldReportSchedule (8703) and ReloadNewReportSchedule (8705) are counted and printed,
+//   and answered 0 (reloaded); the scheduler itself is not here;
+// - cascading: IsCascadingChild (8801) answers whether the stand-in was started as a child of a cascading
+//   parent (--cascading-child); DeletetReportAtServer (8707) answers 0 (the delete list goes up) for a child,
+//   else -1 (no parent server);
+// - AD user (86xx), the other report-server (87xx) requests: "not supported", in each reply's format.
+//   mono CommandProcessorStandIn.exe [--cascading-child] <port> [<port> ...]
 using System;
 using System.IO;
 using System.Linq;
@@ -21,25 +26,31 @@ namespace CommandProcessorStandIn
     public class CommandProcessor : IDisposable
     {
         readonly TcpListener listener;
+        readonly bool cascadingChild;
+        public int OldScheduleReloads, NewScheduleReloads;
 
         public static int Main(string[] args)
         {
-            if (args.Length < 1)
+            bool child = args.Contains("--cascading-child");
+            if (args.Length < (child ? 2 : 1))
             {
-                Console.WriteLine("usage: CommandProcessorStandIn.exe <port> [<port> ...]");
+                Console.WriteLine("usage: CommandProcessorStandIn.exe [--cascading-child] <port> [<port> ...]");
                 return 1;
             }
-            foreach (string port in args)
+            foreach (string port in args.Where(a => a != "--cascading-child"))
             {
-                new CommandProcessor(int.Parse(port));
+                new CommandProcessor(int.Parse(port), child);
                 Console.WriteLine("CALLEDOR command processor stand-in listening on 127.0.0.1:" + port);
             }
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
 
-        public CommandProcessor(int port)
+        public CommandProcessor(int port) : this(port, false) { }
+
+        public CommandProcessor(int port, bool cascadingChild)
         {
+            this.cascadingChild = cascadingChild;
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             new Thread(Accept) { IsBackground = true }.Start();
@@ -59,7 +70,7 @@ namespace CommandProcessorStandIn
             catch (ObjectDisposedException) { }
         }
 
-        static void Serve(TcpClient client)
+        void Serve(TcpClient client)
         {
             using (client)
             {
@@ -73,7 +84,7 @@ namespace CommandProcessorStandIn
             }
         }
 
-        static byte[] Answer(IPCBufferReader request)
+        byte[] Answer(IPCBufferReader request)
         {
             ushort command = request.PopUInt16();
             MemoryStream reply = new MemoryStream();
@@ -95,6 +106,24 @@ namespace CommandProcessorStandIn
                     w.Write((ushort)1);
                     w.Write(xml.Length);
                     w.Write(xml);
+                    break;
+                case CALLEDORReportServerIPC.RELOAD_OLD_REPORT_SCHEDULE:
+                case CALLEDORReportServerIPC.RELOAD_NEW_REPORT_SCHEDULE:
+                    bool old = command == CALLEDORReportServerIPC.RELOAD_OLD_REPORT_SCHEDULE;
+                    int reloads = old ? Interlocked.Increment(ref OldScheduleReloads) : Interlocked.Increment(ref NewScheduleReloads);
+                    Console.WriteLine("reload of the {0} report schedules ({1})", old ? "old" : "new", reloads);
+                    w.Write((ushort)(command + 1));
+                    w.Write(0);
+                    break;
+                case CALLEDORReportServerIPC.DELETE_REPORT_AT_SERVER:
+                    Console.WriteLine("upload of the report delete list: {0}", cascadingChild ? "to the parent" : "no parent server");
+                    w.Write((ushort)(command + 1));
+                    w.Write(cascadingChild ? 0 : -1);
+                    break;
+                case CALLEDORCasProcessorIPC.IS_CASCADING_CHILD:
+                    w.Write((ushort)(command + 1));
+                    w.Write(0);
+                    w.Write(cascadingChild ? 1 : 0);
                     break;
                 default:
                     w.Write((ushort)(command + 1));

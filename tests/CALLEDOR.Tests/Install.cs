@@ -16,7 +16,8 @@ namespace CALLEDOR.Tests
         {
             string root = Path.Combine(Path.GetTempPath(), "calledor-tests", Guid.NewGuid().ToString("N"));
             string server = Path.Combine(Database.RepoRoot, "server");
-            foreach (string file in new[] { "SystemConfiguration.xml", "WebUI/WebApp/App_Data/IDMapping.xml", "WebUI/WebApp/App_Data/StringTable.xml", "WebUI/WebApp/Web.Config", "WebUI/WebApp/App_GlobalResources/calledor_GlobalUIStrings.resx" })
+            foreach (string file in new[] { "SystemConfiguration.xml", "WebUI/WebApp/App_Data/IDMapping.xml", "WebUI/WebApp/App_Data/StringTable.xml", "WebUI/WebApp/Web.Config", "WebUI/WebApp/App_GlobalResources/calledor_GlobalUIStrings.resx",
+                "Resource/en_US/ReportTemplateProfile.xml", "Resource/en_US/Reports/ReportInitFile.xml" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file)));
                 File.Copy(Path.Combine(server, file), Path.Combine(root, file));
@@ -35,6 +36,8 @@ namespace CALLEDOR.Tests
             string tests = ConfigurationManager.ConnectionStrings["db_CMConnectionString"].ConnectionString;
             File.WriteAllText(webConfig, Regex.Replace(File.ReadAllText(webConfig), "connectionString=\"[^\"]*\"", "connectionString=\"" + tests + "\""));
             Directory.CreateDirectory(Path.Combine(webApp, "bin"));
+            Directory.CreateDirectory(Path.Combine(root, "WebUI", "exports", "OutputReports"));
+            Directory.CreateDirectory(Path.Combine(root, "WebUI", "exports", "Templates", "Custom"));
             foreach (string dll in Directory.GetFiles(Path.Combine(server, "WebUI", "WebApp", "bin"), "*.dll"))
                 File.Copy(dll, Path.Combine(webApp, "bin", Path.GetFileName(dll)));
             File.Copy(typeof(Install).Assembly.Location, Path.Combine(webApp, "bin", Path.GetFileName(typeof(Install).Assembly.Location)));

@@ -18,6 +18,7 @@ using Xunit;
 namespace CALLEDOR.Tests
 {
     /// <summary>012's licence module as the console's licence page calls it, on the shared database.</summary>
+    [Collection("CommandProcessor")]
     public class LicenceTests
     {
         const string Valid = "LT1234567890123456789012345678A", Old = "LT9876543210987654321098765432B";

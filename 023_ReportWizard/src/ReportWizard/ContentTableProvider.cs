@@ -148,6 +148,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
             string link = "ContentTemplate.aspx";
             StringBuilder sbTable = new StringBuilder();
+            InitPagingInfo(m_template.UnitCount, perpage, requestpage);
 
             sbTable.Append("<Page>"
                 + GetPagingControlXml(perpage, requestpage)

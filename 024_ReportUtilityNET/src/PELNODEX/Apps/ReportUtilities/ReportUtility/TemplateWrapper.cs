@@ -93,8 +93,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
                     if (aReader[4].ToString() != string.Empty)
                         aTemp.Creator = aReader.GetString(4);
-                    if (aReader[4].ToString() != string.Empty)
-                        aTemp.Modifier = aReader.GetString(4);
+                    if (aReader[5].ToString() != string.Empty)
+                        aTemp.Modifier = aReader.GetString(5);
                 }
             }
             catch (Exception e)
