@@ -76,6 +76,7 @@ namespace CALLEDOR.Tests
         }
     }
 
+    [Collection("CommandProcessor")]
     public class ProcessInfoTableTests
     {
         [Fact]

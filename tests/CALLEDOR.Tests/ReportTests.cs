@@ -42,15 +42,24 @@ namespace CALLEDOR.Tests
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            ProcessInfoTable table = ProcessInfoTable.GetProcessInfoTable(connStr);
-            foreach (var row in table.ProcessesInfoTable.Select("PI_Name IN ('ID_CMD_PROCESSOR', 'ID_CAS_PROCESSOR')"))
-                row["PI_ListenPort"] = port;
-            table.Update();
-            table.Reload(connStr);
+            ListenPorts(port, port);
             return new CommandProcessor(port, cascadingChild);
         }
 
-        public void Dispose() { processor.Dispose(); }
+        void ListenPorts(int command, int cas)
+        {
+            ProcessInfoTable table = ProcessInfoTable.GetProcessInfoTable(connStr);
+            table.ProcessesInfoTable.Select("PI_Name = 'ID_CMD_PROCESSOR'").Single()["PI_ListenPort"] = command;
+            table.ProcessesInfoTable.Select("PI_Name = 'ID_CAS_PROCESSOR'").Single()["PI_ListenPort"] = cas;
+            table.Update();
+            table.Reload(connStr);
+        }
+
+        public void Dispose()
+        {
+            processor.Dispose();
+            ListenPorts(21001, 21002);
+        }
 
         Template NewTemplate(string title)
         {
