@@ -10,7 +10,6 @@ using log4net.Config;
 
 using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
-using AlmeZo.CALLEDOR.Utilities.ReportUtility;
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 {
@@ -185,7 +184,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             int i;         
             switch (unit.MyType)
             {
-                case ContentType.BasicText:
+                case ContentType.StaticText:
                     xWriter.WriteStartElement("Content");
                     xWriter.WriteAttributeString("Priority", priority.ToString());
                     xWriter.WriteStartElement("Title");
@@ -196,9 +195,9 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                     xWriter.WriteEndElement();
                     xWriter.WriteEndElement();
                     break;
-                case ContentType.BasicColumn:
-                case ContentType.BasicPie:
-                case ContentType.BasicLine:
+                case ContentType.BarChart:
+                case ContentType.PieChart:
+                case ContentType.LineChart:
                     xWriter.WriteStartElement("Content");
                     xWriter.WriteAttributeString("Priority", priority.ToString());
                     xWriter.WriteStartElement("Title");

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using AlmeZo.CALLEDOR.Utilities.Configuration;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery;
-using AlmeZo.CALLEDOR.Utilities.ADUtilities;
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 {
@@ -162,15 +161,15 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 m_logger.Info(string.Format("[InstanceID = {0}] CurrentUnit({1} out of{2}), Current unit name={3}, type={4}", m_InstId, currentIndex, unitCount, aUnit.Title, aUnit.MyType.ToString()));
                 switch (aUnit.MyType)
                 {
-                    case ContentType.Invalid:
+                    case ContentType.Unknown:
                         break;
                     
-                    case ContentType.Donut:
-                    case ContentType.Pie:
-                    case ContentType.Bar:
-                    case ContentType.Line:
+                    case ContentType.GroupPieChart:
+                    case ContentType.PieChart:
+                    case ContentType.BarChart:
+                    case ContentType.LineChart:
                     case ContentType.GridTable:
-                    case ContentType.Html:
+                    case ContentType.DynamicTable:
 
                         m_logger.Info(string.Format("[InstanceID = {0}] Start to compose query document. query document name= {1}", m_InstId, docName));
                         DateTime startTime = DateTime.Now;
@@ -344,7 +343,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 if (m_Instance.Format == OutputFormat.CSV && aUnit.MyType == ContentType.GridTable)
                 {
                     string outputfile = filePath.Substring(0, filePath.IndexOf(".")) + ".csv";
-                    OutputGridTableToCSV(ref firstTable, outputfile, aUnit.GetProperties(FieldType.CATEGORIZED).TopN);
+                    OutputGridTableToCSV(ref firstTable, outputfile, aUnit.GetProperties(FieldType.Data).TopN);
                 }
                 return;
             }
@@ -367,7 +366,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 {
                     string outputfile = filePath.Substring(0,filePath.IndexOf(".")) + ".csv";
                     m_logger.Info(string.Format("[InstanceID = {0}] Unit is GridTable, Write to CSV", m_InstId));
-                    OutputGridTableToCSV(ref firstTable, outputfile, aUnit.GetProperties(FieldType.CATEGORIZED).TopN);
+                    OutputGridTableToCSV(ref firstTable, outputfile, aUnit.GetProperties(FieldType.Data).TopN);
                     return;                        
                 }                
             }
@@ -378,7 +377,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                  
                 for (int i = 0; i < aUnit.CategoryCount; i++)
                 {
-                    if (aUnit.CategoryField[i].GroupType != GroupType.INVALID)
+                    if (aUnit.CategoryField[i].GroupType != GroupType.None)
                     {
                         m_logger.Debug(string.Format("[InstanceID = {0}]  Field  ={1} is  Time Field ,GroupType={2} ",m_InstId, aUnit.CategoryField[i].Name, (int)aUnit.CategoryField[i].GroupType));
                         string timeDisplayDoc = OutputTimeRefDoc("Category_" + i.ToString(), aUnit.CategoryField[i].Name, aUnit.CategoryField[i].GroupType);
@@ -389,7 +388,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 m_logger.Debug(string.Format("[InstanceID = {0}]  Number of Series fields = {1}",m_InstId, aUnit.SeriesField.Count));
                 for (int j = 0; j < aUnit.SeriesCount; j++)
                 {
-                    if (aUnit.SeriesField[j].GroupType != GroupType.INVALID)
+                    if (aUnit.SeriesField[j].GroupType != GroupType.None)
                     {
                         m_logger.Debug(string.Format("[InstanceID = {0}]  Field  ={1} is Time Field  ,GroupType={2} ",m_InstId, aUnit.SeriesField[j].Name, (int)aUnit.SeriesField[j].GroupType));
                         string timeDisplayDoc = OutputTimeRefDoc("Series_" + j.ToString(), aUnit.SeriesField[j].Name, aUnit.SeriesField[j].GroupType);
@@ -420,7 +419,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 int rowCount = resultTable.Rows.Count;
                 if (aUnit.MyType == ContentType.GridTable)
                 {
-                    int topN = aUnit.GetProperties(FieldType.CATEGORIZED).TopN;
+                    int topN = aUnit.GetProperties(FieldType.Data).TopN;
                     if (0 < topN && topN < rowCount)
                         rowCount = topN;
                 }
@@ -440,8 +439,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
                         switch (aGroupType)
                         {
-                            case GroupType.INVALID:
-                            case GroupType.AGGREGATE:
+                            case GroupType.None:
+                            case GroupType.Unknown:
                                 if (aTableRow[_Index] == null || aTableRow[_Index].ToString() == string.Empty)
                                 {
                                     value = FactoryResource.NullData;
@@ -451,7 +450,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                                     value = (aTableRow[_Index].GetType() == System.Type.GetType("System.DateTime")) ? ((DateTime)aTableRow[_Index]).ToString(FactoryResource.ReportDateTimeFullPattern) : aTableRow[_Index].ToString();
                                 }
                                 break;
-                            case GroupType.HOUR:
+                            case GroupType.Hour:
                                 value = ((DateTime)aTableRow[_Index]).ToString(FactoryResource.ReportDateTimePattern);
                                 break;
                             default:
@@ -542,12 +541,12 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                     sortingString += string.Format("{0} {1},", aFields[i].Name, aFields[i].OrderBy);
             }
             if ((sortingString == string.Empty) && (aUnit.DataField.Count > 0))
-                sortingString = string.Format("{0} {1} ", aUnit.DataField[0].Name, OrderType.ASCENDING);
+                sortingString = string.Format("{0} {1} ", aUnit.DataField[0].Name, OrderType.ASC);
             else
                 sortingString = sortingString.TrimEnd(',');
 
             
-            Property pivotProperty = aUnit.GetProperties(FieldType.CATEGORIZED);
+            Property pivotProperty = aUnit.GetProperties(FieldType.Data);
             
 
             DataRow dr = cDetailTable.NewRow();
@@ -563,16 +562,16 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             string functorID;
             switch (gType)
             {
-                case GroupType.HOUR:
+                case GroupType.Hour:
                     functorID = "FT_GROUP_HOUR";
                     break;
-                case GroupType.DAY:
+                case GroupType.Day:
                     functorID = "FT_GROUP_DAY";
                     break;
-                case GroupType.WEEK:
+                case GroupType.Week:
                     functorID = "FT_GROUP_WEEK";
                     break;
-                case GroupType.MONTH:
+                case GroupType.Month:
                     functorID = "FT_GROUP_MONTH";
                     break;
                 default:
@@ -687,7 +686,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                         if (m_Instance.DateFrom == m_Mintime)
                         {             
                            
-                            newJob = InitMemoryQueryJobWrapper(m_InstId, OutputFormat.INVALID, false);
+                            newJob = InitMemoryQueryJobWrapper(m_InstId, OutputFormat.Unknown, false);
                             m_ActuralDateFromForUnit = m_Instance.DateTo;
                             string minQueryName = docName + "_min";
                             QueryDocWrapper queryDocMin = InitQueryDocWrapper(minQueryName, aUnit);
@@ -1207,7 +1206,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             string res;
             switch (gType)
             {
-                case GroupType.HOUR:
+                case GroupType.Hour:
                     res = pair.StartTime;
                     break;
                 default:
@@ -1226,16 +1225,16 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             DateTime check_point = from;
             switch (type)
             {
-                case GroupType.HOUR:                         
+                case GroupType.Hour:                         
                     check_point = check_point.AddMinutes(-check_point.Minute);                    
                     break;
-                case GroupType.DAY:
+                case GroupType.Day:
                     check_point = check_point.Date;
                     break;
-                case GroupType.WEEK:
+                case GroupType.Week:
                     check_point =check_point.AddDays(-(int)check_point.DayOfWeek).Date;
                     break;
-                case GroupType.MONTH:
+                case GroupType.Month:
                     check_point = new DateTime(check_point.Year, check_point.Month, 1);
                     break;
                 default:
@@ -1249,7 +1248,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 tempPair = new TimeRange();                
                 tempPair.Start = check_point;
                 dateTimeStr = GetTimeLabel(type, tempPair);
-                if (type != GroupType.MONTH)
+                if (type != GroupType.Month)
                     check_point = check_point.AddHours((int)type);
                 else
                     check_point = check_point.AddMonths(1);
@@ -1284,7 +1283,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 string compareDateStart ;
                 string compareDateEnd;
 
-                if (type == GroupType.HOUR)
+                if (type == GroupType.Hour)
                 {
                     compareDateStart = tempTimeRange.StartTime;
                     compareDateEnd = tempTimeRange.EndTime;
@@ -1310,20 +1309,20 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         private DataTable GetSortedQueryResult(ref ContentUnit aUnit, ref DataTable aTable)
         {
             m_logger.Info(string.Format("[InstanceID = {0}] START SortingQueryResult() ", m_InstId));
-            Property property = aUnit.GetProperties(FieldType.CATEGORY);
+            Property property = aUnit.GetProperties(FieldType.Category);
             int timeColumn = aUnit.CategoryCount + aUnit.SeriesCount;
             string sortfield = string.Empty;
             //Sorting by pivot first
-            if (property.SortedFieldType != FieldType.INVALID)
+            if (property.SortedFieldType != FieldType.Unknown)
             {
                 if (aUnit.CategoryCount > 0)
                 {
                     string temp = string.Empty;
                     for (int index = 0; index < aUnit.CategoryCount; index++)
                     {
-                        if (aUnit.CategoryField[index].GroupType != GroupType.INVALID)
+                        if (aUnit.CategoryField[index].GroupType != GroupType.None)
                             temp += string.Format(" [{0}] {1},", aTable.Columns[index].ColumnName, "ASC");
-                        else if (property.TypeOfSortedOn == SortedOn.SORTED_ON_CURRENT)
+                        else if (property.TypeOfSortedOn == SortedOn.Value)
                             temp += string.Format(" [{0}] {1},", aTable.Columns[timeColumn].ColumnName, property.OrderBy);
                         else
                             temp += string.Format(" [{0}] {1},", aTable.Columns[index].ColumnName, property.OrderBy);  
@@ -1332,23 +1331,23 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 }
             }
             
-            Property propertySeries = aUnit.GetProperties(FieldType.SERIES);
-            if(propertySeries.SortedFieldType != FieldType.INVALID)
+            Property propertySeries = aUnit.GetProperties(FieldType.Series);
+            if(propertySeries.SortedFieldType != FieldType.Unknown)
             {
                 if(aUnit.SeriesCount > 0)
                 {
                     string temp = string.Empty;
                     for(int index = 0; index < aUnit.SeriesCount; index++)
                     {
-                        if(aUnit.SeriesField[index].GroupType == GroupType.INVALID)
+                        if(aUnit.SeriesField[index].GroupType == GroupType.None)
                             temp += string.Format(" [{0}] {1},", aTable.Columns[aUnit.CategoryCount + index ].ColumnName, propertySeries.OrderBy);
                         else
                         {
-                            if (propertySeries.TypeOfSortedOn != SortedOn.SORTED_ON_CURRENT)
+                            if (propertySeries.TypeOfSortedOn != SortedOn.Value)
                                 temp += string.Format(" [{0}] {1},", aTable.Columns[aUnit.CategoryCount + index].ColumnName, propertySeries.OrderBy);
                             else
                             {
-                                if (property.TypeOfSortedOn != SortedOn.SORTED_ON_CURRENT)
+                                if (property.TypeOfSortedOn != SortedOn.Value)
                                 temp += string.Format(" [{0}] {1},", aTable.Columns[timeColumn].ColumnName, propertySeries.OrderBy);
                             }
                         }

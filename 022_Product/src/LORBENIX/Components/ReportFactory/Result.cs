@@ -158,7 +158,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             m_logger.Info(String.Format("START OutputAggregatedReuslt()", 0));
             // Sorted on which field? Fiter need Descending sort.
             string sortString = String.Empty;
-            if( sortedon == SortedOn.SORTED_ON_COUNT )
+            if( sortedon == SortedOn.Value )
             {
                 sortString = string.Format(" [{0}] {1}, [{2}] ", m_Table.Columns[m_DataIndex].ColumnName, SortKey, m_Table.Columns[m_ColumnIndex].ColumnName);
             }
@@ -500,9 +500,9 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 if (aUnit.CategoryField[n].GroupType == 0)
                 {
                     m_logger.Debug(String.Format("Field  ={0} is not Time Field  ", aUnit.CategoryField[n]));
-                    Property aProp = aUnit.GetProperties(FieldType.CATEGORY);
+                    Property aProp = aUnit.GetProperties(FieldType.Category);
                     int top = 0;
-                    if (aProp.SortedFieldType != FieldType.UNDEFINED)
+                    if (aProp.SortedFieldType != FieldType.Unknown)
                     {
                         m_logger.Debug(String.Format("Category/Row Property = {0} ", aProp.OuterXml));
                         if (aProp.IsFiltered)
@@ -524,9 +524,9 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 if (aUnit.SeriesField[n].GroupType == 0)
                 {
                     m_logger.Debug(String.Format("Field  ={0} is not Time Field  ", aUnit.SeriesField[n]));
-                    Property aProp = aUnit.GetProperties(FieldType.SERIES);
+                    Property aProp = aUnit.GetProperties(FieldType.Series);
                     int top = 0;
-                    if (aProp.SortedFieldType != FieldType.UNDEFINED)
+                    if (aProp.SortedFieldType != FieldType.Unknown)
                     {
                         m_logger.Debug(String.Format("Series/Column Property = {0} ", aProp.OuterXml));
                         if (aProp.IsFiltered)
@@ -557,17 +557,17 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
             switch (type)
             {
-                case GroupType.TIME_QUATERHOUR:
+                case GroupType.Hour:
                     // 0, 15, 30, 45 in one hour.
                     checkPoint = checkPoint.AddMinutes(-checkPoint.Minute);
                 break;
-                case GroupType.TIME_DAY:
+                case GroupType.Day:
                     checkPoint = checkPoint.Date;
                 break;
-                case GroupType.TIME_WEEK:
+                case GroupType.Week:
                     checkPoint = checkPoint.AddDays(-(int)checkPoint.DayOfWeek).Date;
                 break;
-                case GroupType.TIME_MONTH:
+                case GroupType.Month:
                     checkPoint = new DateTime(checkPoint.Year, checkPoint.Month, 1);
                 break;
             }
@@ -581,7 +581,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 tmpRange.Start = checkPoint;
                 key = GetTimeLabel(type, tmpRange);
 
-                if (type != GroupType.TIME_MONTH)
+                if (type != GroupType.Month)
                 {// hour
                     checkPoint = checkPoint.AddHours((int)type);
                 }
@@ -612,7 +612,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         /// </summary>
         private string GetTimeLabel(GroupType gType, TimeRange pair)
         {
-            if (gType == GroupType.TIME_QUATERHOUR)
+            if (gType == GroupType.Hour)
             {
                 return pair.StartTime;
             }

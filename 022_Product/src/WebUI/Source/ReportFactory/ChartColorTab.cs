@@ -4,9 +4,7 @@ using System.IO;
 using System.Xml;
 using log4net;
 using System.Security;
-using AlmeZo.ADHOCQUERY.Utilities;
 using AlmeZo.CALLEDOR.Utilities;
-using AlmeZo.Widget.Common;
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 {

@@ -6,7 +6,6 @@ using System.Xml;
 
 using AdHocQueryUtility;
 using log4net;
-using ReportUtility;
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 {

@@ -4,8 +4,6 @@ using System.Data;
 using System.IO;
 using System.Text;
 using log4net;
-using AlmeZo.CALLEDOR.Common.ExceptionHandler;
-using AlmeZo.CALLEDOR.Common.ServiceHandler;
 
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 {
@@ -135,7 +133,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
             //Get template info
             InstanceWrapper wrapper = new InstanceWrapper(m_iConnStr);
-            wrapper.GetTemplateInfoByInstanceID(m_InstID, ref m_TempIDList, ref m_TempNameList);
+            wrapper.GetTemplateInfoByInstanceID(m_InstID, out m_TempIDList, out m_TempNameList);
         }
 
         protected void InitLog4net()
@@ -260,7 +258,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             {
                 default:
                     return;
-                case ContentType.Label:
+                case ContentType.StaticText:
                     sWriter.WriteLine(priority.ToString() + m_StrToken + unit.Title + m_StrToken + unit.Message + m_StrToken);
                     break;
                 case ContentType.BarChart:
@@ -300,7 +298,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                         }
                     }
                     break;
-                case ContentType.PivotTable:
+                case ContentType.DynamicTable:
                     sWriter.WriteLine(priority.ToString() + m_StrToken + unit.Title);
                     TableData table = (TableData)data;
 

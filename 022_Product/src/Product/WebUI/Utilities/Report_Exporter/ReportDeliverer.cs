@@ -383,10 +383,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 while (myDataReader.HasRows && myDataReader.Read())
                 {
                     string instid = myDataReader.GetString(0);
-                    if (myDataReader.GetInt32(2) == (int)ReportStatus.Success )
+                    if (myDataReader.GetInt32(2) == (int)InstanceStatus.Complete )
                     {
                         string filename = string.Empty;
-                        if (myDataReader.GetInt32(3) == (int)ReportVersion.NewReport)
+                        if (myDataReader.GetInt32(3) == (int)TemplateVersion.CM50)
                         {
                             filename = AddNewReports(instid, myDataReader.GetInt32(1),myDataReader.GetString(4), ref fileList);
                             m_logger.Debug(string.Format(" New report format : file Name = {0}", filename));
@@ -461,7 +461,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             m_logger.Debug(string.Format("Sub Folder = {0}", instFolder));
             switch (format)
             {
-                case (int)ReportFormat.PDF3:// pdf
+                case (int)OutputFormat.PDF:// pdf
                     if (System.IO.File.Exists(strRptFolder + reportName))
                     {
                         shortPath = reportName;
@@ -470,7 +470,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                         return shortPath;
                     }
                     break;
-                case (int)ReportFormat.HTML:// HTML
+                case (int)OutputFormat.HTML:// HTML
                     if (System.IO.Directory.Exists(instFolder))
                     {
                         string filepaths = string.Empty;
@@ -501,7 +501,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                         return filepaths;
                     }
                     break;
-                case (int)ReportFormat.RTF:// rtf
+                case (int)OldOutputFormat.RTF:// rtf
                     if (System.IO.File.Exists(strRptFolder + reportName))
                     {
                         shortPath = reportName;
@@ -509,7 +509,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                         return shortPath;
                     }
                     break;
-                case (int)ReportFormat.CSV:// cvs
+                case (int)OutputFormat.CSV:// cvs
                     if (System.IO.File.Exists(strRptFolder + reportName))
                     {
                         shortPath = reportName;
@@ -558,7 +558,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             {
                 strPeriod = FactoryResource.MailBody_PeriodAllDates;
             }
-            else if (version == TemplateVersion.Old || version == TemplateVersion.Middle)//Old
+            else if (version == TemplateVersion.CM25 || version == TemplateVersion.CM30)//Old
             {
                 strPeriod = string.Format(FactoryResource.MailBody_PeriodSpecify,
                     dFrom.ToString(FactoryResource.ReportDatePattern)
@@ -591,7 +591,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         {
             string result = string.Empty;
             result += FactoryResource.MailBody_Regular;
-            result += GetReportInfoBodyByID(m_InstIDs[0], m_ReportName, m_From, m_To, TemplateVersion.New);
+            result += GetReportInfoBodyByID(m_InstIDs[0], m_ReportName, m_From, m_To, TemplateVersion.CM50);
             return result;
         }
 
@@ -602,7 +602,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             InstanceWrapper idmgr = new InstanceWrapper(m_iConnStr);
 
             DateTime From; DateTime To; string name;string rpt_id;
-            TemplateVersion version = TemplateVersion.New;
+            TemplateVersion version = TemplateVersion.CM50;
             for (int i = 0; i < m_InstIDs.Count; i++ )
             {
                 GetInstanceInfo(m_InstIDs[i], out rpt_id, out name, out From, out To, ref version);

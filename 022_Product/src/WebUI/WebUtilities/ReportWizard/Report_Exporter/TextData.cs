@@ -2,7 +2,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 {
     public class TextData : ContentData
     {
-        public TextData() { m_CType = ContentType.Text; }
+        public TextData() { m_CType = ContentType.StaticText; }
 
         private string m_Msg = string.Empty;
 

@@ -24,16 +24,16 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 			switch (m_aUnit.MyType)
 			{
 
-				case ContentType.Text:
+				case ContentType.StaticText:
 				
 					m_logger.Debug(string.Format("ReadResult,  Trigger ReadTextData()"));
 					TextData aTextData = ReadTextData();
 					m_ContentData = aTextData;
 					break;
-				case ContentType.Pie:
+				case ContentType.PieChart:
 				case ContentType.LineChart:
-				case ContentType.StackedBar:
-				case ContentType.Metric:
+				case ContentType.BarChart:
+				case ContentType.GroupPieChart:
 					m_logger.Debug(string.Format("ReadResult,  Trigger ReadChartData()"));
 					ChartData aChartData = ReadChartData();
 					aChartData.CategoryTitle = m_aUnit.CategoryTitle;
@@ -41,7 +41,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 					aChartData.ValueTitle = m_aUnit.ValueTitle; 
 					m_ContentData = aChartData;
 					break;
-				case ContentType.Table:
+				case ContentType.DynamicTable:
 					m_logger.Debug(string.Format("ReadResult,  Trigger ReadTableData()"));
 					TableData aTableData = ReadTableData();
 					aTableData.CategoryTitle = m_aUnit.CategoryTitle;
@@ -50,7 +50,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 					aTableData.DataTitle = m_aUnit.ValueTitle; 
 					m_ContentData = aTableData;
 					break;
-				case ContentType.Grid:
+				case ContentType.GridTable:
 					m_logger.Debug(string.Format("ReadResult,  Trigger ReadGridData()"));
 					GridData aGridData = ReadGridData();
 					m_ContentData = aGridData;
@@ -66,7 +66,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 		private TextData ReadTextData()
 		{
 			TextData aTextData = new TextData();
-			aTextData.Type = ContentType.Text;
+			aTextData.Type = ContentType.StaticText;
 			aTextData.Title = m_aUnit.Title;
 			aTextData.Message = m_aUnit.Message;
 			aTextData.Style = m_aUnit.StyleDoc;
@@ -424,7 +424,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 			}
 
 			DataTable Table4Calc = new DataTable();
-			if (aResultAnalyzer.Count>1 && aChartData.Type == ContentType.StackedBar)
+			if (aResultAnalyzer.Count>1 && aChartData.Type == ContentType.BarChart)
 				Table4Calc = aResultAnalyzer.GetTableAt(1);
 			else
 				Table4Calc = aResultAnalyzer.GetTableAt(0);
