@@ -131,7 +131,7 @@ GO
 CREATE VIEW v_ReportInstance AS
 SELECT i.RPT_InstanceID, i.RPT_SubscriptionID AS RPT_ID, i.RPT_Name, i.RPT_DateFrom, i.RPT_DateTo, i.RPT_Format, s.RPT_Version,
        CAST(i.RPT_IsSchedule AS int) AS ReportType, i.RPT_Size, i.RPT_Status, i.RPT_SubmittedTime, i.RPT_CompletedTime,
-       CAST(s.RPT_IsUseCalendarDay AS int) AS RPT_IsUseCalendarDay, i.RPT_InstanceLocation, s.RPT_Issuer
+       CAST(s.RPT_IsUseCalendarDay AS int) AS RPT_IsUseCalendarDay, i.RPT_InstanceLocation, s.RPT_Issuer, i.RPT_Format AS RPT_OutputFormat
 FROM tb_ReportInstance i JOIN v_ReportSubscriptions s ON s.RPT_ID = i.RPT_SubscriptionID
 GO
 CREATE VIEW v_ReportOnetime AS

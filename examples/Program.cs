@@ -15,8 +15,9 @@ namespace CALLEDOR.Examples
                 case "adhocquery": AdHocQueryEngine.Run(); return 0;
                 case "adhocfacade": AdHocQueryFacade.Run(); return 0;
                 case "reports": Reports.Run(); return 0;
+                case "reportengine": ReportEngine.Run(); return 0;
                 default:
-                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports");
+                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine");
                     return 2;
             }
         }

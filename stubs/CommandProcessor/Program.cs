@@ -10,13 +10,16 @@
 // - cascading: IsCascadingChild (8801) answers whether the stand-in was started as a child of a cascading
 //   parent (--cascading-child); DeletetReportAtServer (8707) answers 0 (the delete list goes up) for a child,
 //   else -1 (no parent server);
-// - AD user (86xx), the other report-server (87xx) requests: "not supported", in each reply's format.
-//   mono CommandProcessorStandIn.exe [--cascading-child] <port> [<port> ...]
+// - QueryUserInfo (8701): the mail addresses of the asked users (comma-separated ids) that the users file given
+//   at its start lists (--users <file>, lines "<id> <mail>"), as <UserInfo><User Id Mail/>..</UserInfo>;
+// - AD user (86xx) requests: "not supported", in their reply's format.
+//   mono CommandProcessorStandIn.exe [--cascading-child] [--users <file>] <port> [<port> ...]
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security;
 using System.Text;
 using System.Threading;
 using AlmeZo.CALLEDOR.Utilities.IPC;
@@ -27,30 +30,34 @@ namespace CommandProcessorStandIn
     {
         readonly TcpListener listener;
         readonly bool cascadingChild;
+        readonly string usersFile;
         public int OldScheduleReloads, NewScheduleReloads;
 
         public static int Main(string[] args)
         {
             bool child = args.Contains("--cascading-child");
-            if (args.Length < (child ? 2 : 1))
+            int users = Array.IndexOf(args, "--users");
+            string[] ports = args.Where((a, i) => a != "--cascading-child" && a != "--users" && (users < 0 || i != users + 1)).ToArray();
+            if (ports.Length < 1)
             {
-                Console.WriteLine("usage: CommandProcessorStandIn.exe [--cascading-child] <port> [<port> ...]");
+                Console.WriteLine("usage: CommandProcessorStandIn.exe [--cascading-child] [--users <file>] <port> [<port> ...]");
                 return 1;
             }
-            foreach (string port in args.Where(a => a != "--cascading-child"))
+            foreach (string port in ports)
             {
-                new CommandProcessor(int.Parse(port), child);
+                new CommandProcessor(int.Parse(port), child, users < 0 ? null : args[users + 1]);
                 Console.WriteLine("CALLEDOR command processor stand-in listening on 127.0.0.1:" + port);
             }
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
 
-        public CommandProcessor(int port) : this(port, false) { }
+        public CommandProcessor(int port) : this(port, false, null) { }
 
-        public CommandProcessor(int port, bool cascadingChild)
+        public CommandProcessor(int port, bool cascadingChild, string usersFile)
         {
             this.cascadingChild = cascadingChild;
+            this.usersFile = usersFile;
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             new Thread(Accept) { IsBackground = true }.Start();
@@ -114,6 +121,15 @@ namespace CommandProcessorStandIn
                     Console.WriteLine("reload of the {0} report schedules ({1})", old ? "old" : "new", reloads);
                     w.Write((ushort)(command + 1));
                     w.Write(0);
+                    break;
+                case CALLEDORReportServerIPC.QUERY_USER_INFO:
+                    string[] asked = request.PopUnicodeStr().Split(',');
+                    var known = (usersFile == null ? new string[0] : File.ReadAllLines(usersFile)).Select(l => l.Split(new[] { ' ' }, 2)).Where(u => u.Length == 2 && asked.Contains(u[0]));
+                    byte[] list = Encoding.Unicode.GetBytes("<UserInfo>" + string.Concat(known.Select(u => "<User Id=\"" + SecurityElement.Escape(u[0]) + "\" Mail=\"" + SecurityElement.Escape(u[1].Trim()) + "\" />")) + "</UserInfo>");
+                    w.Write((ushort)(command + 1));
+                    w.Write(0);
+                    w.Write(list.Length);
+                    w.Write(list);
                     break;
                 case CALLEDORReportServerIPC.DELETE_REPORT_AT_SERVER:
                     Console.WriteLine("upload of the report delete list: {0}", cascadingChild ? "to the parent" : "no parent server");

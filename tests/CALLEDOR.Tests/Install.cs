@@ -17,7 +17,8 @@ namespace CALLEDOR.Tests
             string root = Path.Combine(Path.GetTempPath(), "calledor-tests", Guid.NewGuid().ToString("N"));
             string server = Path.Combine(Database.RepoRoot, "server");
             foreach (string file in new[] { "SystemConfiguration.xml", "WebUI/WebApp/App_Data/IDMapping.xml", "WebUI/WebApp/App_Data/StringTable.xml", "WebUI/WebApp/Web.Config", "WebUI/WebApp/App_GlobalResources/calledor_GlobalUIStrings.resx",
-                "Resource/en_US/ReportTemplateProfile.xml", "Resource/en_US/Reports/ReportInitFile.xml" })
+                "Resource/en_US/ReportTemplateProfile.xml", "Resource/en_US/Reports/ReportInitFile.xml", "SPCommon.xml",
+                "WebUI/WebApp/App_Data/UIMeta.xml", "WebUI/WebApp/App_Data/AdHocQueryXSD.xsd", "WebUI/WebApp/App_Data/ChartColors.xml" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file)));
                 File.Copy(Path.Combine(server, file), Path.Combine(root, file));

@@ -43,7 +43,7 @@ namespace CALLEDOR.Tests
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             ListenPorts(port, port);
-            return new CommandProcessor(port, cascadingChild);
+            return new CommandProcessor(port, cascadingChild, null);
         }
 
         void ListenPorts(int command, int cas)

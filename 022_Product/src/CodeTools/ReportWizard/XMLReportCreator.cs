@@ -118,6 +118,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                                             readerSettings.DtdProcessing = DtdProcessing.Parse;
                                             readerSettings.XmlResolver = null;
                                             XPathDocument xpathDoc = new XPathDocument(XmlReader.Create(filestream, readerSettings));
+                                            filestream.Close();
                                             XPathNavigator navidata = xpathDoc.CreateNavigator();
                                             navidata = navidata.SelectSingleNode("QueryResults/VIEW");
 

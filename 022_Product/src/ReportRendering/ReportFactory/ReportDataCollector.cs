@@ -99,8 +99,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
         private void IntiRequiredInfo()
         {
-            m_strAppDataDir = ReportUtility.GetInstallPath() + @"WebUI\WebApp\App_Data\";
-            m_strQueryResultExportDir = ReportUtility.GetReportExportDirectory() + m_InstId + @"\";
+            m_strAppDataDir = ReportUtility.GetInstallPath() + "WebUI/WebApp/App_Data/";
+            m_strQueryResultExportDir = ReportUtility.GetReportExportDirectory() + m_InstId + "/";
 
             string uiPath       = m_strAppDataDir + @"UIMeta.xml";
             string IdMappingPath  = m_strAppDataDir + @"IDMapping.xml";   
@@ -634,13 +634,13 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                         {
                             string functor = MAGIC_COUNT;
 
-                            m_UMeta.GetFunctorAssociationsByFieldID(aUnit.GetDataFieldAt(0).Name, out functorInfos);
+                            m_UMeta.GetFunctorAssociationsByFieldID(aUnit.GetDataFieldAt(data).Name, out functorInfos);
                             if (functorInfos.Count > 0)
                             {
-                                functor = functorInfos[aUnit.GetDataFieldAt(0).FunctorIndex].FunctorID;
+                                functor = functorInfos[aUnit.GetDataFieldAt(data).FunctorIndex].FunctorID;
                             }
 
-                            queryDoc.AddSelectField(aUnit.GetDataFieldAt(0).Name, functor, m_CountAlias);
+                            queryDoc.AddSelectField(aUnit.GetDataFieldAt(data).Name, functor, m_CountAlias);
 
                             columnNames.Add(m_CountAlias);
                         }

@@ -189,7 +189,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         {
             string strInstallPath = ReportUtility.GetInstallPath();
 
-            string strAppDataFilePath = strInstallPath + @"WebUI\WebApp\App_Data\";
+            string strAppDataFilePath = strInstallPath + "WebUI/WebApp/App_Data/";
             string strChartColorTabFile = strAppDataFilePath + "ChartColors.xml";
 
             try

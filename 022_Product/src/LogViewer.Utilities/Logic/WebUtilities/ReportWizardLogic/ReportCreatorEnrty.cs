@@ -72,7 +72,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
         protected void GetStortedFolder()
         {
             m_strExDir = ReportUtility.GetReportExportDirectory();
-            m_strResultExDir = m_strExDir + m_InstID + " " + "\\";
+            m_strResultExDir = m_strExDir + m_InstID + "/";
         }
 
         protected String GetReportName()

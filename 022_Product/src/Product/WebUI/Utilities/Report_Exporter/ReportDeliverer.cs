@@ -479,9 +479,9 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                         {
                             if (!files[i].ToLower().EndsWith("xml"))
                             {
-                                shortPath = instid + "\\" + files[i].Substring(files[i].LastIndexOf('\\') + 1);
+                                shortPath = instid + "/" + files[i].Substring(files[i].LastIndexOf('/') + 1);
                                 filelist.Add(files[i], shortPath);
-                                filepaths += files[i].Substring(files[i].LastIndexOf('\\') + 1) + "; ";
+                                filepaths += files[i].Substring(files[i].LastIndexOf('/') + 1) + "; ";
                             }
                         }
                         string[] subDirs = System.IO.Directory.GetDirectories(instFolder);
@@ -492,9 +492,9 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                             {
                                 if (!files[i].ToLower().EndsWith("xml"))
                                 {
-                                    shortPath = files[i].Substring(files[i].LastIndexOf(instid + '\\'));
+                                    shortPath = files[i].Substring(files[i].LastIndexOf(instid + '/'));
                                     filelist.Add(files[i], shortPath);
-                                    filepaths += files[i].Substring(files[i].LastIndexOf('\\') + 1) + "; ";
+                                    filepaths += files[i].Substring(files[i].LastIndexOf('/') + 1) + "; ";
                                 }
                             }
                         }
