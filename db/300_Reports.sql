@@ -274,10 +274,16 @@ ELSE
            ISNULL(RPT_IP_FIELD_1, ''), ISNULL(RPT_IP_FIELD_2, ''), RPT_ParameterTemplate
     FROM tb_ReportScheduleTask WHERE RPT_ID = @strReportID AND RPT_Recurrence <> 0
 GO
--- Columns in the order of 024 OnetimeProfileTable.
+-- Columns in the order of 024 OnetimeProfileTable; the fifth as for sp_RPT_QueryScheduleProfile.
 CREATE PROCEDURE sp_RPT_QueryOnetimeProfile @strReportID nvarchar(256), @iVersion int AS
-SELECT RPT_ID, RPT_Name, RPT_Description, CASE WHEN RPT_TemplateID <> 0 THEN 0 ELSE 1 END, RPT_TemplateID, RPT_CreatedDate, RPT_NextSubmitTime,
-       RPT_NodeInfo, RPT_Format, RPT_StartDate, RPT_EndDate, RPT_IsAttach, RPT_MailList, RPT_IssureUser, RPT_IP_SettingType, RPT_IP_FIELD_1,
-       RPT_IP_FIELD_2, RPT_ParameterTemplate, RPT_TemplateNameList
-FROM tb_ReportScheduleTask WHERE RPT_ID = @strReportID AND RPT_Recurrence = 0
+IF @iVersion = 1
+    SELECT RPT_ID, RPT_Name, RPT_Description, 1, RPT_TemplateNameList, RPT_CreatedDate, RPT_NextSubmitTime, RPT_NodeInfo, RPT_Format,
+           RPT_StartDate, RPT_EndDate, CAST(RPT_IsAttach AS int), RPT_MailList, RPT_IssureUser, RPT_IP_SettingType, ISNULL(RPT_IP_FIELD_1, ''),
+           ISNULL(RPT_IP_FIELD_2, ''), RPT_ParameterTemplate
+    FROM tb_ReportScheduleTask WHERE RPT_ID = @strReportID AND RPT_Recurrence = 0
+ELSE
+    SELECT RPT_ID, RPT_Name, RPT_Description, 0, RPT_TemplateID, RPT_CreatedDate, RPT_NextSubmitTime, RPT_NodeInfo, RPT_Format,
+           RPT_StartDate, RPT_EndDate, CAST(RPT_IsAttach AS int), RPT_MailList, RPT_IssureUser, RPT_IP_SettingType, ISNULL(RPT_IP_FIELD_1, ''),
+           ISNULL(RPT_IP_FIELD_2, ''), RPT_ParameterTemplate
+    FROM tb_ReportScheduleTask WHERE RPT_ID = @strReportID AND RPT_Recurrence = 0
 GO

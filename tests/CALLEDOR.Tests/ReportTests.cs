@@ -211,6 +211,13 @@ namespace CALLEDOR.Tests
             Assert.Equal(new object[] { "Old " + tag, (int)ScheduleType.Daily, "root" }, new object[] { stored.Name, stored.Frequency, stored.Issuer });
             Assert.Equal(1, processor.OldScheduleReloads);
 
+            ReportProfile once = new ReportProfile { Name = "Old once " + tag, Version = TemplateVersion.CM30, MyType = ReportType.Onetime, Target = Root,
+                Format = (int)OldOutputFormat.PDF, FrequencyOption = (int)OnetimePeriodType.AWeek, Issuer = "root" };
+            once.SetTemplateItems("RPT_VIRUS_SUMMARY");
+            Assert.True(old.InsertSubscription(once));
+            ReportProfile onceStored = old.GetReportSubscription(once.ID, TemplateVersion.CM30, ReportType.Onetime);
+            Assert.Equal(new object[] { "Old once " + tag, DateTime.Today.AddDays(-7) }, new object[] { onceStored.Name, onceStored.From });
+
             ReportVersionAccessControl.InitReportAccess(connStr, "false");
             Assert.True(ReportVersionAccessControl.IsDisableCM25Report);
             Assert.DoesNotContain(new ScheduleTableProvider(connection, Admin).GetDocument(500, 1, "1", true, new string[0]).SelectNodes("//Object/Data/@Value").Cast<XmlNode>(),
