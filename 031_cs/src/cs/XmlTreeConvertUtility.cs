@@ -17,14 +17,9 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using obout_ASPTreeView_2_NET;
 using AlmeZo.Entity;
-using AlmeZo.UOI.TSC.Log;
-using AlmeZo.UOI.TSC.Query;
-using AlmeZo.UOI.TSC.OpenDBI;
 using AlmeZo.CALLEDOR;
-using AlmeZo.CALLEDOR.TMCMDB;
 using log4net;
 using AlmeZo.CALLEDOR.Utilities;
-using AgentlessUtility;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities;
 
 namespace XmlTreeConvertUtility
@@ -699,13 +694,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
                                   , bool CheckDisabled)
 	{
         // Get root element
-        IDictionaryEnumerator Enumerator = hashtable.GetEnumerator();
-        Enumerator.MoveNext();
-        XmlNode docelem = (XmlNode)Enumerator.Value;
-        while (docelem.Name != TREENODE_TAG_PREFIX + RootGuid)
-        {
-            docelem = docelem.ParentNode;
-        }
+        XmlNode docelem = (XmlNode)hashtable[RootGuid.ToUpper()];
 
         // ReConstruct
         string RootStringImageHtml = "";

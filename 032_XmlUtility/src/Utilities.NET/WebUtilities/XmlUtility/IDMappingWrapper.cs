@@ -17,6 +17,13 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
             return item == null ? null : item.GetAttribute("Name");
         }
 
+        /// <summary>The alias of the item with that ID (its Alias, else its name); null when there is none.</summary>
+        public string GetAliasNamebyIDFromIDMappingTable(int id, string productType, string table)
+        {
+            XmlElement item = Find(productType, table, "ID", id.ToString());
+            return item == null ? null : item.HasAttribute("Alias") ? item.GetAttribute("Alias") : item.GetAttribute("Name");
+        }
+
         /// <summary>The ID of the item with that name; -1 when there is none.</summary>
         public int GetIDbyNameFromIDMappingTable(string name, string productType, string table)
         {
