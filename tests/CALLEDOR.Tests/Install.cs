@@ -18,7 +18,7 @@ namespace CALLEDOR.Tests
             string server = Path.Combine(Database.RepoRoot, "server");
             foreach (string file in new[] { "SystemConfiguration.xml", "WebUI/WebApp/App_Data/IDMapping.xml", "WebUI/WebApp/App_Data/StringTable.xml", "WebUI/WebApp/Web.Config", "WebUI/WebApp/App_GlobalResources/calledor_GlobalUIStrings.resx",
                 "Resource/en_US/ReportTemplateProfile.xml", "Resource/en_US/Reports/ReportInitFile.xml", "SPCommon.xml",
-                "WebUI/WebApp/App_Data/UIMeta.xml", "WebUI/WebApp/App_Data/AdHocQueryXSD.xsd", "WebUI/WebApp/App_Data/ChartColors.xml", "WebUI/WebApp/ObTreeExample.aspx" })
+                "WebUI/WebApp/App_Data/UIMeta.xml", "WebUI/WebApp/App_Data/AdHocQueryXSD.xsd", "WebUI/WebApp/App_Data/ChartColors.xml", "WebUI/WebApp/ObTreeExample.aspx", "WebUI/WebApp/AjaxExample.aspx" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file)));
                 File.Copy(Path.Combine(server, file), Path.Combine(root, file));

@@ -28,16 +28,17 @@ namespace CALLEDOR.Tests
             return Send(page, query, null, ref cookie, out status, remote);
         }
 
-        /// <summary>A form POST, as the widget front end sends.</summary>
-        public string Post(string page, string form, ref string cookie, out int status)
+        /// <summary>A form POST, as the widget front end sends; header is one more request header ("Name: value") or null.</summary>
+        public string Post(string page, string form, ref string cookie, out int status, string header = null)
         {
-            return Send(page, "", form, ref cookie, out status, "127.0.0.1");
+            return Send(page, "", form, ref cookie, out status, "127.0.0.1", header);
         }
 
-        string Send(string page, string query, string form, ref string cookie, out int status, string remote)
+        string Send(string page, string query, string form, ref string cookie, out int status, string remote, string header = null)
         {
             StringWriter output = new StringWriter();
-            Request request = new Request(page, query, output, cookie, remote) { Form = form == null ? null : System.Text.Encoding.UTF8.GetBytes(form) };
+            Request request = new Request(page, query, output, cookie, remote) { Form = form == null ? null : System.Text.Encoding.UTF8.GetBytes(form),
+                Header = header == null ? null : header.Split(new[] { ": " }, 2, StringSplitOptions.None) };
             HttpRuntime.ProcessRequest(request);
             request.Done.WaitOne(TimeSpan.FromSeconds(60));
             status = request.Status;
@@ -52,6 +53,10 @@ namespace CALLEDOR.Tests
             public int Status;
             public string SetCookie;
             public byte[] Form;
+            public string[] Header;
+
+            public override string[][] GetUnknownRequestHeaders() { return Header == null ? base.GetUnknownRequestHeaders() : new[] { Header }; }
+            public override string GetUnknownRequestHeader(string name) { return Header != null && Header[0] == name ? Header[1] : base.GetUnknownRequestHeader(name); }
 
             public override string GetHttpVerbName() { return Form == null ? base.GetHttpVerbName() : "POST"; }
             public override byte[] GetPreloadedEntityBody() { return Form; }
