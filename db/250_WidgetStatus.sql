@@ -63,48 +63,42 @@ CREATE FUNCTION fn_TMCMWF_ApplicationServerStatus (@UserGuid char(36), @UserName
     WHERE s.Type = 2 AND s.Guid IN (SELECT Guid FROM fn_Widget_Scope(@UserGuid, @UserName, @UserSelection))
 )
 GO
--- Patterns (ComponentType 1) per component and tree node type: the newest version (by length, then text), how many
--- entities in the scope have it, how many not. @Group: 0 servers, 1 agents, 2 both.
-CREATE FUNCTION fn_TMCMWF_PatternStatusSummary (@UserGuid char(36), @Group int, @ReferenceKey varchar(256), @UserSelection int, @Reserved int) RETURNS TABLE AS RETURN (
+-- Components of a type (1 patterns, 2 engines) per component and tree node type: the newest version (by length, then
+-- text), how many entities in the scope have it, how many not. @Group: 0 servers, 1 agents, 2 both.
+CREATE FUNCTION fn_TMCMWF_ComponentStatusSummary (@ComponentType int, @UserGuid char(36), @Group int, @ReferenceKey varchar(256), @UserSelection int) RETURNS TABLE AS RETURN (
     SELECT ComponentID AS Type, TreeNodeType, MAX(DisplayName) AS DisplayName, MIN(IsManagedByCALLEDOR) AS IsManagedByCALLEDOR, Latest AS Version,
            SUM(CASE WHEN Version = Latest THEN 1 ELSE 0 END) AS CurrentCount, SUM(CASE WHEN Version = Latest THEN 0 ELSE 1 END) AS OutOfDateCount,
            SUM(CASE WHEN Version = Latest THEN 1 ELSE 0 END) * 100 / COUNT(*) AS CurrentRate
     FROM (SELECT c.ComponentID, c.DisplayName, c.Version, t.Type AS TreeNodeType, ISNULL(e.IsManagedByCALLEDOR, 1) AS IsManagedByCALLEDOR,
                  (SELECT TOP 1 l.Version FROM tb_EntityComponent l WHERE l.ComponentID = c.ComponentID ORDER BY LEN(l.Version) DESC, l.Version DESC) AS Latest
           FROM tb_EntityComponent c JOIN tb_TreeNode t ON t.Guid = c.EntityGuid LEFT JOIN tb_EntityInfo e ON e.EntityGuid = c.EntityGuid
-          WHERE c.ComponentType = 1 AND (@Group = 2 OR (@Group = 0 AND t.Type = 2) OR (@Group = 1 AND t.Type = 4))
+          WHERE c.ComponentType = @ComponentType AND (@Group = 2 OR (@Group = 0 AND t.Type = 2) OR (@Group = 1 AND t.Type = 4))
             AND c.EntityGuid IN (SELECT Guid FROM fn_Widget_Scope(@UserGuid, @ReferenceKey, @UserSelection))) x
     GROUP BY ComponentID, TreeNodeType, Latest
+)
+GO
+CREATE FUNCTION fn_TMCMWF_ComponentStatusSummaryDetail (@ComponentType int, @UserGuid char(36), @Group int, @ReferenceKey varchar(256), @UserSelection int) RETURNS TABLE AS RETURN (
+    SELECT c.ComponentID AS Type, t.Type AS TreeNodeType, c.Version, COUNT(*) AS CurrentCount
+    FROM tb_EntityComponent c JOIN tb_TreeNode t ON t.Guid = c.EntityGuid
+    WHERE c.ComponentType = @ComponentType AND (@Group = 2 OR (@Group = 0 AND t.Type = 2) OR (@Group = 1 AND t.Type = 4))
+      AND c.EntityGuid IN (SELECT Guid FROM fn_Widget_Scope(@UserGuid, @ReferenceKey, @UserSelection))
+    GROUP BY c.ComponentID, t.Type, c.Version
+)
+GO
+CREATE FUNCTION fn_TMCMWF_PatternStatusSummary (@UserGuid char(36), @Group int, @ReferenceKey varchar(256), @UserSelection int, @Reserved int) RETURNS TABLE AS RETURN (
+    SELECT * FROM fn_TMCMWF_ComponentStatusSummary(1, @UserGuid, @Group, @ReferenceKey, @UserSelection)
 )
 GO
 CREATE FUNCTION fn_TMCMWF_PatternStatusSummaryDetail (@UserGuid char(36), @Group int, @ReferenceKey varchar(256), @UserSelection int, @Reserved int) RETURNS TABLE AS RETURN (
-    SELECT c.ComponentID AS Type, t.Type AS TreeNodeType, c.Version, COUNT(*) AS CurrentCount
-    FROM tb_EntityComponent c JOIN tb_TreeNode t ON t.Guid = c.EntityGuid
-    WHERE c.ComponentType = 1 AND (@Group = 2 OR (@Group = 0 AND t.Type = 2) OR (@Group = 1 AND t.Type = 4))
-      AND c.EntityGuid IN (SELECT Guid FROM fn_Widget_Scope(@UserGuid, @ReferenceKey, @UserSelection))
-    GROUP BY c.ComponentID, t.Type, c.Version
+    SELECT * FROM fn_TMCMWF_ComponentStatusSummaryDetail(1, @UserGuid, @Group, @ReferenceKey, @UserSelection)
 )
 GO
--- Engines (ComponentType 2) per component and tree node type: the newest version (by length, then text), how many
--- entities in the scope have it, how many not. @Group: 0 servers, 1 agents, 2 both.
 CREATE FUNCTION fn_TMCMWF_EngineStatusSummary (@UserGuid char(36), @Group int, @ReferenceKey varchar(256), @UserSelection int, @Reserved int) RETURNS TABLE AS RETURN (
-    SELECT ComponentID AS Type, TreeNodeType, MAX(DisplayName) AS DisplayName, MIN(IsManagedByCALLEDOR) AS IsManagedByCALLEDOR, Latest AS Version,
-           SUM(CASE WHEN Version = Latest THEN 1 ELSE 0 END) AS CurrentCount, SUM(CASE WHEN Version = Latest THEN 0 ELSE 1 END) AS OutOfDateCount,
-           SUM(CASE WHEN Version = Latest THEN 1 ELSE 0 END) * 100 / COUNT(*) AS CurrentRate
-    FROM (SELECT c.ComponentID, c.DisplayName, c.Version, t.Type AS TreeNodeType, ISNULL(e.IsManagedByCALLEDOR, 1) AS IsManagedByCALLEDOR,
-                 (SELECT TOP 1 l.Version FROM tb_EntityComponent l WHERE l.ComponentID = c.ComponentID ORDER BY LEN(l.Version) DESC, l.Version DESC) AS Latest
-          FROM tb_EntityComponent c JOIN tb_TreeNode t ON t.Guid = c.EntityGuid LEFT JOIN tb_EntityInfo e ON e.EntityGuid = c.EntityGuid
-          WHERE c.ComponentType = 2 AND (@Group = 2 OR (@Group = 0 AND t.Type = 2) OR (@Group = 1 AND t.Type = 4))
-            AND c.EntityGuid IN (SELECT Guid FROM fn_Widget_Scope(@UserGuid, @ReferenceKey, @UserSelection))) x
-    GROUP BY ComponentID, TreeNodeType, Latest
+    SELECT * FROM fn_TMCMWF_ComponentStatusSummary(2, @UserGuid, @Group, @ReferenceKey, @UserSelection)
 )
 GO
 CREATE FUNCTION fn_TMCMWF_EngineStatusSummaryDetail (@UserGuid char(36), @Group int, @ReferenceKey varchar(256), @UserSelection int, @Reserved int) RETURNS TABLE AS RETURN (
-    SELECT c.ComponentID AS Type, t.Type AS TreeNodeType, c.Version, COUNT(*) AS CurrentCount
-    FROM tb_EntityComponent c JOIN tb_TreeNode t ON t.Guid = c.EntityGuid
-    WHERE c.ComponentType = 2 AND (@Group = 2 OR (@Group = 0 AND t.Type = 2) OR (@Group = 1 AND t.Type = 4))
-      AND c.EntityGuid IN (SELECT Guid FROM fn_Widget_Scope(@UserGuid, @ReferenceKey, @UserSelection))
-    GROUP BY c.ComponentID, t.Type, c.Version
+    SELECT * FROM fn_TMCMWF_ComponentStatusSummaryDetail(2, @UserGuid, @Group, @ReferenceKey, @UserSelection)
 )
 GO
 -- The Smart Protection Network's feedback, as the server last received it: per map (MapType) the value of each

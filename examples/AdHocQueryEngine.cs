@@ -20,18 +20,6 @@ namespace CALLEDOR.Examples
     {
         const string AppData = "server/WebUI/WebApp/App_Data/";
 
-        static void Exec(string connection, string sql, params object[] values)
-        {
-            using (SqlConnection c = new SqlConnection(connection))
-            using (SqlCommand command = new SqlCommand(sql, c))
-            {
-                for (int i = 0; i < values.Length; i++)
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                c.Open();
-                command.ExecuteNonQuery();
-            }
-        }
-
         static string Rows(DataTable table)
         {
             return string.Join("; ", table.Rows.Cast<DataRow>().Select(r => string.Join(", ", r.ItemArray)));
@@ -63,7 +51,7 @@ namespace CALLEDOR.Examples
             foreach (var log in new[] { Tuple.Create("EICAR_" + tag, 1, "VLF_CleanSuccess"), Tuple.Create("EICAR_" + tag, 2, "VLF_CleanSuccess"),
                                         Tuple.Create("EICAR_" + tag, 3, "VLF_MoveSuccess"), Tuple.Create("WORM_" + tag, 4, "VLF_DeleteSuccess"),
                                         Tuple.Create("WORM_" + tag, 40, "VLF_DeleteSuccess"), Tuple.Create("TROJ_" + tag, 1, "VLF_DeleteSuccess") })
-                Exec(connection, "INSERT INTO tb_VirusLog VALUES (@p0, @p1, @p2, @p3)", entity, now.AddDays(-log.Item2), log.Item1, log.Item3);
+                Sql.Exec(connection, "INSERT INTO tb_VirusLog VALUES (@p0, @p1, @p2, @p3)", entity, now.AddDays(-log.Item2), log.Item1, log.Item3);
             Console.WriteLine("virus logs of entity {0}: EICAR_{1} x3, WORM_{1} x2 (one 40 days old), TROJ_{1} x1", entity, tag);
 
             // The ticket: detections per virus of two viruses in the last 30 days, and the summary function.
@@ -122,7 +110,7 @@ namespace CALLEDOR.Examples
 
             // The DLP incident report: a template with the sheet named by the range and a DataSource sheet.
             for (int i = 0; i < 3; i++)
-                Exec(connection, "INSERT INTO tb_DLPIncident (EntityGuid, ReceivedTime, Channel, Template, UserName) VALUES (@p0, @p1, @p2, @p3, @p4)",
+                Sql.Exec(connection, "INSERT INTO tb_DLPIncident (EntityGuid, ReceivedTime, Channel, Template, UserName) VALUES (@p0, @p1, @p2, @p3, @p4)",
                     entity, now.AddHours(-i), i + 1, i == 2 ? "PCI-DSS" : "HIPAA", "user" + i + "_" + tag);
             string template = Path.Combine(folder, "template.xls");
             HSSFWorkbook book = new HSSFWorkbook();
@@ -168,14 +156,14 @@ namespace CALLEDOR.Examples
             Console.WriteLine("view tree for product category 2: {0}", tree.OuterXml);
 
             string osce = Guid.NewGuid().ToString().ToUpper(), dsm = Guid.NewGuid().ToString().ToUpper();
-            Exec(connection, "INSERT INTO tb_TreeNode (Guid, Type, DisplayName, LeftIndex, RightIndex, ProductType) VALUES (@p0, 2, 'OSCE', 900001, 900002, 1)", osce);
-            Exec(connection, "INSERT INTO tb_TreeNode (Guid, Type, DisplayName, LeftIndex, RightIndex, ProductType) VALUES (@p0, 2, 'DSM', 900003, 900004, 2)", dsm);
+            Sql.Exec(connection, "INSERT INTO tb_TreeNode (Guid, Type, DisplayName, LeftIndex, RightIndex, ProductType) VALUES (@p0, 2, 'OSCE', 900001, 900002, 1)", osce);
+            Sql.Exec(connection, "INSERT INTO tb_TreeNode (Guid, Type, DisplayName, LeftIndex, RightIndex, ProductType) VALUES (@p0, 2, 'DSM', 900003, 900004, 2)", dsm);
             int[] categories;
             new ProductNodeGuidTempTable().GetProductCategory(new[] { dsm }, entity, new WebConnectionStrings("db_CMConnectionString"), out categories);
             Console.WriteLine("product categories under DSM: {0}", string.Join(", ", categories.OrderBy(c => c)));
             new ProductNodeGuidTempTable().GetProductCategory(new[] { osce, dsm }, entity, new WebConnectionStrings("db_CMConnectionString"), out categories);
             Console.WriteLine("product categories under OSCE and DSM: {0}", string.Join(", ", categories.OrderBy(c => c)));
-            Exec(connection, "DELETE FROM tb_TreeNode WHERE Guid IN (@p0, @p1)", osce, dsm);
+            Sql.Exec(connection, "DELETE FROM tb_TreeNode WHERE Guid IN (@p0, @p1)", osce, dsm);
         }
     }
 }

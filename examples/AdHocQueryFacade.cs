@@ -20,18 +20,6 @@ namespace CALLEDOR.Examples
     {
         const string AppData = "server/WebUI/WebApp/App_Data/", Root = "00000000-0000-0000-0000-000000000001", Admin = "C3A1E2B4-7D6F-4E8A-9B0C-1D2E3F4A5B6C";
 
-        static void Exec(string connection, string sql, params object[] values)
-        {
-            using (SqlConnection c = new SqlConnection(connection))
-            using (SqlCommand command = new SqlCommand(sql, c))
-            {
-                for (int i = 0; i < values.Length; i++)
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                c.Open();
-                command.ExecuteNonQuery();
-            }
-        }
-
         static QueryJobWrapper Job(string connection, string tag)
         {
             QueryJobWrapper job = AdHocQuery.CreateJob("facade-" + tag);
@@ -75,7 +63,7 @@ namespace CALLEDOR.Examples
             acl.InsertTreeNode(inBranch, TreeEntityType.Agent, "PC-BRANCH", branch, "agent.png");
             acl.InsertTreeNode(underRoot, TreeEntityType.Agent, "PC-HQ", Root, "agent.png");
             foreach (var log in new[] { Tuple.Create(inBranch, 1), Tuple.Create(inBranch, 10), Tuple.Create(underRoot, 1) })
-                Exec(connection, "INSERT INTO tb_VirusLog VALUES (@p0, @p1, @p2, 'VLF_CleanSuccess')", log.Item1, DateTime.Now.AddDays(-log.Item2), "EICAR_" + tag);
+                Sql.Exec(connection, "INSERT INTO tb_VirusLog VALUES (@p0, @p1, @p2, 'VLF_CleanSuccess')", log.Item1, DateTime.Now.AddDays(-log.Item2), "EICAR_" + tag);
             string report = "report-" + tag;
             SelectedTreeNodeTable.Insert(branch, report, connStr);
             Console.WriteLine("agents PC-BRANCH {0} (logs 1 and 10 days old) in the branch, PC-HQ {1} (1 day) under the root; report {2} selects {3}",

@@ -19,18 +19,6 @@ namespace CALLEDOR.Examples
     {
         const string Root = "00000000-0000-0000-0000-000000000001", Admin = "C3A1E2B4-7D6F-4E8A-9B0C-1D2E3F4A5B6C";
 
-        static void Exec(string connection, string sql, params object[] values)
-        {
-            using (SqlConnection c = new SqlConnection(connection))
-            using (SqlCommand command = new SqlCommand(sql, c))
-            {
-                for (int i = 0; i < values.Length; i++)
-                    command.Parameters.AddWithValue("@p" + i, values[i]);
-                c.Open();
-                command.ExecuteNonQuery();
-            }
-        }
-
         static ContentUnit Unit(ContentType type, string title, string view, int priority)
         {
             ContentUnit unit = new ContentUnit { MyType = type, Title = title, ViewID = "VirusLog", CustomViewID = view, CreatorGuid = Admin, Priority = priority };
@@ -59,9 +47,9 @@ namespace CALLEDOR.Examples
             DateTime day = new DateTime(2001, 1, 1).AddDays(new Random().Next(3000)); // a day of this run's own
             foreach (var log in new[] { Tuple.Create("EICAR_" + tag, "VLF_CleanSuccess", 1), Tuple.Create("EICAR_" + tag, "VLF_CleanSuccess", 2),
                                         Tuple.Create("EICAR_" + tag, "VLF_MoveSuccess", 3), Tuple.Create("WORM_" + tag, "VLF_DeleteSuccess", 4) })
-                Exec(connection, "INSERT INTO tb_VirusLog VALUES (@p0, @p1, @p2, @p3)", Root, day.AddHours(log.Item3), log.Item1, log.Item2);
-            Exec(connection, "INSERT INTO tb_GroupAndUserRelation VALUES ('(G)Reporters " + tag + "', 'alice')");
-            Exec(connection, "INSERT INTO tb_NtfUserGROUP VALUES ('(G)Reporters " + tag + "', 'audit@example.org;boss@example.org')");
+                Sql.Exec(connection, "INSERT INTO tb_VirusLog VALUES (@p0, @p1, @p2, @p3)", Root, day.AddHours(log.Item3), log.Item1, log.Item2);
+            Sql.Exec(connection, "INSERT INTO tb_GroupAndUserRelation VALUES ('(G)Reporters " + tag + "', 'alice')");
+            Sql.Exec(connection, "INSERT INTO tb_NtfUserGROUP VALUES ('(G)Reporters " + tag + "', 'audit@example.org;boss@example.org')");
             Console.WriteLine("virus logs on {0:yyyy-MM-dd}: EICAR_{1} x3 (2 cleaned, 1 quarantined), WORM_{1} x1", day, tag);
 
             // A template of a bar chart, a pivot table and a grid, each on a saved ad-hoc query of the virus logs.
