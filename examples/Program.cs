@@ -16,8 +16,9 @@ namespace CALLEDOR.Examples
                 case "adhocfacade": AdHocQueryFacade.Run(); return 0;
                 case "reports": Reports.Run(); return 0;
                 case "reportengine": ReportEngine.Run(); return 0;
+                case "ad": ActiveDirectory.Run(); return 0;
                 default:
-                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine");
+                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine | ad");
                     return 2;
             }
         }

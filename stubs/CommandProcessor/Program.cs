@@ -12,9 +12,16 @@
 //   else -1 (no parent server);
 // - QueryUserInfo (8701): the mail addresses of the asked users (comma-separated ids) that the users file given
 //   at its start lists (--users <file>, lines "<id> <mail>"), as <UserInfo><User Id Mail/>..</UserInfo>;
-// - AD user (86xx) requests: "not supported", in their reply's format.
-//   mono CommandProcessorStandIn.exe [--cascading-child] [--users <file>] <port> [<port> ...]
+// - AD user requests (86xx) as the command processor enumerates Active Directory: a search of the directory given
+//   at its start (--ldap ldap://host:port/<domain DN>, read anonymously) for users (not computers) by account or
+//   name (QueryADUsersInfo: the description with its '*' wildcards, under the base DN or the domain, at most the
+//   number asked), by account in a domain (SearchADUserInfo: NetBIOS or DNS name), by object GUID (QueryADUsersStatus);
+//   each user as <user><id/><domain/> (NetBIOS)<bdn/> (DN)<objectguid/> (hex of the 16 bytes)<status/> (1 enabled)
+//   under <xml><response><resultcode><return/><ldap/>: return 0, or -1 when the directory does not answer or
+//   without --ldap (not supported).
+//   mono CommandProcessorStandIn.exe [--cascading-child] [--users <file>] [--ldap <url>] <port> [<port> ...]
 using System;
+using System.DirectoryServices;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -31,21 +38,22 @@ namespace CommandProcessorStandIn
         readonly TcpListener listener;
         readonly bool cascadingChild;
         readonly string usersFile;
+        public string Ldap;
         public int OldScheduleReloads, NewScheduleReloads;
 
         public static int Main(string[] args)
         {
             bool child = args.Contains("--cascading-child");
-            int users = Array.IndexOf(args, "--users");
-            string[] ports = args.Where((a, i) => a != "--cascading-child" && a != "--users" && (users < 0 || i != users + 1)).ToArray();
+            int users = Array.IndexOf(args, "--users"), ldap = Array.IndexOf(args, "--ldap");
+            string[] ports = args.Where((a, i) => a != "--cascading-child" && i != users && i != ldap && (users < 0 || i != users + 1) && (ldap < 0 || i != ldap + 1)).ToArray();
             if (ports.Length < 1)
             {
-                Console.WriteLine("usage: CommandProcessorStandIn.exe [--cascading-child] [--users <file>] <port> [<port> ...]");
+                Console.WriteLine("usage: CommandProcessorStandIn.exe [--cascading-child] [--users <file>] [--ldap <url>] <port> [<port> ...]");
                 return 1;
             }
             foreach (string port in ports)
             {
-                new CommandProcessor(int.Parse(port), child, users < 0 ? null : args[users + 1]);
+                new CommandProcessor(int.Parse(port), child, users < 0 ? null : args[users + 1]) { Ldap = ldap < 0 ? null : args[ldap + 1] };
                 Console.WriteLine("CALLEDOR command processor stand-in listening on 127.0.0.1:" + port);
             }
             Thread.Sleep(Timeout.Infinite);
@@ -109,8 +117,8 @@ namespace CommandProcessorStandIn
                 case CALLEDORQueryADUserInfoIPC.QUERY_AD_USERS_INFO:
                 case CALLEDORQueryADUserInfoIPC.SEARCH_AD_USER_INFO:
                 case CALLEDORQueryADUserInfoIPC.QUERY_AD_USERS_STATUS:
-                    byte[] xml = Encoding.Unicode.GetBytes("<xml><response><resultcode><return>-1</return></resultcode></response></xml>");
-                    w.Write((ushort)1);
+                    byte[] xml = Encoding.Unicode.GetBytes(ADUsers(command, request));
+                    w.Write((ushort)(command + 1));
                     w.Write(xml.Length);
                     w.Write(xml);
                     break;
@@ -147,6 +155,72 @@ namespace CommandProcessorStandIn
                     break;
             }
             return reply.ToArray();
+        }
+
+        string ADUsers(ushort command, IPCBufferReader request)
+        {
+            string code = "<return>-1</return>", users = "";
+            if (Ldap != null)
+            {
+                try
+                {
+                    DirectoryEntry domain = new DirectoryEntry(Ldap);
+                    DirectorySearcher netbios = new DirectorySearcher(domain, "(nETBIOSName=*)", new[] { "nETBIOSName", "dnsRoot" });
+                    SearchResult partition = netbios.FindOne();
+                    string netbiosName = (string)partition.Properties["nETBIOSName"][0], dnsName = (string)partition.Properties["dnsRoot"][0];
+                    var filters = new System.Collections.Generic.List<string>();
+                    DirectoryEntry root = domain;
+                    int max = int.MaxValue;
+                    if (command == CALLEDORQueryADUserInfoIPC.QUERY_AD_USERS_INFO)
+                    {
+                        string description = Escape(request.PopUnicodeStr()).Replace("\\2a", "*"), baseDN = request.PopUnicodeStr();
+                        max = request.PopInt32();
+                        if (description.Length == 0) description = "*";
+                        filters.Add("(|(sAMAccountName=" + description + ")(cn=" + description + "))");
+                        if (baseDN.Length > 0) root = new DirectoryEntry(Ldap.Substring(0, Ldap.IndexOf('/', "ldap://".Length) + 1) + baseDN);
+                    }
+                    else if (command == CALLEDORQueryADUserInfoIPC.SEARCH_AD_USER_INFO)
+                    {
+                        string account = request.PopUnicodeStr(), name = request.PopUnicodeStr();
+                        if (name.Length == 0 || name.Equals(netbiosName, StringComparison.OrdinalIgnoreCase) || name.Equals(dnsName, StringComparison.OrdinalIgnoreCase))
+                            filters.Add("(sAMAccountName=" + Escape(account) + ")");
+                    }
+                    else
+                    {
+                        int count = request.PopInt32();
+                        for (int i = 0; i < count; i++)
+                        {
+                            request.PopUnicodeStr();
+                            string hex = request.PopUnicodeStr();
+                            request.PopUnicodeStr();
+                            filters.Add("(objectGUID=" + new Guid(Enumerable.Range(0, 16).Select(b => Convert.ToByte(hex.Substring(2 * b, 2), 16)).ToArray()) + ")");
+                        }
+                    }
+                    if (filters.Count > 0)
+                    {
+                        DirectorySearcher searcher = new DirectorySearcher(root, "(&(objectClass=user)(!(objectClass=computer))(|" + string.Concat(filters) + "))",
+                            new[] { "sAMAccountName", "distinguishedName", "objectGUID", "userAccountControl" });
+                        foreach (SearchResult user in searcher.FindAll().Cast<SearchResult>().Take(max))
+                            users += "<user><id>" + SecurityElement.Escape((string)user.Properties["sAMAccountName"][0]) + "</id><domain>" + SecurityElement.Escape(netbiosName)
+                                + "</domain><bdn>" + SecurityElement.Escape((string)user.Properties["distinguishedName"][0]) + "</bdn><objectguid>"
+                                + string.Concat(new Guid((string)user.Properties["objectGUID"][0]).ToByteArray().Select(b => b.ToString("x2")))
+                                + "</objectguid><status>" + ((Convert.ToInt32(user.Properties["userAccountControl"][0]) & 2) == 0 ? 1 : 0) + "</status></user>";
+                    }
+                    code = "<return>0</return><ldap>0</ldap>";
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("directory search failed: " + e.Message);
+                    code = "<return>-1</return>";
+                }
+            }
+            return "<xml><response><resultcode>" + code + "</resultcode>" + users + "</response></xml>";
+        }
+
+        // An LDAP filter value (RFC 4515).
+        static string Escape(string value)
+        {
+            return string.Concat(value.Select(c => c == '\\' || c == '*' || c == '(' || c == ')' || c == '\0' ? "\\" + ((int)c).ToString("x2") : c.ToString()));
         }
 
         static bool WellFormed(string ac)

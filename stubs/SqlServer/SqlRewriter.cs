@@ -1,5 +1,5 @@
 // Stand-in for SQL Server: turns the tokens of one T-SQL statement or expression into SQLite text.
-// Plain rewrites only: dbo., N'..', TOP, table hints, CAST/CONVERT, date parts, string "+",
+// Plain rewrites only: dbo., INSERT/DELETE without INTO/FROM, N'..', TOP, table hints, CAST/CONVERT, date parts, string "+",
 // object_id(), #temp names, inline table-valued functions, CREATE TABLE column types.
 using System;
 using System.Collections.Generic;
@@ -131,6 +131,7 @@ namespace SqlServerStandIn
             if (t.TokenType == TSqlTokenType.LeftParenthesis && Hints.Contains(tokens[next].Text) && tokens[Next(next)].TokenType == TSqlTokenType.RightParenthesis)
                 return Next(next);
             if (up == "INSERT" && next <= last && Upper(next) != "INTO") { sb.Append("INSERT INTO"); return i; }
+            if (up == "DELETE" && next <= last && Upper(next) != "FROM" && tokens[next].TokenType != TSqlTokenType.Dot) { sb.Append("DELETE FROM"); return i; }
             if (up == "CLUSTERED" || up == "NONCLUSTERED") return i;
             if ((up == "ON" || up == "TEXTIMAGE_ON") && next <= last && Upper(next).Trim('[', ']', '"') == "PRIMARY") return next;
             if (up == "TRUNCATE" && next <= last && Upper(next) == "TABLE") { sb.Append("DELETE FROM"); return next; }

@@ -47,6 +47,16 @@ namespace CALLEDOR.Tests
             }
         }
 
+        /// <summary>A port of 127.0.0.1 that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
+        }
+
         public void Dispose() { listener.Stop(); }
     }
 }

@@ -76,10 +76,7 @@ namespace CALLEDOR.Tests
         [Fact]
         public void DecodeAndDeployAreRefusedThroughTheCommandProcessor()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = Database.FreePort();
             WebConnectionStrings connection = new WebConnectionStrings("db_CMConnectionString");
             ProcessInfoTable table = ProcessInfoTable.GetProcessInfoTable(connection);
             Action<int> listenPort = p =>

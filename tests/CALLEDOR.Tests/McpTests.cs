@@ -143,10 +143,7 @@ namespace CALLEDOR.Tests
 
         public McpKernelTests()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            port = Database.FreePort();
             server = new CalledorServer(port);
             kernel = new MCPKernel(entity, new CALLEDORConnectionInfo("127.0.0.1", port));
         }

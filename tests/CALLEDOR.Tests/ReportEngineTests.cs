@@ -43,22 +43,13 @@ namespace CALLEDOR.Tests
             }
         }
 
-        static int FreePort()
-        {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            return port;
-        }
-
         public ReportEngineTests()
         {
             foreach (var log in new[] { Tuple.Create("EICAR", "VLF_CleanSuccess", 1), Tuple.Create("EICAR", "VLF_CleanSuccess", 2), Tuple.Create("EICAR", "VLF_MoveSuccess", 3),
                                         Tuple.Create("WORM", "VLF_DeleteSuccess", 4), Tuple.Create("TROJ", "VLF_DeleteSuccess", 5), Tuple.Create("TROJ", "VLF_DeleteSuccess", 25) })
                 Exec("INSERT INTO tb_VirusLog VALUES (@p0, @p1, @p2, @p3)", Root, day.AddHours(log.Item3), log.Item1 + "_" + tag, log.Item2);
             File.WriteAllLines(users, new[] { "root root@example.org", "alice alice@example.org" });
-            int port = FreePort();
+            int port = Database.FreePort();
             ListenPort(port);
             processor = new CommandProcessor(port, false, users);
         }
@@ -198,7 +189,7 @@ namespace CALLEDOR.Tests
             Exec("INSERT INTO tb_NtfUserGROUP VALUES (@p0, 'audit@example.org;boss@example.org')", "(G)Team " + tag);
 
             string mail = Path.Combine(Install.Folder, "mail-" + tag), spCommon = Path.Combine(Install.Folder, "SPCommon.xml");
-            int smtp = FreePort();
+            int smtp = Database.FreePort();
             string settings = File.ReadAllText(spCommon);
             try
             {

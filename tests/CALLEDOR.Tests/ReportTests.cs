@@ -38,10 +38,7 @@ namespace CALLEDOR.Tests
 
         CommandProcessor Start(bool cascadingChild)
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = Database.FreePort();
             ListenPorts(port, port);
             return new CommandProcessor(port, cascadingChild, null);
         }

@@ -11,15 +11,6 @@ namespace CALLEDOR.Tests
 {
     public class SpsToolTests
     {
-        static int FreePort()
-        {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            return port;
-        }
-
         [Fact]
         public void StoresComponentsOfReachableServersThenUpdatesThem()
         {
@@ -28,7 +19,7 @@ namespace CALLEDOR.Tests
             Directory.CreateDirectory(tool);
             foreach (string file in Directory.GetFiles(Path.Combine(Database.RepoRoot, "026_spstoolPS61", "bin", "Debug", "net48")))
                 File.Copy(file, Path.Combine(tool, Path.GetFileName(file)));
-            int up = FreePort(), down = FreePort();
+            int up = Database.FreePort(), down = Database.FreePort();
             string config = Path.Combine(tool, "spstool.exe.config");
             File.WriteAllText(config, File.ReadAllText(config).Replace("value=\"http://127.0.0.1:18300\"",
                 "value=\"http://127.0.0.1:" + up + ";http://127.0.0.1:" + down + "\""));

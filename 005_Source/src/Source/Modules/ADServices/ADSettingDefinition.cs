@@ -33,3 +33,20 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 		public UInt16 m_type;
 	}
 }
+
+namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
+{
+    // The kind of server a tb_ADServiceSetting row names; the collectors' writers clear their tables by it.
+    public enum ADSettingType
+    {
+        AD_ADSERVER = 1,
+        AD_OSCESERVER = 2
+    }
+
+    // How ADServerWrapper binds: to the global catalog of the server, or to the server with the account given.
+    public enum ADServiceConnectType
+    {
+        AD_CONNECT_TYPE_FORCE_GC,
+        SIMPLE_PASSWORD
+    }
+}

@@ -156,8 +156,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
                 string pwdHash = ec.NewEncryptStr(OSCEServerWrapper.GetMD5HashStr(pwd_));
 
                 List<KeyValuePair<string, string>> loginUrlPair = new List<KeyValuePair<string, string>>();
-                loginUrlPair.Add(new KeyValuePair<string, string>("TxtAccount", HttpUtility.UrlEncode(id_)));
-                loginUrlPair.Add(new KeyValuePair<string, string>("TMlogonEncrypted", HttpUtility.UrlEncode(pwdHash)));
+                loginUrlPair.Add(new KeyValuePair<string, string>("TxtAccount", id_));
+                loginUrlPair.Add(new KeyValuePair<string, string>("TMlogonEncrypted", pwdHash));
                 string postData = string.Join("&", Array.ConvertAll(loginUrlPair.ToArray(),
                     item => item.Key + "=" + HttpUtility.UrlEncode(item.Value)));
 
@@ -357,7 +357,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 			byte[] bytes1 = Encoding.ASCII.GetBytes(str);
 			MemoryStream xmlString = new MemoryStream(bytes1);			
 			IniConfigSource source = new IniConfigSource(xmlString);
-			nVer = float.Parse(source.Configs["INI_CRITICAL_SECTION"].Get("PccNT_Version"));
+			nVer = float.Parse(source.Configs["INI_CRITICAL_SECTION"].Get("PccNT_Version"), System.Globalization.CultureInfo.InvariantCulture);
 		}
 		catch(IniException e1)
 		{

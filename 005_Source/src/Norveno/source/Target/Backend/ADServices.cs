@@ -92,6 +92,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 					}
 					m_log.InfoFormat("__AD__: CG mode -> m_strADPath = {0}", m_strADPath);
 				}
+				else
+				{
+					Init(strOuPath, strUsername, strPassword);
+				}
 			}
 			catch(System.Exception ex)
 			{
@@ -128,7 +132,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 					m_ADEntryObject = new DirectoryEntry(m_strADPath, m_strUsername, m_strPassword);
 				}
 
-				m_guidSelf = m_ADEntryObject.Guid;
+				m_guidSelf = EntryGuid(m_ADEntryObject);
 
 				if (m_ADEntryObject.Path.Contains(AdStringDefinition.STR_OU_PREFIX))
 				{
@@ -140,11 +144,11 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 				}
 				
 				Dictionary<String, String> _ouItems = new Dictionary<string, string>();
-				_ouItems.Add(ADOuComputerDBField.FIELD_GUID, m_ADEntryObject.Guid.ToString());
+				_ouItems.Add(ADOuComputerDBField.FIELD_GUID, EntryGuid(m_ADEntryObject).ToString());
 				_ouItems.Add(ADOuComputerDBField.FIELD_PARENTGUID, m_guidParent.ToString());
 				_ouItems.Add(ADOuComputerDBField.FIELD_NAME, m_strADName);
 				_ouItems.Add(ADOuComputerDBField.FIELD_TYPE, "1");
-				m_dictOuComputer.Add(m_ADEntryObject.Guid.ToString(), _ouItems);
+				m_dictOuComputer.Add(EntryGuid(m_ADEntryObject).ToString(), _ouItems);
 			}
 			catch(System.Exception ex)
 			{
@@ -179,7 +183,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 				{
 					m_ADEntryObject = new DirectoryEntry(m_strADPath, m_strUsername, m_strPassword);
 				}
-				m_guidSelf = m_ADEntryObject.Guid;
+				m_guidSelf = EntryGuid(m_ADEntryObject);
 
 				if (m_ADEntryObject.Path.Contains(AdStringDefinition.STR_OU_PREFIX))
 				{
@@ -299,7 +303,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 			try
 			{
 				// Step1. Query LDAP://RootDSE
-				strLdapPath = string.Format("LDAP://{0}/rootDSE", m_strADPath);
+				strLdapPath = string.Format("LDAP://{0}/", RetrieveServerAddr(m_strADPath));	// Mono reads the root DSE at the empty DN
 				m_log.Info("[ADUserSync]: RootDSE -> " + strLdapPath);
 				deRoot = new DirectoryEntry(strLdapPath);
 				deRoot.Username = m_strUsername;
@@ -307,7 +311,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 
 				// Step2. Query LDAP://configNamingContext of specific forest
 				string strCfgNC = deRoot.Properties["configurationNamingContext"].Value.ToString();
-				strLdapPath = string.Format("LDAP://{0}/{1}", m_strADPath, strCfgNC);
+				strLdapPath = string.Format("LDAP://{0}/{1}", RetrieveServerAddr(m_strADPath), strCfgNC);
 				m_log.Info("[ADUserSync]: ConfigNC -> " + strLdapPath);
 				dePartition = new DirectoryEntry(strLdapPath);
 				dePartition.Username = m_strUsername;
@@ -371,6 +375,13 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 			return strAddr;
 		}
 
+		// Mono's DirectoryEntry has no Guid and hands objectGUID over as the GUID's text; Windows gives its 16 bytes.
+		private static Guid EntryGuid(DirectoryEntry entry)
+		{
+			object value = entry.Properties["objectGUID"].Value;
+			return value is byte[] ? new Guid((byte[])value) : new Guid((string)value);
+		}
+
 		public void Dispose()
 		{
 			if (null != m_ADEntryObject){m_ADEntryObject.Close();	m_ADEntryObject.Dispose();}
@@ -403,7 +414,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 						&& _child.Name.Remove(0, AdStringDefinition.STR_CN_PREFIX.Length).ToLower() == AdStringDefinition.STR_CON_SPECIALCONTAINER.ToLower()))
 					{
 						Dictionary<String, String> _ouItems = new Dictionary<string, string>();
-						_ouItems.Add(ADOuComputerDBField.FIELD_GUID, _child.Guid.ToString());
+						_ouItems.Add(ADOuComputerDBField.FIELD_GUID, EntryGuid(_child).ToString());
 						_ouItems.Add(ADOuComputerDBField.FIELD_PARENTGUID, parentGUID.ToString());
 
 						if(0 == _child.SchemaClassName.CompareTo( AdStringDefinition.STR_OU_SCHEMANAME))
@@ -415,7 +426,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 							_ouItems.Add(ADOuComputerDBField.FIELD_NAME, _child.Name.Remove(0, AdStringDefinition.STR_CN_PREFIX.Length));
 						}
 						_ouItems.Add(ADOuComputerDBField.FIELD_TYPE, "1");
-						m_dictOuComputer.Add(_child.Guid.ToString(), _ouItems);
+						m_dictOuComputer.Add(EntryGuid(_child).ToString(), _ouItems);
 
 						if (type != ADServiceQueryType.AD_QUERY_OU_ONELEVEL)
 						{
@@ -428,14 +439,13 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 					else if (type == ADServiceQueryType.AD_QUERY_OU_OUCNTREE && 0 == _child.SchemaClassName.CompareTo( AdStringDefinition.STR_COMPUTER_SCHEMANAME))
 					{
 						Dictionary<String, String> _ouItems = new Dictionary<string, string>();
-						_ouItems.Add(ADOuComputerDBField.FIELD_GUID, _child.Guid.ToString());
+						_ouItems.Add(ADOuComputerDBField.FIELD_GUID, EntryGuid(_child).ToString());
 						_ouItems.Add(ADOuComputerDBField.FIELD_PARENTGUID, parentGUID.ToString());
 						_ouItems.Add(ADOuComputerDBField.FIELD_NAME, _child.Name.Remove(0, AdStringDefinition.STR_OU_PREFIX.Length));
 						_ouItems.Add(ADOuComputerDBField.FIELD_TYPE, "2");
-						m_dictOuComputer.Add(_child.Guid.ToString(), _ouItems);
+						m_dictOuComputer.Add(EntryGuid(_child).ToString(), _ouItems);
 					}
-					_child.Close();
-					_child.Dispose();
+					// Mono: a child shares its parent's connection, and closing the child would close it.
 				}
 				
 				if (_childOU.Count > 0)
@@ -743,7 +753,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 								hostID = (int)ht.ID;
 							}
 						}
-						item[DSMComputerDBField.FIELD_GROUPID] = this.GetEsxServerName(hostID);
+						item[DSMComputerDBField.FIELD_GROUPID] = groupID.ToString();
+						item[DSMComputerDBField.FIELD_ESXSERVERNAME] = this.GetEsxServerName(hostID);
 
 						item[DSMComputerDBField.FIELD_PROTECTIONTYPE] =                        
 							    ht.ID == null || ht.ID == Int32.MinValue ?

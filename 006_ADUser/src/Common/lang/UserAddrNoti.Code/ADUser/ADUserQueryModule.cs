@@ -175,13 +175,14 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
             string strDistinguishedName = string.Empty;
             if (strBaseDN == "")
             {
-                strDistinguishedName = ds.SearchRoot.Path;
+                strDistinguishedName = ds.SearchRoot == null ? "" : ds.SearchRoot.Path;	// Mono: no default root; "" is the configured server's
             }
             else
             {
                 strDistinguishedName = AdStringDefinition.STR_LDAP_PREFIX + strBaseDN;
             }
             de = new DirectoryEntry(strDistinguishedName);
+            ds.SearchRoot = de;
 
             try
             {
@@ -201,7 +202,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
                     {
                         if (k.ToUpper() == AD_AttrDef.ATTR_NAME_OBJECT_GUID.ToUpper())
                         {                        
-                            Byte[] ob = (byte[])sr.Properties[k][0];                        
+                            Byte[] ob = sr.Properties[k][0] as byte[] ?? new Guid((string)sr.Properties[k][0]).ToByteArray();	// Mono gives text                        
                             for (int x = 0; x < ob.Length; x++)
                             {
                                 userADInfo.strObjectGUID = userADInfo.strObjectGUID + String.Format("{0:x2}", ob[x]);
@@ -209,7 +210,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
                         }
                         else if (k.ToUpper() == AD_AttrDef.ATTR_NAME_USER_ACCOUNT_CONTROL.ToUpper())
                         {                                                    
-                            int iAccountControl = (int)sr.Properties[k][0];
+                            int iAccountControl = Convert.ToInt32(sr.Properties[k][0]);
                             if ((iAccountControl & 0x0002) == 0x0002) {
                                 userADInfo.bIsActive = false;
                             }
@@ -317,7 +318,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
 
             _ParseADUserInfo(ref strBuffer2, ref adUserInfos, ref aDResultInfo);
 
-            if (aDResultInfo.CALLEDORReturnCode != -1)
+            if (aDResultInfo.CALLEDORReturnCode != -1 && adUserInfos.Count > 0)
                 aDUserInfo = (ADUserInfo)adUserInfos[0];
 
             return aDResultInfo;
