@@ -20,6 +20,8 @@
 //   under <xml><response><resultcode><return/><ldap/>: return 0, or -1 when the directory does not answer or
 //   without --ldap (not supported).
 //   mono CommandProcessorStandIn.exe [--cascading-child] [--users <file>] [--ldap <url>] <port> [<port> ...]
+// As the server's process manager, it also asks a CALLEDOR process to stop (SC_UNLOAD_REQUEST) and prints the reply:
+//   mono CommandProcessorStandIn.exe --unload <port>
 using System;
 using System.DirectoryServices;
 using System.IO;
@@ -43,6 +45,12 @@ namespace CommandProcessorStandIn
 
         public static int Main(string[] args)
         {
+            if (args.Length == 2 && args[0] == "--unload")
+            {
+                IPCBufferReader reply = new IPCBufferReader(ProcessManager.Unload(int.Parse(args[1])));
+                Console.WriteLine("unload reply {0}, return {1}", reply.PopUInt16(), reply.PopInt32());
+                return 0;
+            }
             bool child = args.Contains("--cascading-child");
             int users = Array.IndexOf(args, "--users"), ldap = Array.IndexOf(args, "--ldap");
             string[] ports = args.Where((a, i) => a != "--cascading-child" && i != users && i != ldap && (users < 0 || i != users + 1) && (ldap < 0 || i != ldap + 1)).ToArray();
@@ -230,5 +238,14 @@ namespace CommandProcessorStandIn
         }
 
         public void Dispose() { listener.Stop(); }
+    }
+
+    /// <summary>The server's process manager's request to a CALLEDOR process to stop.</summary>
+    public class ProcessManager : IPCClient
+    {
+        public static byte[] Unload(int port)
+        {
+            return Request(port, (ushort)SystemInternalMessage.SC_UNLOAD_REQUEST);
+        }
     }
 }

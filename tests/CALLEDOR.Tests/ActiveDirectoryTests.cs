@@ -41,19 +41,6 @@ namespace CALLEDOR.Tests
     [Collection("CommandProcessor")]
     public class ActiveDirectoryTests : IClassFixture<DirectoryServer>
     {
-        static List<string> Rows(string connection, string query)
-        {
-            List<string> rows = new List<string>();
-            using (SqlConnection conn = new SqlConnection(connection))
-            {
-                conn.Open();
-                using (SqlDataReader reader = new SqlCommand(query, conn).ExecuteReader())
-                    while (reader.Read())
-                        rows.Add(string.Join(" ", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture))));
-            }
-            return rows;
-        }
-
         [Fact]
         public void OuAndComputerTreeIsWrittenToItsTable()
         {
@@ -65,8 +52,8 @@ namespace CALLEDOR.Tests
                     ADServerDataWrapper.UpdateDatabase(conn, 1, tree.OuComputerList);
                 // Only OUs, the Computers container and computers; the domain's own parent is no row.
                 Assert.Equal(new[] { "Computers 1 corp", "corp 1 -", "East 1 Sales", "PC01 2 Computers", "PC02 2 East", "PC03 2 Sales", "Sales 1 corp" },
-                    Rows(db.ConnectionString, "SELECT r.NAME, r.TYPE, ISNULL(p.NAME, '-') FROM tb_ADOuComputerRelation r LEFT JOIN tb_ADOuComputerRelation p ON p.GUID = r.PARENTGUID ORDER BY r.NAME"));
-                Assert.Contains("00000009-aaaa-4bbb-8ccc-000000000009 PC02", Rows(db.ConnectionString, "SELECT GUID, NAME FROM tb_ADOuComputerRelation"));
+                    Database.Rows(db.ConnectionString, "SELECT r.NAME, r.TYPE, ISNULL(p.NAME, '-') FROM tb_ADOuComputerRelation r LEFT JOIN tb_ADOuComputerRelation p ON p.GUID = r.PARENTGUID ORDER BY r.NAME"));
+                Assert.Contains("00000009-aaaa-4bbb-8ccc-000000000009 PC02", Database.Rows(db.ConnectionString, "SELECT GUID, NAME FROM tb_ADOuComputerRelation"));
             }
         }
 
@@ -110,7 +97,7 @@ namespace CALLEDOR.Tests
                 Assert.Equal(new object[] { -1f, false, 10.6f, true, 3 }, Isolated(OfficeScanCollection, db.ConnectionString));
                 // The client with no AD GUID is left out.
                 Assert.Equal(new[] { "00000006-aaaa-4bbb-8ccc-000000000006 12.345.00 0 7", "00000009-aaaa-4bbb-8ccc-000000000009 12.347.00 1 7" },
-                    Rows(db.ConnectionString, "SELECT GUID, PATTERN, VDI, SETTINGID FROM tb_ADComputerOfOSCE ORDER BY GUID"));
+                    Database.Rows(db.ConnectionString, "SELECT GUID, PATTERN, VDI, SETTINGID FROM tb_ADComputerOfOSCE ORDER BY GUID"));
             }
         }
 

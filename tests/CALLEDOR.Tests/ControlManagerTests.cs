@@ -112,7 +112,7 @@ namespace CALLEDOR.Tests
         {
             MenuTable table = new MenuTable(Database.Shared.ConnectionString);
             Assert.Equal(Database.Shared.ConnectionString, table.ConnectionString);
-            Assert.Contains("<TotalRecords>2</TotalRecords> <StartRecord>1</StartRecord> <EndRecord>2</EndRecord> <PerPage>10</PerPage>", table.Page(10, 0));
+            Assert.Contains("<TotalRecords>3</TotalRecords> <StartRecord>1</StartRecord> <EndRecord>3</EndRecord> <PerPage>10</PerPage>", table.Page(10, 0));
 
             string headers = table.GetHeaders(new[] { "", "Name" }, new[] { "checkbox", "text" }, new[] { "Name" }, "list.aspx", "Name", true, 10, new[] { true, false });
             Assert.Contains("<Header Type=\"checkbox\" ID=\"selectitems\" Value=\"all\" Check=\"true\" Sortable=\"false\" HREF=\"list.aspx?paging=10&amp;sort=&amp;asc=true\"/>", headers);

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
@@ -45,6 +48,20 @@ namespace CALLEDOR.Tests
                 while (!File.Exists(Path.Combine(dir, "CALLEDOR.sln"))) dir = Path.GetDirectoryName(dir);
                 return dir;
             }
+        }
+
+        /// <summary>The rows a query gives, each as its values (invariant culture) joined by spaces.</summary>
+        public static List<string> Rows(string connection, string query)
+        {
+            List<string> rows = new List<string>();
+            using (SqlConnection conn = new SqlConnection(connection))
+            {
+                conn.Open();
+                using (SqlDataReader reader = new SqlCommand(query, conn).ExecuteReader())
+                    while (reader.Read())
+                        rows.Add(string.Join(" ", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture))));
+            }
+            return rows;
         }
 
         /// <summary>A port of 127.0.0.1 that nothing listens on.</summary>

@@ -105,7 +105,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
             {
                 XmlConfigurator.ConfigureAndWatch(new FileInfo(conFile));
 
-                ManualResetEvent ipcStopEvent = new ManualResetEvent(true);
+                ManualResetEvent ipcStopEvent = new ManualResetEvent(false);
 
                 CALLEDORQueueInfo queueInfo = new CALLEDORQueueInfo(LOG_META_FILE_PATH);
                 foreach (CALLEDORQueue q in queueInfo.BatchQueues)
@@ -136,7 +136,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
                 PutIdMappingStringTableXmlToDB(connPool);
                 PutSystemConfigurationXmlToDB(connPool);
                 PutMenuListXmlToDB(connPool);
-                PutLocalOSCEGuidToDB(connPool);
+                try { PutLocalOSCEGuidToDB(connPool); } catch (Exception ex) { Logger.Instance.Warn("Unable to put the local OSCE GUID to DB", ex); }
                 PutDlpClcXmlToDB(connPool);
 
                 // Initializes CALLEDOR GUID for BatchFactory
@@ -205,6 +205,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
             {
                 Logger.Instance.Fatal("LogProcessor shutdown unexpectedly by un-managed exception.");
             }
+            Environment.Exit(0); // Mono's message queues leave foreground threads (a pending receive, AMQP heartbeats)
         }
 
         static void PutSystemConfigurationXmlToDB(TmConnectionPool connPool)
@@ -241,9 +242,9 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 
         static void PutDlpClcXmlToDB(TmConnectionPool connPool)
         {
-            const string DLPCLC_PATH = ".\\WebUI\\download\\dlp\\Private\\DlpClc.xml";
-            const string COMPLIANCETEMPLATE_SEV_MAP_FILE = ".\\ComplianceTemplateSeverityLocalizationMapping.xml";
-            const string COMPLIANCETEMPLATE_DIR = ".\\WebUI\\download\\dlp\\ComplianceTemplate";
+            const string DLPCLC_PATH = "./WebUI/download/dlp/Private/DlpClc.xml";
+            const string COMPLIANCETEMPLATE_SEV_MAP_FILE = "./ComplianceTemplateSeverityLocalizationMapping.xml";
+            const string COMPLIANCETEMPLATE_DIR = "./WebUI/download/dlp/ComplianceTemplate";
             const string COMPLIANCETEMPLATE_XML_FILENAME = "Compliance Template.xml";
 
             try
@@ -294,7 +295,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
             if(localOSCEPath.Length > 0)
             {
                 Logger.Instance.DebugFormat("Local OSCE Install Path: {0}", localOSCEPath);
-                string strFilePath = localOSCEPath + "\\Private\\ofcserver.ini";
+                string strFilePath = Path.Combine(localOSCEPath, "Private", "ofcserver.ini");
                 StringBuilder szguidLocalOSCE = new StringBuilder(nSize);
                 int nCount = GetPrivateProfileString("SERVER_HOSTINFO", "ServerID", "", szguidLocalOSCE, nSize, strFilePath);
                 Tuid tuidLocalOSCE = Tuid.ConvertGuidToTuid(new Guid(szguidLocalOSCE.ToString()));

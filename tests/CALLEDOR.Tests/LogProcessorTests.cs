@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using AlmeZo.CALLEDOR.Utilities.IPC;
+using CommandProcessorStandIn;
+using Xunit;
+
+namespace CALLEDOR.Tests
+{
+    /// <summary>rabbitmq-server on a free port of 127.0.0.1 (server/rabbitmq.sh), the broker of LogProcessor's queues.</summary>
+    public sealed class MessageBroker : IDisposable
+    {
+        public readonly int Port = Database.FreePort();
+        readonly string folder = Path.Combine(Path.GetTempPath(), "calledor-tests", "rabbitmq-" + Guid.NewGuid().ToString("N"));
+
+        public MessageBroker() { Script("start " + Port + " " + folder); }
+
+        public void Dispose() { Script("stop " + folder); }
+
+        void Script(string arguments)
+        {
+            using (Process script = Process.Start(new ProcessStartInfo("bash", Path.Combine(Database.RepoRoot, "server", "rabbitmq.sh") + " " + arguments) { UseShellExecute = false }))
+            {
+                script.WaitForExit();
+                Assert.Equal(0, script.ExitCode);
+            }
+        }
+    }
+
+    /// <summary>
+    /// LogProcessor.exe as the server starts it: in a copy of server/ (its current folder), from a copy of its build whose
+    /// configuration points at a database and a broker of the test.
+    /// </summary>
+    public sealed class LogProcessorRun : IDisposable
+    {
+        public readonly string Server, Log;
+        public readonly Process Process;
+
+        public LogProcessorRun(string connectionString, int brokerPort)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "calledor-tests", "logprocessor-" + Guid.NewGuid().ToString("N")), bin = Path.Combine(root, "bin");
+            Server = Path.Combine(root, "server");
+            string build = Path.Combine(Database.RepoRoot, "014_LogProcessor", "bin", "Debug", "net48"), server = Path.Combine(Database.RepoRoot, "server");
+            Directory.CreateDirectory(bin);
+            foreach (string file in Directory.GetFiles(build))
+                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+            foreach (string file in new[] { "LogMeta.5.5.xml", "ScheduleJobSetting.xml", "SystemConfiguration.xml", "idmapping.xml", "stringtable.xml", "MenuList.xml",
+                "ComplianceTemplateSeverityLocalizationMapping.xml", "WebUI/download/dlp/Private/DlpClc.xml", "WebUI/download/dlp/ComplianceTemplate/en_US/Compliance Template.xml" })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Server, file)));
+                File.Copy(Path.Combine(server, file), Path.Combine(Server, file));
+            }
+            string config = File.ReadAllText(Path.Combine(server, "LogProcessor.exe.config"));
+            config = Regex.Replace(config, "connectionString=\"[^\"]*\"", "connectionString=\"" + connectionString + "\"");
+            config = config.Replace("value=\"127.0.0.1:5673\"", "value=\"127.0.0.1:" + brokerPort + "\"");
+            File.WriteAllText(Path.Combine(bin, "LogProcessor.exe.config"), config);
+            File.WriteAllText(Path.Combine(Server, "LogProcessor.exe.config"), config);
+            Log = Path.Combine(bin, "data", "logs", "LogProcessor.log");
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "LogProcessor.exe") + "\"") { WorkingDirectory = Server, UseShellExecute = false };
+            start.EnvironmentVariables["MONO_MESSAGING_PROVIDER"] = "rabbitmq";
+            Process = Process.Start(start);
+        }
+
+        public string LogText
+        {
+            get
+            {
+                if (!File.Exists(Log)) return "";
+                using (StreamReader reader = new StreamReader(new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return reader.ReadToEnd();
+            }
+        }
+
+        public bool WaitForLog(string text, int seconds)
+        {
+            for (int i = 0; i < seconds * 10 && !LogText.Contains(text); i++) Thread.Sleep(100);
+            return LogText.Contains(text);
+        }
+
+        public void Dispose()
+        {
+            if (!Process.HasExited) Process.Kill();
+        }
+    }
+
+    public class LogProcessorTests : IClassFixture<MessageBroker>
+    {
+        readonly MessageBroker broker;
+
+        public LogProcessorTests(MessageBroker broker)
+        {
+            this.broker = broker;
+        }
+
+        [Fact]
+        public void StartSyncsItsTablesWatchesDlpClcAndStopsOnRequest()
+        {
+            using (Database db = new Database())
+            {
+                int ipc = Database.FreePort();
+                Database.Rows(db.ConnectionString, "UPDATE tb_ProcessInfo SET PI_ListenPort = " + ipc + " WHERE PI_Name = 'ID_LOG_PROCESSOR'");
+                using (LogProcessorRun run = new LogProcessorRun(db.ConnectionString, broker.Port))
+                {
+                    Assert.True(run.WaitForLog("waiting for logs", 60), run.LogText);
+                    Assert.Contains("Scheduled job AD user sync started", run.LogText);
+                    Assert.Equal(new[] { "7" }, Database.Rows(db.ConnectionString, "SELECT Value FROM tb_SystemConfiguration WHERE Name = 'm_BIFConnectRepeatIntervalInDays'"));
+                    Assert.Equal(new[] { "CALLEDOR-Server" }, Database.Rows(db.ConnectionString, "SELECT Text FROM tb_L10nCALLEDOR WHERE TableName = 'ProductType' AND Name = 'CALLEDOR' AND CodePage = 'de_DE'"));
+                    Assert.Equal(new[] { "2100 2000 3", "4200 4000 8" }, Database.Rows(db.ConnectionString, "SELECT MenuID, ParentMenuID, MenuOrder FROM tb_MenuList WHERE MenuID IN ('2100', '4200') ORDER BY MenuID"));
+                    Assert.Equal(new[] { "1 PCI-DSS 3", "2 HIPAA 3", "3 GLBA 2" }, Database.Rows(db.ConnectionString, "SELECT TemplateID, Name, Severity FROM tb_DataLossPreventionComplianceTemplate ORDER BY TemplateID"));
+                    Assert.Equal(new[] { "Hoch" }, Database.Rows(db.ConnectionString, "SELECT Name FROM tb_DLPComplianceTemplateSeverityL10n WHERE Severity = 3 AND Language = 'de_DE'"));
+                    Assert.Equal(new[] { "en_US PCI-DSS (Payment Card Industry)" }, Database.Rows(db.ConnectionString, "SELECT Language, Name FROM tb_DataLossPreventionComplianceTemplateL10n WHERE TemplateID = 1"));
+
+                    string dlpClc = Path.Combine(run.Server, "WebUI", "download", "dlp", "Private", "DlpClc.xml");
+                    File.WriteAllText(dlpClc, File.ReadAllText(dlpClc).Replace("</DlpClc>", "<ComplianceTemplate ID=\"4\" Name=\"SOX\" Severity=\"1\" Description=\"\" /></DlpClc>"));
+                    for (int i = 0; i < 100 && Database.Rows(db.ConnectionString, "SELECT Name FROM tb_DataLossPreventionComplianceTemplate WHERE TemplateID = 4").Count == 0; i++) Thread.Sleep(100);
+                    Assert.Equal(new[] { "SOX" }, Database.Rows(db.ConnectionString, "SELECT Name FROM tb_DataLossPreventionComplianceTemplate WHERE TemplateID = 4"));
+
+                    IPCBufferReader reply = new IPCBufferReader(ProcessManager.Unload(ipc));
+                    Assert.Equal((ushort)SystemInternalMessage.SC_UNLOAD_REPLY, reply.PopUInt16());
+                    Assert.Equal(0, reply.PopInt32());
+                    Assert.True(run.Process.WaitForExit(30000));
+                    Assert.Equal(0, run.Process.ExitCode);
+                    Assert.Contains("Log processor stopping", run.LogText);
+                }
+            }
+        }
+
+        [Fact]
+        public void WithTheDatabaseDownTheStartEndsWithAFatalError()
+        {
+            using (LogProcessorRun run = new LogProcessorRun("Data Source=127.0.0.1," + Database.FreePort() + ";Initial Catalog=CALLEDOR;User ID=sa;Password=calledor;Connect Timeout=1", broker.Port))
+            {
+                Assert.True(run.Process.WaitForExit(150000)); // nine tries, five seconds apart
+                Assert.Contains("FATAL LogProcessor - LogProcessor shutdown unexpectedly", run.LogText);
+                Assert.Contains("Connect to database is failed", run.LogText);
+            }
+        }
+    }
+}
