@@ -40,3 +40,7 @@ CREATE TABLE tb_ADServiceSetting (
     IntervalInHours int NOT NULL DEFAULT 24
 )
 GO
+-- A one-by-one virus log of LogMeta.5.5.xml (LogProcessor's VirusLog), into the table the widgets count.
+CREATE PROCEDURE sp_LogProcessor_InsertVirusLog @EntityGuid char(36), @LogTime datetime, @VirusName nvarchar(256), @Action varchar(32) AS
+INSERT INTO tb_VirusLog (EntityGuid, LogTime, VirusName, Action) VALUES (@EntityGuid, @LogTime, @VirusName, @Action)
+GO

@@ -17,8 +17,9 @@ namespace CALLEDOR.Examples
                 case "reports": Reports.Run(); return 0;
                 case "reportengine": ReportEngine.Run(); return 0;
                 case "ad": ActiveDirectory.Run(); return 0;
+                case "logs": Logs.Run(args); return 0;
                 default:
-                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine | ad");
+                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine | ad | logs [endpoint GUID]");
                     return 2;
             }
         }

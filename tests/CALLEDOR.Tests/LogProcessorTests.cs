@@ -4,11 +4,14 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Messaging;
 using System.Text.RegularExpressions;
 using System.Threading;
 using AlmeZo.CALLEDOR.Utilities.IPC;
 using CommandProcessorStandIn;
+using Microsoft.Win32;
 using Xunit;
+using McpMessage = AlmeZo.CALLEDOR.MCP.Message;
 
 namespace CALLEDOR.Tests
 {
@@ -127,6 +130,97 @@ namespace CALLEDOR.Tests
                     Assert.Equal(0, run.Process.ExitCode);
                     Assert.Contains("Log processor stopping", run.LogText);
                 }
+            }
+        }
+
+        /// <summary>Sends logs as the server's log receivers do: the MCP message in its log's byte order, labelled by the log.</summary>
+        void Send(string queue, string label, byte[] body)
+        {
+            Environment.SetEnvironmentVariable("MONO_MESSAGING_PROVIDER", "rabbitmq");
+            using (MessageQueue q = new MessageQueue("127.0.0.1:" + broker.Port + "\\private$\\" + queue))
+                q.Send(new System.Messaging.Message { BodyStream = new MemoryStream(body), Label = label });
+        }
+
+        static McpMessage VirusLog(string endpoint, string family, string variant, string action)
+        {
+            McpMessage log = new McpMessage();
+            log.Add(1, endpoint);
+            log.Add(2, family);
+            log.Add(3, variant);
+            if (action != null) log.Add(4, action);
+            return log;
+        }
+
+        static McpMessage SpywareLog(string endpoint, params string[] names)
+        {
+            McpMessage log = new McpMessage();
+            log.Add(1, endpoint);
+            foreach (string name in names)
+            {
+                McpMessage spyware = new McpMessage();
+                spyware.Add(101, name);
+                spyware.Add(102, name.Length);
+                log.Add(100, spyware);
+            }
+            return log;
+        }
+
+        static bool WaitForRows(string connection, string query, int count)
+        {
+            for (int i = 0; i < 300 && Database.Rows(connection, query).Count < count; i++) Thread.Sleep(100);
+            return Database.Rows(connection, query).Count == count;
+        }
+
+        [Fact]
+        public void OneByOneAndBatchLogsAreWrittenFromTheirQueues()
+        {
+            using (Database db = new Database())
+            using (LogProcessorRun run = new LogProcessorRun(db.ConnectionString, broker.Port))
+            {
+                Assert.True(run.WaitForLog("waiting for logs", 60), run.LogText);
+                string endpoint = Guid.NewGuid().ToString().ToUpper();
+                Send("calledor_logs", "2001,1,0", VirusLog(endpoint, "WORM", "NETSKY", "VLF_DeleteSuccess").ToNetworkStream());
+                Send("calledor_logs", "2001,1,0", VirusLog(endpoint, "TROJ", "AGENT", null).ToNetworkStream()); // no action: not written
+                Send("calledor_logs", "2001,1,0", new byte[] { 1, 2, 3 });                                       // no MCP message
+                Send("calledor_logs", "2001,1,0", VirusLog(endpoint, "EICAR", "TEST", "VLF_CleanSuccess").ToNetworkStream());
+                Send("calledor_batchlogs", "2002,1,0", SpywareLog(endpoint, "ADW_A", "ADW_BB").ToHostStream());
+                Send("calledor_batchlogs", "2002,1,0", SpywareLog(endpoint).ToHostStream());                     // no spyware group: not written
+                Send("calledor_batchlogs", "2002,1,0", SpywareLog(endpoint, "ADW_CCC").ToHostStream());
+
+                Assert.True(WaitForRows(db.ConnectionString, "SELECT * FROM tb_VirusLog", 2), run.LogText);
+                Assert.True(WaitForRows(db.ConnectionString, "SELECT * FROM tb_SpywareLog", 3), run.LogText);
+                Assert.Equal(new[] { "EICAR.TEST VLF_CleanSuccess", "WORM.NETSKY VLF_DeleteSuccess" },
+                    Database.Rows(db.ConnectionString, "SELECT VirusName, Action FROM tb_VirusLog WHERE EntityGuid = '" + endpoint + "' AND LogTime > DATEADD(minute, -5, GETDATE()) ORDER BY VirusName"));
+                Assert.Equal(new[] { "ADW_A 5", "ADW_BB 6", "ADW_CCC 7" },
+                    Database.Rows(db.ConnectionString, "SELECT SpywareName, ActionResult FROM tb_SpywareLog WHERE EntityGuid = '" + endpoint + "' AND LogTime > DATEADD(minute, -5, GETDATE()) ORDER BY SpywareName"));
+                Assert.Equal(2, Regex.Matches(run.LogText, "Unable to process a log of").Count);
+                Assert.Contains("Required group does not exist: 100", run.LogText);
+            }
+        }
+
+        [Fact]
+        public void TheThrottleLimitsTheBatchLogsReadAtOnce()
+        {
+            Assert.NotNull(Install.Folder); // Mono's registry of the tests, which LogProcessor.exe inherits
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\AlmeZo\TVCS\Package\CALLEDOR\LogProcessor"))
+                key.SetValue("OfflineBatchThrottleLimit", 10);
+            try
+            {
+                using (Database db = new Database())
+                {
+                    for (int i = 0; i < 35; i++)
+                        Send("calledor_batchlogs", "2002,1,0", SpywareLog("00000000-0000-0000-0000-000000000001", "ADW_" + i).ToHostStream());
+                    using (LogProcessorRun run = new LogProcessorRun(db.ConnectionString, broker.Port))
+                    {
+                        Assert.True(WaitForRows(db.ConnectionString, "SELECT * FROM tb_SpywareLog", 35), run.LogText);
+                        Assert.Equal(new[] { 10, 10, 10, 5 }, Regex.Matches(run.LogText, "(\\d+) rows written to tb_SpywareLog").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)));
+                    }
+                }
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\AlmeZo\TVCS\Package\CALLEDOR\LogProcessor"))
+                    key.DeleteValue("OfflineBatchThrottleLimit");
             }
         }
 

@@ -64,13 +64,15 @@ namespace AlmeZo.CALLEDOR.LogProcessor
         {
             if (!MessageQueue.Exists(m_path)) MessageQueue.Create(m_path);
             m_queue = new MessageQueue(m_path);
-            // Mono's MessageQueue does not pass its provider's ReceiveCompleted on: join them as .NET does.
+            // Mono's MessageQueue does not pass its provider's ReceiveCompleted on: join them, the queue as the sender, as .NET does.
             PropertyInfo provider = typeof(MessageQueue).GetProperty("DelegateQueue", BindingFlags.Instance | BindingFlags.NonPublic);
             if (provider != null)
             {
                 object inner = provider.GetValue(m_queue, null);
                 EventInfo completed = inner.GetType().GetEvent("ReceiveCompleted");
-                completed.AddEventHandler(inner, Delegate.CreateDelegate(completed.EventHandlerType, m_queue, "DelegateReceiveCompleted"));
+                MethodInfo raise = typeof(MessageQueue).GetMethod("DelegateReceiveCompleted", BindingFlags.Instance | BindingFlags.NonPublic);
+                Action<object, EventArgs> forward = (sender, e) => raise.Invoke(m_queue, new object[] { m_queue, e });
+                completed.AddEventHandler(inner, Delegate.CreateDelegate(completed.EventHandlerType, forward.Target, forward.Method));
             }
             Logger.Instance.InfoFormat("Queue {0} opened", m_path);
         }
@@ -257,7 +259,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
                     try
                     {
                         while (messages.Count < most)
-                            messages.Add(queue.MessageQueue.Receive(TimeSpan.FromMilliseconds(10)));
+                            messages.Add(queue.MessageQueue.Receive(TimeSpan.FromMilliseconds(200)));
                     }
                     catch (MessageQueueException) { } // nothing more now
                     if (messages.Count == 0) continue;
