@@ -44,3 +44,8 @@ GO
 CREATE PROCEDURE sp_LogProcessor_InsertVirusLog @EntityGuid char(36), @LogTime datetime, @VirusName nvarchar(256), @Action varchar(32) AS
 INSERT INTO tb_VirusLog (EntityGuid, LogTime, VirusName, Action) VALUES (@EntityGuid, @LogTime, @VirusName, @Action)
 GO
+-- The Deep Security Manager hosts that the directory collection writes (005 DSMServerDataWrapper), per DSM setting.
+CREATE TABLE tb_ADComputerOfDSM (NAME nvarchar(256) NOT NULL, DISPLAYNAME nvarchar(256) NULL, PLATFORM nvarchar(256) NULL, HOSTTYPE varchar(32) NULL,
+    SECURITYPROFILE nvarchar(256) NULL, GROUPNAME nvarchar(256) NULL, GROUPID varchar(16) NULL, PROTECTIONTYPE varchar(32) NULL,
+    ESXSERVERNAME nvarchar(256) NULL, DSVA nvarchar(256) NULL, SETTINGID int NOT NULL)
+GO

@@ -86,6 +86,25 @@ namespace CALLEDOR.Examples
             Console.WriteLine("command processor, nobody in CORP: code {0}, account '{1}'", module.SearchUserInfo("nobody", "CORP", ref found).CALLEDORReturnCode, found.AccountID);
         }
 
+        /// <summary>
+        /// What the console's directory settings page stores for LogProcessor's jobs (tb_ADServiceSetting, passwords
+        /// through EncryptDecrypt): the AD server's tree (1), the OfficeScan server (2), the DSM (3), the AD user sync (4).
+        /// </summary>
+        public static void Settings()
+        {
+            string connection = ConfigurationManager.ConnectionStrings["db_CMConnectionString"].ConnectionString;
+            string ad = ConfigurationManager.AppSettings["AD.Server"];
+            EncryptDecrypt cipher = new EncryptDecrypt();
+            Sql.Exec(connection, "DELETE FROM tb_ADServiceSetting");
+            foreach (object[] server in new[] {
+                new object[] { ad, ConfigurationManager.AppSettings["AD.LoginID"], ConfigurationManager.AppSettings["AD.Password"], 1 },
+                new object[] { ConfigurationManager.AppSettings["OSCE.Host"] + ":" + ConfigurationManager.AppSettings["OSCE.Port"], "root", ConfigurationManager.AppSettings["OSCE.Password"], 2 },
+                new object[] { ConfigurationManager.AppSettings["DSM.Host"] + ":" + ConfigurationManager.AppSettings["DSM.Port"], "admin", ConfigurationManager.AppSettings["DSM.Password"], 3 },
+                new object[] { ad, ConfigurationManager.AppSettings["AD.LoginID"], ConfigurationManager.AppSettings["AD.Password"], 4 } })
+                Sql.Exec(connection, "INSERT INTO tb_ADServiceSetting (ServerURL, Username, Password, ServerType) VALUES (@p0, @p1, @p2, @p3)", server[0], server[1], cipher.NewEncryptStr((string)server[2]), server[3]);
+            Console.WriteLine("tb_ADServiceSetting holds the AD, OfficeScan, DSM and AD user sync servers, due now");
+        }
+
         static void Print(ADUserInfo user)
         {
             Console.WriteLine("  {0}\\{1} {2} GUID {3} active {4}", user.Domain, user.AccountID, user.BaseDN, user.ObjectGuid, user.IsActivate);

@@ -17,9 +17,10 @@ namespace CALLEDOR.Examples
                 case "reports": Reports.Run(); return 0;
                 case "reportengine": ReportEngine.Run(); return 0;
                 case "ad": ActiveDirectory.Run(); return 0;
+                case "adsettings": ActiveDirectory.Settings(); return 0;
                 case "logs": Logs.Run(args); return 0;
                 default:
-                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine | ad | logs [endpoint GUID]");
+                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine | ad | adsettings | logs [endpoint GUID]");
                     return 2;
             }
         }

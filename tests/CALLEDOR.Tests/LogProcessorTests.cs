@@ -8,7 +8,9 @@ using System.Messaging;
 using System.Text.RegularExpressions;
 using System.Threading;
 using AlmeZo.CALLEDOR.Utilities.IPC;
+using BifServerStandIn;
 using CommandProcessorStandIn;
+using DeepSecurityManagerStandIn;
 using Microsoft.Win32;
 using Xunit;
 using McpMessage = AlmeZo.CALLEDOR.MCP.Message;
@@ -44,7 +46,7 @@ namespace CALLEDOR.Tests
         public readonly string Server, Log;
         public readonly Process Process;
 
-        public LogProcessorRun(string connectionString, int brokerPort)
+        public LogProcessorRun(string connectionString, int brokerPort, Action<string> prepare = null)
         {
             string root = Path.Combine(Path.GetTempPath(), "calledor-tests", "logprocessor-" + Guid.NewGuid().ToString("N")), bin = Path.Combine(root, "bin");
             Server = Path.Combine(root, "server");
@@ -53,7 +55,7 @@ namespace CALLEDOR.Tests
             foreach (string file in Directory.GetFiles(build))
                 File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
             foreach (string file in new[] { "LogMeta.5.5.xml", "ScheduleJobSetting.xml", "SystemConfiguration.xml", "idmapping.xml", "stringtable.xml", "MenuList.xml",
-                "ComplianceTemplateSeverityLocalizationMapping.xml", "WebUI/download/dlp/Private/DlpClc.xml", "WebUI/download/dlp/ComplianceTemplate/en_US/Compliance Template.xml" })
+                "ComplianceTemplateSeverityLocalizationMapping.xml", "ADUserSyncFilter.config", "WebUI/download/dlp/Private/DlpClc.xml", "WebUI/download/dlp/ComplianceTemplate/en_US/Compliance Template.xml" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Server, file)));
                 File.Copy(Path.Combine(server, file), Path.Combine(Server, file));
@@ -64,6 +66,7 @@ namespace CALLEDOR.Tests
             File.WriteAllText(Path.Combine(bin, "LogProcessor.exe.config"), config);
             File.WriteAllText(Path.Combine(Server, "LogProcessor.exe.config"), config);
             Log = Path.Combine(bin, "data", "logs", "LogProcessor.log");
+            if (prepare != null) prepare(Server);
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "LogProcessor.exe") + "\"") { WorkingDirectory = Server, UseShellExecute = false };
             start.EnvironmentVariables["MONO_MESSAGING_PROVIDER"] = "rabbitmq";
             Process = Process.Start(start);
@@ -221,6 +224,90 @@ namespace CALLEDOR.Tests
             {
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\AlmeZo\TVCS\Package\CALLEDOR\LogProcessor"))
                     key.DeleteValue("OfflineBatchThrottleLimit");
+            }
+        }
+
+        /// <summary>The directory servers of the jobs, due now (passwords through EncryptDecrypt, as the settings page keeps them).</summary>
+        static void AddServers(string connection, params object[][] servers)
+        {
+            foreach (object[] server in servers)
+                Database.Rows(connection, "INSERT INTO tb_ADServiceSetting (ServerURL, Username, Password, ServerType) VALUES ('" + server[0] + "', '" + server[1] + "', '"
+                    + new EncryptDecrypt().NewEncryptStr("calledor") + "', " + server[2] + ")");
+        }
+
+        /// <summary>The jobs of ScheduleJobSetting.xml every second.</summary>
+        static void EverySecond(string server)
+        {
+            string jobs = Path.Combine(server, "ScheduleJobSetting.xml");
+            File.WriteAllText(jobs, File.ReadAllText(jobs).Replace("interval=\"60\"", "interval=\"1\""));
+        }
+
+        [Fact]
+        public void ScheduledJobsSyncUsersCollectTheServersAndPostTheBifInformation()
+        {
+            string config = Path.Combine(Install.Folder, "SystemConfiguration.xml"), original = File.ReadAllText(config);
+            int bif = Database.FreePort(), osce = Database.FreePort(), dsm = Database.FreePort();
+            string received = Path.Combine(Path.GetTempPath(), "calledor-tests", "bif-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(config, original.Replace("\"m_BIFConnectEnable\" Value=\"0\"", "\"m_BIFConnectEnable\" Value=\"1\"")
+                .Replace("\"m_BIFConnectStartTime\" Value=\"02:00:00\"", "\"m_BIFConnectStartTime\" Value=\"" + DateTime.Now.AddSeconds(15).ToString("HH:mm:ss") + "\"")
+                .Replace("http://127.0.0.1:8099/bif", "http://127.0.0.1:" + bif + "/bif"));
+            // The OfficeScan stand-in runs as a process: its System.Web would turn this process's configuration into the web one.
+            Process osceServer = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Database.RepoRoot, "stubs", "OfficeScanServer", "bin", "Debug", "net48", "OfficeScanServerStandIn.exe")
+                + "\" " + osce + " \"" + Path.Combine(Database.RepoRoot, "stubs", "OfficeScanServer", "osce.txt") + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            try
+            {
+                using (new DirectoryServer())
+                using (new DeepSecurityManager(dsm, Path.Combine(Database.RepoRoot, "stubs", "DeepSecurityManager", "dsm.txt")))
+                using (new BifServer(bif, received))
+                using (Database db = new Database())
+                {
+                    osceServer.StandardOutput.ReadLine(); // listening
+                    AddServers(db.ConnectionString, new object[] { DirectoryServer.Domain, DirectoryServer.Admin, 1 }, new object[] { "127.0.0.1:" + osce, "root", 2 },
+                        new object[] { "127.0.0.1:" + dsm, "admin", 3 }, new object[] { DirectoryServer.Domain, DirectoryServer.Admin, 4 });
+                    Database.Rows(db.ConnectionString, "INSERT INTO tb_BIFInfo (Category, Name, Value, UseCount, LastUsed) VALUES ('Widget', 'AntiVirusSummary', '7', 3, GETDATE())");
+                    using (LogProcessorRun run = new LogProcessorRun(db.ConnectionString, broker.Port, EverySecond))
+                    {
+                        Assert.True(WaitForRows(db.ConnectionString, "SELECT * FROM tb_ADServiceSetting WHERE LastUpdateTime IS NOT NULL AND FailType = 0", 4), run.LogText);
+                        Assert.Equal(new[] { "alice 2 CN=Bob Chen,CN=Users,DC=corp,DC=local CORP", "bob 1  CORP" }, Database.Rows(db.ConnectionString, "SELECT SAMAccountName, Type, ManagerDN, Domain FROM tb_AD_AllUserTmp ORDER BY SAMAccountName"));
+                        Assert.Equal(new[] { "00000012-AAAA-4BBB-8CCC-000000000012 1 bob@corp.local", "00000012-AAAA-4BBB-8CCC-000000000012 2 b.chen@corp.local", "00000013-AAAA-4BBB-8CCC-000000000013 1 alice@corp.local" },
+                            Database.Rows(db.ConnectionString, "SELECT GUID, Type, Mail FROM tb_AD_ProxyMail_B ORDER BY GUID, Type"));
+                        Assert.Equal(new[] { "7" }, Database.Rows(db.ConnectionString, "SELECT COUNT(*) FROM tb_ADOuComputerRelation"));
+                        Assert.Equal(new[] { "00000006-aaaa-4bbb-8ccc-000000000006 2", "00000009-aaaa-4bbb-8ccc-000000000009 2" }, Database.Rows(db.ConnectionString, "SELECT GUID, SETTINGID FROM tb_ADComputerOfOSCE ORDER BY GUID"));
+                        Assert.Equal(new[] { "db01 1 3", "vdi07 2 3", "web01 2 3" }, Database.Rows(db.ConnectionString, "SELECT NAME, GROUPID, SETTINGID FROM tb_ADComputerOfDSM ORDER BY NAME"));
+                        string post = Path.Combine(received, "1.xml");
+                        for (int i = 0; i < 300 && !File.Exists(post); i++) Thread.Sleep(100);
+                        Thread.Sleep(200);
+                        Assert.Contains("<Item Category=\"Widget\" Name=\"AntiVirusSummary\" Value=\"7\" UseCount=\"3\"", File.ReadAllText(post));
+                    }
+                }
+            }
+            finally
+            {
+                osceServer.Kill();
+                File.WriteAllText(config, original);
+            }
+        }
+
+        [Fact]
+        public void TheAdUserSyncFailsWithoutItsFilterAndWithItsServerDown()
+        {
+            Assert.NotNull(Install.Folder); // the system configuration that the AD user sync reads
+            using (Database db = new Database())
+            {
+                AddServers(db.ConnectionString, new object[] { DirectoryServer.Domain, DirectoryServer.Admin, 4 });
+                using (new DirectoryServer())
+                using (LogProcessorRun run = new LogProcessorRun(db.ConnectionString, broker.Port, server => { EverySecond(server); File.Delete(Path.Combine(server, "ADUserSyncFilter.config")); }))
+                {
+                    Assert.True(WaitForRows(db.ConnectionString, "SELECT * FROM tb_ADServiceSetting WHERE FailType = 1", 1), run.LogText);
+                    Assert.Contains("Incorrect AD filter string", run.LogText);
+                }
+                Database.Rows(db.ConnectionString, "UPDATE tb_ADServiceSetting SET FailType = 0, ServerURL = '127.0.0.1:" + Database.FreePort() + "/DC=corp,DC=local'");
+                using (LogProcessorRun run = new LogProcessorRun(db.ConnectionString, broker.Port, EverySecond))
+                {
+                    Assert.True(WaitForRows(db.ConnectionString, "SELECT * FROM tb_ADServiceSetting WHERE FailType = 1", 1), run.LogText);
+                    Assert.Contains("ADSyncWorker failed", run.LogText);
+                    Assert.Equal(new[] { "0" }, Database.Rows(db.ConnectionString, "SELECT COUNT(*) FROM tb_AD_AllUserTmp"));
+                }
             }
         }
 

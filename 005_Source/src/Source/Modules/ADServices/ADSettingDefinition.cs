@@ -40,7 +40,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
     public enum ADSettingType
     {
         AD_ADSERVER = 1,
-        AD_OSCESERVER = 2
+        AD_OSCESERVER = 2,
+        AD_DSMSERVER = 3
     }
 
     // How ADServerWrapper binds: to the global catalog of the server, or to the server with the account given.

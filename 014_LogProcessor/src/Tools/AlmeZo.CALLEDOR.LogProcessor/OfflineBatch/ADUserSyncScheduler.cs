@@ -262,7 +262,7 @@ internal class ADUserSyncScheduler
 		}
 		if (rprops["objectGUID"] != null && rprops["objectGUID"].Count > 0)
 		{
-			adUserInfo.ObjGuid = new Guid((byte[])rprops["objectGUID"][0]).ToString().ToUpper();
+			adUserInfo.ObjGuid = (rprops["objectGUID"][0] is byte[] ? new Guid((byte[])rprops["objectGUID"][0]) : new Guid((string)rprops["objectGUID"][0])).ToString().ToUpper(); // Mono gives text
 		}
 		else
 		{
@@ -621,7 +621,7 @@ internal class ADUserSyncScheduler
 		return result;
 	}
 
-	private static ILog m_log = LogManager.GetLogger(typeof(ADServiceScheduler));
+	private static ILog m_log = LogManager.GetLogger(typeof(ADUserSyncScheduler));
 
 	private static IConnectionPool m_dbConnPool;
 
