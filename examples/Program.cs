@@ -19,8 +19,9 @@ namespace CALLEDOR.Examples
                 case "ad": ActiveDirectory.Run(); return 0;
                 case "adsettings": ActiveDirectory.Settings(); return 0;
                 case "logs": Logs.Run(args); return 0;
+                case "policies": Policies.Run(); return 0;
                 default:
-                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine | ad | adsettings | logs [endpoint GUID]");
+                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine | ad | adsettings | logs [endpoint GUID] | policies");
                     return 2;
             }
         }

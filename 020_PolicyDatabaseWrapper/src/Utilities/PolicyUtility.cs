@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.IO;
 using System.Text;
+using System.Xml;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace AlmeZo.CALLEDOR.Utilities.PolicyDatabaseCommonUtility
@@ -50,6 +54,19 @@ namespace AlmeZo.CALLEDOR.Utilities.PolicyDatabaseCommonUtility
                                                        EscapeSqlLiteral(policyType));
 
             return sqlCmd;
+        }
+
+        /// <summary>
+        /// A table as JSON: its XML (DataTable.WriteXml: a row element per row under DocumentElement) converted by
+        /// Json.NET; omitRoot leaves out the DocumentElement level. An empty table gives {"DocumentElement":null}.
+        /// </summary>
+        public static string ConvertToJSON(DataTable dt, bool omitRoot)
+        {
+            StringWriter xml = new StringWriter();
+            dt.WriteXml(xml);
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(xml.ToString());
+            return JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.None, omitRoot);
         }
 
         private static string EscapeSqlLiteral(string text)

@@ -3,7 +3,7 @@ using System.Text;
 using System.Data;
 using System.Data.SqlClient;
 using log4net;
-using AlmeZo.Jui.Json;
+using AlmeZo.CALLEDOR.Utilities.PolicyDatabaseCommonUtility;
 using Newtonsoft.Json.Linq;
 using System.Runtime.InteropServices;
 
