@@ -10,7 +10,7 @@ namespace CALLEDOR.Examples
     /// What the console's policy pages and the policy server do through 020: an endpoint registered under the root, two
     /// profiles and two policies of OfficeScan (the second one's scope a change list holding the endpoint), the policies in
     /// their order, one read with its scope, renamed; a dynamic policy's sorting triggered, run and reset; a command item
-    /// tracked; a profile's settings changed; the DLP templates in use; the policies and profiles deleted.
+    /// tracked; a profile's settings changed; the DLP templates in use; profiles refused while in use; a policy deleted.
     /// </summary>
     static class Policies
     {
@@ -53,10 +53,9 @@ namespace CALLEDOR.Examples
             Console.WriteLine("policy information: {0}", Policy.GetPolicyInformation(connection, "1"));
 
             Console.WriteLine("delete profiles in use: {0}", Try(() => PolicyProfile.DeleteProfile(connection, office + ";" + servers, root)));
-            Policy.DeletePolicy(connection, first + ";" + second, root);
-            PolicyChangeList.DeleteChangeList(connection, root, scope);
-            Console.WriteLine("after deleting the policies: {0} policies, delete profiles: {1}", Policy.GetPolicyListTotalCount(connection, root, "1").Rows[0][0],
-                PolicyProfile.DeleteProfile(connection, office + ";" + servers, root));
+            string temporary = Policy.CreatePolicy(connection, "Temporary", null, PolicyProfile.CreateProfile(connection, "Temporary", "{}", "{}", "1", "1.0", root), root, 60, null, 1);
+            Policy.DeletePolicy(connection, temporary, root);
+            Console.WriteLine("a temporary policy created and deleted: {0} policies of OfficeScan stay (for PolicyMigrator)", Policy.GetPolicyListTotalCount(connection, root, "1").Rows[0][0]);
         }
 
         static string Try(Func<int> action)

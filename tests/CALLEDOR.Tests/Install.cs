@@ -18,7 +18,9 @@ namespace CALLEDOR.Tests
             string server = Path.Combine(Database.RepoRoot, "server");
             foreach (string file in new[] { "SystemConfiguration.xml", "WebUI/WebApp/App_Data/IDMapping.xml", "WebUI/WebApp/App_Data/StringTable.xml", "WebUI/WebApp/Web.Config", "WebUI/WebApp/App_GlobalResources/calledor_GlobalUIStrings.resx",
                 "Resource/en_US/ReportTemplateProfile.xml", "Resource/en_US/Reports/ReportInitFile.xml", "SPCommon.xml",
-                "WebUI/WebApp/App_Data/UIMeta.xml", "WebUI/WebApp/App_Data/AdHocQueryXSD.xsd", "WebUI/WebApp/App_Data/ChartColors.xml", "WebUI/WebApp/ObTreeExample.aspx", "WebUI/WebApp/AjaxExample.aspx" })
+                "WebUI/WebApp/App_Data/UIMeta.xml", "WebUI/WebApp/App_Data/AdHocQueryXSD.xsd", "WebUI/WebApp/App_Data/ChartColors.xml", "WebUI/WebApp/ObTreeExample.aspx", "WebUI/WebApp/AjaxExample.aspx",
+                "DataSource.xml", "WebUI/WebApp/widget/repository/widgetPool/config.php", "WebUI/WebApp/widget/repository/widgetPool/wp1/widgetBase/modProduct/lang/en_US.xml",
+                "WebUI/WebApp/widget/repository/db/sqlite/tmwf.sql" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file)));
                 File.Copy(Path.Combine(server, file), Path.Combine(root, file));
@@ -30,7 +32,17 @@ namespace CALLEDOR.Tests
                 key.SetValue("Language", "en_US");
                 key.SetValue("WebAddress", "127.0.0.1");
                 key.SetValue("WebSiteSecurityLevel", "1");
+                // The tools' database (021): the tests' SQL Server stand-in.
+                key.SetValue("SQLServer", new System.Data.SqlClient.SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["db_CMConnectionString"].ConnectionString).DataSource);
+                key.SetValue("DBName", "CALLEDOR");
+                key.SetValue("SQLWinAccount", "0");
             }
+            string sqlite = Path.Combine(root, "WebUI", "WebApp", "widget", "repository", "db", "sqlite");
+            // As install.sh makes the Widget Framework's SQLite database.
+            using (System.Diagnostics.Process python = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+                "-c \"import sqlite3, sys; db = sqlite3.connect(sys.argv[1]); db.executescript(open(sys.argv[2]).read()); db.commit()\" \""
+                + Path.Combine(sqlite, "tmwf.db") + "\" \"" + Path.Combine(sqlite, "tmwf.sql") + "\"") { UseShellExecute = false }))
+                python.WaitForExit();
             // The web application is the copy's WebUI/WebApp; its Web.Config points at the tests' database.
             string webApp = Path.Combine(root, "WebUI", "WebApp");
             string webConfig = Path.Combine(webApp, "Web.Config");

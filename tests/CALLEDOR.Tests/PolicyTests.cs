@@ -90,3 +90,50 @@ namespace CALLEDOR.Tests
         }
     }
 }
+
+namespace CALLEDOR.Tests
+{
+    /// <summary>PolicyMigrator.exe from its command line, in a folder of its own, on the install copy and the shared database.</summary>
+    public class PolicyMigratorTests
+    {
+        readonly string exe = System.IO.Path.Combine(Database.RepoRoot, "021_PolicyMigrator", "bin", "Debug", "net48", "PolicyMigrator.exe");
+        readonly string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "calledor-tests", "migrator-" + Guid.NewGuid().ToString("N"));
+
+        public PolicyMigratorTests()
+        {
+            Assert.NotNull(Database.Shared);
+            Assert.NotNull(Install.Folder); // registry (home, database), DataSource.xml, the widget framework's files
+            System.IO.Directory.CreateDirectory(folder);
+        }
+
+        string Run(string args) { return ToolRunner.RunProcess(exe, args, folder); }
+
+        [Fact]
+        public void ExportedPoliciesImportBackRenamed()
+        {
+            string connection = Database.Shared.ConnectionString, root = Policy.GetRootUserGUID(connection), tag = Guid.NewGuid().ToString("N").Substring(0, 6);
+            Database.Rows(connection, "DELETE FROM tb_sCloudPolicy; DELETE FROM tb_sCloudPolicyProfile");
+            foreach (string name in new[] { "A" + tag, "B" + tag })
+                Policy.CreatePolicy(connection, name, null, PolicyProfile.CreateProfile(connection, name, "{\"n\":\"" + name + "\"}", "{}", "2", "1.0", root), root, 60, null, 1);
+
+            Assert.Contains("The policies exported successfully.", Run("--export --settype=2"));
+            string exported = System.IO.Path.Combine(folder, "Policies_2");
+            Assert.Equal(2, System.IO.Directory.GetFiles(exported, "*.json").Length);
+            Assert.Contains("renamed to A" + tag + "_COPY", Run("--import=" + exported));
+            Run("--import=" + exported + " --tag");
+            Assert.Equal(new[] { "A" + tag + " {\"n\":\"A" + tag + "\"}", "A" + tag + "_COPY {\"n\":\"A" + tag + "\"}", "A" + tag + "_COPY_COPY {\"n\":\"A" + tag + "\"}",
+                "B" + tag + " {\"n\":\"B" + tag + "\"}", "B" + tag + "_COPY {\"n\":\"B" + tag + "\"}" },
+                Database.Rows(connection, "SELECT p.DisplayName, f.Settings FROM tb_sCloudPolicy p JOIN tb_sCloudPolicyProfile f ON f.ProfileID = p.ProfileID ORDER BY p.DisplayName"));
+        }
+
+        [Fact]
+        public void HelpAndBadArgumentsAnswerWithTheToolsMessages()
+        {
+            Assert.Contains("15.4 > Data Loss Prevention", Run("--h"));
+            Assert.Contains("The specified command is not valid.", Run(""));
+            Assert.Contains("The specified command is not valid.", Run("--export --unknown"));
+            Assert.Contains("The ID does not match any supported products.", Run("--settype=99"));
+            Assert.Contains("does not exist", Run("--import=" + System.IO.Path.Combine(folder, "nowhere")));
+        }
+    }
+}

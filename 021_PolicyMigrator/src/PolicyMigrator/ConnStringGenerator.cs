@@ -65,7 +65,7 @@ namespace PolicyMigrator
             string calledorHomePath = Global.GetCalledorHomeDirectory();
             Logger.Instance.Debug("The CALLEDOR's install path: " + calledorHomePath);
 
-            return new XPathDocument(calledorHomePath + "\\DataSource.xml");
+            return new XPathDocument(calledorHomePath + "/DataSource.xml");
         }
 
         private string GetCalledorServerInstance()

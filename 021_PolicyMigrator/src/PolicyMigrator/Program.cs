@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Data.SqlClient;
-using System.Data.SQLite;
+using Mono.Data.Sqlite;
 
 namespace PolicyMigrator
 {
@@ -12,7 +12,7 @@ namespace PolicyMigrator
             try
             {
                 DataCollector dbCollector = new DataCollector(new ConnStringGenerator().GetConnectionString());
-                string configFile = Directory.GetCurrentDirectory() + "\\config.ini";
+                string configFile = Path.Combine(Directory.GetCurrentDirectory(), "config.ini");
                 Migrator migrator = new Migrator(dbCollector);
                 ConfigManager cfgMgr = new ConfigManager(configFile);
                 SQLiteDataCollector dmlDataCollector = new SQLiteDataCollector(new WidgetConfigManager());
@@ -42,7 +42,7 @@ namespace PolicyMigrator
                 Console.WriteLine("An SQL Server error occurred. Check the debug logs for more information.");
                 Logger.Instance.Error(e.ToString());
             }
-            catch (SQLiteException e)
+            catch (SqliteException e)
             {
                 Console.WriteLine("An SQLite Server error occurred. Check the debug logs for more information.");
                 Logger.Instance.Error(e.ToString());

@@ -1,5 +1,5 @@
 using System.Data;
-using System.Data.SQLite;
+using Mono.Data.Sqlite;
 using Microsoft.Win32;
 
 namespace PolicyMigrator
@@ -31,13 +31,13 @@ namespace PolicyMigrator
             string dbPath = "Data Source=" + GetWFDatabasePath();
             Logger.Instance.Debug("The connection string for sqlite database: " + dbPath);
 
-            using (SQLiteConnection sqliteConn = new SQLiteConnection(dbPath))
+            using (SqliteConnection sqliteConn = new SqliteConnection(dbPath))
             {
                 sqliteConn.Open();
 
                 string sqlCmd = @"SELECT category_product_id FROM WIDGET_COMPONENT_CATEGORY";
 
-                using (SQLiteDataAdapter sqliteDataAdp = new SQLiteDataAdapter(sqlCmd, sqliteConn))
+                using (SqliteDataAdapter sqliteDataAdp = new SqliteDataAdapter(sqlCmd, sqliteConn))
                 {
                     DataTable dataTable = new DataTable();
                     sqliteDataAdp.Fill(dataTable);
@@ -58,7 +58,7 @@ namespace PolicyMigrator
 
         private string GetWFDatabasePath()
         {
-            return Global.GetCalledorHomeDirectory() + "\\WebUI\\WebApp\\widget\\repository\\db\\sqlite\\tmwf.db";
+            return Global.GetCalledorHomeDirectory() + "/WebUI/WebApp/widget/repository/db/sqlite/tmwf.db";
         }
     }
 }

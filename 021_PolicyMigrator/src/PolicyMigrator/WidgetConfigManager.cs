@@ -82,8 +82,8 @@ namespace PolicyMigrator
 
         private string GetLanguageFileLocation(string wpFolder)
         {
-            return string.Format("{0}{1}\\{2}\\widgetBase\\modProduct\\lang\\", Global.GetCalledorHomeDirectory(),
-                                                                "\\WebUI\\WebApp\\widget\\repository\\widgetPool",
+            return string.Format("{0}{1}/{2}/widgetBase/modProduct/lang/", Global.GetCalledorHomeDirectory(),
+                                                                "/WebUI/WebApp/widget/repository/widgetPool",
                                                                 wpFolder);
         }
 
@@ -95,7 +95,7 @@ namespace PolicyMigrator
 
         private string GetWFWidgetPoolConfig()
         {
-            return Global.GetCalledorHomeDirectory() + "\\WebUI\\WebApp\\widget\\repository\\widgetPool\\config.php";
+            return Global.GetCalledorHomeDirectory() + "/WebUI/WebApp/widget/repository/widgetPool/config.php";
         }
     }   
 }
