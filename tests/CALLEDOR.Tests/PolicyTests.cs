@@ -124,6 +124,17 @@ namespace CALLEDOR.Tests
             Assert.Equal(new[] { "A" + tag + " {\"n\":\"A" + tag + "\"}", "A" + tag + "_COPY {\"n\":\"A" + tag + "\"}", "A" + tag + "_COPY_COPY {\"n\":\"A" + tag + "\"}",
                 "B" + tag + " {\"n\":\"B" + tag + "\"}", "B" + tag + "_COPY {\"n\":\"B" + tag + "\"}" },
                 Database.Rows(connection, "SELECT p.DisplayName, f.Settings FROM tb_sCloudPolicy p JOIN tb_sCloudPolicyProfile f ON f.ProfileID = p.ProfileID ORDER BY p.DisplayName"));
+
+            // A dynamic policy with its sorting rule: refused while its type's sorting runs, imported when none ever ran.
+            string dynamic = System.IO.Path.Combine(folder, "dynamic");
+            System.IO.Directory.CreateDirectory(dynamic);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dynamic, "1.json"), "{\"displayName\":\"D" + tag + "\",\"policyType\":\"2\",\"lockFlag\":\"3\",\"rule\":\"{\\\"os\\\":[{\\\"v\\\":\\\"Linux\\\"}]}\"}");
+            PolicySorting.SetSortingState(connection, "2");
+            Assert.Contains("An policy related error occurred.", Run("--import=" + dynamic));
+            Database.Rows(connection, "DELETE FROM tb_sCloudPolicySortingState");
+            Run("--import=" + dynamic);
+            Assert.Equal(new[] { "D" + tag + " 3 {\"os\":[{\"v\":\"Linux\"}]}" }, Database.Rows(connection,
+                "SELECT p.DisplayName, p.LockFlag, r.RuleForUI FROM tb_sCloudPolicy p JOIN tb_sCloudPolicySortingRule r ON r.PolicyID = p.PolicyID WHERE p.DisplayName = 'D" + tag + "'"));
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace AlmeZo.CALLEDOR.Utilities.PolicyDatabaseWrapper
 
                     if ((int)returncode.Value != 0)
                     {
-                        throw new PolicyDatabaseWrapperException(string.Format("{0}: sp_Policy_AddServer 'Invalid parameter' failure. Error code: {1}",
+                        throw new PolicyDatabaseWrapperException(string.Format("{0}: sp_RegisterEntity 'Invalid parameter' failure. Error code: {1}",
                                                                                 MethodBase.GetCurrentMethod().Name,
                                                                                 returncode.Value),
                                                                                 (int)returncode.Value);

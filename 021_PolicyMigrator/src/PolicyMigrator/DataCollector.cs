@@ -202,7 +202,7 @@ namespace PolicyMigrator
                             throw new PolicyRelatedException("sp_Policy_CreatePolicyTask failed, error code: " + resultPara.Value.ToString());
                         }
 
-                        if ((Int16)dataTable.Rows[0]["RunningState"] == 1)
+                        if (dataTable.Rows.Count > 0 && (Int16)dataTable.Rows[0]["RunningState"] == 1)
                         {
                             return true;
                         }
