@@ -152,19 +152,14 @@ namespace AlmeZo.CALLEDOR.LogProcessor
     public class ConnectionPoolCounter
     {
         readonly Counter m_inUse = new Counter(PerfCounter.NameOfConnectionsInUse, "LogProcessor");
-        int m_count;
-
-        public int InUse { get { return m_count; } }
 
         public void OnConnectionAcquired(object sender, EventArgs e)
         {
-            Interlocked.Increment(ref m_count);
             m_inUse.IncrementBy(1);
         }
 
         public void OnConnectionReleased(object sender, EventArgs e)
         {
-            Interlocked.Decrement(ref m_count);
             m_inUse.IncrementBy(-1);
         }
     }
