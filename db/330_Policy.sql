@@ -243,12 +243,10 @@ GO
 CREATE PROCEDURE sp_Policy_GetEvaluatedScopeTotalCount @userID uniqueidentifier, @productID varchar(12), @changeID uniqueidentifier, @policyID uniqueidentifier = NULL AS
 SELECT COUNT(*) AS TotalCount FROM tb_sCloudPolicyChangeEntity e WHERE e.ChangeID = @changeID AND e.Action = 'A' AND (@policyID IS NULL OR e.PolicyID IS NULL OR e.PolicyID = @policyID)
 GO
--- Each entity of the list (';' or ',') into the change list with Action 'A' (AddEntity) or 'R' (RemoveEntity); the change list back.
-CREATE PROCEDURE sp_Policy_AddEntityByChangeID @userID uniqueidentifier, @productID varchar(12), @changeID uniqueidentifier, @treeType int, @entityValue varchar(max),
-    @policyID uniqueidentifier = NULL AS
+-- Each entity of the list (';' or ',') into the change list with the action: 'A' adds it to the scope, 'R' removes it.
+CREATE PROCEDURE sp_Policy_SetChangeEntities @changeID uniqueidentifier, @treeType int, @entityValue varchar(max), @policyID uniqueidentifier, @action char(1) AS
 BEGIN
     DECLARE @rest varchar(max), @entity varchar(36)
-    IF NOT EXISTS (SELECT * FROM tb_sCloudPolicyChangeList WHERE ChangeID = @changeID) RETURN -1
     SET @rest = REPLACE(@entityValue, ';', ',') + ','
     WHILE CHARINDEX(',', @rest) > 0
     BEGIN
@@ -257,9 +255,17 @@ BEGIN
         IF @entity <> ''
         BEGIN
             DELETE FROM tb_sCloudPolicyChangeEntity WHERE ChangeID = @changeID AND EntityValue = @entity
-            INSERT INTO tb_sCloudPolicyChangeEntity VALUES (@changeID, @entity, @treeType, @policyID, 'A')
+            INSERT INTO tb_sCloudPolicyChangeEntity VALUES (@changeID, @entity, @treeType, @policyID, @action)
         END
     END
+END
+GO
+-- AddEntity and RemoveEntity give the change list back.
+CREATE PROCEDURE sp_Policy_AddEntityByChangeID @userID uniqueidentifier, @productID varchar(12), @changeID uniqueidentifier, @treeType int, @entityValue varchar(max),
+    @policyID uniqueidentifier = NULL AS
+BEGIN
+    IF NOT EXISTS (SELECT * FROM tb_sCloudPolicyChangeList WHERE ChangeID = @changeID) RETURN -1
+    EXEC sp_Policy_SetChangeEntities @changeID, @treeType, @entityValue, @policyID, 'A'
     SELECT EntityValue, TreeType, PolicyID, Action FROM tb_sCloudPolicyChangeEntity WHERE ChangeID = @changeID
     RETURN 0
 END
@@ -267,19 +273,8 @@ GO
 CREATE PROCEDURE sp_Policy_RemoveEntityByChangeID @userID uniqueidentifier, @productID varchar(12), @changeID uniqueidentifier, @entityValue varchar(max),
     @policyID uniqueidentifier = NULL AS
 BEGIN
-    DECLARE @rest varchar(max), @entity varchar(36)
     IF NOT EXISTS (SELECT * FROM tb_sCloudPolicyChangeList WHERE ChangeID = @changeID) RETURN -1
-    SET @rest = REPLACE(@entityValue, ';', ',') + ','
-    WHILE CHARINDEX(',', @rest) > 0
-    BEGIN
-        SET @entity = SUBSTRING(@rest, 1, CHARINDEX(',', @rest) - 1)
-        SET @rest = SUBSTRING(@rest, CHARINDEX(',', @rest) + 1, 8000)
-        IF @entity <> ''
-        BEGIN
-            DELETE FROM tb_sCloudPolicyChangeEntity WHERE ChangeID = @changeID AND EntityValue = @entity
-            INSERT INTO tb_sCloudPolicyChangeEntity VALUES (@changeID, @entity, 0, @policyID, 'R')
-        END
-    END
+    EXEC sp_Policy_SetChangeEntities @changeID, 0, @entityValue, @policyID, 'R'
     SELECT EntityValue, TreeType, PolicyID, Action FROM tb_sCloudPolicyChangeEntity WHERE ChangeID = @changeID
     RETURN 0
 END

@@ -31,9 +31,7 @@ namespace CALLEDOR.Tests
 
         static void Script(string arguments)
         {
-            Process slapd = Process.Start(new ProcessStartInfo("bash", Path.Combine(Database.RepoRoot, "stubs", "ActiveDirectory", "slapd.sh") + " " + arguments) { UseShellExecute = false });
-            slapd.WaitForExit();
-            Assert.Equal(0, slapd.ExitCode);
+            ToolRunner.RunHostProgram("bash", Path.Combine(Database.RepoRoot, "stubs", "ActiveDirectory", "slapd.sh") + " " + arguments);
         }
     }
 

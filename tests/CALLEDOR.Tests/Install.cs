@@ -39,10 +39,8 @@ namespace CALLEDOR.Tests
             }
             string sqlite = Path.Combine(root, "WebUI", "WebApp", "widget", "repository", "db", "sqlite");
             // As install.sh makes the Widget Framework's SQLite database.
-            using (System.Diagnostics.Process python = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
-                "-c \"import sqlite3, sys; db = sqlite3.connect(sys.argv[1]); db.executescript(open(sys.argv[2]).read()); db.commit()\" \""
-                + Path.Combine(sqlite, "tmwf.db") + "\" \"" + Path.Combine(sqlite, "tmwf.sql") + "\"") { UseShellExecute = false }))
-                python.WaitForExit();
+            ToolRunner.RunHostProgram("python3", "-c \"import sqlite3, sys; db = sqlite3.connect(sys.argv[1]); db.executescript(open(sys.argv[2]).read()); db.commit()\" \""
+                + Path.Combine(sqlite, "tmwf.db") + "\" \"" + Path.Combine(sqlite, "tmwf.sql") + "\"");
             // The web application is the copy's WebUI/WebApp; its Web.Config points at the tests' database.
             string webApp = Path.Combine(root, "WebUI", "WebApp");
             string webConfig = Path.Combine(webApp, "Web.Config");

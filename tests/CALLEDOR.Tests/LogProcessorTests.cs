@@ -29,11 +29,7 @@ namespace CALLEDOR.Tests
 
         void Script(string arguments)
         {
-            using (Process script = Process.Start(new ProcessStartInfo("bash", Path.Combine(Database.RepoRoot, "server", "rabbitmq.sh") + " " + arguments) { UseShellExecute = false }))
-            {
-                script.WaitForExit();
-                Assert.Equal(0, script.ExitCode);
-            }
+            ToolRunner.RunHostProgram("bash", Path.Combine(Database.RepoRoot, "server", "rabbitmq.sh") + " " + arguments);
         }
     }
 

@@ -47,6 +47,16 @@ namespace CALLEDOR.Tests
             }
         }
 
+        /// <summary>Runs a program of this machine (bash, python3) to its end; it must succeed.</summary>
+        public static void RunHostProgram(string program, string args)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo(program, args) { UseShellExecute = false }))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+
         public static string TempFile(string name, string text)
         {
             string dir = Path.Combine(Path.GetTempPath(), "calledor-tests", Guid.NewGuid().ToString("N"));
