@@ -11,54 +11,36 @@ namespace BifServerStandIn
 {
     public class BifServer : IDisposable
     {
-        readonly HttpListener listener = new HttpListener();
+        readonly HttpStandIn host;
         readonly string folder;
         int received;
 
         public static int Main(string[] args)
         {
-            if (args.Length < 2)
-            {
-                Console.WriteLine("usage: BifServerStandIn.exe <port> <folder>");
-                return 1;
-            }
-            new BifServer(int.Parse(args[0]), args[1]);
-            Console.WriteLine("BIF receiver stand-in listening on http://127.0.0.1:" + args[0] + "/");
-            Thread.Sleep(Timeout.Infinite);
-            return 0;
+            return HttpStandIn.Run(args, "BifServerStandIn.exe <port> <folder>", (port, folder) => new BifServer(port, folder),
+                "BIF receiver stand-in listening on http://127.0.0.1:{0}/");
         }
 
         public BifServer(int port, string folder)
         {
             this.folder = folder;
             Directory.CreateDirectory(folder);
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            host = new HttpStandIn(port, "/", Answer);
         }
 
-        void Serve()
+        void Answer(HttpListenerRequest request, HttpListenerResponse response)
         {
-            while (listener.IsListening)
+            if (request.HttpMethod != "POST")
             {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-                using (HttpListenerResponse response = context.Response)
-                {
-                    if (context.Request.HttpMethod != "POST")
-                    {
-                        response.StatusCode = 405;
-                        continue;
-                    }
-                    string file = Path.Combine(folder, Interlocked.Increment(ref received) + ".xml");
-                    using (FileStream output = File.Create(file))
-                        context.Request.InputStream.CopyTo(output);
-                    Console.WriteLine("received " + file);
-                }
+                response.StatusCode = 405;
+                return;
             }
+            string file = Path.Combine(folder, Interlocked.Increment(ref received) + ".xml");
+            using (FileStream output = File.Create(file))
+                request.InputStream.CopyTo(output);
+            Console.WriteLine("received " + file);
         }
 
-        public void Dispose() { listener.Stop(); }
+        public void Dispose() { host.Dispose(); }
     }
 }

@@ -37,7 +37,7 @@ namespace CommandProcessorStandIn
 {
     public class CommandProcessor : IDisposable
     {
-        readonly TcpListener listener;
+        readonly TcpStandIn host;
         readonly bool cascadingChild;
         readonly string usersFile;
         public string Ldap;
@@ -74,23 +74,7 @@ namespace CommandProcessorStandIn
         {
             this.cascadingChild = cascadingChild;
             this.usersFile = usersFile;
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
-        }
-
-        void Accept()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient client = listener.AcceptTcpClient();
-                    ThreadPool.QueueUserWorkItem(_ => Serve(client));
-                }
-            }
-            catch (SocketException) { } // stopped
-            catch (ObjectDisposedException) { }
+            host = new TcpStandIn(port, Serve);
         }
 
         void Serve(TcpClient client)
@@ -237,7 +221,7 @@ namespace CommandProcessorStandIn
             return plain.Length == 31 && plain.All(char.IsLetterOrDigit);
         }
 
-        public void Dispose() { listener.Stop(); }
+        public void Dispose() { host.Dispose(); }
     }
 
     /// <summary>The server's process manager's request to a CALLEDOR process to stop.</summary>

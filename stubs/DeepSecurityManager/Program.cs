@@ -11,7 +11,6 @@ using System.Linq;
 using System.Net;
 using System.Security;
 using System.Text;
-using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
 using DsmApi;
@@ -20,59 +19,41 @@ namespace DeepSecurityManagerStandIn
 {
     public class DeepSecurityManager : IDisposable
     {
-        readonly HttpListener listener = new HttpListener();
+        readonly HttpStandIn host;
         readonly string dataFile;
         readonly HashSet<string> sessions = new HashSet<string>();
 
         public static int Main(string[] args)
         {
-            if (args.Length < 2)
-            {
-                Console.WriteLine("usage: DeepSecurityManagerStandIn.exe <port> <data file>");
-                return 1;
-            }
-            new DeepSecurityManager(int.Parse(args[0]), args[1]);
-            Console.WriteLine("Deep Security Manager stand-in listening on http://127.0.0.1:" + args[0] + "/webservice/Manager");
-            Thread.Sleep(Timeout.Infinite);
-            return 0;
+            return HttpStandIn.Run(args, "DeepSecurityManagerStandIn.exe <port> <data file>", (port, file) => new DeepSecurityManager(port, file),
+                "Deep Security Manager stand-in listening on http://127.0.0.1:{0}/webservice/Manager");
         }
 
         public DeepSecurityManager(int port, string dataFile)
         {
             this.dataFile = dataFile;
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/webservice/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            host = new HttpStandIn(port, "/webservice/", Serve);
         }
 
-        void Serve()
+        void Serve(HttpListenerRequest request, HttpListenerResponse response)
         {
-            while (listener.IsListening)
+            XmlDocument envelope = new XmlDocument();
+            envelope.Load(request.InputStream);
+            XmlElement call = (XmlElement)envelope.GetElementsByTagName("Body", "http://schemas.xmlsoap.org/soap/envelope/")[0].FirstChild;
+            string body;
+            try
             {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-                using (HttpListenerResponse response = context.Response)
-                {
-                    XmlDocument envelope = new XmlDocument();
-                    envelope.Load(context.Request.InputStream);
-                    XmlElement call = (XmlElement)envelope.GetElementsByTagName("Body", "http://schemas.xmlsoap.org/soap/envelope/")[0].FirstChild;
-                    string body;
-                    try
-                    {
-                        body = Reply(call.LocalName, Answer(call));
-                    }
-                    catch (Exception e)
-                    {
-                        response.StatusCode = 500;
-                        body = "<soap:Fault><faultcode>soap:Server</faultcode><faultstring>" + SecurityElement.Escape(e.Message) + "</faultstring></soap:Fault>";
-                    }
-                    byte[] bytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\""
-                        + " xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><soap:Body>" + body + "</soap:Body></soap:Envelope>");
-                    response.ContentType = "text/xml; charset=utf-8";
-                    response.OutputStream.Write(bytes, 0, bytes.Length);
-                }
+                body = Reply(call.LocalName, Answer(call));
             }
+            catch (Exception e)
+            {
+                response.StatusCode = 500;
+                body = "<soap:Fault><faultcode>soap:Server</faultcode><faultstring>" + SecurityElement.Escape(e.Message) + "</faultstring></soap:Fault>";
+            }
+            byte[] bytes = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\""
+                + " xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><soap:Body>" + body + "</soap:Body></soap:Envelope>");
+            response.ContentType = "text/xml; charset=utf-8";
+            response.OutputStream.Write(bytes, 0, bytes.Length);
         }
 
         // What the call returns: null, one transport or string, or an array of them.
@@ -128,6 +109,6 @@ namespace DeepSecurityManagerStandIn
             return xml + "</" + method + "Response>";
         }
 
-        public void Dispose() { listener.Stop(); }
+        public void Dispose() { host.Dispose(); }
     }
 }

@@ -16,88 +16,68 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Web;
 
 namespace OfficeScanServerStandIn
 {
     public class OfficeScanServer : IDisposable
     {
-        readonly HttpListener listener = new HttpListener();
+        readonly HttpStandIn host;
         readonly string dataFile;
         readonly HashSet<string> keys = new HashSet<string>();
 
         public static int Main(string[] args)
         {
-            if (args.Length < 2)
-            {
-                Console.WriteLine("usage: OfficeScanServerStandIn.exe <port> <data file>");
-                return 1;
-            }
-            new OfficeScanServer(int.Parse(args[0]), args[1]);
-            Console.WriteLine("OfficeScan server stand-in listening on http://127.0.0.1:" + args[0] + "/officescan/");
-            Thread.Sleep(Timeout.Infinite);
-            return 0;
+            return HttpStandIn.Run(args, "OfficeScanServerStandIn.exe <port> <data file>", (port, file) => new OfficeScanServer(port, file),
+                "OfficeScan server stand-in listening on http://127.0.0.1:{0}/officescan/");
         }
 
         public OfficeScanServer(int port, string dataFile)
         {
             this.dataFile = dataFile;
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/officescan/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            host = new HttpStandIn(port, "/officescan/", Answer);
         }
 
-        void Serve()
+        void Answer(HttpListenerRequest request, HttpListenerResponse response)
         {
-            while (listener.IsListening)
+            string[][] data = File.ReadAllLines(dataFile).Where(l => l.Length > 0 && l[0] != '#').Select(l => l.Split('\t')).ToArray();
+            string body;
+            switch (request.Url.AbsolutePath)
             {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-                using (HttpListenerResponse response = context.Response)
-                {
-                    HttpListenerRequest request = context.Request;
-                    string[][] data = File.ReadAllLines(dataFile).Where(l => l.Length > 0 && l[0] != '#').Select(l => l.Split('\t')).ToArray();
-                    string body;
-                    switch (request.Url.AbsolutePath)
+                case "/officescan/cgi/cgiRqINI.exe":
+                    body = "[INI_CRITICAL_SECTION]\r\nPccNT_Version=" + data.First(f => f[0] == "version")[1] + "\r\n";
+                    break;
+                case "/officescan/console/html/cgi/cgiChkMasterPwd.exe":
+                    var form = HttpUtility.ParseQueryString(new StreamReader(request.InputStream).ReadToEnd());
+                    body = "";
+                    if (data.Any(f => f[0] == "account" && f[1] == form["TxtAccount"] && Md5Hex(f[2]) == Decrypt(form["TMlogonEncrypted"])))
                     {
-                        case "/officescan/cgi/cgiRqINI.exe":
-                            body = "[INI_CRITICAL_SECTION]\r\nPccNT_Version=" + data.First(f => f[0] == "version")[1] + "\r\n";
-                            break;
-                        case "/officescan/console/html/cgi/cgiChkMasterPwd.exe":
-                            var form = HttpUtility.ParseQueryString(new StreamReader(request.InputStream).ReadToEnd());
-                            body = "";
-                            if (data.Any(f => f[0] == "account" && f[1] == form["TxtAccount"] && Md5Hex(f[2]) == Decrypt(form["TMlogonEncrypted"])))
-                            {
-                                string key = Guid.NewGuid().ToString("N");
-                                lock (keys) keys.Add(key);
-                                response.AppendHeader("Set-Cookie", "key=" + key + "; path=/");
-                            }
-                            break;
-                        case "/officescan/cgi/cgiGetDomain.exe":
-                        case "/officescan/cgi/cgiGetClient.exe":
-                            Cookie cookie = request.Cookies["key"];
-                            bool known;
-                            lock (keys) known = cookie != null && keys.Contains(cookie.Value);
-                            if (!known)
-                            {
-                                response.StatusCode = 403;
-                                continue;
-                            }
-                            body = request.Url.AbsolutePath.EndsWith("cgiGetDomain.exe")
-                                ? string.Concat(data.Where(f => f[0] == "domain").Select(f => f[1] + "\t" + f[2] + "\r\n"))
-                                : Clients(data, request.QueryString["domain"]);
-                            break;
-                        default:
-                            response.StatusCode = 404;
-                            continue;
+                        string key = Guid.NewGuid().ToString("N");
+                        lock (keys) keys.Add(key);
+                        response.AppendHeader("Set-Cookie", "key=" + key + "; path=/");
                     }
-                    byte[] bytes = Encoding.ASCII.GetBytes(body);
-                    response.ContentType = "text/plain";
-                    response.OutputStream.Write(bytes, 0, bytes.Length);
-                }
+                    break;
+                case "/officescan/cgi/cgiGetDomain.exe":
+                case "/officescan/cgi/cgiGetClient.exe":
+                    Cookie cookie = request.Cookies["key"];
+                    bool known;
+                    lock (keys) known = cookie != null && keys.Contains(cookie.Value);
+                    if (!known)
+                    {
+                        response.StatusCode = 403;
+                        return;
+                    }
+                    body = request.Url.AbsolutePath.EndsWith("cgiGetDomain.exe")
+                        ? string.Concat(data.Where(f => f[0] == "domain").Select(f => f[1] + "\t" + f[2] + "\r\n"))
+                        : Clients(data, request.QueryString["domain"]);
+                    break;
+                default:
+                    response.StatusCode = 404;
+                    return;
             }
+            byte[] bytes = Encoding.ASCII.GetBytes(body);
+            response.ContentType = "text/plain";
+            response.OutputStream.Write(bytes, 0, bytes.Length);
         }
 
         // The domain's sub-domains, then its clients, one line of 74 fields each.
@@ -129,6 +109,6 @@ namespace OfficeScanServerStandIn
             catch (Exception) { return null; } // not ours (or encoded twice)
         }
 
-        public void Dispose() { listener.Stop(); }
+        public void Dispose() { host.Dispose(); }
     }
 }

@@ -13,7 +13,7 @@ namespace SmtpServerStandIn
 {
     public class SmtpServer : IDisposable
     {
-        readonly TcpListener listener;
+        readonly TcpStandIn host;
         readonly string folder;
         int messages;
 
@@ -34,23 +34,7 @@ namespace SmtpServerStandIn
         {
             this.folder = folder;
             Directory.CreateDirectory(folder);
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
-        }
-
-        void Accept()
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient client = listener.AcceptTcpClient();
-                    ThreadPool.QueueUserWorkItem(_ => Serve(client));
-                }
-            }
-            catch (SocketException) { } // stopped
-            catch (ObjectDisposedException) { }
+            host = new TcpStandIn(port, Serve);
         }
 
         void Serve(TcpClient client)
@@ -111,6 +95,6 @@ namespace SmtpServerStandIn
             }
         }
 
-        public void Dispose() { listener.Stop(); }
+        public void Dispose() { host.Dispose(); }
     }
 }

@@ -6,56 +6,37 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Xml;
 
 namespace SpsServerStandIn
 {
     public class SpsServer : IDisposable
     {
-        readonly HttpListener listener = new HttpListener();
+        readonly HttpStandIn host;
         readonly string components;
 
         public static int Main(string[] args)
         {
-            if (args.Length < 2)
-            {
-                Console.WriteLine("usage: SpsServerStandIn.exe <port> <components file>");
-                return 1;
-            }
-            new SpsServer(int.Parse(args[0]), args[1]);
-            Console.WriteLine("Smart Protection Server stand-in listening on http://127.0.0.1:" + args[0] + "/tmcss/?CompInfo=0");
-            Thread.Sleep(Timeout.Infinite);
-            return 0;
+            return HttpStandIn.Run(args, "SpsServerStandIn.exe <port> <components file>", (port, file) => new SpsServer(port, file),
+                "Smart Protection Server stand-in listening on http://127.0.0.1:{0}/tmcss/?CompInfo=0");
         }
 
         public SpsServer(int port, string componentsFile)
         {
             components = componentsFile;
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            host = new HttpStandIn(port, "/", Answer);
         }
 
-        void Serve()
+        void Answer(HttpListenerRequest request, HttpListenerResponse response)
         {
-            while (listener.IsListening)
+            if (request.Url.AbsolutePath != "/tmcss/" || request.QueryString["CompInfo"] != "0")
             {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
-                catch (Exception) { return; }
-                using (HttpListenerResponse response = context.Response)
-                {
-                    if (context.Request.Url.AbsolutePath != "/tmcss/" || context.Request.QueryString["CompInfo"] != "0")
-                    {
-                        response.StatusCode = 404;
-                        continue;
-                    }
-                    byte[] body = Encoding.UTF8.GetBytes(CompInfo());
-                    response.ContentType = "text/xml";
-                    response.OutputStream.Write(body, 0, body.Length);
-                }
+                response.StatusCode = 404;
+                return;
             }
+            byte[] body = Encoding.UTF8.GetBytes(CompInfo());
+            response.ContentType = "text/xml";
+            response.OutputStream.Write(body, 0, body.Length);
         }
 
         string CompInfo()
@@ -81,7 +62,7 @@ namespace SpsServerStandIn
 
         public void Dispose()
         {
-            listener.Stop();
+            host.Dispose();
         }
     }
 }
