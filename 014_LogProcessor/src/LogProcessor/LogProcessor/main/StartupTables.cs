@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using AlmeZo.CALLEDOR.Utilities.DB;
 using AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility;
@@ -58,33 +60,17 @@ namespace AlmeZo.CALLEDOR.LogProcessor
             XmlDocument idMapping = new XmlDocument(), strings = new XmlDocument();
             idMapping.Load(m_idMappingXml);
             strings.Load(m_stringTableXml);
-            using (SqlTransaction trans = conn.BeginTransaction())
+            List<object[]> rows = new List<object[]>();
+            foreach (XmlElement item in idMapping.SelectNodes("/IDMapping/Product/Table/Item"))
             {
-                new SqlCommand("DELETE FROM tb_L10nCALLEDOR", conn, trans).ExecuteNonQuery();
-                int rows = 0;
-                foreach (XmlElement item in idMapping.SelectNodes("/IDMapping/Product/Table/Item"))
-                {
-                    string name = item.GetAttribute("Name");
-                    XmlNodeList texts = strings.SelectNodes("//String[@ID=" + XPathLiteral(name) + "]/Text");
-                    foreach (XmlElement text in texts)
-                        rows += Insert(conn, trans, item, text.GetAttribute("CodePage"), text.InnerText);
-                    if (texts.Count == 0)
-                        rows += Insert(conn, trans, item, StringTableXmlWrapper.DEFAULT_CODE_PAGE, name);
-                }
-                trans.Commit();
-                Logger.Instance.InfoFormat("{0} rows put to tb_L10nCALLEDOR", rows);
+                string table = ((XmlElement)item.ParentNode).GetAttribute("Name"), id = item.GetAttribute("ID"), name = item.GetAttribute("Name");
+                XmlNodeList texts = strings.SelectNodes("//String[@ID=" + XPathLiteral(name) + "]/Text");
+                foreach (XmlElement text in texts)
+                    rows.Add(new object[] { table, id, name, text.GetAttribute("CodePage"), text.InnerText });
+                if (texts.Count == 0)
+                    rows.Add(new object[] { table, id, name, StringTableXmlWrapper.DEFAULT_CODE_PAGE, name });
             }
-        }
-
-        static int Insert(SqlConnection conn, SqlTransaction trans, XmlElement item, string codePage, string text)
-        {
-            SqlCommand cmd = new SqlCommand("INSERT INTO tb_L10nCALLEDOR (TableName, ID, Name, CodePage, Text) VALUES (@Table, @ID, @Name, @CodePage, @Text)", conn, trans);
-            cmd.Parameters.AddWithValue("@Table", ((XmlElement)item.ParentNode).GetAttribute("Name"));
-            cmd.Parameters.AddWithValue("@ID", item.GetAttribute("ID"));
-            cmd.Parameters.AddWithValue("@Name", item.GetAttribute("Name"));
-            cmd.Parameters.AddWithValue("@CodePage", codePage);
-            cmd.Parameters.AddWithValue("@Text", text);
-            return cmd.ExecuteNonQuery();
+            TableRows.Replace(conn, "tb_L10nCALLEDOR", "TableName, ID, Name, CodePage, Text", rows);
         }
 
         static string XPathLiteral(string value)
@@ -113,15 +99,15 @@ namespace AlmeZo.CALLEDOR.LogProcessor
         public void SyncComplianceTemplateSeverityLocalizationMapping(SqlConnection conn, string mappingFile)
         {
             XmlDocument doc = Load(mappingFile);
-            Replace(conn, "tb_DLPComplianceTemplateSeverityL10n", "Severity, Language, Name", doc.SelectNodes("//Severity/Text"),
-                text => new object[] { int.Parse(((XmlElement)text.ParentNode).GetAttribute("Value")), text.GetAttribute("Language"), text.InnerText });
+            TableRows.Replace(conn, "tb_DLPComplianceTemplateSeverityL10n", "Severity, Language, Name", doc.SelectNodes("//Severity/Text").Cast<XmlElement>().Select(
+                text => new object[] { int.Parse(((XmlElement)text.ParentNode).GetAttribute("Value")), text.GetAttribute("Language"), text.InnerText }));
         }
 
         public void SyncComplianceTemplates(SqlConnection conn)
         {
             XmlDocument doc = Load(m_dlpClcPath);
-            Replace(conn, "tb_DataLossPreventionComplianceTemplate", "TemplateID, Name, Severity, Description", doc.SelectNodes("/DlpClc/ComplianceTemplate"),
-                t => new object[] { int.Parse(t.GetAttribute("ID")), t.GetAttribute("Name"), int.Parse(t.GetAttribute("Severity")), t.GetAttribute("Description") });
+            TableRows.Replace(conn, "tb_DataLossPreventionComplianceTemplate", "TemplateID, Name, Severity, Description", doc.SelectNodes("/DlpClc/ComplianceTemplate").Cast<XmlElement>().Select(
+                t => new object[] { int.Parse(t.GetAttribute("ID")), t.GetAttribute("Name"), int.Parse(t.GetAttribute("Severity")), t.GetAttribute("Description") }));
         }
 
         public void SyncLocalizedComplianceTemplates(SqlConnection conn, string dir, string fileName)
@@ -136,8 +122,8 @@ namespace AlmeZo.CALLEDOR.LogProcessor
                 XmlElement templates = (XmlElement)root.AppendChild(all.ImportNode(Load(file).DocumentElement, true));
                 templates.SetAttribute("Language", Path.GetFileName(language));
             }
-            Replace(conn, "tb_DataLossPreventionComplianceTemplateL10n", "TemplateID, Language, Name, Description", all.SelectNodes("/Languages/*/ComplianceTemplate"),
-                t => new object[] { int.Parse(t.GetAttribute("ID")), ((XmlElement)t.ParentNode).GetAttribute("Language"), t.GetAttribute("Name"), t.GetAttribute("Description") });
+            TableRows.Replace(conn, "tb_DataLossPreventionComplianceTemplateL10n", "TemplateID, Language, Name, Description", all.SelectNodes("/Languages/*/ComplianceTemplate").Cast<XmlElement>().Select(
+                t => new object[] { int.Parse(t.GetAttribute("ID")), ((XmlElement)t.ParentNode).GetAttribute("Language"), t.GetAttribute("Name"), t.GetAttribute("Description") }));
         }
 
         static XmlDocument Load(string file)
@@ -147,23 +133,27 @@ namespace AlmeZo.CALLEDOR.LogProcessor
             doc.Load(file);
             return doc;
         }
+    }
 
-        static void Replace(SqlConnection conn, string table, string columns, XmlNodeList nodes, Func<XmlElement, object[]> values)
+    /// <summary>The rows of a table synced from a file: the table's rows are replaced, in one transaction.</summary>
+    static class TableRows
+    {
+        public static void Replace(SqlConnection conn, string table, string columns, IEnumerable<object[]> rows)
         {
             string[] names = columns.Split(new[] { ", " }, StringSplitOptions.None);
+            int count = 0;
             using (SqlTransaction trans = conn.BeginTransaction())
             {
                 new SqlCommand("DELETE FROM " + table, conn, trans).ExecuteNonQuery();
-                foreach (XmlElement node in nodes)
+                foreach (object[] row in rows)
                 {
                     SqlCommand cmd = new SqlCommand("INSERT INTO " + table + " (" + columns + ") VALUES (@" + string.Join(", @", names) + ")", conn, trans);
-                    object[] row = values(node);
                     for (int i = 0; i < names.Length; i++) cmd.Parameters.AddWithValue("@" + names[i], row[i]);
-                    cmd.ExecuteNonQuery();
+                    count += cmd.ExecuteNonQuery();
                 }
                 trans.Commit();
             }
-            Logger.Instance.InfoFormat("{0} rows put to {1}", nodes.Count, table);
+            Logger.Instance.InfoFormat("{0} rows put to {1}", count, table);
         }
     }
 
