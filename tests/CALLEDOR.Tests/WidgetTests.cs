@@ -72,6 +72,8 @@ namespace CALLEDOR.Tests
         {
             int status;
             Assert.Equal("Signed out", Widget("T=3&D=1&WID=av", out status, null));
+            Assert.Equal("Signed out", Widget("T=3&D=1&WID=av", out status, "ASP_NET_SessionId=madeup"));
+            Assert.Equal("2", Value(Widget("T=3&D=1&WID=av&SELECTION=ALL&G=OverallThreat&V=LocalViewType", out status, "ASP_NET_SessionId=" + cookie.Value.Split('=')[1]), "total", "Total"));
             Assert.Contains("Unknown widget request type: 999", Widget("T=999&D=1", out status));
             Assert.Equal(400, status);
         }
@@ -142,7 +144,7 @@ namespace CALLEDOR.Tests
                 Feedback("0");
                 Assert.Contains("feedbackdisable=\"/webapp/Administration/feedback_settings.aspx\" feedbacklink=\"true\"", Widget("T=30&D=7"));
                 Feedback("1");
-                Assert.Matches("<set malware=\"MAL-S\" global=\"4321\" local=\"1\"", Widget("T=30&D=7"));
+                Assert.Matches("<set malware=\"MAL-S\" global=\"4321\" local=\"1\" encyclopedialink=\"http://[^\"]*VName=MAL-S\"", Widget("T=30&D=7"));
             }
             finally
             {
@@ -190,6 +192,7 @@ namespace CALLEDOR.Tests
                     + "INSERT INTO tb_AccountRelation (AccountGuid, GroupGuid) VALUES ('C3A1E2B4-7D6F-4E8A-9B0C-1D2E3F4A5B6C', '6E9A1D7F-2B3C-4D5E-8F90-A1B2C3D4E5F6');"
                     + "INSERT INTO tb_Account (Guid, ID, DisplayName, Category, Type, CreateTime) VALUES ('" + pc2 + "', 'dlpviewer', 'Viewer', 4, 1, GETDATE());"
                     + "INSERT INTO tb_UserInfo (UserGuid, Password, IsActivate) VALUES ('" + pc2 + "', '73dca53c93f59f7e2962f98c862e3a0f', 1);"
+                    + "INSERT INTO tb_AccountResourceRelation VALUES ('" + pc2 + "', '" + pc2 + "', 4);"
                     + "INSERT INTO tb_DLPChannel VALUES (901, 'Mail-D'), (902, 'USB-D');"
                     + "INSERT INTO tb_DLPIncident (EntityGuid, ReceivedTime, Channel, Template, PolicyName, Severity, Status, UserName, UserGUID) VALUES "
                     + "('" + pc1 + "', '2031-03-10 08:10:00', 901, 'PCI-D', 'Fin-D', 134217728, 0, 'CORP\\ann', 'U-ANN'), ('" + pc1 + "', '2031-03-10 09:20:00', 902, 'PCI-D', 'Fin-D', 524288, 1, 'CORP\\ann', 'U-ANN'),"
@@ -254,7 +257,10 @@ namespace CALLEDOR.Tests
             Assert.Contains("\"CnCInfectedClient\":\"PC-D1\"", Widget("T=11&D=7&S=GI&G=2&VALUE=cnc-d.example&PageSize=10", true, now));
             string trend = Widget("T=13&D=7&S=", true, now);
             string criteria = System.Text.RegularExpressions.Regex.Match(trend, "\"criteria\": \"(\\{[^\\n]*" + today + "[^\\n]*\\})\"").Groups[1].Value.Replace("\\\"", "\"");
-            Assert.Contains("cnc-d.example", Widget("T=62&resource=/EndpointResource/WidgetDrillDown&criteria=" + Uri.EscapeDataString(criteria), true, now));
+            Assert.Contains("\"ClientHostName\":\"PC-D1\"", Widget("T=62&resource=/EndpointResource/WidgetDrillDown&criteria=" + Uri.EscapeDataString(criteria), true, now));
+            string viewer = Widget("T=62&resource=/EndpointResource/WidgetDrillDown&criteria=" + Uri.EscapeDataString(criteria), false, now);
+            Assert.Contains("\"ClientHostName\":\"PC-D2\"", viewer);
+            Assert.DoesNotContain("PC-D1", viewer);
         }
 
         [Fact]

@@ -395,7 +395,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WFReportingHandler
             {
                 WidgetResourceController.LoadAssembly();
                 WidgetResourceController entry = new WidgetResourceController();
-                return entry.Dispatch();
+                return entry.Dispatch(CmUser);
             }
             catch (Exception ex) { return (ex.Message.ToString()); }
         }

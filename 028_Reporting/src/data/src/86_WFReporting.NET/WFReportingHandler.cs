@@ -41,7 +41,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WFReportingHandler
             HttpCookie cookie = context.Request.Cookies["ASP_NET_SessionId"];
             if (user == null && cookie != null && context.Application[cookie.Value] != null)
             {
-                user = Membership.Provider.GetUser((string)context.Application[cookie.Value], false) as CALLEDOR_MembershipUser;
+                user = ((CALLEDOR_MembershipProvider)Membership.Provider).GetUser((string)context.Application[cookie.Value]) as CALLEDOR_MembershipUser;
             }
             return user;
         }
