@@ -20,8 +20,9 @@ namespace CALLEDOR.Examples
                 case "adsettings": ActiveDirectory.Settings(); return 0;
                 case "logs": Logs.Run(args); return 0;
                 case "policies": Policies.Run(); return 0;
+                case "mcp": Mcp.Run(args); return 0;
                 default:
-                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine | ad | adsettings | logs [endpoint GUID] | policies");
+                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine | ad | adsettings | logs [endpoint GUID] | policies | mcp [entity GUID] [text] [command id ...]");
                     return 2;
             }
         }

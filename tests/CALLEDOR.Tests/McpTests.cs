@@ -185,6 +185,16 @@ namespace CALLEDOR.Tests
             Assert.StartsWith((int)MessageAction.SendLog + " " + entity, server.Received[0].Key);
         }
 
+        [Fact]
+        public void SendWithNoServerListeningFailsWithTheSendError()
+        {
+            using (MCPKernel nowhere = new MCPKernel(entity, new CALLEDORConnectionInfo("127.0.0.1", Database.FreePort())))
+            {
+                MCPException e = Assert.Throws<MCPException>(() => nowhere.SendMessage(MessageAction.SendLog, Log(1), 10));
+                Assert.IsType<WebException>(e.InnerException);
+            }
+        }
+
         class Filter : IClientMsgFilter
         {
             public FollowUpAction Result;
