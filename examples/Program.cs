@@ -21,8 +21,16 @@ namespace CALLEDOR.Examples
                 case "logs": Logs.Run(args); return 0;
                 case "policies": Policies.Run(); return 0;
                 case "mcp": Mcp.Run(args); return 0;
+                case "agentless": Agentless.Run(args); return 0;
+                case "helpers": Helpers.Run(args); return 0;
+                case "menus": Menus.Run(args); return 0;
+                case "logmaintenance": LogMaintenance.Run(args); return 0;
+                case "productprofile": ProductProfile.Run(args); return 0;
+                case "serversettings": ServerSettings.Run(args); return 0;
                 default:
-                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine | ad | adsettings | logs [endpoint GUID] | policies | mcp [entity GUID] [text] [command id ...]");
+                    Console.WriteLine("usage: Examples.exe providers | licence | acl | adhocquery | adhocfacade | reports | reportengine | ad | adsettings | logs [endpoint GUID] | policies | mcp [entity GUID] [text] [command id ...]"
+                        + " | agentless [id] [name] | helpers [widget] [table] | menus [parent] [menu] | logmaintenance [table] [type]"
+                        + " | productprofile [file] [Type/Category/Version] [Type/Category/Version] | serversettings [type] [type] [host] [port]");
                     return 2;
             }
         }

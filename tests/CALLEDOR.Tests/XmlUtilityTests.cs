@@ -121,5 +121,17 @@ namespace CALLEDOR.Tests
             Assert.Equal("ID_SCAN", ((XmlElement)settings.SelectSingleNode("/ConfigurationInfo/SettingItem")).GetAttribute("StrID"));
             Assert.Equal(new[] { "SLF_PRODUCT_TVCS", "OSCE" }, wrapper.GetAllProductTypes());
         }
+
+        [Fact]
+        public void SharedProductProfileIsReadAgainWhenItsFileChanges()
+        {
+            Assert.NotNull(Install.Folder);
+            string file = ToolRunner.TempFile("ProductProfile.xml", Profiles);
+            ProductProfileXmlWrapper shared = (ProductProfileXmlWrapper)XmlResourceManager.GetProductProfileResource(file);
+            Assert.Same(shared, XmlResourceManager.GetProductProfileResource(file));
+            File.WriteAllText(file, Profiles.Replace("\"OSCE\"", "\"OSCE2\""));
+            for (int i = 0; i < 100 && string.Join(",", shared.GetAllProductTypes()) != "SLF_PRODUCT_TVCS,OSCE2"; i++) System.Threading.Thread.Sleep(100);
+            Assert.Equal(new[] { "SLF_PRODUCT_TVCS", "OSCE2" }, shared.GetAllProductTypes());
+        }
     }
 }

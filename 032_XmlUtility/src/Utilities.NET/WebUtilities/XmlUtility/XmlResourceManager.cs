@@ -22,6 +22,12 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
             return GetResource(path, path, () => new IDMappingWrapper());
         }
 
+        /// <summary>The product profile of the file; read again when the file changes.</summary>
+        public static XmlWrapper GetProductProfileResource(string path)
+        {
+            return GetResource(path, path, () => new ProductProfileXmlWrapper());
+        }
+
         /// <summary>Reads again the resources loaded from that file.</summary>
         public static void ReloadProductProfile(string path)
         {
