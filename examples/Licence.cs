@@ -12,8 +12,8 @@ namespace CALLEDOR.Examples
 {
     /// <summary>
     /// What the console's licence page does through 012's LicenseManagementModule: the AC list (expired ones
-    /// hidden or shown), an AC's products, its note, deleting ACs, decoding and deploying an AC through the
-    /// command processor, and the server's own licence state.
+    /// hidden or shown), an AC's products, its note and status, deleting ACs, decoding and deploying an AC (without
+    /// and with a note) through the command processor, and the server's own licence state.
     /// </summary>
     static class Licence
     {
@@ -51,13 +51,18 @@ namespace CALLEDOR.Examples
             foreach (ACRelativeProductInfo product in detail.ProductInfo)
                 Console.WriteLine("product of {0}: {1} {2} ({3})", InUse, product.EntityName, product.ProductVersion, product.LicenseState);
             Console.WriteLine("note updated: {0}", module.UpdateACNote(InUse, "Main office"));
+            Console.WriteLine("status of {0}: {1}, of {2}: {3}, of an unknown AC: {4}", InUse, module.GetACStatus(InUse), Unused,
+                module.GetACStatus(Unused), module.GetACStatus("QQ0000000000000000000000000000Q"));
 
             module.DeleteSelectedAC(Unused);
             module.DeleteSelectedAC(InUse);
             Console.WriteLine("after deleting both: {0} exists {1}, {2} exists {3}", Unused, module.IsACExist(Unused), InUse, module.IsACExist(InUse));
 
             Console.WriteLine("decode {0} by the command processor: {1}", InUse, module.GetACProductCodeRelativeInfomation(ref detail));
+            detail.Description = "";
             Console.WriteLine("deploy {0} to OSCE-01: {1}", InUse, module.DeployACtoProductList(ref detail, "root", "OSCE-01"));
+            detail.Description = "Main office";
+            Console.WriteLine("deploy {0} to OSCE-01 with the note \"{1}\": {2}", InUse, detail.Description, module.DeployACtoProductList(ref detail, "root", "OSCE-01"));
 
             TMCMACInfo server = new TMCMACInfo();
             try

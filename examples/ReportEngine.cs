@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
@@ -13,7 +14,7 @@ namespace CALLEDOR.Examples
 {
     /// <summary>
     /// What the report engine does for one report instance with 022 (the engine is not in the repo): the units' data
-    /// collected by ad-hoc queries, the CSV and XML reports written, unit results read back, and the report mailed.
+    /// collected by ad-hoc queries, the CSV and XML reports written, unit results read back, the report mailed and forwarded.
     /// </summary>
     static class ReportEngine
     {
@@ -128,6 +129,15 @@ namespace CALLEDOR.Examples
                     ReportDeliverer deliverer = new ReportDeliverer(new InstanceWrapper(connStr).QueryInstance(instanceId));
                     Console.WriteLine("mail sent (zip {0}): {1}", zip, deliverer.SendMail());
                 }
+                // Forwarded as the console's forward page does: the instances, the sender, the chosen group and user, the text.
+                ReportDeliverer forward = new ReportDeliverer(new List<string> { instanceId }, "root", true, "", "");
+                forward.SetMailList("Reporters " + tag, "root");
+                forward.SetMailContent("Forwarded " + tag, "Have a look.");
+                Console.WriteLine("forwarded: {0}, to {1}", forward.SendMail(), string.Join(", ", forward.Recipients));
+                Console.WriteLine("forward text: {0}", forward.GetForwardConent().Replace("%newline%", " | ").Replace("%tab%", " "));
+                ReportDeliverer nobody = new ReportDeliverer(new List<string> { instanceId }, "root", false, "", "");
+                nobody.SetMailList("", "");
+                Console.WriteLine("forwarded to an empty address list: {0}, {1}", nobody.SendMail(), nobody.FailReason);
                 File.WriteAllText(spCommon, settings.Replace("Value=\"127.0.0.1\"", "Value=\"\""));
                 ReportDeliverer noSmtp = new ReportDeliverer(new InstanceWrapper(connStr).QueryInstance(instanceId));
                 Console.WriteLine("mail with no SMTP server: {0}, {1}", noSmtp.SendMail(), noSmtp.FailReason);

@@ -68,6 +68,11 @@ namespace CALLEDOR.Examples
             Template read = templates.GetTemplate(templateId);
             Console.WriteLine("  read back: {0} ({1}), units {2}, creator {3}", read.Title, read.Description,
                 string.Join(", ", read.ElementList.Select(u => u.MyType + " " + u.Title + " on " + u.ViewID)), read.Creator);
+            read.Title = "Virus report " + tag + " v2";
+            read.ElementList[1].Title = "Virus list";
+            Console.WriteLine("  updated: {0}", templates.UpdateTemplate(ref read, templateId, Admin));
+            read = templates.GetTemplate(templateId);
+            Console.WriteLine("  read back: {0}, units {1}", read.Title, string.Join(", ", read.ElementList.Select(u => u.MyType + " " + u.Title)));
             string copyName;
             Console.WriteLine("  copied: {0} as {1}", templates.CopyTemplate(Admin, "root", templateId, connStr, out copyName), copyName);
             templates.GenCustomTemplateList(ref list);
@@ -105,15 +110,27 @@ namespace CALLEDOR.Examples
             string copy;
             Console.WriteLine("  copied: {0} as {1}", profiles.CopyScheduleSubscription(profile.ID, TemplateVersion.CM50, "root", out copy), copy);
 
-            // An old (CM 3.0) schedule.
+            // An old (CM 3.0) schedule: inserted weekly, read, made daily with another template list, copied, switched off, deleted.
             OldProfileWrapper oldProfiles = new OldProfileWrapper(connStr);
             ReportProfile old = new ReportProfile
             {
-                Name = "Old daily " + tag, Description = "3.0", Version = TemplateVersion.CM30, MyType = ReportType.Schedule, Target = Root,
-                Format = (int)OldOutputFormat.PDF, Frequency = (int)ScheduleType.Daily, FrequencyEveryX = 1, NextSubmitTime = DateTime.Today.AddHours(3), Issuer = "root"
+                Name = "Old weekly " + tag, Description = "3.0", Version = TemplateVersion.CM30, MyType = ReportType.Schedule, Target = Root,
+                Format = (int)OldOutputFormat.PDF, Frequency = (int)ScheduleType.Weekly, FrequencyEveryX = 1, FrequencyOption = (int)DayOfWeek.Monday,
+                NextSubmitTime = DateTime.Today.AddHours(3), Issuer = "root"
             };
             old.SetTemplateItems("RPT_VIRUS_SUMMARY,RPT_TOP_INFECTED");
             Console.WriteLine("old schedule inserted: {0}, templates {1}", oldProfiles.InsertSubscription(old), old.TemplateNameList.Replace("\n", ", "));
+            ReportProfile oldStored = oldProfiles.GetReportSubscription(old.ID, TemplateVersion.CM30, ReportType.Schedule);
+            Console.WriteLine("  read: {0}, {1}, templates {2}", oldStored.Name, (ScheduleType)oldStored.Frequency, oldStored.TemplateNameList.Replace("\n", ", "));
+            old.Frequency = (int)ScheduleType.Daily;
+            old.SetTemplateItems("RPT_TOP_INFECTED");
+            Console.WriteLine("  made daily: {0}", oldProfiles.UpdateSubscription(old));
+            oldStored = oldProfiles.GetReportSubscription(old.ID, TemplateVersion.CM30, ReportType.Schedule);
+            Console.WriteLine("  read: {0}, {1}, templates {2}", oldStored.Name, (ScheduleType)oldStored.Frequency, oldStored.TemplateNameList.Replace("\n", ", "));
+            string oldCopy;
+            Console.WriteLine("  copied: {0} as {1}", oldProfiles.CopyScheduleSubscription(old.ID, TemplateVersion.CM30, "root", out oldCopy), oldCopy);
+            Console.WriteLine("  switched off: {0}", oldProfiles.SwitchStatus(old, ProfileStatus.Disable));
+            Console.WriteLine("  deleted: {0} ({1})", oldProfiles.DeleteSubscription(old.ID, TemplateVersion.CM30, out oldCopy), oldCopy);
 
             // A run of the subscription: an instance and its task, which the engine completes.
             InstanceWrapper instances = new InstanceWrapper(connStr);

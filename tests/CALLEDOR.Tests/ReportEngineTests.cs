@@ -200,22 +200,28 @@ namespace CALLEDOR.Tests
                         File.WriteAllText(spCommon, settings.Replace("2525", smtp.ToString()).Replace("m_iZipReportAttachment\" Value=\"0", "m_iZipReportAttachment\" Value=\"" + zip));
                         Assert.True(new ReportDeliverer(new InstanceWrapper(connStr).QueryInstance(instanceId)).SendMail());
                     }
+                    ReportDeliverer forward = new ReportDeliverer(new System.Collections.Generic.List<string> { instanceId }, "root", true, "", "");
+                    forward.SetMailList("Team " + tag, "root");
+                    forward.SetMailContent("Forwarded " + tag, "");
+                    Assert.True(forward.SendMail());
                     File.WriteAllText(spCommon, settings.Replace("Value=\"127.0.0.1\"", "Value=\"\""));
                     ReportDeliverer none = new ReportDeliverer(new InstanceWrapper(connStr).QueryInstance(instanceId));
                     Assert.False(none.SendMail());
                     Assert.Equal("NOSMTP", none.FailReason);
                 }
                 string[] sent = Directory.GetFiles(mail).OrderBy(f => f).Select(File.ReadAllText).ToArray();
-                Assert.Equal(2, sent.Length);
+                Assert.Equal(3, sent.Length);
                 foreach (string message in sent)
                 {
                     string to = message.Split('\n').First(l => l.StartsWith("To: "));
                     Assert.Equal(new[] { "alice@example.org", "audit@example.org", "boss@example.org", "root@example.org" },
                         to.Substring(4).Split(',').Select(a => a.Trim().Split('<').Last().TrimEnd('>', '\r')).OrderBy(a => a));
-                    Assert.Contains("Subject: Report " + tag, message);
+                    Assert.Contains("Subject: " + (message == sent[2] ? "Forwarded " : "Report ") + tag, message);
                 }
                 Assert.Contains("filename=\"" + Path.GetFileName(csv) + "\"", sent[0]);
                 Assert.Contains("filename=\"" + instance.Name + ".zip\"", sent[1]);
+                Assert.Contains("1 report(s) sent to you by root.", sent[2]);
+                Assert.Contains("Files: " + Path.GetFileName(csv), sent[2]);
             }
             finally
             {

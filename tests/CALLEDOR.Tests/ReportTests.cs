@@ -207,6 +207,15 @@ namespace CALLEDOR.Tests
             ReportProfile stored = old.GetReportSubscription(profile.ID, TemplateVersion.CM30, ReportType.Schedule);
             Assert.Equal(new object[] { "Old " + tag, (int)ScheduleType.Daily, "root" }, new object[] { stored.Name, stored.Frequency, stored.Issuer });
             Assert.Equal(1, processor.OldScheduleReloads);
+            profile.Frequency = (int)ScheduleType.Weekly;
+            profile.SetTemplateItems("RPT_TOP_INFECTED");
+            Assert.True(old.UpdateSubscription(profile));
+            stored = old.GetReportSubscription(profile.ID, TemplateVersion.CM30, ReportType.Schedule);
+            Assert.Equal(new object[] { (int)ScheduleType.Weekly, "1. Top infected computers<br/>" }, new object[] { stored.Frequency, stored.TemplateNameList });
+            string copy;
+            Assert.True(old.CopyScheduleSubscription(profile.ID, TemplateVersion.CM30, "root", out copy));
+            Assert.True(old.DeleteSubscription(profile.ID, TemplateVersion.CM30, out copy));
+            Assert.Equal("", old.GetReportSubscription(profile.ID, TemplateVersion.CM30, ReportType.Schedule).Name);
 
             ReportProfile once = new ReportProfile { Name = "Old once " + tag, Version = TemplateVersion.CM30, MyType = ReportType.Onetime, Target = Root,
                 Format = (int)OldOutputFormat.PDF, FrequencyOption = (int)OnetimePeriodType.AWeek, Issuer = "root" };
