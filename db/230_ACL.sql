@@ -119,9 +119,16 @@ UPDATE tb_TreeNode SET LeftIndex = LeftIndex - (@right - @left + 1) WHERE LeftIn
 UPDATE tb_TreeNode SET RightIndex = RightIndex - (@right - @left + 1) WHERE RightIndex > @right
 GO
 -- A node and its subtree move under a new parent, as its last child. Unless @PermissionKeep, the permissions
--- held on the moved nodes go: they are then reached through the new parent.
+-- held on the moved nodes go: they are then reached through the new parent. A new parent that is not in the tree
+-- is refused with an error, and the tree stays as it was.
 CREATE PROCEDURE sp_aclDropTreeNode @Guid char(36), @NewParentGuid char(36), @AccountGuid char(36), @PermissionKeep bit AS
 DECLARE @left bigint, @right bigint, @width bigint, @target bigint
+IF NOT EXISTS (SELECT * FROM tb_TreeNode WHERE Guid = @NewParentGuid)
+BEGIN
+    RAISERROR('The new parent node is not in the tree.', 16, 1)
+    RETURN 1
+END
+BEGIN TRANSACTION
 SELECT @left = LeftIndex, @right = RightIndex FROM tb_TreeNode WHERE Guid = @Guid
 SET @width = @right - @left + 1
 IF @PermissionKeep = 0
@@ -134,6 +141,7 @@ UPDATE tb_TreeNode SET LeftIndex = LeftIndex + @width WHERE LeftIndex >= @target
 UPDATE tb_TreeNode SET RightIndex = RightIndex + @width WHERE RightIndex >= @target
 UPDATE tb_TreeNode SET LeftIndex = @target - @left - LeftIndex, RightIndex = @target - @left - RightIndex WHERE LeftIndex < 0
 UPDATE tb_TreeNode SET ParentGuid = @NewParentGuid WHERE Guid = @Guid
+COMMIT TRANSACTION
 GO
 -- The account's permission on each node of ##TempEntityList (filled by UpdateUserResourcePermission).
 CREATE PROCEDURE sp_InsertProductResource @AccountGuid varchar(36), @Permission int AS

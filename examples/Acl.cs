@@ -48,6 +48,9 @@ namespace CALLEDOR.Examples
             acl.EditTreeNode(dsm, "DSM renamed");
             acl.DropTreeNode(dsm, folder, account, true);
             Console.WriteLine("after rename and move of DSM into the folder: {0}", Rows(acl.GetProductTreebyGuid(root.Guid)));
+            try { acl.DropTreeNode(dsm, Guid.NewGuid().ToString().ToUpper(), account, true); }
+            catch (System.Data.SqlClient.SqlException e) { Console.WriteLine("move of DSM onto a missing parent: {0}", e.Errors[0].Message); }
+            Console.WriteLine("  the tree as it was: {0}", Rows(acl.GetProductTreebyGuid(root.Guid)));
             acl.UpdateUserResourcePermission(account, new[] { osce, dsm }, (int)(ResourcePermission.view | ResourcePermission.edit), connection, acl.GetProductTree(NodeFilterType.None));
             Console.WriteLine("account rewritten to the two products (view, edit): {0}", Rows(acl.GetDetailedGuidListTableByByUserGuidAndPermission(account, ResourcePermission.edit)));
             acl.RemoveTreeNode(folder);

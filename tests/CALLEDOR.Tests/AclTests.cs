@@ -71,6 +71,8 @@ namespace CALLEDOR.Tests
             acl.DropTreeNode(underRoot, folder, Admin, true);
             Assert.Equal("CALLEDOR:1-8 Branch:2-7 OSCE-01:3-4 DSM-02:5-6", Tree());
             Assert.Equal(folder, ((string)acl.GetProductInfobyGuid(underRoot).Rows[0]["ParentGuid"]).Trim());
+            Assert.Throws<System.Data.SqlClient.SqlException>(() => acl.DropTreeNode(underRoot, Guid.NewGuid().ToString(), Admin, true));
+            Assert.Equal("CALLEDOR:1-8 Branch:2-7 OSCE-01:3-4 DSM-02:5-6", Tree());
             Assert.Equal(new[] { underRoot }, acl.GetGuidListByUserGuidPermission(account, ResourcePermission.view));
             acl.DropTreeNode(folder, Root, Admin, false); // to the end of root, its own place: the permissions on it go
             Assert.Null(acl.GetGuidListByUserGuidPermission(account, ResourcePermission.view));

@@ -4,7 +4,9 @@ using System.Xml;
 namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
 {
     /// <summary>
-    /// Base of the wrappers of CALLEDOR's XML resource files: loading, and watching the file for changes.
+    /// Base of the wrappers of CALLEDOR's XML resource files: loading; a wrapper may bind a watch on its file
+    /// (ProductProfileXmlWrapper does, to be read again on a change). The string table and the ID mapping are read
+    /// once per process.
     /// </summary>
     public abstract class XmlWrapper
     {
