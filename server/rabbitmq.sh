@@ -6,18 +6,18 @@
 #                                                   # that it started, if one did not run before
 set -euo pipefail
 cmd="${1:-start}"
+# Stops the process of a pid file and waits (up to 20 s) until it has exited.
+stop_pidfile() {
+  if [ -f "$1" ]; then
+    pid=$(cat "$1"); kill "$pid" 2>/dev/null || true
+    for _ in $(seq 1 100); do kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done
+    rm -f "$1"
+  fi
+}
 if [ "$cmd" = stop ]; then
   dir="${2:-/tmp/calledor-rabbitmq}"
-  if [ -f "$dir/pid" ]; then
-    pid=$(cat "$dir/pid"); kill "$pid" 2>/dev/null || true
-    for _ in $(seq 1 100); do kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done
-    rm -f "$dir/pid"
-  fi
-  if [ -f "$dir/epmd.pid" ]; then
-    pid=$(cat "$dir/epmd.pid"); kill "$pid" 2>/dev/null || true
-    for _ in $(seq 1 100); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
-    rm -f "$dir/epmd.pid"
-  fi
+  stop_pidfile "$dir/pid"
+  stop_pidfile "$dir/epmd.pid"
   exit 0
 fi
 port="${2:-5673}"; dir="${3:-/tmp/calledor-rabbitmq}"
