@@ -972,8 +972,9 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
             try
             {
                 conn.Open();
+                SqlTransaction tran = conn.BeginTransaction();
 
-                SqlCommand cmd = new SqlCommand("DELETE FROM tb_AccountResourceRelation WHERE AccountGuid = @AccountGuid ", conn);
+                SqlCommand cmd = new SqlCommand("DELETE FROM tb_AccountResourceRelation WHERE AccountGuid = @AccountGuid ", conn, tran);
                 cmd.Parameters.Add("@AccountGuid", SqlDbType.Char, 36).Value = strUserGuid;
                 cmd.CommandTimeout = 120;
                 cmd.ExecuteNonQuery();
@@ -995,7 +996,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
 
                         m_logger.Debug(strCreateTempEntityListTable);
 
-                        cmdCreateTempEntityListTable = new SqlCommand(strCreateTempEntityListTable, conn);
+                        cmdCreateTempEntityListTable = new SqlCommand(strCreateTempEntityListTable, conn, tran);
 
                         cmdCreateTempEntityListTable.ExecuteNonQuery();
 
@@ -1027,7 +1028,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
                                 }
                             }
 
-                            using (SqlBulkCopy bulkCopy = new SqlBulkCopy(conn))
+                            using (SqlBulkCopy bulkCopy = new SqlBulkCopy(conn, SqlBulkCopyOptions.Default, tran))
                             {
                                 bulkCopy.BatchSize = 5000;
                                 bulkCopy.BulkCopyTimeout = 60;
@@ -1040,7 +1041,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
                                 bulkCopy.Close();
                             }
 
-                            SqlCommand cmdProductResource = new SqlCommand("sp_InsertProductResource", conn);
+                            SqlCommand cmdProductResource = new SqlCommand("sp_InsertProductResource", conn, tran);
                             cmdProductResource.Parameters.Add("@AccountGuid", SqlDbType.VarChar, 36).Value = strUserGuid;
                             cmdProductResource.Parameters.Add("@Permission", SqlDbType.Int).Value = iPermission;
                             cmdProductResource.CommandType = CommandType.StoredProcedure;
@@ -1050,7 +1051,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
                         } // end of using PerformanceLogger
 
                         strCreateTempEntityListTable = string.Format("DROP TABLE {0}", "##TempEntityList");
-                        cmdDropTempEntityListTable = new SqlCommand(strCreateTempEntityListTable, conn);
+                        cmdDropTempEntityListTable = new SqlCommand(strCreateTempEntityListTable, conn, tran);
                         cmdDropTempEntityListTable.ExecuteNonQuery();
 
 
@@ -1059,6 +1060,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
                     } // end of  lock
                 }
 
+                tran.Commit();
             }
             catch (SqlException ex)
             {
