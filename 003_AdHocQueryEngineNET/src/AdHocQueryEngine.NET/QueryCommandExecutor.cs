@@ -32,7 +32,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 					command.CommandText = cmdText;
 					command.CommandTimeout = 0;
 						
-					int tempCount = (int) command.ExecuteScalar();
+					int tempCount = Convert.ToInt32(command.ExecuteScalar());
 					if ( tempCount == 0 ) 
 					{
 						count = 0;
