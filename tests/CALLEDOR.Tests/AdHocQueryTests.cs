@@ -159,6 +159,15 @@ namespace CALLEDOR.Tests
             Assert.Equal(new[] { 2, 1 }, new[] { preview.ExpectedSize, preview.ActualSize });
             Assert.False(preview.IsFullResult);
             Assert.Equal("EICAR,2", Rows(preview));
+
+            // Without a group, a DISTINCT query counts its distinct rows: EICAR and WORM, not the three logs.
+            job = Job(ResultSerializeType.DirectQuery);
+            QueryDocWrapper names = (QueryDocWrapper)job.GetAllQueryDocWrapper()[0];
+            names.SelectDistinct = true;
+            names.GroupByClause = "";
+            names.SelectClause.Clear();
+            names.AddSelectField("VirusLog_VirusName");
+            Assert.Equal(2, Engine(1, 1).Execute(job).GetResultByName("Detections").ExpectedSize);
         }
 
         [Fact]

@@ -176,7 +176,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
             }
 
             copy = noOrderByStr.ToUpper();
-            int nIndexFrom = copy.IndexOf("FROM");
+            int nIndexFrom = indexOfOuterFrom(copy);
 
             string fromStr = noOrderByStr.Substring(nIndexFrom);
 
@@ -205,7 +205,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
             // convert to upper case
             string copy = sql.ToUpper();
 
-            int nIndexFrom = copy.IndexOf("FROM");
+            int nIndexFrom = indexOfOuterFrom(copy);
 
             // special case, impossible
             if (nIndexFrom == -1)
@@ -216,11 +216,34 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 
             // COUNT(*) takes no ORDER BY
             int nIndexOrderBy = copy.LastIndexOf(" ORDER BY ");
-            counts[0] = begin + (nIndexOrderBy > nIndexFrom ? sql.Substring(nIndexFrom, nIndexOrderBy - nIndexFrom) : sql.Substring(nIndexFrom));
+            string noOrderBy = nIndexOrderBy > nIndexFrom ? sql.Substring(0, nIndexOrderBy) : sql;
+            // DISTINCT and TOP bound the result, so count the rows of the whole query
+            if (copy.StartsWith("SELECT DISTINCT ", StringComparison.Ordinal) || copy.StartsWith("SELECT TOP ", StringComparison.Ordinal))
+                counts[0] = begin + "FROM (" + noOrderBy + ") AS [CountSource]";
+            else
+                counts[0] = begin + noOrderBy.Substring(nIndexFrom);
 
             return counts;
 
         }//getSimpleSelectCountQueryString()
+
+        private static int indexOfOuterFrom(string upperSql)
+        {
+            bool inBracket = false, inQuote = false;
+            int depth = 0;
+            for (int i = 0; i < upperSql.Length; i++)
+            {
+                char c = upperSql[i];
+                if (inBracket) { if (c == ']') inBracket = false; }
+                else if (inQuote) { if (c == '\'') inQuote = false; }
+                else if (c == '[') inBracket = true;
+                else if (c == '\'') inQuote = true;
+                else if (c == '(') depth++;
+                else if (c == ')') depth--;
+                else if (depth == 0 && string.CompareOrdinal(upperSql, i, " FROM ", 0, 6) == 0) return i + 1;
+            }
+            return -1;
+        }
 
         private string getSelectStar(string viewID)
         {
@@ -862,6 +885,13 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 
                 string orderbyFeildDirection = arrayOrderByField[i].Substring(arrayOrderByField[i].IndexOf(' '));
                 orderbyFeildDirection = orderbyFeildDirection.Trim();
+                if (!orderbyFeildDirection.Equals("ASC", StringComparison.OrdinalIgnoreCase) &&
+                    !orderbyFeildDirection.Equals("DESC", StringComparison.OrdinalIgnoreCase))
+                {
+                    string error = string.Format("Order by direction is not valid. field = {0}", orderbyField);
+                    m_logger.Error(error);
+                    throw new AdHocQueryException(error);
+                }
 
                 string orderbyField_domNode = m_xsdLoader.GetFieldPhysicalName(viewID,orderbyField);
                 if (orderbyField_domNode == string.Empty)
