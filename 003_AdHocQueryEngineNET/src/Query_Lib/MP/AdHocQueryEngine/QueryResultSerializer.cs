@@ -151,7 +151,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 
                         // Write field value.
                         string strValue = string.Empty;
-                        if (dbReader.GetFieldType(i) == System.Type.GetType("System.Boolean"))
+                        if (dbReader.GetFieldType(i) == System.Type.GetType("System.Boolean") && !dbReader.IsDBNull(i))
                         {
                             strValue = Convert.ToInt32(dbReader.GetBoolean(i)).ToString();
                         }
@@ -180,7 +180,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 
                         // Write field value.
                         string strValue = string.Empty;
-                        if (dbReader.GetFieldType(i) == System.Type.GetType("System.Boolean"))
+                        if (dbReader.GetFieldType(i) == System.Type.GetType("System.Boolean") && !dbReader.IsDBNull(i))
                         {
                             strValue = Convert.ToInt32(dbReader.GetBoolean(i)).ToString();
                         }
@@ -348,7 +348,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
                         {
                             writer.Write(Translator.GetValueDisplayNameByValue(dbReader.GetName(i), dbReader[i].ToString()));
                         }
-                        else if (typeof(bool) == t)
+                        else if (typeof(bool) == t && !dbReader.IsDBNull(i))
                         {
                             writer.Write("\"" + Translator.GetValueDisplayNameByValue(dbReader.GetName(i), Convert.ToInt32(dbReader.GetBoolean(i)).ToString()) + "\"");
                         }
