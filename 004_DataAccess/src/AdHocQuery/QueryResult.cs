@@ -289,7 +289,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 						if ((bool)arr[i])
 						{
 							string oriValue = string.Empty;
-							if(m_resultTable.Columns[i].DataType == System.Type.GetType("System.Boolean"))
+							if(m_resultTable.Columns[i].DataType == System.Type.GetType("System.Boolean") && !oriRow.IsNull(i))
 							{
 								oriValue = Convert.ToInt32(oriRow[i]).ToString();
 							}
