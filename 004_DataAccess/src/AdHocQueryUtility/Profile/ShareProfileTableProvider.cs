@@ -97,6 +97,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
 			catch (SqlException e)
 			{
 				message = e.Message; 
+				sb_XML = "<Page><Table>";
 			}
 			finally
 			{
