@@ -115,6 +115,11 @@ namespace CALLEDOR.Tests
             doc.Guid = id;
             doc.Name = "Renamed " + tag;
             doc.AddCriterion(NewCriterion("VirusLog_Action", "Text", "OP_STR_EQUAL", "VLF_CleanSuccess"));
+            string owner = doc.UserGuid;
+            doc.UserGuid = Guid.NewGuid().ToString();
+            Assert.False(AdHocQuery.UpdateSavedQueryDoc(doc, connStr));
+            Assert.Equal("Query " + tag, AdHocQuery.GetQueryNameByID(id, connStr));
+            doc.UserGuid = owner;
             Assert.True(AdHocQuery.UpdateSavedQueryDoc(doc, connStr));
             Assert.False(AdHocQuery.ShareSavedQueryByGuid(Guid.NewGuid().ToString(), id, ResourceACLType.AdHocQueryCustomProfile, connStr));
             Assert.True(AdHocQuery.ShareSavedQueryByGuid(Admin, id, ResourceACLType.AdHocQueryCustomProfile, connStr));

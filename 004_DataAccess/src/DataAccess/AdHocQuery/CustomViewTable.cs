@@ -75,14 +75,16 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
             }
         }
 
-        /// <summary>The view's name, owner flag and criteria become the document's; false when the view is not there.</summary>
+        /// <summary>The view's name, owner flag and criteria become the document's; false when the view is not there or is not the document user's.</summary>
         public static bool UpdateCustomView(QueryDocWrapper doc, IConnectionString connStr)
         {
             using (SqlConnection connection = open(connStr))
             using (SqlTransaction transaction = connection.BeginTransaction())
             {
-                SqlCommand command = new SqlCommand("UPDATE tb_CustomViews SET CV_Name = @name, CV_BasedViewID = @view, CV_ViewType = @type, CV_CALLEDOROnly = @only WHERE CV_ID = @id", connection, transaction);
+                SqlCommand command = new SqlCommand("UPDATE tb_CustomViews SET CV_Name = @name, CV_BasedViewID = @view, CV_ViewType = @type, CV_CALLEDOROnly = @only WHERE CV_ID = @id " +
+                    "AND EXISTS (SELECT 1 FROM tb_ResourceACL WHERE ResourceGuid = CV_ID AND ResourceType = CV_ACLType AND OwnerGuid = @user)", connection, transaction);
                 command.Parameters.AddWithValue("@id", doc.Guid);
+                command.Parameters.AddWithValue("@user", doc.UserGuid ?? string.Empty);
                 command.Parameters.AddWithValue("@name", doc.Name ?? string.Empty);
                 command.Parameters.AddWithValue("@view", doc.ViewID);
                 command.Parameters.AddWithValue("@type", doc.ViewType.ToString());
