@@ -260,6 +260,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
             bool oneTime, UIMetaQuery uiMeta, AlmeZo.CALLEDOR.Utilities.Configuration.IConnectionString connStr )
         {            
             QueryJobWrapper qj = DeserializeFrom(filePath);
+            if (qj == null)
+            {
+                throw new InvalidOperationException("Unable to load query job from file: " + filePath);
+            }
 
             // get the ArrayList of all the Query definitions... This ArrayList contains QueryDoc
             ArrayList queryList = qj.GetAllQueryDocWrapper();
