@@ -508,11 +508,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 			else
 				strSqlCmd = string.Format("DELETE {0} WHERE SettingID=@SettingID", tableName_);
 
-            SqlCommand cmdDelete = new SqlCommand(strSqlCmd, conn);
-            cmdDelete.Parameters.AddWithValue("@SettingID", serverId);
-            cmdDelete.ExecuteNonQuery();
-
 			SqlTransaction trans = conn.BeginTransaction();
+            SqlCommand cmdDelete = new SqlCommand(strSqlCmd, conn, trans);
+            cmdDelete.Parameters.AddWithValue("@SettingID", serverId);
+
 			SqlCommand cmd = new SqlCommand(string.Format("SELECT top 0 * FROM {0} WITH(NOLOCK)", tableName_), conn, trans);
 
 			cmd.CommandTimeout = 30;
@@ -520,12 +519,19 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 			new SqlCommandBuilder(dd);
 			try
 			{
+				cmdDelete.ExecuteNonQuery();
 				dd.Update(this.ds_.Tables[this.tableName_]);
 				trans.Commit();
 			}
 			catch(Exception e)
 			{
-				m_log.Debug(e.Message);
+				m_log.Error(e.Message);
+				trans.Rollback();
+				throw;
+			}
+			finally
+			{
+				trans.Dispose();
 			}
 		}
 
@@ -604,7 +610,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
 
 		public static bool TrustAllCertificatesCallback(object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
 		{
-		    return true;
+		    return errors == System.Net.Security.SslPolicyErrors.None;
 		}
 		
 		public string Password
