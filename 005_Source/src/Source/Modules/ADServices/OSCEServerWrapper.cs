@@ -89,7 +89,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ADServices
             X509Chain chain,
             SslPolicyErrors errors)
         {
-            return true;
+            return errors == SslPolicyErrors.None;
         }
 
 
