@@ -67,10 +67,10 @@ namespace CALLEDOR.Tests
                     Assert.False(r.Read());
                 }
 
-                // A row the table refuses (no MenuName) leaves the old rows in place.
+                // A row the table refuses (no MenuName) fails the sync and leaves the old rows in place.
                 wrapper.ClearTable();
                 wrapper.NewRow()["MenuID"] = "bad";
-                wrapper.UpdateToDatabase();
+                Assert.Throws<SqlException>(() => wrapper.UpdateToDatabase());
                 Assert.Equal("new", new SqlCommand("SELECT MenuID FROM tb_MenuList", conn.SqlConn).ExecuteScalar());
             }
         }

@@ -77,7 +77,8 @@ namespace AlmeZo.CALLEDOR.Utilities.DB
             catch (Exception e)
             {
                 trans_update.Rollback();
-                m_log.Debug(e.Message);
+                m_log.Error(e.Message, e);
+                throw;
             }
         }
 
