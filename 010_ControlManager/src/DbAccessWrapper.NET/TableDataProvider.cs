@@ -753,6 +753,13 @@ namespace AlmeZo.CALLEDOR.Utilities.Web
 						this.startrecord = this.totalrecord;
 					this.endrecord = this.totalrecord;
 				}
+				//fix pagination info error
+				if (this.totalrecord == 0 && requestpage == 0)
+				{
+					this.startrecord = 0;
+					this.endrecord = 0;
+					requestpage = 0;
+				}
 			}
 			catch (SqlException ex)
 			{
