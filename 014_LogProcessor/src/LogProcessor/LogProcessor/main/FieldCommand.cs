@@ -32,7 +32,7 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 				XPathNodeIterator childIterator = xpn.SelectChildren (XPathNodeType.Element);
 				if (childIterator.MoveNext ()) {
 					XPathNavigator child = childIterator.Current;
-					if (child.LocalName.EndsWith ("valueSLFID")) { // valueSLFID, or, oldValueSLFID
+					if (child.LocalName.EndsWith ("valueSLFID", StringComparison.OrdinalIgnoreCase)) { // valueSLFID, or, oldValueSLFID
 						int slfId = int.Parse (child.Value);
                         string path = child.GetAttribute("path", "");
                         commandColl.Add(GetFieldCommand(category, slfId, fieldName, path));
