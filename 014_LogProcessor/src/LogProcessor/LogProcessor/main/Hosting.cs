@@ -96,23 +96,30 @@ namespace AlmeZo.CALLEDOR.LogProcessor
             {
                 using (TcpClient client = m_listener.AcceptTcpClient())
                 {
-                    NetworkStream stream = client.GetStream();
-                    BinaryReader input = new BinaryReader(stream);
-                    ushort command = new IPCBufferReader(input.ReadBytes(input.ReadInt32())).PopUInt16();
-                    bool unload = command == (ushort)SystemInternalMessage.SC_UNLOAD_REQUEST;
-                    MemoryStream reply = new MemoryStream();
-                    BinaryWriter writer = new BinaryWriter(reply);
-                    writer.Write((ushort)(command + 1));
-                    writer.Write(unload ? 0 : -1);
-                    BinaryWriter output = new BinaryWriter(stream);
-                    output.Write((int)reply.Length);
-                    output.Write(reply.ToArray());
-                    if (unload)
+                    try
                     {
-                        Logger.Instance.Info("Stop requested over IPC");
-                        m_listener.Stop();
-                        m_stopEvent.Set();
-                        return;
+                        NetworkStream stream = client.GetStream();
+                        BinaryReader input = new BinaryReader(stream);
+                        ushort command = new IPCBufferReader(input.ReadBytes(input.ReadInt32())).PopUInt16();
+                        bool unload = command == (ushort)SystemInternalMessage.SC_UNLOAD_REQUEST;
+                        MemoryStream reply = new MemoryStream();
+                        BinaryWriter writer = new BinaryWriter(reply);
+                        writer.Write((ushort)(command + 1));
+                        writer.Write(unload ? 0 : -1);
+                        BinaryWriter output = new BinaryWriter(stream);
+                        output.Write((int)reply.Length);
+                        output.Write(reply.ToArray());
+                        if (unload)
+                        {
+                            Logger.Instance.Info("Stop requested over IPC");
+                            m_listener.Stop();
+                            m_stopEvent.Set();
+                            return;
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Instance.Warn("Unable to handle an IPC request", e);
                     }
                 }
             }
