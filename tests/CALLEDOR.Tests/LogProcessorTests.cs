@@ -194,6 +194,13 @@ namespace CALLEDOR.Tests
                     Database.Rows(db.ConnectionString, "SELECT SpywareName, ActionResult FROM tb_SpywareLog WHERE EntityGuid = '" + endpoint + "' AND LogTime > DATEADD(minute, -5, GETDATE()) ORDER BY SpywareName"));
                 Assert.Equal(2, Regex.Matches(run.LogText, "Unable to process a log of").Count);
                 Assert.Contains("Required group does not exist: 100", run.LogText);
+
+                // A batch that the database cannot take stays in its queue and is written once it can be.
+                Database.Rows(db.ConnectionString, "DROP TABLE tb_SpywareLog");
+                Send("calledor_batchlogs", "2002,1,0", SpywareLog(endpoint, "ADW_DDDD").ToHostStream());
+                Assert.True(run.WaitForLog("Unable to write the batch", 30), run.LogText);
+                Database.Rows(db.ConnectionString, Regex.Match(File.ReadAllText(Path.Combine(Database.RepoRoot, "db", "240_Widgets.sql")), "CREATE TABLE tb_SpywareLog [^\r\n]*").Value);
+                Assert.True(WaitForRows(db.ConnectionString, "SELECT * FROM tb_SpywareLog WHERE SpywareName = 'ADW_DDDD'", 1), run.LogText);
             }
         }
 

@@ -336,18 +336,34 @@ namespace AlmeZo.CALLEDOR.LogProcessor
             try
             {
                 using (IAutoConn conn = m_pool.GetConnection())
+                using (SqlTransaction tx = conn.SqlConn.BeginTransaction())
+                {
                     foreach (DataTable table in m_tables.Values.Where(t => t.Rows.Count > 0))
-                        using (SqlBulkCopy bulk = new SqlBulkCopy(conn.SqlConn) { DestinationTableName = table.TableName, BulkCopyTimeout = BulkTimeoutSec })
+                        using (SqlBulkCopy bulk = new SqlBulkCopy(conn.SqlConn, SqlBulkCopyOptions.Default, tx) { DestinationTableName = table.TableName, BulkCopyTimeout = BulkTimeoutSec })
                         {
                             foreach (DataColumn column in table.Columns)
                                 if (!column.AutoIncrement) bulk.ColumnMappings.Add(column.ColumnName, column.ColumnName);
                             bulk.WriteToServer(table);
                             Logger.Instance.InfoFormat("{0} rows written to {1}", table.Rows.Count, table.TableName);
                         }
+                    tx.Commit();
+                }
             }
             catch (Exception e)
             {
                 Logger.Instance.Error("Unable to write the batch of " + queue.QueueName, e);
+                try
+                {
+                    foreach (Message message in messages)
+                    {
+                        message.BodyStream.Position = 0;
+                        queue.MessageQueue.Send(message);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Instance.Error("Unable to return the batch to " + queue.QueueName, ex);
+                }
             }
             finally
             {
