@@ -138,6 +138,10 @@ namespace AlmeZo.CALLEDOR.MCP
             {
                 throw new IllFormatException("String length is incorrect");
             }
+            if (reader.BaseStream.CanSeek && len > reader.BaseStream.Length - reader.BaseStream.Position)
+            {
+                throw new IllFormatException("String length is incorrect");
+            }
             byte[] strBuffer = reader.ReadBytes(len - 1);
             reader.ReadBytes(1); // skip '\0'
             String strData = System.Text.Encoding.UTF8.GetString(strBuffer);
@@ -148,6 +152,10 @@ namespace AlmeZo.CALLEDOR.MCP
         {
             int len = IPAddress.NetworkToHostOrder(reader.ReadInt32());
             if (len < 1)
+            {
+                throw new IllFormatException("String length is incorrect");
+            }
+            if (reader.BaseStream.CanSeek && len > reader.BaseStream.Length - reader.BaseStream.Position)
             {
                 throw new IllFormatException("String length is incorrect");
             }
@@ -358,6 +366,10 @@ namespace AlmeZo.CALLEDOR.MCP
             {
                 throw new IllFormatException("String length is incorrect");
             }
+            if (reader.BaseStream.CanSeek && len > reader.BaseStream.Length - reader.BaseStream.Position)
+            {
+                throw new IllFormatException("String length is incorrect");
+            }
             byte[] strBuffer = reader.ReadBytes(len - 2);
             reader.ReadBytes(2); // skip '\0\0'
             String strData = System.Text.Encoding.Unicode.GetString(strBuffer);
@@ -368,6 +380,10 @@ namespace AlmeZo.CALLEDOR.MCP
         {
             int len = IPAddress.NetworkToHostOrder(reader.ReadInt32());
             if (len < 2)
+            {
+                throw new IllFormatException("String length is incorrect");
+            }
+            if (reader.BaseStream.CanSeek && len > reader.BaseStream.Length - reader.BaseStream.Position)
             {
                 throw new IllFormatException("String length is incorrect");
             }
