@@ -42,7 +42,7 @@ namespace CALLEDOR.Examples
             Console.WriteLine("users by domain: {0}", Names(users.GetAllUsersOrderByDomainName(false)));
             Console.WriteLine("AD users: {0}", Names(users.GetAllADUser()));
             int total;
-            Console.WriteLine("GetAllUsers(page 0, size 2): {0} (total {1}; the provider does not page)", Names(users.GetAllUsers(0, 2, out total)), total);
+            Console.WriteLine("GetAllUsers(page 0, size 2): {0} (of {1} users)", Names(users.GetAllUsers(0, 2, out total)), total);
 
             CALLEDOR_MembershipUser user = (CALLEDOR_MembershipUser)users.GetUser(alice);
             Console.WriteLine("{0} by name: {1}, {2}; by GUID {3}: {4}; with its password: {5}", alice, user.FullName, user.MailAddress, user.UserGuid,

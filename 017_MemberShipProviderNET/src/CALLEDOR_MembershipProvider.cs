@@ -338,6 +338,19 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
                 }
                 con.Close();
             }
+            totalRecords = users.Count;
+            MembershipUserCollection pagedUsers = new MembershipUserCollection();
+            long lStart = (long)pageIndex * pageSize;
+            long lIndex = 0;
+            foreach (MembershipUser pu in users)
+            {
+                if (lIndex >= lStart && lIndex < lStart + pageSize)
+                {
+                    pagedUsers.Add(pu);
+                }
+                lIndex++;
+            }
+            users = pagedUsers;
             
             return users;
         }
@@ -704,6 +717,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
                 catch(Exception ex)
                 {
                     m_log.Error(string.Format(" SQL Exception : Can't delete user : {0}.", strUserAccountGuid), ex);                
+                    return false;
                 }
                 finally
                 {
@@ -755,6 +769,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
                 {
                     // Don't need to throw this exception.
                     m_log.Error(string.Format("SQL Exception : Can't update user : {0} information. ", u.UserName), ex);                    
+                    return false;
                 }
                 finally
                 {

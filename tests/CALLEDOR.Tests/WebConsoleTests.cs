@@ -128,6 +128,8 @@ namespace CALLEDOR.Tests
             int total;
             Assert.Contains("root", provider.GetAllUsers(0, 10, out total).Cast<MembershipUser>().Select(u => u.UserName));
             List<string> ascending = provider.GetAllUsersOrderByUserName(true).Cast<MembershipUser>().Select(u => u.UserName).ToList();
+            Assert.Equal(ascending.Skip(1).Take(1), provider.GetAllUsers(1, 1, out total).Cast<MembershipUser>().Select(u => u.UserName));
+            Assert.Equal(ascending.Count, total);
             Assert.Equal(ascending.OrderBy(n => n.ToLowerInvariant(), StringComparer.Ordinal), ascending);
             Assert.Equal("CORP", ((CALLEDOR_MembershipUser)provider.GetAllUsersOrderByDomainName(false).Cast<MembershipUser>().First()).DomainName);
             Assert.True(provider.DeleteUser(ad.UserGuid));
