@@ -296,7 +296,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
             String strMainRegKey;
             strMainRegKey =
                 @"HKEY_LOCAL_MACHINE\SOFTWARE\AlmeZo\TVCS\";
-            return (string)Registry.GetValue(strMainRegKey, strKey, strDefaultValue);
+            return (string)Registry.GetValue(strMainRegKey, strKey, strDefaultValue) ?? strDefaultValue;
         }
 
         private void GenerateDefaultLoginToken()  
