@@ -264,7 +264,7 @@ namespace DrameTec
                 {
                     if (IsCallback)
                     {
-                        registeredScripts = Session[Request.RawUrl] != null ? (Hashtable)Session[Request.RawUrl] : new Hashtable();
+                        registeredScripts = Context.Session != null && Session[Request.RawUrl] != null ? (Hashtable)Session[Request.RawUrl] : new Hashtable();
                     }
 
                     OnInitUpdateOnPostback();
@@ -866,7 +866,10 @@ namespace DrameTec
 
                     pb1.RenderOnLoadScript(writer);
 
-                    Session[Request.RawUrl] = registeredScripts;
+                    if (Context.Session != null)
+                    {
+                        Session[Request.RawUrl] = registeredScripts;
+                    }
                 }
             }
         }
@@ -1393,7 +1396,7 @@ namespace DrameTec
         {
             pb1.Write(extraParameters);
 
-            pb1.WriteScriptOnBeforeLoad("ob_post.AddParam(\"response\", window.confirm(\"" + text + "\"));for(key in response.content){ob_post.AddParam(key, response.content[key])};ob_post.post(null, \"" + methodToCall.Replace("\"", "") + "\", response.funcToExec);response.allowReturn=false;");
+            pb1.WriteScriptOnBeforeLoad("ob_post.AddParam(\"response\", window.confirm(\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n") + "\"));for(key in response.content){ob_post.AddParam(key, response.content[key])};ob_post.post(null, \"" + methodToCall.Replace("\"", "") + "\", response.funcToExec);response.allowReturn=false;");
 
             EndResponse();
         }
