@@ -65,7 +65,7 @@ namespace PHPHelper
                 Console.WriteLine("Olson time zone = {0}", strOlson);
 
                 // STEP 3: Get PHP install Path
-                string strPHPInstallPath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\PHP", "InstallDir", @"C:\Program Files\PHP\");
+                string strPHPInstallPath = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\PHP", "InstallDir", @"C:\Program Files\PHP\") ?? @"C:\Program Files\PHP\";
                 Console.WriteLine("PHP Installed path = {0}", strPHPInstallPath);
 
                 // STEP 4: Write PHP Timezone
