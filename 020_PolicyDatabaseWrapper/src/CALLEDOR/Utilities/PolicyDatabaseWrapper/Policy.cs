@@ -749,7 +749,7 @@ namespace AlmeZo.CALLEDOR.Utilities.PolicyDatabaseWrapper
             {
                 string target = dt.Rows[i]["PolicyTarget"].ToString();
 
-                if (IsJsonFormat(target) == true)
+                if (IsJsonFormat(target) == true && target.Trim().StartsWith("{"))
                 {
                     JObject joRoot = JObject.Parse(target);
 
