@@ -120,17 +120,37 @@ namespace PolicyMigrator
             string userGuid = GetUserGuidFromDatabase(conn);
             policyEntity.Add("userGUID", userGuid);
 
-            string profileGuid = CreatePolicyProfile(policyEntity, conn);
-            string policyGuid = CreatePolicy(policyEntity, profileGuid, conn);
-            
-            if (IsDynamicMode(policyEntity["lockFlag"]))
+            string profileGuid;
+            string policyGuid;
+            ExecuteTransactionStatement("BEGIN TRANSACTION", conn);
+            try
             {
-                string ruleGuid = CreatePolicySortingRule(policyEntity, policyGuid, conn);
-                Logger.Instance.Debug("Rule GUID: " + ruleGuid);
+                profileGuid = CreatePolicyProfile(policyEntity, conn);
+                policyGuid = CreatePolicy(policyEntity, profileGuid, conn);
+                
+                if (IsDynamicMode(policyEntity["lockFlag"]))
+                {
+                    string ruleGuid = CreatePolicySortingRule(policyEntity, policyGuid, conn);
+                    Logger.Instance.Debug("Rule GUID: " + ruleGuid);
+                }
+                ExecuteTransactionStatement("COMMIT TRANSACTION", conn);
+            }
+            catch
+            {
+                ExecuteTransactionStatement("IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION", conn);
+                throw;
             }
 
             Logger.Instance.Debug(string.Format("user GUID: {0}, Profile GUID: {1}, Policy GUID: {2}",
                 userGuid, profileGuid, policyGuid));
+        }
+
+        private void ExecuteTransactionStatement(string statement, SqlConnection conn)
+        {
+            using (SqlCommand cmd = new SqlCommand(statement, conn))
+            {
+                cmd.ExecuteNonQuery();
+            }
         }
 
         private string RenamePolicyIfDuplicated(string displayName, SqlConnection conn)
@@ -331,7 +351,7 @@ namespace PolicyMigrator
 
                 string ruleSql = PolicyUtility.ConvertRuleFromJSONToSQL(policyEntity["userGUID"], 
                                                policyEntity["policyType"],
-                                               policyEntity["ruleFromUI"]);
+                                               policyEntity["ruleForUI"]);
 
                 sqlCmd2.Parameters.Add("@RuleForQuery", SqlDbType.VarChar, -1).Value = ruleSql;
                 SqlParameter resultPara = sqlCmd2.Parameters.Add("@result", SqlDbType.Int);

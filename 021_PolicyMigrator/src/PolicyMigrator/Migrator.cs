@@ -60,7 +60,7 @@ namespace PolicyMigrator
                     { "settings", value("settings", "") }, { "activatedSettings", value("activatedSettings", "") },
                     { "lockFlag", value("lockFlag", "1") }, { "repeatCycleInMins", value("repeatCycleInMins", "60") },
                     { "context", value("context", "") }, { "changelistID", value("changelistID", "") },
-                    { "ruleForUI", value("rule", "") }, { "ruleFromUI", value("rule", "") }
+                    { "ruleForUI", value("rule", "") }
                 });
             }
             if (policies.Count == 0)
