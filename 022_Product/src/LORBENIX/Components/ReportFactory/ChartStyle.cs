@@ -173,7 +173,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
             m_WidthPixel = RecountByWidthPercentage(m_WidthPixel);
             m_HeightPixel = RecountByHeightPercentage(m_HeightPixel);
-            ResetSize();
+            SetByPixel();
 
         }
 
@@ -212,6 +212,19 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
         }
 
+
+        private void SetByPixel()
+        {
+            m_PlotInfo.Left = 15 + Convert.ToInt32(m_WidthPixel * 0.05);
+            m_PlotInfo.Top = Convert.ToInt32(m_HeightPixel * 0.05);
+            m_PlotInfo.Width = Convert.ToInt32(m_WidthPixel * 0.9) - 20;
+            m_PlotInfo.Height = Convert.ToInt32(m_HeightPixel * 0.6);
+
+            m_TitleInfo.FontSize = 5 + RecountDoubleByWidthPercentage(5);
+            m_Legend.Left = m_PlotInfo.Left;
+            m_Legend.Top = Convert.ToInt32(m_HeightPixel * 0.8);
+            m_Legend.FontSize = 4 + RecountDoubleByWidthPercentage(5);
+        }
 
         private void SetSmall()
         {
