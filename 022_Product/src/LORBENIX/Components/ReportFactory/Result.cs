@@ -143,6 +143,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             if (aTable.Rows.Count == 0)
             {
                 m_logger.Info(String.Format("FINISH no output result()", 0));
+                return;
             }
 
             m_logger.Info(String.Format("FINISH OutputResultTable(): Call OutputAggregatedReuslt()", 0));
