@@ -187,6 +187,7 @@ namespace CALLEDOR.Tests
             new InstanceWrapper(connStr).UpdateInstanceStatus(instanceId, InstanceStatus.Complete, 10, Path.GetFileName(csv));
             Exec("INSERT INTO tb_GroupAndUserRelation VALUES (@p0, 'alice')", "(G)Team " + tag);
             Exec("INSERT INTO tb_NtfUserGROUP VALUES (@p0, 'audit@example.org;boss@example.org')", "(G)Team " + tag);
+            Exec("INSERT INTO tb_NtfUserGROUP VALUES (@p0, NULL)", "(G)Solo " + tag); // a group with no extra addresses
 
             string mail = Path.Combine(Install.Folder, "mail-" + tag), spCommon = Path.Combine(Install.Folder, "SPCommon.xml");
             int smtp = Database.FreePort();
@@ -201,7 +202,7 @@ namespace CALLEDOR.Tests
                         Assert.True(new ReportDeliverer(new InstanceWrapper(connStr).QueryInstance(instanceId)).SendMail());
                     }
                     ReportDeliverer forward = new ReportDeliverer(new System.Collections.Generic.List<string> { instanceId }, "root", true, "", "");
-                    forward.SetMailList("Team " + tag, "root");
+                    forward.SetMailList("Team " + tag + ",Solo " + tag, "root");
                     forward.SetMailContent("Forwarded " + tag, "");
                     Assert.True(forward.SendMail());
                     File.WriteAllText(spCommon, settings.Replace("Value=\"127.0.0.1\"", "Value=\"\""));

@@ -180,7 +180,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 string[] elements;
                 while (myDataReader.HasRows && myDataReader.Read())
                 {
-                    if (myDataReader.GetString(0) != null)
+                    if (!myDataReader.IsDBNull(0))
                     {
                         elements = myDataReader.GetString(0).Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
                         for (int i = 0; i < elements.Length; ++i )
@@ -280,11 +280,12 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
             SmtpSender sender = new SmtpSender(strServerName, int.Parse(strServerPort));
             sender.Sender = new PostAddress(FactoryResource.MailSender_Alias, strAdminMail);
+            bool attachError = false;
 
             if (m_isAttached)
             {
                 if (!DoAttach(sender, int.Parse(strisZip)))
-                    sender.Body += FactoryResource.MailBody_AttachmentError;
+                    attachError = true;
             }
 
             Dictionary<string, string>.KeyCollection keys = m_MailList.Keys;
@@ -340,6 +341,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 }
                 sender.Body = sbBody.ToString();
             }
+            if (attachError)
+                sender.Body += FactoryResource.MailBody_AttachmentError;
             sender.Send();
             DeleteZipFile();
 
@@ -492,7 +495,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                             {
                                 if (!files[i].ToLower().EndsWith("xml"))
                                 {
-                                    shortPath = files[i].Substring(files[i].LastIndexOf(instid + '/'));
+                                    shortPath = files[i].Replace('\\', '/').Substring(files[i].Replace('\\', '/').LastIndexOf(instid + '/'));
                                     filelist.Add(files[i], shortPath);
                                     filepaths += files[i].Substring(files[i].LastIndexOf('/') + 1) + "; ";
                                 }
