@@ -507,6 +507,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             catch (Exception e)
             {
                 m_logger.Error(string.Format("[{0}]Error occurs while writing result to file {1}", m_InstId, filePath),e);
+                m_ResultIsReady = false;
                 return false;
             }
             return true;
@@ -735,6 +736,9 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                         m_logger.Error(string.Format("[InstanceID = {0}] Error reported from AdhocQueryReader: {1}", m_InstId, m_AdhocQueryReader.FailReason));
                     }
                     m_AdhocQueryReader = null;
+                    qTable.Dispose();
+                    qTable = null;
+                    return filepath;
                 }
             }
             catch (Exception ae)
@@ -1390,7 +1394,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                     DataRow destRow = dtCopyTable.NewRow();
                     for (int j = 0; j < aTable.Columns.Count; j++)
                     {
-                        Type dt = aTable.Columns[j].DataType;
+                        Type dt = dtCopyTable.Columns[j].DataType;
                         if (dt == typeof(System.DateTime))
                         {
                             DateTime headerTime;
