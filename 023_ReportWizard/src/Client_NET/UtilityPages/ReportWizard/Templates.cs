@@ -193,6 +193,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             catch (SqlException e)
             {
                 message = e.Message;
+                if (strXmlinf == "")
+                {
+                    strXmlinf = "<Page><Table> ";
+                }
             }
             finally
             {
