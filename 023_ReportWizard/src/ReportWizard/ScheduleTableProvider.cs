@@ -140,6 +140,11 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             catch (SqlException e)
             {
                 message = e.Message;
+                if ( sorting == string.Empty )
+                {
+                    asc = default_SortingASC;
+                    sorting = default_SortingFieldIndex.ToString();
+                }
             }
             finally
             {
