@@ -303,13 +303,19 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
     /// <param name="priority2">the second unit need to be swapped</param>
     public void Swap(int priority1, int priority2)
     {
-      ContentUnit temp = GetUnitAt(priority1);
-      ContentUnit temp2 = GetUnitAt(priority2);
+      int index1 = m_Items.FindIndex(delegate(ContentUnit u) { return u.Priority == priority1; });
+      int index2 = m_Items.FindIndex(delegate(ContentUnit u) { return u.Priority == priority2; });
+      if (index1 < 0 || index2 < 0)
+      {
+        return;
+      }
+      ContentUnit temp = m_Items[index1];
+      ContentUnit temp2 = m_Items[index2];
       int tempprioriy = temp.Priority;
       temp.Priority = temp2.Priority;
       temp2.Priority = tempprioriy;
-      m_Items[priority1 - 1] = temp2;
-      m_Items[priority2 - 1] = temp;
+      m_Items[index1] = temp2;
+      m_Items[index2] = temp;
     }
 
     /// <summary>
