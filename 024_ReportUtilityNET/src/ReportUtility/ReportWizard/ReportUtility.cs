@@ -283,9 +283,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             {
                 return m_CM2TemplateDoc;
             }
-            m_CM2TemplateDoc = new XmlDocument();
+            XmlDocument doc = new XmlDocument();
             WebConnectionStrings connStr = new WebConnectionStrings("db_CMConnectionString");
-            m_CM2TemplateDoc = new XmlDocument();
             SqlConnection conn = new SqlConnection();
             conn.ConnectionString = connStr.GetConnectionString();
             try
@@ -299,11 +298,12 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 np.AppendLine("<TemplateSet version=\"2.5\">");
                 while (rd.HasRows && rd.Read())
                 {
-                    np.Append("<Template name=\"" + rd.GetString(1) + "\" ");
+                    np.Append("<Template name=\"" + ReviseXMLInput(rd.GetString(1)) + "\" ");
                     np.AppendLine(" ID=\"" + rd.GetInt32(0).ToString() +"\" />");
                 }
                 np.Append("</TemplateSet>");
-                m_CM2TemplateDoc.LoadXml(np.ToString());
+                doc.LoadXml(np.ToString());
+                m_CM2TemplateDoc = doc;
             }
             catch (SqlException sqlex)
             {
@@ -320,7 +320,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                     conn.Close();
                 }
             }
-            return ReportUtility.m_CM2TemplateDoc;
+            return doc;
         }
 
         /// <summary>
