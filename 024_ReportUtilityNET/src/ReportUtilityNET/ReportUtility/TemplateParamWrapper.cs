@@ -522,7 +522,12 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
             for (int i = 0; i < _ipslice.Length; i++)
             {
-                _output = _output + _ipslice[i].TrimStart(new char[] { '0' }) + ".";
+                string _trimmed = _ipslice[i].TrimStart(new char[] { '0' });
+
+                if (_trimmed.Length == 0 && _ipslice[i].Length > 0)
+                { _trimmed = "0"; }
+
+                _output = _output + _trimmed + ".";
             }
 
             _output = _output.TrimEnd(new char[] { '.' });
