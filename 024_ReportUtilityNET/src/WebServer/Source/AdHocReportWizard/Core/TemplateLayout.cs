@@ -302,6 +302,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
 		public int GetMaxColumnCount()
 		{
+			m_MaxColumnCount = 0;
 			foreach( TemplateLayout_Row oneRow in m_RowList )
 			{
 				if ( oneRow.TotalColumnCount > m_MaxColumnCount )
