@@ -402,10 +402,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                 }
                 else
                 {
-                    DateTime tmpnextsubmittime = new DateTime(report.NextSubmitTime.Year, report.NextSubmitTime.Month, report.FrequencyOption, report.NextSubmitTime.Hour, report.NextSubmitTime.Minute, 0);
+                    DateTime tmpnextsubmittime = GetMonthlyDate(report.NextSubmitTime, 0, report.FrequencyOption);
                     if (report.NextSubmitTime.CompareTo(tmpnextsubmittime) > 0)
                     {
-                        report.NextSubmitTime = tmpnextsubmittime.AddMonths(1);
+                        report.NextSubmitTime = GetMonthlyDate(tmpnextsubmittime, 1, report.FrequencyOption);
                     }
                     else
                     {
@@ -413,7 +413,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                     }
                     if (tmp.CompareTo(report.NextSubmitTime) > 0)
                     {
-                        report.NextSubmitTime = report.NextSubmitTime.AddMonths(1);
+                        report.NextSubmitTime = GetMonthlyDate(report.NextSubmitTime, 1, report.FrequencyOption);
                     }
                 }
             }
@@ -525,6 +525,12 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             }
         }
 
+        private static DateTime GetMonthlyDate(DateTime baseTime, int monthsToAdd, int day)
+        {
+            DateTime month = new DateTime(baseTime.Year, baseTime.Month, 1).AddMonths(monthsToAdd);
+            return new DateTime(month.Year, month.Month, Math.Min(day, DateTime.DaysInMonth(month.Year, month.Month)), baseTime.Hour, baseTime.Minute, 0);
+        }
+
         /// <summary>
         /// Used by modify or copy profile including immediately 
         /// </summary>
@@ -539,11 +545,15 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             switch (report.Frequency)
             {
                 case (int)ScheduleType.Daily:
-                    report.NextSubmitTime = report.NextSubmitTime.AddDays(iDays+1);
+                    jDays = report.FrequencyEveryX;
+                    if (now.CompareTo(report.NextSubmitTime) > 0)
+                    {
+                        report.NextSubmitTime = report.NextSubmitTime.AddDays(((iDays / jDays) + 1) * jDays);
+                    }
 
                     if (now.CompareTo(report.NextSubmitTime) > 0)
                     {
-                        report.NextSubmitTime = report.NextSubmitTime.AddDays(1);
+                        report.NextSubmitTime = report.NextSubmitTime.AddDays(jDays);
                     }
                     break;
 
@@ -599,10 +609,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                     }
                     else
                     {
-                        report.NextSubmitTime = new DateTime(report.NextSubmitTime.Year, report.NextSubmitTime.Month, report.FrequencyOption, report.NextSubmitTime.Hour, report.NextSubmitTime.Minute, 0);
+                        report.NextSubmitTime = GetMonthlyDate(report.NextSubmitTime, 0, report.FrequencyOption);
                         if (now.CompareTo(report.NextSubmitTime) > 0)
                         {
-                            report.NextSubmitTime = report.NextSubmitTime.AddMonths(1);
+                            report.NextSubmitTime = GetMonthlyDate(report.NextSubmitTime, 1, report.FrequencyOption);
                         }
                     }
                     break;
