@@ -431,6 +431,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
             for (i = 0; i < 4; ++i)
             {
+                if (inMask[i] == 0xff) continue;
                 if (0 == endIP[i]) endIP[i] = 0xff;
                 if (0 == fromIP[i]) fromIP[i] = 0x1;
             }
