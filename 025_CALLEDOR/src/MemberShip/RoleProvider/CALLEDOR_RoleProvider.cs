@@ -549,8 +549,11 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.RoleManager
                 conn.Open();
                 cmd.ExecuteNonQuery();
 
-                CALLEDOR_Role myAccountType = GetRoleInfoByID(strRolename);
-                UpdateMenuList(aclMenuList, myAccountType.AccountGuid.ToString(), conn);
+                SqlCommand cmdGuid = new SqlCommand("SELECT Guid FROM tb_Account WHERE [ID] = @ID AND Type = @Type", conn);
+                cmdGuid.Parameters.Add("@ID", SqlDbType.NVarChar, 64).Value = strRolename;
+                cmdGuid.Parameters.Add("@Type", SqlDbType.Int).Value = (int)enGroupType;
+                string strAccountGuid = Convert.ToString(cmdGuid.ExecuteScalar());
+                UpdateMenuList(aclMenuList, strAccountGuid, conn);
             }
             catch (SqlException e)
             {
@@ -650,7 +653,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.RoleManager
             catch (SqlException e)
             {
                 m_log.Error(string.Format("SQL Exception : Delete account type, {0}, fail! ", strRoleGuid), e);
-
+                return false;
             }
             finally
             {
@@ -776,7 +779,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.RoleManager
 
         private void UpdateMenuList(List<string> menuList, string strAccountGuid, SqlConnection conn)
         {
-            SqlCommand cmd = new SqlCommand("DELETE FROM tb_AccountMenuRelation WHERE accguid = @AccountTypeID ", conn);
+            SqlTransaction tran = conn.BeginTransaction();
+            SqlCommand cmd = new SqlCommand("DELETE FROM tb_AccountMenuRelation WHERE accguid = @AccountTypeID ", conn, tran);
             cmd.Parameters.Add("@AccountTypeID", SqlDbType.Char, 36).Value = strAccountGuid;
             cmd.ExecuteNonQuery();
 
@@ -785,11 +789,13 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.RoleManager
                 SqlDataAdapter sqlAdapter = new SqlDataAdapter();
                 DataTable dt = new DataTable();
 
-                SqlCommand cmdAdapter = new SqlCommand("SELECT * FROM tb_AccountMenuRelation WHERE accguid = @AccountTypeID ", conn);
+                SqlCommand cmdAdapter = new SqlCommand("SELECT * FROM tb_AccountMenuRelation WHERE accguid = @AccountTypeID ", conn, tran);
                 cmdAdapter.Parameters.Add("@AccountTypeID", SqlDbType.Char, 36).Value = strAccountGuid;
                 sqlAdapter.SelectCommand = cmdAdapter;
 
                 SqlCommandBuilder cb = new SqlCommandBuilder(sqlAdapter);
+                sqlAdapter.InsertCommand = cb.GetInsertCommand();
+                sqlAdapter.InsertCommand.Transaction = tran;
 
                 sqlAdapter.Fill(dt);
 
@@ -805,6 +811,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.RoleManager
                 dt.AcceptChanges();
 
             }
+
+            tran.Commit();
 
         }
 
