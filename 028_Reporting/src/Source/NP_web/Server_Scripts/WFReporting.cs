@@ -548,7 +548,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting {
                     wfXML.CreateAttribute(ref document, ref FatherNode, "seriesName", strOldName);
                     string encodedVirusName = string.Empty;
                     byte[] encbuff = System.Text.Encoding.GetEncoding("UTF-8").GetBytes(strOldName);
-                    encodedVirusName = System.Convert.ToBase64String(encbuff);
+                    encodedVirusName = System.Web.HttpUtility.UrlEncode(System.Convert.ToBase64String(encbuff));
                     string getStr = "/webapp/AdHocQuery/AdHocQuery_Processor.aspx?Action=WF&View=" + GroupType.ToString() + "&dayrange=" + (int)DayRange + "&virusname=" + encodedVirusName;
                     MakeAdHocLink(ref getStr, strReferenceKey, strUserSelection, "");
                     wfXML.CreateAttribute(ref document, ref FatherNode, "link", getStr);
