@@ -62,7 +62,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WFReportingHandler
                 || request["SCOPE"] == null && !s_handlers.TryGetValue((WFRequestType)number, out handler))
             {
                 context.Response.StatusCode = 400;
-                context.Response.Write("Unknown widget request type: " + request["T"]);
+                context.Response.Write("Unknown widget request type: " + HttpUtility.HtmlEncode(request["T"]));
                 return;
             }
 
