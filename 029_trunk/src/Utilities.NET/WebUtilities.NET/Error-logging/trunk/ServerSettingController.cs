@@ -180,7 +180,10 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.WidgetConfigQueryModule
                 }
 			
                 
+                if( bNewRow == true )
+                {
                 dr[COLUMNS_SERVERSETTING.ServerID.ToString()] 	= Guid.NewGuid().ToString();
+                }
                 dr[COLUMNS_SERVERSETTING.ServerName.ToString()] 	= behaviorMonitoring.Host + behaviorMonitoring.Port;
                 dr[COLUMNS_SERVERSETTING.Type.ToString()] 	= behaviorMonitoring.Type ;
                 dr[COLUMNS_SERVERSETTING.Host.ToString()] 	= behaviorMonitoring.Host ;
