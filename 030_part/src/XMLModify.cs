@@ -160,7 +160,7 @@ namespace XMLModify.NET
                     throw new System.InvalidOperationException(m_path + " section are not found");
                 }
                 
-                XmlNode sectionNode = m_xmlDoc.CreateNode(XmlNodeType.Element, m_sectionName, null);
+                XmlNode sectionNode = m_xmlDoc.CreateNode(XmlNodeType.Element, m_sectionName, m_xmlDoc.DocumentElement.NamespaceURI);
 
                 parentNode.AppendChild(sectionNode);
                 xmlNodeList.Add(sectionNode);

@@ -64,6 +64,16 @@ namespace CALLEDOR.Tests
             XmlDocument doc = new XmlDocument();
             doc.Load(file);
             Assert.Equal("CALLEDOR", ((XmlElement)doc.SelectSingleNode("/ProductInfo/Product")).GetAttribute("Id"));
+
+            // Under a default namespace the new element is in it, so the next run sets it again rather than adding one.
+            string inNamespace = ToolRunner.TempFile("Settings.xml", "<ProductInfo xmlns=\"urn:calledor\" />");
+            ToolRunner.RunMain(typeof(XMLModify.NET.XmlSection).Assembly, inNamespace, "ProductInfo/Product", "Id=CALLEDOR");
+            ToolRunner.RunMain(typeof(XMLModify.NET.XmlSection).Assembly, inNamespace, "ProductInfo/Product", "Id=CALLEDOR2");
+            doc.Load(inNamespace);
+            XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
+            ns.AddNamespace("c", "urn:calledor");
+            Assert.Equal(1, doc.DocumentElement.ChildNodes.Count);
+            Assert.Equal("CALLEDOR2", ((XmlElement)doc.SelectSingleNode("/c:ProductInfo/c:Product", ns)).GetAttribute("Id"));
         }
 
         [Fact]
