@@ -222,7 +222,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
             }
             if(ProductHashtable!=null){
                 IDictionaryEnumerator etr=ProductHashtable.GetEnumerator();
-                etr.MoveNext();
+                if(etr.MoveNext())
                 do{
                     ProductProfile profile=(ProductProfile)etr.Value;
                     if(profile.CommandHashtable!=null){
@@ -352,7 +352,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
     
         private void FilterOutAllProductNonUICommand(){
             IDictionaryEnumerator etr=ProductHashtable.GetEnumerator();
-            etr.MoveNext();
+            if(etr.MoveNext())
             do{
                 ProductProfile profile=(ProductProfile)etr.Value;
                 string[] keys=new string[profile.CommandHashtable.Count];
@@ -437,7 +437,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
                     if((profile=Contain(pps[i],ref languageVersion))!=null){
                         log.Info("find in hash table");
                         IDictionaryEnumerator etr=profile.CommandHashtable.GetEnumerator();
-                        etr.MoveNext();
+                        if(etr.MoveNext())
                         do{
                             CommandItem singleCmd=(CommandItem)etr.Value;
                             if (singleCmd.languageField.Length <= 0)
@@ -447,8 +447,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
                             // add cmdlevel checking
                             if(singleCmd.CommandLevel!=null){
                                 if(pps[i].CommandLevel!=CommandLevel.OP_NOOP){
-                                    strCmdLevel=GetCommandLevelCorrespondString(pps[i].CommandLevel);
-                                    if(singleCmd.CommandLevel != strCmdLevel){
+                                    if(singleCmd.CommandLevel != GetCommandLevelCorrespondString(pps[i].CommandLevel)){
                                         continue;
                                     }
                                 }
@@ -578,7 +577,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
             if((profileOnMemeory=Contain(profile,ref languageVersion))!=null){
                 log.Info("find in hash table");
                 IDictionaryEnumerator etr=profileOnMemeory.CommandHashtable.GetEnumerator();
-                etr.MoveNext();
+                if(etr.MoveNext())
                 do{
                     CommandItem singleCmd=(CommandItem)etr.Value;
                     if (singleCmd.languageField.Length <= 0)
@@ -683,8 +682,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
                         for(int j=0;j<product.ProductVersionInfo.Length;j++){
                             ProductInfosProductInfoProductVersionInfo pvi=product.ProductVersionInfo[j];
                             if(pvi.Language == pp.Language 
-                                && pvi.MenuVersion == string.Format("{0}",double.Parse(pp.MenuVersion,CultureInfo.InvariantCulture))
-                                && pvi.TargetVersion == string.Format("{0}",double.Parse(pp.TargetVersion,CultureInfo.InvariantCulture))
+                                && pvi.MenuVersion == string.Format(CultureInfo.InvariantCulture,"{0}",double.Parse(pp.MenuVersion,CultureInfo.InvariantCulture))
+                                && pvi.TargetVersion == string.Format(CultureInfo.InvariantCulture,"{0}",double.Parse(pp.TargetVersion,CultureInfo.InvariantCulture))
                                 && pvi.ConfigurationInfo!=null){
                                 xmlReturnDoc=new XmlDocument();
                                 XmlElement xmlRoot=xmlReturnDoc.CreateElement(XML_DOCUMENT_CONFIGURATIONINFO_ROOT);
