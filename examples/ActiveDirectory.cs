@@ -37,7 +37,7 @@ namespace CALLEDOR.Examples
             foreach (KeyValuePair<string, string> domain in users.DomainNetBIOSNameMap)
                 Console.WriteLine("  {0} -> {1}", domain.Key, domain.Value);
             foreach (SearchResult user in users.QueryADUserObj("(&(objectClass=user)(objectCategory=person)(samAccountType=805306368))", new List<string> { "sAMAccountName", "mail", "manager" }, 100))
-                Console.WriteLine("  user {0} <{1}> manager {2}", user.Properties["sAMAccountName"][0], user.Properties["mail"][0],
+                Console.WriteLine("  user {0} <{1}> manager {2}", user.Properties["sAMAccountName"][0], user.Properties.Contains("mail") ? user.Properties["mail"][0] : "-",
                     user.Properties.Contains("manager") ? user.Properties["manager"][0] : "-");
             users.Dispose();
 
