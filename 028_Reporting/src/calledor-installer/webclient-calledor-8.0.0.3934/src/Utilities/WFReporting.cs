@@ -274,7 +274,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
         private string FindRegistryKeyValue(string strKey, string strDefaultValue)
         {
             string HKEYScope = "HKEY_LOCAL_MACHINE\\SOFTWARE\\AlmeZo\\TVCS\\";
-            string strData = (string)Registry.GetValue(HKEYScope, strKey, strDefaultValue);
+            string strData = (string)Registry.GetValue(HKEYScope, strKey, strDefaultValue) ?? strDefaultValue;
             return strData;
         }
 
