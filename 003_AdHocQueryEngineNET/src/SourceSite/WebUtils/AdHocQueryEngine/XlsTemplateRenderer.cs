@@ -153,7 +153,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.AdHocQuery
                             strCellValue = Translator.GetValueDisplayNameByValue(dbReader.GetName(j), dbReader[j].ToString());
                             sheet.GetRow(rowIndex).GetCell(j).SetCellValue(strCellValue);
                         }
-                        else if (typeof(bool) == t)
+                        else if (typeof(bool) == t && !dbReader.IsDBNull(j))
                         {
                             strCellValue = Translator.GetValueDisplayNameByValue(dbReader.GetName(j), Convert.ToInt32(dbReader.GetBoolean(j)).ToString());
                             sheet.GetRow(rowIndex).GetCell(j).SetCellValue(strCellValue);
