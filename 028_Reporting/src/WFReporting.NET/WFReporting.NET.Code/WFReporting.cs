@@ -301,7 +301,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                     wfxml.CreateAttribute(ref document, ref xmlnode_set, "value", row["Count"].ToString());
                     var ido = string.Empty;
                     byte[] bytes = System.Text.Encoding.GetEncoding("UTF-8").GetBytes(row["Name"].ToString());
-                    ido = Convert.ToBase64String(bytes);
+                    ido = System.Web.HttpUtility.UrlEncode(Convert.ToBase64String(bytes));
 
                     string strLink = "/webapp/AdHocQuery/AdHocQuery_Processor.aspx?Action=WF&View=" + GroupType.ToString() + "&dayrange=" + ((int)DayRange).ToString("d") + "&virusname=" + ido;
                     this.MakeAdHocLink(ref strLink, paraReferenceKey, paraUserSelection, row["Count"].ToString());                    

@@ -177,7 +177,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
                         //Build a url which can goto query results
                         string base64String = string.Empty;
                         byte[] encbuff = System.Text.Encoding.GetEncoding("UTF-8").GetBytes(specificThreatName);
-                        base64String = System.Convert.ToBase64String(encbuff);
+                        base64String = System.Web.HttpUtility.UrlEncode(System.Convert.ToBase64String(encbuff));
                         string url = "/webapp/AdHocQuery/AdHocQuery_Processor.aspx?Action=WF&View=ThreatDistributed&infectionTime=" + tminfectionTime.ToString("MM/dd/yyyy HH:mm:ss") + "&virusname=" + base64String + "&ProductType=" + lastProductType;
                         MakeAdHocLink(ref url, strReferenceKey, strUserSelection, "");
 

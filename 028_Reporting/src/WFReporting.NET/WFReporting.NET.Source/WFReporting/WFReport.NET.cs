@@ -504,7 +504,7 @@ namespace AlmeZo.CALLEDOR.Utilities.Reporting
 
                     string strvirname = string.Empty;
                     byte[] bytesvirname = System.Text.Encoding.GetEncoding ("UTF-8").GetBytes (dr["MalwareDetectionName"].ToString());
-                    strvirname = Convert.ToBase64String (bytesvirname);
+                    strvirname = System.Web.HttpUtility.UrlEncode (Convert.ToBase64String (bytesvirname));
 
                     string strLinkBased = "/webapp/AdHocQuery/AdHocQuery_Processor.aspx?Action=WF&View=" + WFTopXThreat.WFGroupType.TopVirus.ToString() +
                                                         "&dayrange=" + ((int) DayRange).ToString("d") +
