@@ -293,8 +293,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
             if (TMCMcommandHashtable != null) {
 		    using (StreamWriter wr = new StreamWriter(fileName, false)) {
 				     IDictionaryEnumerator hashEnum = TMCMcommandHashtable.GetEnumerator();
-				    hashEnum.MoveNext();
                     wr.WriteLine(TMCMcommandHashtable.Count);
+				    if (hashEnum.MoveNext())
 				    do {
 					     wr.WriteLine((string)	hashEnum.Key);
 				    }while (hashEnum.MoveNext());
@@ -376,14 +376,14 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
             if(ProductHashtable!=null){
 		        using (StreamWriter wr = new StreamWriter(FileName, false)) {
 				    IDictionaryEnumerator hashEnum = ProductHashtable.GetEnumerator();
-				    hashEnum.MoveNext();
                     wr.WriteLine(ProductHashtable.Count);
+				    if (hashEnum.MoveNext())
 				    do {
 						wr.WriteLine((string)hashEnum.Key); 	
                         ProductProfile pp=(ProductProfile)hashEnum.Value;
                         IDictionaryEnumerator etr=pp.CommandHashtable.GetEnumerator();
-                        etr.MoveNext();
                         wr.WriteLine(pp.CommandHashtable.Count);
+                        if(etr.MoveNext())
                         do{
                             CommandItem cmdItem=(CommandItem)etr.Value;
 
