@@ -30,12 +30,13 @@ CREATE TABLE tb_DLPFileDownloadLog (
     Result int NULL
 )
 GO
--- The start of the chart bucket that a time lies in: @Unit 0 hour, 1 three hours, 2 day, 3 week (from Monday), 4 month.
+-- The key of the chart bucket that a time lies in: @Unit 0 hour, 1 three hours, 2 day, 3 week (Sunday to Saturday, keyed
+-- by its Monday as the widgets key it: the day + 1 - its day of the week), 4 month.
 CREATE FUNCTION fn_DLP_BucketStart (@Time datetime, @Unit int) RETURNS datetime AS
 BEGIN
     RETURN CASE @Unit WHEN 0 THEN DATEADD(hour, DATEDIFF(hour, 0, @Time), 0)
                       WHEN 1 THEN DATEADD(hour, DATEDIFF(hour, 0, @Time) / 3 * 3, 0)
-                      WHEN 3 THEN DATEADD(day, -((DATEPART(weekday, @Time) + 5) % 7), DATEADD(day, DATEDIFF(day, 0, @Time), 0))
+                      WHEN 3 THEN DATEADD(day, 2 - DATEPART(weekday, @Time), DATEADD(day, DATEDIFF(day, 0, @Time), 0))
                       WHEN 4 THEN DATEADD(month, DATEDIFF(month, 0, @Time), 0)
                       ELSE DATEADD(day, DATEDIFF(day, 0, @Time), 0) END
 END

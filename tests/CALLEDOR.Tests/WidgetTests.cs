@@ -196,7 +196,7 @@ namespace CALLEDOR.Tests
                     + "INSERT INTO tb_DLPChannel VALUES (901, 'Mail-D'), (902, 'USB-D');"
                     + "INSERT INTO tb_DLPIncident (EntityGuid, ReceivedTime, Channel, Template, PolicyName, Severity, Status, UserName, UserGUID) VALUES "
                     + "('" + pc1 + "', '2031-03-10 08:10:00', 901, 'PCI-D', 'Fin-D', 134217728, 0, 'CORP\\ann', 'U-ANN'), ('" + pc1 + "', '2031-03-10 09:20:00', 902, 'PCI-D', 'Fin-D', 524288, 1, 'CORP\\ann', 'U-ANN'),"
-                    + " ('" + pc2 + "', '2031-03-08 14:00:00', 901, 'HIPAA-D', 'Health-D', 2048, 0, 'CORP\\cid', 'U-CID');"
+                    + " ('" + pc2 + "', '2031-03-08 14:00:00', 901, 'HIPAA-D', 'Health-D', 2048, 0, 'CORP\\cid', 'U-CID'), ('" + pc1 + "', '2031-03-09 06:00:00', 902, 'SOX-D', 'Fin-D', 2048, 0, 'CORP\\cid', 'U-CID');"
                     + "INSERT INTO tb_CnCLog (EntityGuid, ClientHostName, LogReceivedTime, CnCDestination, DestinationFormat, City, MsgType, MsgLogID, DetectionSource) VALUES "
                     + "('" + pc1 + "', 'PC-D1', '" + today + " 00:00:01', 'cnc-d.example', 2, 'Oslo', 1, 1, 'GI'), ('" + pc2 + "', 'PC-D2', '" + today + " 00:00:02', 'cnc-d.example', 2, 'Oslo', 3, 2, 'VA');"
                     + "INSERT INTO tb_CompromisedHostLog (EntityGuid, InterestedIP, HostName, LogGenDatetime, Severity, ProductID, ProductGUID, LogNativeID, LogType) VALUES "
@@ -224,6 +224,12 @@ namespace CALLEDOR.Tests
             string others = Widget("T=19&D=1&V=1&G=0&F=0&topcount=1&displayasothers=1&userdaterange=0&SORTDIRECTION=&SORTFIELD=");
             Assert.Contains("<dataset seriesName=\"Others\" id=\"-1\" total=\"1\"><set value=\"0\" /><set value=\"0\" /><set value=\"0\" /><set value=\"1\" />", others);
             Assert.Contains("<dataset seriesName=\"PCI-D\" total=\"2\">", Widget("T=18&D=7&V=1&G=0&F=0&topcount=5&displayasothers=0&userdaterange=0&SORTDIRECTION=&SORTFIELD="));
+
+            // From Sunday 2031-03-09 to the request's time on Monday: one week, with the Sunday's incident and the Monday's.
+            string chart = Widget("T=47&D=7&viewtype=3&startdate=2031-03-09&enddate=2031-03-15&lable=902&topcount=5&displayasothers=0&userdaterange=1");
+            Assert.Contains("<categories><category label=\"2031-03-09\" /></categories>", chart);
+            Assert.Contains("<dataset seriesName=\"SOX-D\" total=\"1\"><set value=\"1\" /></dataset>", chart);
+            Assert.Contains("<dataset seriesName=\"PCI-D\" total=\"1\"><set value=\"1\" /></dataset>", chart);
         }
 
         [Fact]
