@@ -274,7 +274,8 @@ namespace AlmeZo.CALLEDOR.LogProcessor
 
     /// <summary>
     /// Runs each batch log's &lt;Dequeue&gt; steps on its messages (by label), collecting rows in a table per destination,
-    /// then writes the tables with SqlBulkCopy. A message whose steps fail is logged and its rows are left out.
+    /// then writes the tables with SqlBulkCopy in one transaction. A message whose steps fail is logged and its rows are left out;
+    /// a batch that the database does not take goes back to its queue.
     /// </summary>
     public class BatchInsertDispatcher : IDataTableFactory
     {
