@@ -726,40 +726,10 @@ namespace AlmeZo.CALLEDOR.Utilities.Web
 				SqlDataReader reader = cmd.ExecuteReader(); 
 				reader.Read();
 				//Calcuate paging information
-				this.totalrecord = (int) reader[0]; 
+				int total = (int) reader[0]; 
 				reader.Close();
 
-				if ((requestpage == 0) && (this.totalrecord > 0))
-					requestpage = 1;
-
-				if (perpage != 99)
-				{
-					this.totalpage = (totalrecord) / perpage;
-					if ((this.totalrecord % perpage) != 0) this.totalpage++;
-					if (requestpage > this.totalpage)
-						requestpage = this.totalpage;
-					this.startrecord = perpage * (requestpage - 1) + 1;
-					if (this.startrecord > this.totalrecord)
-						this.startrecord = this.totalrecord;
-					this.endrecord = perpage * requestpage;
-					if (this.endrecord > this.totalrecord)
-						this.endrecord = this.totalrecord;
-				}
-				else
-				{	//Default setting
-					this.totalpage = 1;
-					this.startrecord = 1;
-					if (this.startrecord > this.totalrecord)
-						this.startrecord = this.totalrecord;
-					this.endrecord = this.totalrecord;
-				}
-				//fix pagination info error
-				if (this.totalrecord == 0 && requestpage == 0)
-				{
-					this.startrecord = 0;
-					this.endrecord = 0;
-					requestpage = 0;
-				}
+				InitPagingInfo(total, perpage, requestpage);
 			}
 			catch (SqlException ex)
 			{
