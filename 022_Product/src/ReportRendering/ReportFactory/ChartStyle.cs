@@ -180,10 +180,6 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
         private void ResetSize()
         {
-            double dOtherOffset = 0.05;
-            double dPlotWidth = 0.9;
-            double dPlotHeight = 0.6;
-
             if (m_WidthPercent >= 0.7)
             {
                 SetLarge();
@@ -198,15 +194,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             }
             else
             {
-                m_PlotInfo.Left = 15 + Convert.ToInt32(m_WidthPixel * dOtherOffset);
-                m_PlotInfo.Top = Convert.ToInt32(m_HeightPixel * dOtherOffset);
-                m_PlotInfo.Width = Convert.ToInt32(m_WidthPixel * dPlotWidth) - 20;
-                m_PlotInfo.Height = Convert.ToInt32(m_HeightPixel * dPlotHeight);
-
-                m_TitleInfo.FontSize = 5 + RecountDoubleByWidthPercentage(5);
-                m_Legend.Left = m_PlotInfo.Left;
-                m_Legend.Top = Convert.ToInt32(m_HeightPixel * 0.8);
-                m_Legend.FontSize = 4 + RecountDoubleByWidthPercentage(5);
+                SetByPixel();
             }
 
 
@@ -215,10 +203,14 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
 
         private void SetByPixel()
         {
-            m_PlotInfo.Left = 15 + Convert.ToInt32(m_WidthPixel * 0.05);
-            m_PlotInfo.Top = Convert.ToInt32(m_HeightPixel * 0.05);
-            m_PlotInfo.Width = Convert.ToInt32(m_WidthPixel * 0.9) - 20;
-            m_PlotInfo.Height = Convert.ToInt32(m_HeightPixel * 0.6);
+            double dOtherOffset = 0.05;
+            double dPlotWidth = 0.9;
+            double dPlotHeight = 0.6;
+
+            m_PlotInfo.Left = 15 + Convert.ToInt32(m_WidthPixel * dOtherOffset);
+            m_PlotInfo.Top = Convert.ToInt32(m_HeightPixel * dOtherOffset);
+            m_PlotInfo.Width = Convert.ToInt32(m_WidthPixel * dPlotWidth) - 20;
+            m_PlotInfo.Height = Convert.ToInt32(m_HeightPixel * dPlotHeight);
 
             m_TitleInfo.FontSize = 5 + RecountDoubleByWidthPercentage(5);
             m_Legend.Left = m_PlotInfo.Left;
