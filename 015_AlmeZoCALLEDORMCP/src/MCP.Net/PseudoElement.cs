@@ -41,6 +41,15 @@ namespace AlmeZo.CALLEDOR.MCP
         public abstract Int64 GetInt64();
         public abstract UInt64 GetUint64();
         public abstract IMsgElementArray GetElementArray();
+
+        /// <summary>Refuses a string length larger than what the reader's stream still holds.</summary>
+        protected static void CheckStringLength(BinaryReader reader, int len)
+        {
+            if (reader.BaseStream.CanSeek && len > reader.BaseStream.Length - reader.BaseStream.Position)
+            {
+                throw new IllFormatException("String length is incorrect");
+            }
+        }
     }
 
     internal class MsgElementArray : IMsgElementArray
@@ -138,10 +147,7 @@ namespace AlmeZo.CALLEDOR.MCP
             {
                 throw new IllFormatException("String length is incorrect");
             }
-            if (reader.BaseStream.CanSeek && len > reader.BaseStream.Length - reader.BaseStream.Position)
-            {
-                throw new IllFormatException("String length is incorrect");
-            }
+            CheckStringLength(reader, len);
             byte[] strBuffer = reader.ReadBytes(len - 1);
             reader.ReadBytes(1); // skip '\0'
             String strData = System.Text.Encoding.UTF8.GetString(strBuffer);
@@ -155,10 +161,7 @@ namespace AlmeZo.CALLEDOR.MCP
             {
                 throw new IllFormatException("String length is incorrect");
             }
-            if (reader.BaseStream.CanSeek && len > reader.BaseStream.Length - reader.BaseStream.Position)
-            {
-                throw new IllFormatException("String length is incorrect");
-            }
+            CheckStringLength(reader, len);
             byte[] strBuffer = reader.ReadBytes(len - 1);
             reader.ReadBytes(1); // skip '\0'
             String strData = System.Text.Encoding.UTF8.GetString(strBuffer);
@@ -366,10 +369,7 @@ namespace AlmeZo.CALLEDOR.MCP
             {
                 throw new IllFormatException("String length is incorrect");
             }
-            if (reader.BaseStream.CanSeek && len > reader.BaseStream.Length - reader.BaseStream.Position)
-            {
-                throw new IllFormatException("String length is incorrect");
-            }
+            CheckStringLength(reader, len);
             byte[] strBuffer = reader.ReadBytes(len - 2);
             reader.ReadBytes(2); // skip '\0\0'
             String strData = System.Text.Encoding.Unicode.GetString(strBuffer);
@@ -383,10 +383,7 @@ namespace AlmeZo.CALLEDOR.MCP
             {
                 throw new IllFormatException("String length is incorrect");
             }
-            if (reader.BaseStream.CanSeek && len > reader.BaseStream.Length - reader.BaseStream.Position)
-            {
-                throw new IllFormatException("String length is incorrect");
-            }
+            CheckStringLength(reader, len);
             byte[] strBuffer = reader.ReadBytes(len - 2);
             reader.ReadBytes(2);
             NetworkToHostOrder(strBuffer);
