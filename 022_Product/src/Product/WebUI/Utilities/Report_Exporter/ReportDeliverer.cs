@@ -495,7 +495,8 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
                             {
                                 if (!files[i].ToLower().EndsWith("xml"))
                                 {
-                                    shortPath = files[i].Replace('\\', '/').Substring(files[i].Replace('\\', '/').LastIndexOf(instid + '/'));
+                                    string path = files[i].Replace('\\', '/');
+                                    shortPath = path.Substring(path.LastIndexOf(instid + '/'));
                                     filelist.Add(files[i], shortPath);
                                     filepaths += files[i].Substring(files[i].LastIndexOf('/') + 1) + "; ";
                                 }
