@@ -3,6 +3,8 @@ using System.Web;
 using System.Data.SqlClient;
 using AlmeZo.CALLEDOR.Utilities.Web;
 using System.Web.SessionState;
+using System.Web.Security;
+using AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership;
 using System.IO;
 using Newtonsoft.Json;
 using log4net;
@@ -42,7 +44,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.WidgetConfigQueryModule
 			HttpCookie cookie = context.Request.Cookies["ASP_NET_SessionId"];
 			bool res = false;
 			if(cookie != null && context.Application[cookie.Value] != null)
-				res = true;
+				res = ((CALLEDOR_MembershipProvider)Membership.Provider).GetUser(context.Application[cookie.Value] as string) != null; // a session that Login registered for its user
 			return res;
 		}
 
