@@ -54,7 +54,11 @@ namespace CALLEDOR.Tests
         {
             string cookie = null;
             int status;
+            WebHost.Console.Get("Login.aspx", "", ref cookie, out status);
+            string earlier = cookie; // a session opened before the sign-in, which anybody can open
             Assert.Equal("OK", SignIn(ref cookie, "root", "calledor", out status));
+            Assert.NotEqual(earlier, cookie);
+            Assert.Equal("Signed out", WebHost.Console.Get("GetConfigHandler.ashx", "Type=1", ref earlier, out status));
             Assert.StartsWith("[", WebHost.Console.Get("GetConfigHandler.ashx", "Type=1", ref cookie, out status));
 
             string widget = "ASP_NET_SessionId=" + cookie.Split('=')[1];

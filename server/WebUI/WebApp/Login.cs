@@ -10,7 +10,7 @@ namespace AlmeZo.CALLEDOR.WebApp
 {
     /// <summary>
     /// Login.aspx, the console's challenge-response sign-in.
-    /// Without "user": answers a new random challenge, kept in the session.
+    /// Without "user": answers a new random challenge, kept in a new session (LoginSessionIDManager).
     /// With "user" and "password" (lower-case hex HMAC-MD5, keyed by the challenge, of the MD5 hex of the
     /// password): checks them through the membership provider, puts the user into Session["UserInfo"] and
     /// registers the session for the widget requests (Application[session id]). A challenge serves one try.
