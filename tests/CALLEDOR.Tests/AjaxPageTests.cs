@@ -27,6 +27,7 @@ namespace CALLEDOR.Tests
                 Callback("__OBEvent=Refresh&__OBParam_text=fresh"));
             Assert.Contains("getElementById(\\\"box\\\")", Callback("__OBEvent=panel:UpdateIn&__OBParam_containerId=box"));
             Assert.Contains("\"exception\":{\"type\":\"ServerMethodNotImplemented\"", Callback("__OBEvent=Nope"));
+            Assert.Contains("\"exception\":{\"type\":\"ServerMethodNotImplemented\"", Callback("__OBEvent=message:DataBind")); // ASP.NET's own methods are not callbacks
             Assert.Contains("\"exception\":{\"type\":\"InvalidCastException\"", Callback("__OBEvent=Greet&__OBParam_name=you&__OBParam_times=two"));
         }
     }

@@ -463,7 +463,8 @@ namespace DrameTec
 
                         for (int i = 0; i < method.Length; i++)
                         {
-                            if (method[i].Name == controlEvent)
+                            // Only the methods that the page's own controls declare, none of ASP.NET's or the runtime's
+                            if (method[i].Name == controlEvent && method[i].DeclaringType.Assembly != typeof(Control).Assembly && method[i].DeclaringType.Assembly != typeof(object).Assembly)
                             {
                                 methodExists = true;
 
