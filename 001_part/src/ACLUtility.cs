@@ -1066,6 +1066,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities
             {
                 m_logger.ErrorFormat("SqlException={0}", ex.Message);
                 m_logger.Error(" Update product permission error !.");
+                throw;
 
             }
             finally

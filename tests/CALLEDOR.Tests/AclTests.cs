@@ -93,6 +93,11 @@ namespace CALLEDOR.Tests
             Assert.Equal(new[] { ResourcePermission.edit, ResourcePermission.view }, acl.GetPermissionsByUserGuid(account));
             acl.UpdateUserResourcePermission(account, new string[0], 4, db.ConnectionString, null);
             Assert.Null(acl.GetGuidListByUserGuidPermission(account, ResourcePermission.view));
+
+            Grant(folder);
+            Database.Rows(db.ConnectionString, "DROP PROCEDURE sp_InsertProductResource");
+            Assert.Throws<System.Data.SqlClient.SqlException>(() => Grant(underRoot)); // the caller learns of it; the old rows stay
+            Assert.Equal(new[] { folder, inFolder }, acl.GetGuidListByUserGuidPermission(account, ResourcePermission.view));
         }
     }
 }
