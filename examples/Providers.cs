@@ -61,10 +61,8 @@ namespace CALLEDOR.Examples
             Console.WriteLine("updated without password: {0}, full name now {1}", users.UpdateUserInfo(user, false), ((CALLEDOR_MembershipUser)users.GetUser(alice)).FullName);
             user.SetModifiedPwd(CALLEDORHashAlgorithm.GetMD5Hash("alice-pw2"));
             Console.WriteLine("updated with a new password: {0}; validate with it {1}, with the old one {2}", users.UpdateUserInfo(user, true), validate("alice-pw2"), validate("alice-pw"));
-            users.ActivateUserAccount(alice, false);
-            Console.WriteLine("deactivated: validate {0}", validate("alice-pw2"));
-            users.ActivateUserAccount(alice, true);
-            Console.WriteLine("activated: validate {0}", validate("alice-pw2"));
+            Console.WriteLine("deactivated: {0}; validate {1}", users.ActivateUserAccount(alice, false), validate("alice-pw2"));
+            Console.WriteLine("activated: {0}; validate {1}", users.ActivateUserAccount(alice, true), validate("alice-pw2"));
             users.UpdateLastLogonTime(user.UserGuid);
             Console.WriteLine("last logon: {0}", ((CALLEDOR_MembershipUser)users.GetUser(alice)).LastLoginTime);
 

@@ -864,7 +864,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
             return bRet;            
         }
 
-        public void ActivateUserAccount(string strAccountID, bool bIsActivate)
+        public bool ActivateUserAccount(string strAccountID, bool bIsActivate)
         {
             
             SqlConnection connection = new SqlConnection(m_connectionString);
@@ -881,11 +881,13 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.Confirguration.Membership
             catch (SqlException ex)
             {
                 m_log.Error(string.Format(" SQL Exception : Activate user {0} error. ", strAccountID), ex);                
+                return false;
             }
             finally
             {
                 connection.Close();
             }
+            return true;
         }
         
         private string GetConfigValue(string configValue, string defaultValue)

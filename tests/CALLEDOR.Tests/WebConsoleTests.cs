@@ -107,9 +107,9 @@ namespace CALLEDOR.Tests
             Assert.True(provider.UpdateUserInfo(user, false));
             Assert.Equal("Again", ((CALLEDOR_MembershipUser)provider.GetUser(name)).FullName);
 
-            provider.ActivateUserAccount(name, false);
+            Assert.True(provider.ActivateUserAccount(name, false));
             Assert.False(provider.ValidateUser(name, CALLEDORHashAlgorithm.GetHMACMD5Hash(WebConsole.Md5("pw2"), "c2"), "c2"));
-            provider.ActivateUserAccount(name, true);
+            Assert.True(provider.ActivateUserAccount(name, true));
             Assert.True(provider.ValidateUser(name, CALLEDORHashAlgorithm.GetHMACMD5Hash(WebConsole.Md5("pw2"), "c3"), "c3"));
 
             Assert.True(provider.DeleteUser(user.UserGuid));
