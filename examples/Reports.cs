@@ -143,6 +143,9 @@ namespace CALLEDOR.Examples
                 Console.WriteLine("schedule instance {0}; tasks queued for it: {1}", instanceId,
                     new System.Data.SqlClient.SqlCommand("SELECT COUNT(*) FROM TB_ReportTaskQueue WHERE RPT_ID = '" + instanceId + "'", c).ExecuteScalar());
             }
+            Console.WriteLine("  tree nodes selected for it: {0} ({1})", ReportUtility.InsertSelectedTreeNode(instanceId, Root), SelectedTreeNodeTable.GetSelectedTreeNodeListByReferenceKey(instanceId, connStr));
+            ReportUtility.ClearSelectedTreeNode(instanceId);
+            Console.WriteLine("  after ClearSelectedTreeNode: '{0}'", SelectedTreeNodeTable.GetSelectedTreeNodeListByReferenceKey(instanceId, connStr));
             string output = Path.Combine(ReportUtility.GetReportExportDirectory(), instanceId + ".pdf");
             File.WriteAllText(output, "%PDF-1.4 report");
             Console.WriteLine("  completed: {0}", instances.UpdateInstanceStatus(instanceId, InstanceStatus.Complete, 15, output));

@@ -246,6 +246,9 @@ namespace CALLEDOR.Tests
                 id = (string)new SqlCommand("SELECT RPT_InstanceID FROM tb_ReportInstance WHERE RPT_SubscriptionID = '" + profile.ID + "'", c).ExecuteScalar();
                 Assert.Equal(1, new SqlCommand("SELECT COUNT(*) FROM TB_ReportTaskQueue WHERE RPT_ID = '" + id + "'", c).ExecuteScalar());
             }
+            Assert.True(ReportUtility.InsertSelectedTreeNode(id, Root));
+            ReportUtility.ClearSelectedTreeNode(id);
+            Assert.Equal("", SelectedTreeNodeTable.GetSelectedTreeNodeListByReferenceKey(id, connStr));
             // Listed while submitted (a completed row links its file through System.Web, whose configuration is the console's).
             foreach (TableDataProvider provider in new TableDataProvider[] { new HistoryTableProvider(connection, Admin) { ID = profile.ID, Version = "5.0" }, new MyReportTableProvider(connection, Admin) })
             {

@@ -337,7 +337,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.ReportWizard
             {
                 conn.Open();
                 cmd.Connection = conn;
-                cmd.CommandText = string.Format("Delete From tb_SelectedTreeNodes Where STN_ReferenceKey={0} and STN_ReferenceKey=@instanceID ", ACLTreeCustomerType.ReportEngine.ToString("D"));
+                cmd.CommandText = "Delete From tb_SelectedTreeNodes Where STN_ReferenceKey=@instanceID ";
                 cmd.Parameters.AddWithValue("@instanceID", (object)instanceID ?? DBNull.Value);
                 cmd.ExecuteNonQuery();
                 conn.Close();
