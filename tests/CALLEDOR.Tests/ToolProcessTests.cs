@@ -85,6 +85,8 @@ namespace CALLEDOR.Tests
             string output = ToolRunner.RunProcess(exe, "-settz -s windowsZones.xml", server, "TZ", "Asia/Tokyo");
             Assert.Contains("Olson time zone = Asia/Tokyo", output);
             Assert.Contains("date.timezone=Asia/Tokyo", TimeZoneInIni());
+            Assert.Contains("Olson time zone = \n", ToolRunner.RunProcess(exe, "-settz -s windowsZones.xml", server, "TZ", "Pacific/Chatham"));
+            Assert.Contains("date.timezone=Asia/Tokyo", TimeZoneInIni()); // a zone that matches nothing leaves the setting
         }
 
         [Fact]

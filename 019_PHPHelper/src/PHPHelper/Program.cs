@@ -70,7 +70,8 @@ namespace PHPHelper
 
                 // STEP 4: Write PHP Timezone
                 IniFile iniFile = new IniFile(strPHPInstallPath + "php.ini");
-                iniFile.WriteIniValue("Date", "date.timezone", strOlson);
+                if (!string.IsNullOrEmpty(strOlson)) // no zone found: php.ini keeps its setting
+                    iniFile.WriteIniValue("Date", "date.timezone", strOlson);
             }
             catch (Exception e)
             {
