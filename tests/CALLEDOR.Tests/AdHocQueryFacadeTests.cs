@@ -147,14 +147,14 @@ namespace CALLEDOR.Tests
             jump.SetConfiguration("Source_View_Id", "VirusSummary");
             jump.SetConfiguration("Source_Field_Id", "VirusSummary_VirusName");
             jump.SetConfiguration("Destination_View_Id", "VirusLog");
-            jump.SetConfiguration("Source_Data_Row", new Dictionary<string, object> { { "VirusSummary_VirusName", "EICAR" } });
+            jump.SetConfiguration("Source_Data_Row", new Dictionary<string, object> { { "VirusSummary_VirusName", "EICAR's" } });
             jump.SetConfiguration("UI_Metadata_File", UIMetaQuery.LoadXml(Path.Combine(AppData, "UIMeta.xml")));
             jump.SetConfiguration("Last_UI_Query", new QueryDocWrapper { ViewID = "VirusSummary", UserGuid = Admin });
             jump.SetConfiguration("Interface_Connection_String", connStr);
             QueryDocWrapper doc = new JumpQueryGenerator(jump).GetJumpQueryDoc();
 
             Assert.Equal(new[] { "VirusLog", "Log", Admin }, new[] { doc.ViewID, doc.ViewType.ToString(), doc.UserGuid });
-            Assert.Equal(new[] { "VirusLog_VirusName OP_STR_EQUAL EICAR", "VirusLog_Action OP_STR_CONTAIN Success", "VirusLog_EntityGuid OP_ONE_OF 00000000-0000-0000-0000-000000000005 EntityGuid" },
+            Assert.Equal(new[] { "VirusLog_VirusName OP_STR_EQUAL EICAR's", "VirusLog_Action OP_STR_CONTAIN Success", "VirusLog_EntityGuid OP_ONE_OF 00000000-0000-0000-0000-000000000005 EntityGuid" },
                 doc.WhereClause.CriterionCollection.Cast<Criterion>().Select(c => c.FieldId + " " + c.OperatorID + " " + string.Join(",", c.GetValues()) + (c.FieldType == "EntityGuid" ? " EntityGuid" : "")));
         }
     }

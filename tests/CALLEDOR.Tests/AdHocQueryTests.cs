@@ -239,6 +239,7 @@ namespace CALLEDOR.Tests
             UITranslator translator = new UITranslator(UIMeta, Path.Combine(AppData, "StringTable.xml"), Path.Combine(AppData, "IDMapping.xml"), "en_US");
             Assert.Equal("USB storage", translator.GetValueDisplayNameByValue("SummarytoExportDLP_Channel", "2"));
             Assert.Equal("9", translator.GetValueDisplayNameByValue("SummarytoExportDLP_Channel", "9"));
+            Assert.Equal("it's", translator.GetValueDisplayNameByValue("SummarytoExportDLP_Channel", "it's"));
             Assert.Equal("HTTP", translator.GetValueDisplayNameById("VS_DLPChannel_HTTP"));
             Assert.Equal("Template", translator.GetFieldDisplayNameById("SummarytoExportDLP_TemplateName"));
             Assert.False(translator.IsTranslatableField("SummarytoExportDLP_Account"));
