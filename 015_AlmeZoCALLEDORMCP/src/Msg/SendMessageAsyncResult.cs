@@ -63,9 +63,8 @@ namespace AlmeZo.CALLEDOR.MCP
 
         public void OnSuccess(MCPResponse response)
         {
-            m_isFinished = true;
-
             m_response = response;
+            m_isFinished = true; // after the response, which IsCompleted promises
             m_sentDone.Set();
 
             if (m_handler != null)
@@ -76,9 +75,8 @@ namespace AlmeZo.CALLEDOR.MCP
 
         public void OnError(Exception e)
         {
-            m_isFinished = true;
-
             m_error = e;
+            m_isFinished = true; // after the error, which IsCompleted promises
             m_sentDone.Set(); // must next to the assignment e
 
             if (m_handler != null)
