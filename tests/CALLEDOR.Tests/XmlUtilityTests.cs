@@ -105,6 +105,9 @@ namespace CALLEDOR.Tests
             ProductProfileXmlWrapper wrapper = new ProductProfileXmlWrapper();
             Assert.True(wrapper.LoadFromFile(ToolRunner.TempFile("ProductProfile.xml", Profiles)));
             ProductProfileXmlWrapper.ProductProfile osce = new ProductProfileXmlWrapper.ProductProfile("OSCE", "ANTI-VIRUS", "en_US", "10.6", "10.6");
+            // The commands carry the profile's language, not the spelling of the first caller that reached it.
+            Assert.Equal("en_US", ((XmlElement)wrapper.GetCommandXmlDocumentByProducts(new[] { new ProductProfileXmlWrapper.ProductProfile("OSCE", "ANTI-VIRUS", "EN_us", "10.6", "10.6") },
+                ProductProfileXmlWrapper.CommandLevel.OP_ENTITY_ONLY, ProductProfileXmlWrapper.Category.execute, ProductProfileXmlWrapper.Operation.union).SelectSingleNode("//CommandItem")).GetAttribute("Language"));
 
             XmlDocument view = wrapper.GetCommandXmlDocumentByProducts(new[] { osce }, ProductProfileXmlWrapper.CommandLevel.OP_ENTITY_ONLY,
                 ProductProfileXmlWrapper.Category.view, ProductProfileXmlWrapper.Operation.union);

@@ -442,7 +442,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
                             CommandItem singleCmd=(CommandItem)etr.Value;
                             if (singleCmd.languageField.Length <= 0)
                             {
-                                singleCmd.languageField = languageVersion;
+                                singleCmd.languageField = profile.Language; // the cached profile's own, whatever the caller's spelling
                             }
                             // add cmdlevel checking
                             if(singleCmd.CommandLevel!=null){
@@ -582,7 +582,7 @@ namespace AlmeZo.CALLEDOR.Utilities.WebUtilities.XmlUtility
                     CommandItem singleCmd=(CommandItem)etr.Value;
                     if (singleCmd.languageField.Length <= 0)
                     {
-                        singleCmd.languageField = languageVersion;
+                        singleCmd.languageField = profileOnMemeory.Language; // the cached profile's own, whatever the caller's spelling
                     }
                     // add cmdlevel checking
                     if(singleCmd.CommandLevel!=null){
